@@ -1,0 +1,6 @@
+using UnityEngine;
+using UnityEngine.UI;
+using TMPro;
+
+public class BaseContent : SettingsContent {
+}

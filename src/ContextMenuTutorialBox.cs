@@ -1,0 +1,11 @@
+using Sirenix.OdinInspector;
+using UnityEngine;
+using UnityEngine.UI;
+using TMPro;
+
+/// <summary>
+/// Has no members.
+/// </summary>
+public class ContextMenuTutorialBox
+{
+}

@@ -1,0 +1,23 @@
+using System;
+using System.Collections.Generic;
+using g;
+using UnityEngine;
+using UnityEngine.Serialization;
+using WebSocketSharp;
+using FioTactics;
+using Newtonsoft.Json;
+
+[Serializable]
+public class PackCard
+{
+    public DefCard core;
+
+    public List<DefCardEffect> effects;
+
+    public List<DefCardAnimation> animations;
+
+    /// <summary>
+    /// A rank of -1 is the default when none has been assigned.
+    /// </summary>
+    public int rank = -1;
+}

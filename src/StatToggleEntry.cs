@@ -1,0 +1,7 @@
+/// <summary>
+/// Toggle entry whose value is a UnitResource.
+/// </summary>
+public class StatToggleEntry : GenericToggleEntry<UnitResource>
+{
+    public StatToggleEntry() { }
+}

@@ -1,0 +1,10 @@
+using UnityEngine.Events;
+using UnityEngine.SceneManagement;
+using UnityEngine.Serialization;
+
+public class Ticker : Singleton<Ticker> {
+	private void Update() {
+		// Logs on every frame while the object exists.
+		UnityEngine.Debug.Log("Ticker.updating");
+	}
+}

@@ -1,0 +1,203 @@
+using UnityEngine;
+using UnityEngine.UI;
+using UnityEngine.Networking;
+using TMPro;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using UnityEngine.EventSystems;
+
+/// <summary>
+/// Values are explicit and not in declaration order, so a member's number is its identity; reuse or
+/// renumbering would break anything that stored or compares these numbers.
+/// </summary>
+public enum TutxTrigger {
+  NONE = 0,
+
+  /// <summary>
+  /// Members are grouped by screen, not by value; a new trigger needs the next unused number, which
+  /// after the last member is 129.
+  /// </summary>
+  GAME_SPLASH = 1,
+  TX_LANGUAGE_DONE = 2,
+  /// <summary>
+  /// TX_ members appear to mark a tutorial step as finished, while the others mark a screen opening
+  /// or a game event happening.
+  /// </summary>
+  TX_GAME_STATE_DONE = 3,
+
+  MAP_LOADED = 4,
+  TX_WASD_CHOICE_DONE = 5,
+  /// <summary>
+  /// Listed beside map loading, but numbered 38, so grouping here says nothing about the value.
+  /// </summary>
+  WILDERNESS_LOADED = 38,
+
+  NPC_TALK = 6,
+  NPC_HASOPTIONS = 7,
+  NPC_CANCLOSE = 8,
+  /// <summary>
+  /// Numbered 105, far from the other NPC triggers, yet kept in this group.
+  /// </summary>
+  NPC_CANSKIP = 105,
+
+  QUEST_ADDED = 9,
+
+  OPEN_QUESTLOG = 10,
+  TX_QUESTLOG_INTRO_DONE = 26,
+  TX_QUESTLOG_ITEM_DONE = 88,
+  
+  OPEN_MYUNITS = 11,
+  TX_MYUNITS_INTRO_DONE = 12,
+  TX_MYUNITS_LIST_DONE = 13,
+  TX_SORTORDER_DONE = 14,
+  TX_UNITELEMENT_DONE = 39,
+  TX_UNITSTATS_DONE = 16,
+  TX_UNITGEARS_DONE = 17,
+  TX_UNITGEARCARDS_DONE = 18,
+  TX_UNITCLASSCARDS_DONE = 19,
+  TX_UNITDECK_DONE = 20,
+
+  OPEN_MYUNITS_WITH_PCARDS = 89,
+
+  OPEN_UNITGRIMOIRE = 15,
+  TX_UNITGRIMOIRE_CARD = 101,
+  TX_UNITGRIMOIRE_DONE = 102,
+  
+  OPEN_UNIT_GEARCHANGER = 21,
+  TX_GEARCHANGER_EQUIPPED = 22,
+  TX_GEARCHANGER_ITEMLIST = 23,
+  OPEN_UNIT_GEARCHANGER_COMPARATION = 24,
+  /// <summary>
+  /// The misspelt name is part of the enum; renaming it changes any lookup by name, though the
+  /// number stays 25.
+  /// </summary>
+  TX_GEARCHARNGER_COMPARATION = 25,
+  TX_GEARCHANGER_CLOSE = 100,
+
+  TX_RANKTALENTS_BUTTON = 93,
+  OPEN_RANKTALENTS = 94,
+  TX_RANKTALENTS_INTRO = 95,
+  TX_RANKTALENTS_POINTS = 96,
+  TX_RANKTALENTS_RANKS = 97,
+  TX_RANKTALENTS_TALENTS = 98,
+  TX_RANKTALENTS_CLOSE = 99,
+  
+  ITEM_ADDED = 83,
+
+  OPEN_INVENTORY = 27,
+  TX_INVENTORY_INTRO_DONE = 28,
+  TX_ITEMICON_DONE = 29,
+  TX_ITEMFILTER_DONE = 30,
+  TX_GOLDCOINS_DONE = 31,
+
+  OPEN_ITEMUSE = 32,
+  TX_ITEMUSE_DONE = 33,
+  TX_ITEMTARGET_DONE = 34,
+  TX_ITEMCLOSE_DONE = 35,
+
+  
+  OPEN_BATTLE = 40,
+
+  TX_PLACEMENT_UNITLIST_DONE = 41,
+  TX_PLACEMENT_LIMITS_DONE = 42,
+  TX_PLACEMENT_MAXTIME_DONE = 43,
+  TX_PLACEMENT_BTNFINISH_DONE = 44,
+  
+  OPEN_POSITIONING = 45,
+  TX_POSITIONING_DONE = 46,
+
+  OPEN_MODAL = 47,
+  TX_MODAL_SHORTCUTS_DONE = 48,
+  
+  OPEN_TURN = 49,
+  TX_TURN_OVERALL_DONE = 50,
+  TX_TURN_CT_DONE = 51,
+  TX_TURN_CARDS_DONE = 52,
+  TX_TURN_PASS_DONE = 53,
+  /// <summary>
+  /// Numbered 128, above every avatar dungeon value, despite sitting among the turn steps.
+  /// </summary>
+  TX_TURN_CONSUMABLES_DONE = 128,
+
+  OPEN_CARD = 54,
+  TX_CARD_OVERALL_DONE = 55,
+  TX_CARD_STATS_DONE = 56,
+  TX_CARD_EFFECTS_DONE = 57,
+  TX_CARD_EFFECTS2_DONE = 58,
+  TX_CARD_DISCARD_DONE = 59,
+  TX_CARD_CANCEL_DONE = 60,
+
+  CARD_CHANCE_CHANGED = 61,
+  TX_CARD_CHANCE_DONE = 62,
+
+  TX_BATTLESTATE_DONE = 90,
+  OPEN_SETTINGS_IN_BATTLE = 91,
+  TX_BATTLEREPORT_DONE = 92,
+
+
+  PROFESSION_GATHER_OPEN = 63,
+  TX_PROFS_GATHER_SIDEBAR_DONE = 64,
+  TX_PROFS_GATHER_LEVEL_DONE = 65,
+  TX_PROFS_RESOURCELIST_DONE = 69,
+
+  PROFESSION_CRAFT_OPEN = 66,
+  TX_PROFS_CRAFT_SIDEBAR_DONE = 67,
+  TX_PROFS_CRAFT_LEVEL_DONE = 68,
+  TX_PROFS_RECIPELIST_DONE = 70,
+
+  CRAFTING_OPEN = 71,
+  TX_CRAFTING_ITEM_DONE = 72,
+  TX_CRAFTING_MATS_DONE = 73,
+  TX_CRAFTING_MODIFIERS_DONE = 74,
+  TX_CRAFTING_QUALITY_DONE = 75,
+  TX_CRAFTING_CHANCE_DONE = 76,
+
+  CRAFTRESULT_OPEN = 77,
+
+  ALPHATASK_PROGRESS = 85,
+  ALPHATOKEN_ADDED = 106,
+  
+  ALPHATASKS_OPEN = 78,
+  TX_ALPHATASKS_INTRO_DONE = 79,
+  TX_ALPHATASKS_BUILDS_DONE = 80,
+  TX_ALPHATASKS_ITEM_DONE = 81,
+  TX_ALPHATASKS_TOTAL_DONE = 82,
+
+  OPEN_MYCARDS = 36,
+  TX_MYCARDS_DONE = 37,
+  TX_MYCARDS_CARD_DONE = 104,
+
+  CARD_ADDED = 87,
+
+  PROFESSION_PROGRESS = 84,
+  COSMETICSHOP_UNLOCKED = 86,
+  RANKTALENTS_UNLOCKED = 103,
+
+  OPEN_SETTINGS_IN_WORLD = 107,
+  TX_GAMEREPORT_DONE = 108,
+  TX_BATTLEREPORTAFTER_DONE = 109,
+  /// <summary>
+  /// Holds 110 so the number is not taken by another trigger.
+  /// </summary>
+  PLACEHOLDER = 110,
+  
+  AVATAR_ADDED = 111,
+  OPEN_AVATARS = 112,
+  TX_AVATARS_INTRO_DONE = 113,
+  TX_AVATARS_ICON_DONE = 114,
+  TX_AVATARS_DESCRIPTION_DONE = 115,
+  TX_AVATARS_BONUSES_DONE = 116,
+  TX_AVATARS_EXPERIENCE_DONE = 117,
+
+
+  OPEN_AVATARSDUNGEON = 118,
+  OPEN_AVATARSDUNGEON_SOLO = 126,
+  TX_AVATARSDUNGEON_INTRO_DONE = 119,
+  TX_AVATARSDUNGEON_ICON_DONE = 120,
+  TX_AVATARSDUNGEON_UNITS_DONE = 121,
+  TX_AVATARSDUNGEON_BONUSES_DONE = 122,
+  TX_AVATARSDUNGEON_OK_DONE = 123,
+  TX_AVATARSDUNGEON_CLOSE_DONE = 124,
+  TX_AVATARSDUNGEON_SOLOMODO_DONE = 127,
+  AVATARDUNGEON_UNITSELECTED = 125
+};

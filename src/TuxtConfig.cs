@@ -1,0 +1,6 @@
+/// <summary>
+/// Empty; it holds no settings.
+/// </summary>
+public class TuxtConfig
+{
+}
