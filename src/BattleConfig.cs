@@ -3,7 +3,6 @@ using UnityEngine;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using UnityEngine.UI;
-using SimpleJSON;
 
 /// <summary>
 /// Serializable so it can be stored or copied as plain data; every field is public for that reason.

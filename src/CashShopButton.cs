@@ -1,5 +1,4 @@
 using UnityEngine;
-using static PanelsBarController;
 
 public class CashShopButton : PanelBarButton
 {

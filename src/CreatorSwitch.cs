@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
-using UnityEngine.Assertions;
 
 public class CreatorSwitch : StereoBehaviour {
     [SerializeField] private ClickPointer btnPrev;

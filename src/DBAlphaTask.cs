@@ -1,4 +1,3 @@
-using com.ootii.Cameras;
 using Newtonsoft.Json;
 using System.Xml.Serialization;
 using UnityEngine;

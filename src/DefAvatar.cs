@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using RotaryHeart.Lib.SerializableDictionary;
 
 /// <summary>
 /// Avatar table; each row's stats are found by avatar_id.

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using UnityEngine.UI;
 using UnityEngine;
 using System;
-using static EffectsManager;
 
 /// <summary>
 /// Card table; rank changes come from card_rank rows.

@@ -17,11 +17,6 @@ public class DBGeneric<T> : ScriptableObject where T : DefGeneric
 }
 
 [Serializable()]
-public class DefGeneric
-{
-
-}
-[Serializable()]
 public class DefGenericNamed : DefGeneric, IComparable<DefGenericNamed>, IEquatable<DefGenericNamed>
 {
     public string name_ptbr;

@@ -1,7 +1,6 @@
 using UnityEngine.UI;
 using UnityEngine;
 using System;
-using MyBox;
 
 /// <summary>
 /// Links an item to a card at a rank, with a min and max card count.

@@ -5,7 +5,6 @@ using System.Linq;
 using UnityEngine;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using UnityEngine.Assertions;
 
 /// <summary>
 /// Stores local game data, one json file per prefix

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
 
+[Serializable()]
 public class DefGeneric
 {
     /// <summary>
@@ -175,19 +176,6 @@ public class DefGeneric
                     SetValue(fi.Name, null);
                 }
             }
-        }
-    }
-}
-
-public class DefGenericNamed : DefGeneric
-{
-    public string name_ptbr;
-    public string name_enus;
-    public string name
-    {
-        get
-        {
-            return GameData.LG(name_ptbr, name_enus);
         }
     }
 }

@@ -2,14 +2,10 @@ using System;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
 using TMPro;
-using UI_InfiniteScrollView;
 using UnityEngine;
-using UnityEngine.Assertions;
 using UnityEngine.Events;
 using UnityEngine.UI;
-using Sirenix.OdinInspector;
 using Sirenix.Utilities;
-using PolyAndCode.UI;
 
 /// <summary>
 /// Floating tooltip for one item, avatar or empty gear slot. Each Set call rebuilds the content and

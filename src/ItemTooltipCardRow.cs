@@ -1,13 +1,9 @@
 using Newtonsoft.Json.Linq;
 using TMPro;
-using UI_InfiniteScrollView;
 using UnityEngine;
-using UnityEngine.Assertions;
 using UnityEngine.Events;
 using UnityEngine.UI;
-using Sirenix.OdinInspector;
 using Sirenix.Utilities;
-using PolyAndCode.UI;
 
 public class ItemTooltipCardRow : MonoBehaviour
 {

@@ -1,12 +1,9 @@
-using DarkTonic.MasterAudio;
 using Newtonsoft.Json.Linq;
 using TMPro;
-using UI_InfiniteScrollView;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.Events;
-using Sirenix.OdinInspector;
 
 /// <summary>
 /// Shows an ItemTooltip while the pointer hovers this object. Call a Setup overload first to bind

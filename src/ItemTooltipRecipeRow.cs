@@ -1,14 +1,10 @@
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
 using TMPro;
-using UI_InfiniteScrollView;
 using UnityEngine;
-using UnityEngine.Assertions;
 using UnityEngine.Events;
 using UnityEngine.UI;
-using Sirenix.OdinInspector;
 using Sirenix.Utilities;
-using PolyAndCode.UI;
 
 /// <summary>
 /// One row in the "used as material" list. A SetText row shows only a label, with its icons and

@@ -3,12 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using TMPro;
-using UI_InfiniteScrollView;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.Assertions;
 using UnityEngine.UI;
-using Sirenix.OdinInspector;
 using Sirenix.Utilities;
 
 /// <summary>

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using g;
 using UnityEngine;
 
  public class RewardData {

@@ -1,4 +1,3 @@
-using Scripts.Helpers;
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;

@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
-using g;
 using UnityEngine;
-using UnityEngine.Serialization;
-using WebSocketSharp;
-using FioTactics;
 using Newtonsoft.Json;
 
 [Serializable]

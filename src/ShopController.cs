@@ -1,7 +1,6 @@
 using UnityEngine;
 using System;
 using System.Collections.Generic;
-using UnityEngine.UmbCode.Numbers;
 using UnityEngine.UI;
 using Newtonsoft.Json;
 

@@ -1,8 +1,6 @@
 using UnityEngine;
-using UnityEngine.UmbCode;
 using System.Collections.Generic;
 using UnityEngine.UI;
-using AlmostEngine;
 using TMPro;
 
 public class ShopItemEntry : StereoBehaviour {

@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using TMPro;
 using UnityEngine;
-using UnityEngine.InputSystem.UI;
 using UnityEngine.UI;
 
 // Controls a generic slider and provides options for different styles.

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using static UnityEngine.UI.Button;
 
 /// <summary>
 /// Character creator screen: four switches pick body, hair style, hair colour and shade, and any

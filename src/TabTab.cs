@@ -1,9 +1,6 @@
 using UnityEngine;
-using UnityEngine.UmbCode;
-using UnityEngine.AI;
 using UnityEngine.UI;
 using TMPro;
-using DG.Tweening;
 
 /// <summary>
 /// A selectable menu tab identified by code; selection changes only the label colour and the

@@ -1,11 +1,5 @@
-using Sfs2X;
-using Sfs2X.Core;
-using Sfs2X.Entities.Data;
-using Sfs2X.Requests;
-using Sfs2X.Requests.Game;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Sirenix.OdinInspector;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

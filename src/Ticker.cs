@@ -1,6 +1,5 @@
 using UnityEngine.Events;
 using UnityEngine.SceneManagement;
-using UnityEngine.Serialization;
 
 public class Ticker : Singleton<Ticker> {
 	private void Update() {

@@ -1,5 +1,4 @@
 using UnityEngine;
-using UnityEngine.UmbCode.Numbers;
 using UnityEngine.UI;
 using TMPro;
 using Newtonsoft.Json;

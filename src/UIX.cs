@@ -1,4 +1,3 @@
-using ActionsInput;
 using System;
 using System.Collections.Generic;
 using System.Linq;
