@@ -92,7 +92,7 @@ public class Card {
 
 		// Clone is needed because range, cost and code are mutated in place later; without it
 		// every card sharing the definition would drift.
-		this.core = Client.DB.card.Find(x => x.id == id).GetRankedVersion(this.unitTag, this.rank).Clone();
+		this.core = Client.DB.card.Find(x => x.id == id).GetRankedVersion(this.unitTag, this.rank).Clone<DefCard>();
 	}
 
 	private void ResetValues() {
@@ -381,7 +381,7 @@ public class Card {
 			string[] aoe_s = aoe.Split(':');
 			string aoe_type = aoe_s[0];
 			// A free self-centred star shows its area size from "star:N" instead of a range of 0.
-			if (style == RangeStyle.FREE && r2 <= 0 && aoe_type == "star") {
+			if (style == RangeStyle.CELL && r2 <= 0 && aoe_type == "star") {
 				range = aoe_s[1];
 			}
 			return range;
@@ -399,7 +399,7 @@ public class Card {
 		} else {
 			string[] aoe_s = aoe.Split(':');
 			string aoe_type = aoe_s[0];
-			if (style == RangeStyle.FREE && aoe_type == "star") {
+			if (style == RangeStyle.CELL && aoe_type == "star") {
 				if (r2 <= 0) return "range-self-splash";
 				return "range-splash";
 			}

@@ -296,13 +296,13 @@ public class CardIcon : StereoBehaviour {
 				formulaTooltip.Show();
 			}
 
-		}, useBackup: false);
+		}, single: true);
 
 		pointer.SetOnMouseExit(() => {
 			if (formulaTooltip) {
 				formulaTooltip.Hide();
 			}
-		}, useBackup: false);
+		}, single: true);
 	}
 
 	/// <summary>

@@ -74,7 +74,7 @@ public class Controls : MonoBehaviour
         DisableAll();
         if (mode == ControlsMode.CHAT)
             actionsInput.Chat.Enable();
-        if (mode == ControlsMode.DEFAULT)
+        if (mode == ControlsMode.MAP)
         {
             actionsInput.Grid.Enable();
             actionsInput.Map.Enable();

@@ -43,7 +43,7 @@ public class DefQuestGoal : DefGeneric
         int goalQty = qty;
         int progQty = Mathf.Min(progress == null ? 0 : progress.qty, goalQty);
         string counter = goalQty > 1 ? string.Format("[{0}/{1}]", progQty, goalQty) : "";
-        if (goal_type == QuestGoalType.QUEST_KILL_JOB)
+        if (goal_type == QuestGoalType.KILL)
         {
             DefJob job = Client.DB.job.Find(x => x.id == reference_id);
             // A missing job yields empty brackets rather than an error.

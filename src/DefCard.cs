@@ -94,7 +94,7 @@ public class DefCard : DefGeneric
         string key = string.Format("{0}-{1}-{2}-{3}", id, name, unitTag, rank);
         if (!rankedVersions.TryGetValue(key, out res))
         {
-            res = this.Clone();
+            res = this.Clone<DefCard>();
             // Rows for the given unit tag and untagged rows both apply.
             var crs = Client.DB.card_rank.FindAll(x =>
                 (x.card_id == id) && (x.rank <= rank)

@@ -75,7 +75,7 @@ public class DefCardEffect : DefGeneric
         string key = string.Format("{0}-{1}-{2}-{3}", id, effect, unitTag, rank);
         if (!rankedVersions.TryGetValue(key, out res))
         {
-            res = this.Clone();
+            res = this.Clone<DefCardEffect>();
             var crs = Client.DB.card_rank.FindAll(x =>
                 (x.card_id == card_id) && (x.rank <= rank)
                 && (x.unit == unitTag || x.unit == null)

@@ -19,7 +19,7 @@ public class DefMap : DefGeneric
 
     public string name { get { return GameData.LG(name_ptbr, name_enus); } }
     /// <summary>
-    /// Translation key text with the level range added for every type but TOWN, e.g.
+    /// Translation key text with the level range added for every type but CITY, e.g.
     /// "$map_type_field ($lvl 5-10)".
     /// </summary>
     public string description
@@ -27,7 +27,7 @@ public class DefMap : DefGeneric
         get
         {
             var type = "$map_type_" + map_type.ToString().ToLower();
-            if (map_type != MapType.TOWN)
+            if (map_type != MapType.CITY)
                 type = type + " ($lvl " + level_range + ")";
             return type;
         }

@@ -50,11 +50,11 @@ public class DefOutfit : DefGenericNamed
     {
         var so = FetchSO();
         Vector3 offset = Vector3.zero;
-        // Portrait offset is the SO offset raised per section, e.g. FACE adds 130 to y.
-        if(location == OutfitIconLocation.PORTRAIT)
+        // Cash shop offset is the SO offset raised per section, e.g. FACE adds 130 to y.
+        if(location == OutfitIconLocation.CASHSHOP)
         {
             offset = new Vector3(so.offsetx, so.offsety, 0);
-            if (section == OutfitSectionCode.BODY) offset.y += 90;
+            if (section == OutfitSectionCode.HEAD) offset.y += 90;
             if (section == OutfitSectionCode.FACE) offset.y += 130;
             if (section == OutfitSectionCode.CHEST) offset.y += 180;
             if (section == OutfitSectionCode.LEGS) offset.y += 220;
@@ -66,7 +66,7 @@ public class DefOutfit : DefGenericNamed
         if (location == OutfitIconLocation.PURCHASES)
         {
             offset = new Vector3(so.offsetx * 0.5f, so.offsety * 0.5f, 0);
-            if (section == OutfitSectionCode.BODY) offset.y -= 50;
+            if (section == OutfitSectionCode.HEAD) offset.y -= 50;
             if (section == OutfitSectionCode.FACE) offset.y -= 30;
             if (section == OutfitSectionCode.CHEST) offset.y -= 0;
             if (section == OutfitSectionCode.LEGS) offset.y += 20;

@@ -13,7 +13,7 @@ public class DragAndDropControl : MonoBehaviour
     public void RegisterPointer(DragPointer dragPointer, System.Action onDropCallback, bool single = false)
     {
         // Drags a copy of the element rather than the element itself.
-        dragPointer.ConfigDragCopy(0.5f);
+        dragPointer.ConfigDragCopy(0.5f, 1f);
         dragPointer.SetOnEndDrag(() => {
             if (IsOverDropArea())
             {

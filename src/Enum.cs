@@ -323,8 +323,10 @@ public enum KeyDir
 public enum Language
 {
     /// <summary>
-    /// Description holds the locale string; numbering starts at 1, so 0 is not a valid Language.
+    /// Description holds the locale string; the languages start at 1, and 0 is NONE, what
+    /// GameData.language reads before the player has picked one.
     /// </summary>
+    NONE = 0,
     [System.ComponentModel.Description("pt_BR")]
     pt_BR = 1,
     [System.ComponentModel.Description("en_US")]

@@ -28,9 +28,19 @@ public static class GameObject_Extension {
 		return UIX.FadeFromTo(go, -1, to, duration);
 	}
 
+	public static Task FadeFromTo(this GameObject go, float from, float to, float duration)
+	{
+		return UIX.FadeFromTo(go, from, to, duration);
+	}
+
 	public static void StopFading(this GameObject go)
 	{
 		UIX.StopFading(go);
+	}
+
+	public static void Translate(this GameObject go)
+	{
+		Translator.Translate(go);
 	}
 
 	public static void Show(this GameObject go)

@@ -252,7 +252,7 @@ public class GameSprite : StereoBehaviour
 		{
 			return "";
 		}
-		float num = mcell.cell.AngleTo(other);
+		float num = mcell.cell.AngleTo(other, true);
 		if (num < 0f)
 		{
 			return "";

@@ -59,7 +59,7 @@ public class DefGeneric
             int sign = Math.Sign(oldValue);
             int newValue = oldValue;
 
-            if (method == GenericDataChangeMethod.REPLACE)
+            if (method == GenericDataChangeMethod.SET)
             {
                 // Integers go through float math and are rounded back, so 3 × 1.5 becomes 5 if the
                 // rounding goes half up.
@@ -83,7 +83,7 @@ public class DefGeneric
             int sign = Math.Sign(oldValue);
             float newValue = oldValue;
 
-            if (method == GenericDataChangeMethod.REPLACE)
+            if (method == GenericDataChangeMethod.SET)
             {
                 newValue = fvalue;
             }
@@ -112,10 +112,10 @@ public class DefGeneric
             this.SetValue(field_name, newValue);
             return;
         }
-        // Other field types accept only REPLACE, and only for strings and the two enum types. Any
+        // Other field types accept only SET, and only for strings and the two enum types. Any
         // other case writes the old value back unchanged.
         result = GetValue<object>(field_name);
-        if (method == GenericDataChangeMethod.REPLACE)
+        if (method == GenericDataChangeMethod.SET)
         {
             bool hadChange = false;
             if (field is string)

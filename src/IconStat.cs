@@ -16,7 +16,7 @@ public class IconStat : MonoBehaviour
 			return;
 		}
 		Image img = GetComponent<Image>();
-		UIX.SetIconMod(stat.ToString(), img);
+		UIX.SetIconMod(stat.ToString(), img, null);
 		Destroy(this);
 	}
 

@@ -269,7 +269,7 @@ public class Item
 
     public bool MatchesFilter(ItemFilterFilter filtered)
     {
-        if (filtered == ItemFilterFilter.ALL)
+        if (filtered == ItemFilterFilter.NONE)
         {
             return true;
         }

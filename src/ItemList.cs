@@ -50,6 +50,7 @@ public class ItemList : StereoBehaviour
 
     System.Action<ItemListEntry> onDropEntry;
     System.Action<ItemListEntry> onClickEntry;
+    System.Action<ItemListEntry> onRightClickEntry;
     System.Action<ItemListEntry> onMouseEnterEntry;
     System.Action<ItemListEntry> onMouseExitEntry;
     System.Func<ItemListEntry, ItemListEntry, int> sortFunction = MyInventoryController.SortItemsDefault;
@@ -341,6 +342,11 @@ public class ItemList : StereoBehaviour
             onClickEntry?.Invoke(entry);
         });
 
+        itemIcon.clickPointer.SetOnRightClick(() =>
+        {
+            onRightClickEntry?.Invoke(entry);
+        });
+
         itemIcon.hoverPointer.SetOnMouseEnter(() =>
         {
             onMouseEnterEntry?.Invoke(entry);
@@ -366,6 +372,11 @@ public class ItemList : StereoBehaviour
     public void SetOnClickEntry(System.Action<ItemListEntry> action)
     {
         onClickEntry = action;
+    }
+
+    public void SetOnRightClickEntry(System.Action<ItemListEntry> action)
+    {
+        onRightClickEntry = action;
     }
 
     public void SetOnMouseEnterEntry(System.Action<ItemListEntry> action)

@@ -198,7 +198,7 @@ public class ItemTooltipHandler : MonoBehaviour
                 tooltip.SetOffset(-7f, 0);
                 tooltip.RequestRefresh();
             }
-        });
+        }, null);
         tooltip.AttachPosition(anchorObj, windowAnchor);
     }
 

@@ -45,3 +45,6 @@ using UnityEngine;
          public int value;
      }
  }
+
+ public class LootData {
+ }

@@ -11,7 +11,7 @@ public class MapMonster {
 	public DefJob job;
 
 	public SpriteController sprCtrl;
-	public List<Vector3Int> aggroArea;
+	public List<Vector3Int> aggroArea = new List<Vector3Int>();
 	private CanvasGridObjectTooltip tooltip;
 	private bool isElite;
 
@@ -59,7 +59,7 @@ public class MapMonster {
 		if (tooltip == null) {
 			// Created on first hover only and reused after that; the extra 0.4 lifts it above the
 			// sprite like the handler offset.
-			tooltip = WorldSpaceController.AddTooltip(sprCtrl.goSprite, (object)this);
+			tooltip = WorldSpaceController.AddTooltip(sprCtrl.goSprite, this);
 			tooltip.offset += new Vector3(0f, 0.4f, 0f);
 		}
 		tooltip.Show();

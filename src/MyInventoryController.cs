@@ -98,6 +98,7 @@ public class MyInventoryController : StereoBehaviour, IClosableWindow {
 
 	public void SetItems() {
 		itemList.SetOnClickEntry(entry => OnClickUseItem(entry.itemIcon));
+		itemList.SetOnRightClickEntry(entry => ShowRightClickMenuItem(entry.itemIcon));
 		itemList.ShowEquipped(toggleEquipped.selected.Get());
 		itemList.SetPlayerItems(MyPlayer.Get().items);
 		RequestRefresh();

@@ -1967,7 +1967,7 @@ public class MyPlayer : Player
     #endregion
 
     public void EnterMap() {
-        MapController.Get().PlacePlayer(this);
+        MapController.Get().PlacePlayer(this, false);
         CanvasController.Settings().SetPlayer(this);
         // Entering a map releases the halt, clears battle flags, records the map and re-runs the
         // panel unlock triggers.
@@ -2217,7 +2217,7 @@ public class MyPlayer : Player
         if (npc != null) {
             npc.RunScript();
         }
-        MapResource mapRes = mapCtrl.GetResourceAt(coords);
+        MapResource mapRes = mapCtrl.GetResourceAt(coords, true);
         if (mapRes != null) {
             StartGathering(mapRes);
         }
@@ -2271,7 +2271,7 @@ public class MyPlayer : Player
     private void CheckInteractAcross() {
         MapController mapCtrl = MapController.Get();
         NPC npc = mapCtrl.GetNPCAcross(sprCtrl);
-        MapResource res = mapCtrl.GetResourceAcross(sprCtrl);
+        MapResource res = mapCtrl.GetResourceAcross(sprCtrl, true);
         if (res != null) {
             int resource_id = res.resource.id;
             var pprofession = GetProfessionByResourceId(resource_id);
@@ -2328,7 +2328,7 @@ public class MyPlayer : Player
         map.core.fast_travel = true;
     }
     private bool InteractResourceAcross() {
-        MapResource res = MapController.Get().GetResourceAcross(sprCtrl);
+        MapResource res = MapController.Get().GetResourceAcross(sprCtrl, true);
         if (res != null && res.gathered == false) {
             // Returns true even when gathering is refused, so Interact doesn't fall through to
             // fast travel.

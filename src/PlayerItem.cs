@@ -135,7 +135,7 @@ public class PlayerItem
     {
         switch (type)
         {
-            case PlayerItemAmountType.TOTAL:
+            case PlayerItemAmountType.QTY:
                 return core.qty;
             case PlayerItemAmountType.FREE:
                 return freeqty;            

@@ -1531,7 +1531,7 @@ public class PlayerUnit
 		if (statsTo == null)
 			statsTo = this.statsGears;
 
-		Dictionary<Stat, float> bonus_gear = item.GetGearStats();
+		Dictionary<Stat, float> bonus_gear = item.GetGearStats(null);
 
 		foreach (KeyValuePair<Stat, float> keypair in bonus_gear)
 			statsTo.Increase(keypair.Key, keypair.Value);
@@ -1664,7 +1664,7 @@ public class PlayerUnit
 				string atr = keypair.Key;
 				int value = keypair.Value;
 				Stat stat = Stats.FromAtr(atr);
-				if (stat != Stat.UNDEFINED)
+				if (stat != Stat.NONE)
 				{
 					IncreasePermBuff(stat, value);
 					applied = true;

@@ -370,6 +370,7 @@ public class SpriteController : MonoBehaviour {
 		hairShade = core.hair_shade;
 
 		string path = body == 1 ? "Male" : "Female";
+		spritePath = "Outfits/" + path;
 		sprParts.Clear();
 		sprParts.Add(new SpritePartFull(this, "Legs", null, nameLegs));
 		sprParts.Add(new SpritePartFull(this, "Body", null, nameBody, "Front"));
@@ -473,7 +474,7 @@ public class SpriteController : MonoBehaviour {
 
 		SpritePart part = new SpritePart();
 
-		if (oItem.core.sprite_mode == OutfitSpriteMode.FRAMES)
+		if (oItem.core.sprite_mode == OutfitSpriteMode.FRAME)
 		{
 			part = new SpritePartFrame(this, "Head", "Hat" + ext, "");
 		}
@@ -502,7 +503,7 @@ public class SpriteController : MonoBehaviour {
 
 		SpritePart part = new SpritePart();
 
-		if (oItem.core.sprite_mode == OutfitSpriteMode.FRAMES)
+		if (oItem.core.sprite_mode == OutfitSpriteMode.FRAME)
 		{
 			part = new SpritePartFrame(this, "Head", "Face", "");
 		}
@@ -755,7 +756,7 @@ public class SpriteController : MonoBehaviour {
 			var sprWeaponAni = new SpriteAnimation(new List<SpritePart>
 					{
 						partWeapon
-					}, attackList.ToArray());
+					}, attackList.ToArray(), 0);
 
 
 
@@ -952,7 +953,7 @@ public class SpriteController : MonoBehaviour {
 	{
 		// A negative angle means no direction, so facing stays unchanged. The four 90 degree
 		// sectors map to the four diagonal facings; inverted picks the opposite one.
-		float angle = cell.AngleTo(target);
+		float angle = cell.AngleTo(target, true);
 		if (angle < 0) return;
 
 		if (angle > 225 && angle <= 315)
@@ -1254,7 +1255,7 @@ public class SpriteController : MonoBehaviour {
 			Portal port = MapController.Get().portals?.Find(p => p.core.source_cell == target.cell);
 			if (port == null) return false;
 		}
-		MapResource mres = MapController.Get().GetResourceAt(target.cell);
+		MapResource mres = MapController.Get().GetResourceAt(target.cell, false);
 		if (mres != null)
 		{
 			if (mres.mcell.GetSpawnLayer() == "props") return false;

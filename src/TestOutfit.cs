@@ -33,7 +33,7 @@ public class TestOutfit : TestController {
                 SpriteController spr = NewSprite(coord);
                 spr.SetFacing(facing);
                 spr.SetRunning();
-                if (i<8) {
+                if (i<8 && spr.currentAni != null) {
                     spr.currentAni.SetFrameIndex(i);
                     spr.currentAni.locked = true;
                 }

@@ -284,8 +284,8 @@ public class TradeController : StereoBehaviour
         // Either list missing means no result, and the inventory is left as it is.
         if((removedItems == null) || (addedItems == null)) { return; }
 
-        MyPlayer.Get().ProcessRemovedItemsList(removedItems, cleanInventory: true);
-        MyPlayer.Get().ProcessResultList(addedItems, cleanInventory: true);
+        MyPlayer.Get().ProcessRemovedItemsList(removedItems, showOnChat: true);
+        MyPlayer.Get().ProcessResultList(addedItems, showOnChat: true);
     }
 
     //

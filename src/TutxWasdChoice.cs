@@ -147,7 +147,7 @@ public class TutxWasdChoice : TutorialStep
 
 		if (ev == TutxTrigger.MAP_LOADED)
 		{
-			if (SettingsController.directionalMode == ControlDirectional.NONE)
+			if (SettingsController.directionalMode == ControlDirectional.DEFAULT)
 			{
 				OpenTx();
 			}

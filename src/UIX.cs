@@ -279,7 +279,7 @@ internal class UIX : MonoBehaviour
 
   static void OnEnterPerformed()
   {
-    ModalController.Get().GetModal()?.TriggerOk();
+    ModalController.Get().GetModal()?.TriggerOk(false);
   }
 
   /// <summary>

@@ -1,0 +1,8 @@
+using System;
+
+[Serializable]
+public class DungeonSpawn
+{
+    public string name;
+    public bool recent;
+}

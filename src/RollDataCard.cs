@@ -1,0 +1,8 @@
+using System;
+
+[Serializable]
+public class RollDataCard
+{
+    public int id;
+    public int rank;
+}

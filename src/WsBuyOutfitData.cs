@@ -1,0 +1,9 @@
+using System;
+using System.Collections.Generic;
+
+[Serializable]
+public class WsBuyOutfitData : WsGenericData
+{
+    public List<DefPlayerOutfit> outfits;
+    public DBPlayer core;
+}

@@ -1,0 +1,7 @@
+using System;
+
+[Serializable]
+public class WsStartBattleData : WsGenericData
+{
+    public string battle_id;
+}

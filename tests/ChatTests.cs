@@ -1,0 +1,216 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using WebSocketSharp;
+using Xunit;
+
+/// <summary>
+/// The map's chat: lines typed and received, GM commands typed in it, broadcasts, and a second
+/// login of the same account.
+/// </summary>
+[Collection("Engine")]
+public class ChatTests
+{
+    readonly GameFixture game;
+
+    public ChatTests(GameFixture game)
+    {
+        this.game = game;
+    }
+
+    /// <summary>
+    /// Another player: a plain socket speaking the protocol.
+    /// </summary>
+    sealed class OtherPlayer : IDisposable
+    {
+        readonly WebSocket ws;
+        readonly ConcurrentDictionary<int, TaskCompletionSource<JToken>> replies = new ConcurrentDictionary<int, TaskCompletionSource<JToken>>();
+        int lastId;
+
+        public OtherPlayer(int port, string usermail, string password)
+        {
+            ws = new WebSocket("ws://127.0.0.1:" + port);
+            ws.OnMessage += (sender, e) =>
+            {
+                JObject message = JObject.Parse(e.Data);
+                if (message["id"] != null && replies.TryRemove((int)message["id"], out var tcs))
+                    tcs.SetResult(message["data"]);
+            };
+            ws.Connect();
+            Assert.True((bool)Request("auth.login", new { usermail, password })["status"]);
+        }
+
+        public JToken Request(string route, object data)
+        {
+            int id = ++lastId;
+            var tcs = new TaskCompletionSource<JToken>();
+            replies[id] = tcs;
+            ws.Send(new JObject { ["id"] = id, ["route"] = route, ["data"] = JObject.FromObject(data) }.ToString());
+            Assert.True(tcs.Task.Wait(5000));
+            return tcs.Task.Result;
+        }
+
+        public void Dispose()
+        {
+            ws.Close();
+        }
+    }
+
+    void EnterMap(string usermail, string password)
+    {
+        game.StartGame();
+        GameFixture.Click("Canvas/Splash/btnLogin");
+        GameFixture.RunFor(0.2f);
+        GameFixture.Find<TMP_InputField>("Canvas/Login/inputEmail").text = usermail;
+        GameFixture.Find<TMP_InputField>("Canvas/Login/inputPassword").text = password;
+        GameFixture.Click("Canvas/Login/btnSubmit");
+        GameFixture.Wait(() => SplashController.Get() == null && Controls.Get()?.actionsInput.Map.enabled == true, 15);
+    }
+
+    static void Tap(Key key)
+    {
+        Keyboard.current.Press(key);
+        EngineRunner.Frame();
+        Keyboard.current.Release(key);
+        EngineRunner.Frame();
+    }
+
+    /// <summary>
+    /// A click in the chat's field, the line typed, Enter sends it.
+    /// </summary>
+    static void Say(string text)
+    {
+        TMP_InputField input = GameFixture.Find<TMP_InputField>("Canvas/Chat/inputMessage");
+        input.OnPointerClick(new PointerEventData(EventSystem.current));
+        Assert.True(input.isFocused);
+        input.text = text;
+        Tap(Key.Enter);
+        Assert.False(input.isFocused);
+    }
+
+    static List<string> Lines()
+    {
+        return GameFixture.Find<Transform>("Canvas/Chat/goContent").GetComponentsInChildren<TextMeshProUGUI>(true).Select(t => t.text).ToList();
+    }
+
+    static int NewItemLines()
+    {
+        return GameFixture.Find<Transform>("Canvas/Chat/goContent").GetComponentsInChildren<ChatNewItem>(true).Length;
+    }
+
+    [Fact]
+    public void SentLineComesBackAndAnotherPlayersArrives()
+    {
+        EnterMap("player@demo.example", "player123");
+        Say("hello there");
+        GameFixture.Wait(() => Lines().Contains("[1] Tester: hello there"));
+        // the map keys work again once the line is sent
+        Assert.True(Controls.Get().actionsInput.Map.enabled);
+
+        using (var other = new OtherPlayer(game.port, "gm@demo.example", "gm123"))
+        {
+            Assert.True((bool)other.Request("chat.send", new { channel = "2", message = "hi from afar" })["status"]);
+            GameFixture.Wait(() => Lines().Contains("[2] Gamemaster: hi from afar"));
+        }
+    }
+
+    [Fact]
+    public void GmCommandsChangeGoldItemsCardsAndLevel()
+    {
+        EnterMap("gm@demo.example", "gm123");
+        MyPlayer me = MyPlayer.Get();
+        int gold = me.core.currency_gold;
+        int newItems = NewItemLines();
+        Say("/gold 250");
+        GameFixture.Wait(() => me.core.currency_gold == gold + 250);
+        Assert.Equal(newItems + 1, NewItemLines());
+
+        int moonleaf = me.GetItemByItemId(130)?.core.qty ?? 0;
+        Say("/item 130 4");
+        GameFixture.Wait(() => me.GetItemByItemId(130)?.core.qty == moonleaf + 4);
+
+        int wolfCards = me.GetPCardByCardIdRank(20, 1)?.core.qty ?? 0;
+        Say("/card 20 2");
+        GameFixture.Wait(() => me.GetPCardByCardIdRank(20, 1)?.core.qty == wolfCards + 2);
+
+        Say("/allcards 1");
+        GameFixture.Wait(() => Client.DB.card.All(c => me.GetPCardByCardIdRank(c.id, 1) != null));
+
+        // a new level reloads the player: back to the login, then in again
+        Say("/level 5");
+        GameFixture.Wait(() => SplashController.Get() != null);
+        EnterMap("gm@demo.example", "gm123");
+        Assert.All(MyPlayer.Get().units, u => Assert.Equal(5, u.core.level));
+    }
+
+    [Fact]
+    public void NormalAccountCannotRunGmCommands()
+    {
+        EnterMap("player@demo.example", "player123");
+        int gold = MyPlayer.Get().core.currency_gold;
+        Say("/gold 100");
+        GameFixture.Wait(() => Lines().Contains(Translator.Translate("$cant_run_gm_command")));
+        GameFixture.RunFor(0.3f);
+        Assert.Equal(gold, MyPlayer.Get().core.currency_gold);
+
+        // a command without the client's check is refused by the server
+        Say("/battle");
+        GameFixture.RunFor(0.5f);
+        lock (GameServer.sync)
+        {
+            Assert.Null(BattleRoutes.Of(GameServer.accounts.First(a => a.email == "player@demo.example")));
+        }
+        Assert.NotNull(MapController.Get());
+    }
+
+    [Fact]
+    public void BroadcastAppears()
+    {
+        EnterMap("player@demo.example", "player123");
+        ChatRoutes.Broadcast("Server restarts in 5 minutes");
+        GameFixture.Wait(() => GameFixture.Find<TextMeshProUGUI>("Canvas/Broadcast/txtMessage").text == "Server restarts in 5 minutes"
+            && GameObject.Find("Canvas/Broadcast/goFrame").activeInHierarchy);
+    }
+
+    [Fact]
+    public void AlertWaitsBehindTheBroadcast()
+    {
+        EnterMap("player@demo.example", "player123");
+        TextMeshProUGUI txtMessage = GameFixture.Find<TextMeshProUGUI>("Canvas/Broadcast/txtMessage");
+        ChatRoutes.Broadcast("Maintenance at noon");
+        GameFixture.Wait(() => txtMessage.text == "Maintenance at noon");
+        ChatRoutes.Alert("Dragons sighted");
+        GameFixture.Wait(() => MyPlayer.Get().world.alert == "Dragons sighted");
+        Assert.Equal("Maintenance at noon", txtMessage.text);
+
+        // closed, the broadcast leaves the alert behind the info button
+        var click = new PointerEventData(EventSystem.current);
+        GameFixture.Find<ClickPointer>("Canvas/Broadcast/pointerClose").OnPointerClick(click);
+        GameFixture.Wait(() => GameFixture.Find<Transform>("Canvas/Broadcast/goBtnInfo").gameObject.activeSelf);
+        GameFixture.Find<ClickPointer>("Canvas/Broadcast/pointerInfo").OnPointerClick(click);
+        Assert.Equal("Dragons sighted", txtMessage.text);
+
+        ChatRoutes.Alert(null);
+        GameFixture.Wait(() => MyPlayer.Get().world.alert == null);
+    }
+
+    [Fact]
+    public void SecondLoginSendsTheFirstBackToLogin()
+    {
+        EnterMap("player@demo.example", "player123");
+        using (new OtherPlayer(game.port, "player@demo.example", "player123"))
+        {
+            GameFixture.Wait(() => ModalController.Get().GetModal()?.GetDescription() == "$logged_from_somewhere_else");
+            GameFixture.RunFor(0.1f);
+            ModalController.Get().GetModal().GetButtonOk().onClick.Invoke();
+            GameFixture.Wait(() => SplashController.Get() != null);
+        }
+    }
+}

@@ -1,0 +1,452 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using WebSocketSharp;
+using Xunit;
+
+/// <summary>
+/// The map scenes against the server stand-in: each test logs in a player of its own, placed where
+/// the job starts (map cells: Resources/Maps, world: ServerData/world.json).
+/// </summary>
+[Collection("Engine")]
+public class MapTests
+{
+    readonly GameFixture game;
+
+    public MapTests(GameFixture game)
+    {
+        this.game = game;
+    }
+
+    #region helpers
+
+    static Vector3Int Cell(int x, int y, int z = 0)
+    {
+        return new Vector3Int(x, y, z);
+    }
+
+    static JObject Json(Vector3Int c)
+    {
+        return new JObject { ["x"] = c.x, ["y"] = c.y, ["z"] = c.z };
+    }
+
+    /// <summary>
+    /// A new account whose player stands on that map and cell (after a login it faces FL, -x); change
+    /// adjusts the rest of its state.
+    /// </summary>
+    static Account NewAccount(int map_id, Vector3Int cell, Action<JObject> change = null)
+    {
+        lock (GameServer.sync) {
+            int id = GameServer.NextId();
+            var a = new Account { id = id, email = $"walker{id}@demo.example", password = "secret" };
+            a.player = Account.NewPlayer(id, "Walker " + id, new JObject { ["body"] = 1, ["hair_style"] = 1, ["hair_color"] = 60, ["hair_shade"] = 1 });
+            a.core["current_map"] = map_id;
+            a.core["current_cell"] = Json(cell);
+            a.player["stats"]["speed"] = 250;
+            change?.Invoke(a.player);
+            GameServer.accounts.Add(a);
+            return a;
+        }
+    }
+
+    static MyPlayer Me => MyPlayer.Get();
+
+    /// <summary>
+    /// Logs the account in and waits until its map is loaded and the player can move.
+    /// </summary>
+    void Enter(Account a)
+    {
+        game.StartGame();
+        GameFixture.Click("Canvas/Splash/btnLogin");
+        GameFixture.RunFor(0.2f);
+        GameFixture.Find<TMP_InputField>("Canvas/Login/inputEmail").text = a.email;
+        GameFixture.Find<TMP_InputField>("Canvas/Login/inputPassword").text = a.password;
+        GameFixture.Click("Canvas/Login/btnSubmit");
+        WaitMap((int)a.core["current_map"]);
+    }
+
+    static void WaitMap(int map_id)
+    {
+        GameFixture.Wait(() => MapController.Get()?.map_id == map_id && Me.sprCtrl != null && Controls.Get()?.actionsInput.Player.enabled == true, 15);
+    }
+
+    static void Press(Key key, float seconds = 0.1f)
+    {
+        Keyboard.current.Press(key);
+        GameFixture.RunFor(seconds);
+        Keyboard.current.Release(key);
+        GameFixture.RunFor(0.1f);
+    }
+
+    /// <summary>
+    /// The pointer over that cell, then a left click.
+    /// </summary>
+    static void ClickCell(Vector3Int cell)
+    {
+        GridController.Get().hoveredMcell.Set(GridController.Get().GetMCell(cell));
+        Mouse.current.leftButton.Press();
+        GameFixture.RunFor(0.05f);
+        Mouse.current.leftButton.Release();
+    }
+
+    static void WaitAt(Vector3Int cell)
+    {
+        GameFixture.Wait(() => Me.sprCtrl.cell == cell && !Me.sprCtrl.isMoving && !Me.sprCtrl.isPathMoving);
+    }
+
+    static JObject ServerCore(Account a)
+    {
+        lock (GameServer.sync) {
+            return (JObject)a.core.DeepClone();
+        }
+    }
+
+    /// <summary>
+    /// A second player's own connection, speaking {id, route, data}.
+    /// </summary>
+    class OtherPlayer : IDisposable
+    {
+        readonly WebSocket ws;
+        readonly BlockingCollection<JObject> replies = new BlockingCollection<JObject>();
+        int lastId;
+
+        public OtherPlayer(int port, Account a)
+        {
+            ws = new WebSocket("ws://127.0.0.1:" + port);
+            ws.OnMessage += (sender, e) => {
+                JObject message = JObject.Parse(e.Data);
+                if (message["id"] != null) replies.Add(message);
+            };
+            ws.Connect();
+            Send("client.connect", new JObject { ["version"] = Application.version });
+            Send("auth.login", new JObject { ["usermail"] = a.email, ["password"] = a.password });
+        }
+
+        public JToken Send(string route, JObject data)
+        {
+            int id = ++lastId;
+            ws.Send(new JObject { ["id"] = id, ["route"] = route, ["data"] = data }.ToString());
+            Assert.True(replies.TryTake(out JObject reply, 5000));
+            Assert.Equal(id, (int)reply["id"]);
+            return reply["data"];
+        }
+
+        public void Dispose()
+        {
+            ws.Close();
+        }
+    }
+
+    #endregion
+
+    [Fact]
+    public void EnterTheMap()
+    {
+        Account a = NewAccount(7, Cell(1, 6));
+        Enter(a);
+
+        GridController grid = GridController.Get();
+        Assert.True(grid.loaded);
+        Assert.Equal(144, grid.mcells.Count);
+        Assert.Equal(Cell(1, 6), Me.sprCtrl.cell);
+        Assert.Equal("(1, 6, 0)", GameFixture.Find<TextMeshProUGUI>("Canvas/PlayerCoords/Text").text);
+        MapController map = MapController.Get();
+        Assert.Equal(new[] { Cell(3, 8), Cell(8, 3) }, map.monsters.Select(m => m.sprCtrl.cell).OrderBy(c => c.x));
+        Assert.Equal(new[] { 1, 2 }, map.resources.Select(r => r.core.id).OrderBy(id => id));
+        Assert.Equal(3, map.portals.Count);
+        Assert.True(CanvasController.ZoneTitle().gameObject.activeSelf);
+        GameFixture.Wait(() => GameFixture.Find<TextMeshProUGUI>("Canvas/ZoneTitle/txtTitle").text == Client.DB.map.Find(m => m.id == 7).name);
+        Assert.True(CanvasController.Chat().gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void WalkWithTheKeysUntilATree()
+    {
+        Account a = NewAccount(4, Cell(6, 6));
+        Enter(a);
+
+        Press(Key.D);
+        WaitAt(Cell(7, 6));
+        GameFixture.Wait(() => ServerCore(a)["current_cell"].ToObject<Vector3Int>() == Cell(7, 6));
+
+        // Held W goes up y until the tree at (6,8).
+        Press(Key.A);
+        WaitAt(Cell(6, 6));
+        Press(Key.W, 1.5f);
+        WaitAt(Cell(6, 7));
+        GameFixture.RunFor(0.6f);
+        Assert.Equal(Cell(6, 7), Me.sprCtrl.cell);
+    }
+
+    [Fact]
+    public void ClickWalksAroundATreeAndNotIntoIt()
+    {
+        Account a = NewAccount(4, Cell(6, 6));
+        Enter(a);
+        var visited = new List<Vector3Int>();
+        Me.sprCtrl._mcell.OnChange(mcell => visited.Add(mcell.cell));
+
+        // The tree itself has no path: the player walks up to it.
+        ClickCell(Cell(6, 8));
+        WaitAt(Cell(6, 7));
+
+        ClickCell(Cell(6, 9));
+        WaitAt(Cell(6, 9));
+        Assert.DoesNotContain(Cell(6, 8), visited);
+        Assert.Equal(5, visited.Count);
+    }
+
+    [Fact]
+    public void PathFinderGivesStepsEmptyOrNull()
+    {
+        Account a = NewAccount(4, Cell(6, 6));
+        Enter(a);
+        SpriteController me = Me.sprCtrl;
+
+        Assert.Empty(PathFinder.GetPath(me, Cell(6, 6)));
+        List<Vector3Int> path = PathFinder.GetPath(me, Cell(6, 9));
+        Assert.Equal(5, path.Count);
+        Assert.Equal(Cell(6, 9), path.Last());
+        Assert.DoesNotContain(Cell(6, 8), path);
+        Assert.DoesNotContain(Cell(6, 6), path);
+        // Onto the plateau, one floor up.
+        Assert.Equal(Cell(9, 9, 1), PathFinder.GetPath(me, Cell(9, 9, 1)).Last());
+        // A tree, a plinth two floors up (a step of one floor at most), a cell beyond the step limit.
+        Assert.Null(PathFinder.GetPath(me, Cell(6, 8)));
+        Assert.Null(PathFinder.GetPath(me, Cell(4, 6, 2)));
+        Assert.Null(PathFinder.GetPath(me, Cell(0, 0)));
+    }
+
+    [Fact]
+    public void AnotherPlayerIsSeenArrivingMovingAndLeaving()
+    {
+        Account a = NewAccount(4, Cell(6, 6));
+        Account other = NewAccount(4, Cell(2, 2));
+        Enter(a);
+        MapController map = MapController.Get();
+
+        using (var them = new OtherPlayer(game.port, other)) {
+            them.Send("world.loadPlayers", new JObject());
+            GameFixture.Wait(() => map.GetPlayerById(other.id)?.sprCtrl != null);
+            Player seen = map.GetPlayerById(other.id);
+            Assert.Equal(Cell(2, 2), seen.sprCtrl.cell);
+
+            them.Send("world.movementStarted", new JObject { ["source"] = Json(Cell(2, 2)), ["target"] = Json(Cell(3, 2)) });
+            GameFixture.Wait(() => seen.sprCtrl.isMoving || seen.sprCtrl.cell != Cell(2, 2));
+            them.Send("world.movementEnded", new JObject { ["cell"] = Json(Cell(4, 2)), ["facing"] = "BR" });
+            GameFixture.Wait(() => seen.sprCtrl.cell == Cell(4, 2) && !seen.sprCtrl.isAutoMoving);
+
+            // Its right-click menu (the invites themselves belong to the social jobs).
+            CanvasSpriteHandler handler = CanvasController.Get().GetComponentsInChildren<CanvasSpriteHandler>(true)
+                .First(h => h.owner == seen.sprCtrl.goSprite);
+            handler.pointer.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Right });
+            GameFixture.RunFor(0.1f);
+            Assert.Equal(4, RightClickMenuController.Get().GetComponentsInChildren<RightClickItem>().Length);
+        }
+        GameFixture.Wait(() => map.GetPlayerById(other.id) == null);
+    }
+
+    [Fact]
+    public void StepOnAPortalToTheNextMap()
+    {
+        Account a = NewAccount(7, Cell(1, 6));
+        Enter(a);
+
+        Press(Key.A);
+        WaitMap(4);
+        Assert.Equal(Cell(10, 6), Me.sprCtrl.cell);
+        Assert.Equal(4, (int)ServerCore(a)["current_map"]);
+        MapController map = MapController.Get();
+        Assert.Equal(Cell(11, 6), map.portals.Single().core.source_cell);
+        foreach (JToken npc in GameServer.ReadData("npcs.json").Where(n => (int)n["map_id"] == 4)) {
+            Assert.NotNull(map.GetNPC(npc["map_pos"].ToObject<Vector3Int>()));
+        }
+    }
+
+    static Account AtTheDenEntrance(bool withAvatar)
+    {
+        return NewAccount(7, Cell(6, 10), p => {
+            if (withAvatar) {
+                p["avatars"] = new JArray(new JObject { ["id"] = GameServer.NextId(), ["avatar_id"] = 1, ["level"] = 1, ["experience"] = 0 });
+            }
+        });
+    }
+
+    [Fact]
+    public void EnterTheDungeonWithAnAvatarAndAUnit()
+    {
+        Account a = AtTheDenEntrance(true);
+        Enter(a);
+
+        Press(Key.W);
+        AvatarDungeonController select = CanvasController.AvatarDungeon();
+        GameFixture.Wait(() => select.gameObject.activeInHierarchy);
+        GameFixture.RunFor(0.5f);
+        UnitIcon unit = select.GetComponentsInChildren<UnitIcon>().First();
+        unit.pointer.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+        GameFixture.Click("Canvas/AvatarDungeon/btnConfirm");
+        GameFixture.Wait(() => ModalController.Get().GetModal()?.GetTitle() == "$avatar_confirm");
+        GameFixture.RunFor(0.1f);
+        ModalController.Get().GetModal().GetButtonOk().onClick.Invoke();
+
+        WaitMap(21);
+        Assert.Equal(Cell(6, 1), Me.sprCtrl.cell);
+        InstanceProgress progress = Me.instances.Single();
+        Assert.Equal(1, progress.core.dungeon_id);
+        Assert.True(progress.avatar);
+        Assert.Equal(2, MapController.Get().monsters.Count);
+    }
+
+    [Fact]
+    public void EnterTheDungeonInStoryMode()
+    {
+        Account a = AtTheDenEntrance(false);
+        Enter(a);
+
+        Press(Key.W);
+        GameFixture.Wait(() => CanvasController.AvatarDungeon().gameObject.activeInHierarchy);
+        GameFixture.RunFor(0.5f);
+        GameFixture.Click("Canvas/AvatarDungeon/btnStoryMode");
+
+        WaitMap(21);
+        Assert.False(Me.instances.Single().avatar);
+
+        // Three cells from the guards, who step toward the player and show where they notice it.
+        MapMonster guards = MapController.Get().monsters.Single(m => m.core.id == "m21-1");
+        ClickCell(Cell(6, 5));
+        WaitAt(Cell(6, 5));
+        GameFixture.Wait(() => guards.sprCtrl.cell == Cell(5, 6));
+        Assert.Contains(Cell(5, 3), guards.aggroArea);
+    }
+
+    [Fact]
+    public void ActivateAFastTravelPointAndTravel()
+    {
+        Account a = NewAccount(4, Cell(6, 6), p => {
+            ((JArray)p["maps"]).Add(new JObject { ["id"] = GameServer.NextId(), ["map_id"] = 10, ["fast_travel"] = true });
+        });
+        Enter(a);
+        Assert.False(Me.IsFastTravelActive());
+
+        Press(Key.E);
+        GameFixture.Wait(() => Me.IsFastTravelActive());
+        Press(Key.E);
+        FastTravelController window = CanvasController.FastTravel();
+        GameFixture.Wait(() => window.gameObject.activeInHierarchy && window.GetComponentsInChildren<FastTravelEntry>().Length == 2);
+        GameFixture.RunFor(0.2f);
+        FastTravelEntry summercity = window.GetComponentsInChildren<FastTravelEntry>().Single(e => e.map.id == 10);
+        Assert.Equal(100, summercity.travelCost);
+        summercity.transform.Find("btnEntry").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+
+        WaitMap(10);
+        Assert.Equal(Cell(6, 6), Me.sprCtrl.cell);
+        Assert.Equal(400, Me.GetGold());
+        Assert.Equal(400, (int)ServerCore(a)["currency_gold"]);
+    }
+
+    [Fact]
+    public void FastTravelWithoutEnoughGoldIsRefused()
+    {
+        Account a = NewAccount(4, Cell(6, 6), p => {
+            p["core"]["currency_gold"] = 50;
+            p["maps"][0]["fast_travel"] = true;
+            ((JArray)p["maps"]).Add(new JObject { ["id"] = GameServer.NextId(), ["map_id"] = 10, ["fast_travel"] = true });
+        });
+        Enter(a);
+
+        Press(Key.E);
+        FastTravelController window = CanvasController.FastTravel();
+        GameFixture.Wait(() => window.gameObject.activeInHierarchy && window.GetComponentsInChildren<FastTravelEntry>().Length > 0);
+        GameFixture.RunFor(0.2f);
+        FastTravelEntry summercity = window.GetComponentsInChildren<FastTravelEntry>().Single(e => e.map.id == 10);
+        Assert.False(summercity.canTravel);
+        summercity.transform.Find("btnEntry").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        GameFixture.RunFor(1);
+        Assert.Equal(4, MapController.Get().map_id);
+
+        // Asked anyway, the server refuses too.
+        var reply = Await(WorldService.UseFastTravel(10));
+        Assert.False(reply.status);
+        Assert.Equal("$not_enough_gold", reply.error);
+        Assert.Equal(50, (int)ServerCore(a)["currency_gold"]);
+    }
+
+    static T Await<T>(System.Threading.Tasks.Task<T> task)
+    {
+        GameFixture.Wait(() => task.IsCompleted);
+        return task.Result;
+    }
+
+    [Fact]
+    public void GatherAResource()
+    {
+        Account a = NewAccount(7, Cell(4, 4));
+        Enter(a);
+        MapResource node = MapController.Get().GetResourceById(1);
+        Assert.False(node.gathered);
+
+        Press(Key.E);
+        // The bar over the node, then the loot.
+        GameFixture.Wait(() => CanvasController.Get().GetComponentInChildren<FloatingFixedThing>() != null);
+        GameFixture.Wait(() => Me.GetItemByItemId(130) != null);
+        Assert.InRange(Me.GetItemByItemId(130).core.qty, 1, 2);
+        GameFixture.Wait(() => node.gathered);
+        Assert.Contains(ChatHistory.history, e => e.newItem?.item.core.id == 130);
+    }
+
+    [Fact]
+    public void GatheringIsRefusedWithoutTheLevelOrTheRoom()
+    {
+        // Node 2 is at (10,2): the player faces it from (11,2).
+        Account unskilled = NewAccount(7, Cell(11, 2), p => {
+            p["professions"] = new JArray(new JObject { ["id"] = GameServer.NextId(), ["profession_id"] = 1, ["level"] = 0, ["experience"] = 0 });
+        });
+        Enter(unskilled);
+        Press(Key.E);
+        GameFixture.RunFor(0.5f);
+        Assert.Null(Me.GetItemByItemId(130));
+        string herbalism = Client.DB.profession.Find(x => x.id == 1).name;
+        Assert.Equal(Translator.Translate($"$profession_level_required@{herbalism}@1"), CanvasController.HelpMessage().GetComponentInChildren<TextMeshProUGUI>(true).text);
+
+        Account full = NewAccount(7, Cell(11, 2), p => {
+            ((JArray)p["items"]).Add(new JObject { ["id"] = GameServer.NextId(), ["item_id"] = 130, ["qty"] = 50 });
+        });
+        Enter(full);
+        Press(Key.E);
+        GameFixture.RunFor(2);
+        Assert.Equal(50, Me.GetItemByItemId(130).core.qty);
+        Assert.False(MapController.Get().GetResourceById(2).gathering);
+    }
+
+    [Fact]
+    public void OpenTheWorldMap()
+    {
+        Account a = NewAccount(4, Cell(6, 6));
+        Enter(a);
+
+        Press(Key.M);
+        WorldMapController window = CanvasController.WorldMap();
+        GameFixture.Wait(() => window.gameObject.activeInHierarchy);
+        GameFixture.Wait(() => window.GetComponentsInChildren<WorldMapLocation>().Length == Client.DB.map.Count(m => m.dungeon_id == 0));
+    }
+
+    [Fact]
+    public void TouchingAMonsterAsksForABattle()
+    {
+        Account a = NewAccount(7, Cell(3, 6));
+        Enter(a);
+        MapMonster goblins = MapController.Get().monsters.Single(m => m.core.id == "m7-1");
+
+        ClickCell(goblins.sprCtrl.cell);
+        GameFixture.Wait(() => BattleController.Get() != null, 15);
+        lock (GameServer.sync) {
+            Assert.NotNull(BattleRoutes.Of(a));
+        }
+    }
+}
