@@ -31,12 +31,6 @@ public class PanelTests
             int id = GameServer.NextId();
             var a = new Account { id = id, email = $"keeper{id}@demo.example", password = "secret" };
             a.player = Account.NewPlayer(id, "Keeper " + id, new JObject { ["body"] = 1, ["hair_style"] = 1, ["hair_color"] = 60, ["hair_shade"] = 1 });
-            a.player["professions"] = new JArray(GameServer.Table("profession").Select(p => new JObject {
-                ["id"] = GameServer.NextId(), ["player_id"] = id, ["profession_id"] = p["id"], ["level"] = 1, ["experience"] = 0,
-            }));
-            a.player["tasks"] = new JArray(GameServer.Table("alpha_task").Select(t => new JObject {
-                ["id"] = GameServer.NextId(), ["player_id"] = id, ["alpha_task_id"] = t["id"], ["qty"] = 0,
-            }));
             change?.Invoke(a);
             GameServer.accounts.Add(a);
             return a;

@@ -82,8 +82,14 @@ public class Account {
             ["cards"] = new JArray(kit["cards"].Select(c => new JObject {
                 ["id"] = GameServer.NextId(), ["card_id"] = c["card_id"], ["qty"] = c["qty"], ["rank"] = 1,
             })),
-            ["professions"] = new JArray(), ["recipes"] = new JArray(), ["units"] = units,
-            ["avatars"] = new JArray(), ["tasks"] = new JArray(), ["outfits"] = new JArray(),
+            ["professions"] = new JArray(GameServer.Table("profession").Select(p => new JObject {
+                ["id"] = GameServer.NextId(), ["player_id"] = id, ["profession_id"] = p["id"], ["level"] = 1, ["experience"] = 0,
+            })),
+            ["recipes"] = new JArray(), ["units"] = units, ["avatars"] = new JArray(),
+            ["tasks"] = new JArray(GameServer.Table("alpha_task").Select(t => new JObject {
+                ["id"] = GameServer.NextId(), ["player_id"] = id, ["alpha_task_id"] = t["id"], ["qty"] = 0,
+            })),
+            ["outfits"] = new JArray(),
             ["maps"] = new JArray(new JObject { ["id"] = GameServer.NextId(), ["player_id"] = id, ["map_id"] = kit["map_id"] }),
             ["vars"] = new JArray(), ["quests"] = new JArray(), ["currencies"] = new JArray(), ["instances"] = new JArray(),
         };

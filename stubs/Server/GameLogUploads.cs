@@ -1,5 +1,4 @@
 // Game-server stand-in: the HTTP endpoint POST /upload/gamelogs (a game log sent with an error report), which keeps what it receives.
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
@@ -36,22 +35,9 @@ public static class GameLogUploads {
         }
     }
 
-    public static void Stop() {
-        lock (received) {
-            listener?.Close();
-            listener = null;
-        }
-    }
-
     static async Task Serve() {
-        HttpListener l = listener;
-        while (l.IsListening) {
-            HttpListenerContext context;
-            try {
-                context = await l.GetContextAsync();
-            } catch (Exception) {
-                return;
-            }
+        while (true) {
+            HttpListenerContext context = await listener.GetContextAsync();
             HttpListenerRequest request = context.Request;
             int status = 404;
             if (request.HttpMethod == "POST" && request.Url.AbsolutePath == "/upload/gamelogs") {
