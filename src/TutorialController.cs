@@ -14,7 +14,7 @@ public class TutorialController : MonoBehaviour
     /// matches, then the list is cleared.
     /// </summary>
     static List<Action> onDone = new();
-    [System.NonSerialized] public TutorialStep txStep;
+    public TutorialStep txStep;
     List<TutxTrigger> queueTriggers = new();
     List<TutxTrigger> queueStashed = new();
     private bool verbose;

@@ -1,14 +1,11 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
-using WebSocketSharp;
 using Xunit;
 
 /// <summary>
@@ -28,38 +25,11 @@ public class ChatTests
     /// <summary>
     /// Another player: a plain socket speaking the protocol.
     /// </summary>
-    sealed class OtherPlayer : IDisposable
+    sealed class OtherPlayer : RemotePlayer
     {
-        readonly WebSocket ws;
-        readonly ConcurrentDictionary<int, TaskCompletionSource<JToken>> replies = new ConcurrentDictionary<int, TaskCompletionSource<JToken>>();
-        int lastId;
-
-        public OtherPlayer(int port, string usermail, string password)
+        public OtherPlayer(int port, string usermail, string password) : base(port)
         {
-            ws = new WebSocket("ws://127.0.0.1:" + port);
-            ws.OnMessage += (sender, e) =>
-            {
-                JObject message = JObject.Parse(e.Data);
-                if (message["id"] != null && replies.TryRemove((int)message["id"], out var tcs))
-                    tcs.SetResult(message["data"]);
-            };
-            ws.Connect();
             Assert.True((bool)Request("auth.login", new { usermail, password })["status"]);
-        }
-
-        public JToken Request(string route, object data)
-        {
-            int id = ++lastId;
-            var tcs = new TaskCompletionSource<JToken>();
-            replies[id] = tcs;
-            ws.Send(new JObject { ["id"] = id, ["route"] = route, ["data"] = JObject.FromObject(data) }.ToString());
-            Assert.True(tcs.Task.Wait(5000));
-            return tcs.Task.Result;
-        }
-
-        public void Dispose()
-        {
-            ws.Close();
         }
     }
 

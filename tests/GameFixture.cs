@@ -1,6 +1,11 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
+using WebSocketSharp;
 using Xunit;
 
 /// <summary>
@@ -63,6 +68,62 @@ public class GameFixture : IDisposable
     public static void Click(string path)
     {
         Find<UnityEngine.UI.Button>(path).onClick.Invoke();
+    }
+}
+
+/// <summary>
+/// Another user: a connection of its own to the server stand-in, speaking {id, route, data}.
+/// </summary>
+public class RemotePlayer : IDisposable
+{
+    readonly WebSocket ws;
+    readonly ConcurrentDictionary<int, TaskCompletionSource<JObject>> replies = new ConcurrentDictionary<int, TaskCompletionSource<JObject>>();
+    readonly ConcurrentQueue<JObject> pushes = new ConcurrentQueue<JObject>();
+    int lastId;
+
+    public RemotePlayer(int port)
+    {
+        ws = new WebSocket("ws://127.0.0.1:" + port);
+        ws.OnMessage += (sender, e) =>
+        {
+            JObject message = JObject.Parse(e.Data);
+            if (message["id"] == null) pushes.Enqueue(message);
+            else if (replies.TryRemove((int)message["id"], out var tcs)) tcs.SetResult((JObject)message["data"]);
+        };
+        ws.Connect();
+        // The socket library's server drops a connection whose first message comes while it is
+        // still opening it (it calls BeginInvoke, which .NET does not support): wait a moment.
+        Thread.Sleep(100);
+    }
+
+    public JObject Request(string route, object data = null)
+    {
+        int rid = ++lastId;
+        var tcs = new TaskCompletionSource<JObject>();
+        replies[rid] = tcs;
+        ws.Send(new JObject { ["id"] = rid, ["route"] = route, ["data"] = JObject.FromObject(data ?? new { }) }.ToString());
+        Assert.True(tcs.Task.Wait(5000), route);
+        return tcs.Task.Result;
+    }
+
+    /// <summary>
+    /// Runs the game's frames until this player got a push of that route; its data, and the
+    /// pushes before it are dropped.
+    /// </summary>
+    public JToken WaitPush(string route)
+    {
+        JObject push = null;
+        GameFixture.Wait(() =>
+        {
+            while (push == null && pushes.TryDequeue(out JObject p)) if ((string)p["route"] == route) push = p;
+            return push != null;
+        });
+        return push["data"];
+    }
+
+    public void Dispose()
+    {
+        ws.Close();
     }
 }
 

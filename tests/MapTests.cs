@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -7,7 +6,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
-using WebSocketSharp;
 using Xunit;
 
 /// <summary>
@@ -110,36 +108,12 @@ public class MapTests
     /// <summary>
     /// A second player's own connection, speaking {id, route, data}.
     /// </summary>
-    class OtherPlayer : IDisposable
+    class OtherPlayer : RemotePlayer
     {
-        readonly WebSocket ws;
-        readonly BlockingCollection<JObject> replies = new BlockingCollection<JObject>();
-        int lastId;
-
-        public OtherPlayer(int port, Account a)
+        public OtherPlayer(int port, Account a) : base(port)
         {
-            ws = new WebSocket("ws://127.0.0.1:" + port);
-            ws.OnMessage += (sender, e) => {
-                JObject message = JObject.Parse(e.Data);
-                if (message["id"] != null) replies.Add(message);
-            };
-            ws.Connect();
-            Send("client.connect", new JObject { ["version"] = Application.version });
-            Send("auth.login", new JObject { ["usermail"] = a.email, ["password"] = a.password });
-        }
-
-        public JToken Send(string route, JObject data)
-        {
-            int id = ++lastId;
-            ws.Send(new JObject { ["id"] = id, ["route"] = route, ["data"] = data }.ToString());
-            Assert.True(replies.TryTake(out JObject reply, 5000));
-            Assert.Equal(id, (int)reply["id"]);
-            return reply["data"];
-        }
-
-        public void Dispose()
-        {
-            ws.Close();
+            Request("client.connect", new JObject { ["version"] = Application.version });
+            Request("auth.login", new JObject { ["usermail"] = a.email, ["password"] = a.password });
         }
     }
 
@@ -232,14 +206,14 @@ public class MapTests
         MapController map = MapController.Get();
 
         using (var them = new OtherPlayer(game.port, other)) {
-            them.Send("world.loadPlayers", new JObject());
+            them.Request("world.loadPlayers", new JObject());
             GameFixture.Wait(() => map.GetPlayerById(other.id)?.sprCtrl != null);
             Player seen = map.GetPlayerById(other.id);
             Assert.Equal(Cell(2, 2), seen.sprCtrl.cell);
 
-            them.Send("world.movementStarted", new JObject { ["source"] = Json(Cell(2, 2)), ["target"] = Json(Cell(3, 2)) });
+            them.Request("world.movementStarted", new JObject { ["source"] = Json(Cell(2, 2)), ["target"] = Json(Cell(3, 2)) });
             GameFixture.Wait(() => seen.sprCtrl.isMoving || seen.sprCtrl.cell != Cell(2, 2));
-            them.Send("world.movementEnded", new JObject { ["cell"] = Json(Cell(4, 2)), ["facing"] = "BR" });
+            them.Request("world.movementEnded", new JObject { ["cell"] = Json(Cell(4, 2)), ["facing"] = "BR" });
             GameFixture.Wait(() => seen.sprCtrl.cell == Cell(4, 2) && !seen.sprCtrl.isAutoMoving);
 
             // Its right-click menu (the invites themselves belong to the social jobs).

@@ -54,7 +54,7 @@ public sealed class GameObject : Object {
     public Component AddComponent(Type type) {
         Alive();
         Component c = AddDetached(type);
-        EngineRunner.Refresh(this);
+        if (c is MonoBehaviour added) EngineRunner.Sync(added);
         return c;
     }
 
