@@ -39,11 +39,7 @@ public class BattleTests
             GameServer.accounts.Add(account);
         }
         game.StartGame();
-        GameFixture.Click("Canvas/Splash/btnLogin");
-        GameFixture.RunFor(0.2f);
-        GameFixture.Find<TMPro.TMP_InputField>("Canvas/Login/inputEmail").text = account.email;
-        GameFixture.Find<TMPro.TMP_InputField>("Canvas/Login/inputPassword").text = "secret";
-        GameFixture.Click("Canvas/Login/btnSubmit");
+        GameFixture.SubmitLogin(account.email, "secret");
         WaitMap();
     }
 

@@ -36,11 +36,7 @@ public class ChatTests
     void EnterMap(string usermail, string password)
     {
         game.StartGame();
-        GameFixture.Click("Canvas/Splash/btnLogin");
-        GameFixture.RunFor(0.2f);
-        GameFixture.Find<TMP_InputField>("Canvas/Login/inputEmail").text = usermail;
-        GameFixture.Find<TMP_InputField>("Canvas/Login/inputPassword").text = password;
-        GameFixture.Click("Canvas/Login/btnSubmit");
+        GameFixture.SubmitLogin(usermail, password);
         GameFixture.Wait(() => SplashController.Get() == null && Controls.Get()?.actionsInput.Map.enabled == true, 15);
     }
 

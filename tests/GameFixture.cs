@@ -19,6 +19,8 @@ public class GameFixture : IDisposable
     public GameFixture()
     {
         port = GameServer.Start(0);
+        // The machine's user chose the WASD directions before (a test of that choice asks again).
+        GameData.SetInt(DataPrefix.SETTINGS, "wasd_mode", 1);
     }
 
     public void Dispose()
@@ -68,6 +70,18 @@ public class GameFixture : IDisposable
     public static void Click(string path)
     {
         Find<UnityEngine.UI.Button>(path).onClick.Invoke();
+    }
+
+    /// <summary>
+    /// The login form as a user fills it: the splash's login button, e-mail, password, submit.
+    /// </summary>
+    public static void SubmitLogin(string usermail, string password)
+    {
+        Click("Canvas/Splash/btnLogin");
+        RunFor(0.2f);
+        Find<TMPro.TMP_InputField>("Canvas/Login/inputEmail").text = usermail;
+        Find<TMPro.TMP_InputField>("Canvas/Login/inputPassword").text = password;
+        Click("Canvas/Login/btnSubmit");
     }
 }
 

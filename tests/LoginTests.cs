@@ -21,15 +21,6 @@ public class LoginTests
         GameFixture.Find<TMP_InputField>(path).text = text;
     }
 
-    static void Login(string usermail, string password)
-    {
-        GameFixture.Click("Canvas/Splash/btnLogin");
-        GameFixture.RunFor(0.2f);
-        Type("Canvas/Login/inputEmail", usermail);
-        Type("Canvas/Login/inputPassword", password);
-        GameFixture.Click("Canvas/Login/btnSubmit");
-    }
-
     static bool IsOnline(string email)
     {
         lock (GameServer.sync) {
@@ -76,7 +67,7 @@ public class LoginTests
     public void LogInLandsOnTheMap()
     {
         game.StartGame();
-        Login("player@demo.example", "player123");
+        GameFixture.SubmitLogin("player@demo.example", "player123");
         WaitMap();
         Assert.Equal("Tester", MyPlayer.Get().core.charname);
         Assert.False(Client.godmode);
@@ -86,7 +77,7 @@ public class LoginTests
     public void WrongPasswordIsRefused()
     {
         game.StartGame();
-        Login("gm@demo.example", "wrong");
+        GameFixture.SubmitLogin("gm@demo.example", "wrong");
         Modal alert = WaitAlert("$login_failed");
         Assert.Equal("$auth_bad_data", alert.GetDescription());
         Assert.NotNull(SplashController.Get());
@@ -96,7 +87,7 @@ public class LoginTests
     public void LegacyAccountGetsTheUpgradeForm()
     {
         game.StartGame();
-        Login("Oldtimer", "legacy123");
+        GameFixture.SubmitLogin("Oldtimer", "legacy123");
         Modal alert = WaitAlert("$login_failed");
         Assert.Equal("$auth_need_email", alert.GetDescription());
         GameFixture.RunFor(0.2f);
@@ -112,7 +103,7 @@ public class LoginTests
     {
         Client.godmode = false;
         game.StartGame();
-        Login("gm@demo.example", "gm123");
+        GameFixture.SubmitLogin("gm@demo.example", "gm123");
         WaitMap();
         Assert.True(Client.godmode);
     }
@@ -121,7 +112,7 @@ public class LoginTests
     public void LogoutReturnsToLogin()
     {
         game.StartGame();
-        Login("player@demo.example", "player123");
+        GameFixture.SubmitLogin("player@demo.example", "player123");
         WaitMap();
         // the player stands on the map
         GameFixture.Wait(() => MyPlayer.Get().sprCtrl != null);

@@ -61,11 +61,7 @@ public class MapTests
     void Enter(Account a)
     {
         game.StartGame();
-        GameFixture.Click("Canvas/Splash/btnLogin");
-        GameFixture.RunFor(0.2f);
-        GameFixture.Find<TMP_InputField>("Canvas/Login/inputEmail").text = a.email;
-        GameFixture.Find<TMP_InputField>("Canvas/Login/inputPassword").text = a.password;
-        GameFixture.Click("Canvas/Login/btnSubmit");
+        GameFixture.SubmitLogin(a.email, a.password);
         WaitMap((int)a.core["current_map"]);
     }
 

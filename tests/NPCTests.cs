@@ -41,11 +41,7 @@ public class NPCTests
         }
 
         game.StartGame();
-        GameFixture.Click("Canvas/Splash/btnLogin");
-        GameFixture.RunFor(0.2f);
-        GameFixture.Find<TMP_InputField>("Canvas/Login/inputEmail").text = a.email;
-        GameFixture.Find<TMP_InputField>("Canvas/Login/inputPassword").text = a.password;
-        GameFixture.Click("Canvas/Login/btnSubmit");
+        GameFixture.SubmitLogin(a.email, a.password);
         GameFixture.Wait(() => MapController.Get()?.map_id == map_id && MyPlayer.Get().sprCtrl != null
             && Controls.Get()?.actionsInput.Player.enabled == true && MapController.Get().GetNPC(new Vector3Int(x - 1, y, 0)) != null, 15);
         return a;

@@ -47,18 +47,9 @@ public class SettingsTests
             GameData.SetInt(DataPrefix.SETTINGS, "wasd_mode", wasdMode.Value);
         }
         game.StartGame();
-        SubmitLogin(a.email, "secret");
+        GameFixture.SubmitLogin(a.email, "secret");
         WaitMap();
         return a;
-    }
-
-    static void SubmitLogin(string email, string password)
-    {
-        GameFixture.Click("Canvas/Splash/btnLogin");
-        GameFixture.RunFor(0.2f);
-        GameFixture.Find<TMP_InputField>("Canvas/Login/inputEmail").text = email;
-        GameFixture.Find<TMP_InputField>("Canvas/Login/inputPassword").text = password;
-        GameFixture.Click("Canvas/Login/btnSubmit");
     }
 
     /// <summary>
@@ -311,7 +302,7 @@ public class SettingsTests
         Client.Get().ExecLogout();
         GameFixture.Wait(() => SplashController.Get() != null);
         GameFixture.RunFor(0.5f);
-        SubmitLogin(a.email, "better");
+        GameFixture.SubmitLogin(a.email, "better");
         WaitMap();
     }
 
@@ -337,7 +328,7 @@ public class SettingsTests
         Assert.False(GameData.GetBool(DataPrefix.CONNECTION, "auto"));
 
         GameFixture.RunFor(0.5f);
-        SubmitLogin(a.email, "secret");
+        GameFixture.SubmitLogin(a.email, "secret");
         WaitMap();
         Assert.True(GameData.GetBool(DataPrefix.CONNECTION, "auto"));
         OpenSettings();
@@ -350,7 +341,7 @@ public class SettingsTests
         Assert.Equal(a.email, GameFixture.Find<TMP_InputField>("Canvas/Login/inputEmail").text);
 
         GameFixture.RunFor(0.5f);
-        SubmitLogin(a.email, "secret");
+        GameFixture.SubmitLogin(a.email, "secret");
         WaitMap();
         OpenSettings();
         OpenSection("Quit");
@@ -398,7 +389,7 @@ public class SettingsTests
             a.core["current_cell"] = new JObject { ["x"] = 6, ["y"] = 6, ["z"] = 0 };
         }
         GameFixture.RunFor(0.5f);
-        SubmitLogin(a.email, "secret");
+        GameFixture.SubmitLogin(a.email, "secret");
         WaitMap();
         OpenSettings();
         OpenSection("Instances");
@@ -534,7 +525,7 @@ public class SettingsTests
         Assert.Equal("", GameData.GetString(DataPrefix.TUTORIAL, "settings_intro"));
 
         GameFixture.RunFor(0.5f);
-        SubmitLogin(a.email, "secret");
+        GameFixture.SubmitLogin(a.email, "secret");
         WaitMap();
         Press(Key.Escape);
         GameFixture.Wait(() => CanvasController.Tutorial().IsVisible("settings_intro"));

@@ -75,7 +75,7 @@ public class SocialTests
         Type("Canvas/Register/inputPasswordConfirmation", "secret");
         Type("Canvas/Register/inputCharname", "Player " + tag);
         GameFixture.Click("Canvas/Register/btnSubmit");
-        GameFixture.Wait(() => SplashController.Get() == null && MyPlayer.Get().loaded && MyPlayer.Get().sprCtrl != null);
+        GameFixture.Wait(() => SplashController.Get() == null && MyPlayer.Get().loaded && MyPlayer.Get().sprCtrl != null && Controls.Get()?.actionsInput.Map.enabled == true);
         GameFixture.RunFor(0.2f);
         GameFixture.Wait(() => MapController.Get().GetPlayerById(peer.id) != null);
         return peer;
