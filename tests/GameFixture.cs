@@ -43,6 +43,21 @@ public class GameFixture : IDisposable
         RunFor(0.3f);
     }
 
+    /// <summary>
+    /// Logs the account in through the form and waits until its map is loaded and the player can move.
+    /// </summary>
+    public void Enter(Account a)
+    {
+        StartGame();
+        SubmitLogin(a.email, a.password);
+        WaitMap((int)a.core["current_map"]);
+    }
+
+    public static void WaitMap(int map_id)
+    {
+        Wait(() => MapController.Get()?.map_id == map_id && MyPlayer.Get().sprCtrl != null && Controls.Get()?.actionsInput.Player.enabled == true, 15);
+    }
+
     public static void Wait(Func<bool> condition, float timeout = 10)
     {
         Assert.True(EngineRunner.RunUntil(condition, timeout));

@@ -55,20 +55,6 @@ public class MapTests
 
     static MyPlayer Me => MyPlayer.Get();
 
-    /// <summary>
-    /// Logs the account in and waits until its map is loaded and the player can move.
-    /// </summary>
-    void Enter(Account a)
-    {
-        game.StartGame();
-        GameFixture.SubmitLogin(a.email, a.password);
-        WaitMap((int)a.core["current_map"]);
-    }
-
-    static void WaitMap(int map_id)
-    {
-        GameFixture.Wait(() => MapController.Get()?.map_id == map_id && Me.sprCtrl != null && Controls.Get()?.actionsInput.Player.enabled == true, 15);
-    }
 
     static void Press(Key key, float seconds = 0.1f)
     {
@@ -119,7 +105,7 @@ public class MapTests
     public void EnterTheMap()
     {
         Account a = NewAccount(7, Cell(1, 6));
-        Enter(a);
+        game.Enter(a);
 
         GridController grid = GridController.Get();
         Assert.True(grid.loaded);
@@ -139,7 +125,7 @@ public class MapTests
     public void WalkWithTheKeysUntilATree()
     {
         Account a = NewAccount(4, Cell(6, 6));
-        Enter(a);
+        game.Enter(a);
 
         Press(Key.D);
         WaitAt(Cell(7, 6));
@@ -158,7 +144,7 @@ public class MapTests
     public void ClickWalksAroundATreeAndNotIntoIt()
     {
         Account a = NewAccount(4, Cell(6, 6));
-        Enter(a);
+        game.Enter(a);
         var visited = new List<Vector3Int>();
         Me.sprCtrl._mcell.OnChange(mcell => visited.Add(mcell.cell));
 
@@ -176,7 +162,7 @@ public class MapTests
     public void PathFinderGivesStepsEmptyOrNull()
     {
         Account a = NewAccount(4, Cell(6, 6));
-        Enter(a);
+        game.Enter(a);
         SpriteController me = Me.sprCtrl;
 
         Assert.Empty(PathFinder.GetPath(me, Cell(6, 6)));
@@ -198,7 +184,7 @@ public class MapTests
     {
         Account a = NewAccount(4, Cell(6, 6));
         Account other = NewAccount(4, Cell(2, 2));
-        Enter(a);
+        game.Enter(a);
         MapController map = MapController.Get();
 
         using (var them = new OtherPlayer(game.port, other)) {
@@ -226,10 +212,10 @@ public class MapTests
     public void StepOnAPortalToTheNextMap()
     {
         Account a = NewAccount(7, Cell(1, 6));
-        Enter(a);
+        game.Enter(a);
 
         Press(Key.A);
-        WaitMap(4);
+        GameFixture.WaitMap(4);
         Assert.Equal(Cell(10, 6), Me.sprCtrl.cell);
         Assert.Equal(4, (int)ServerCore(a)["current_map"]);
         MapController map = MapController.Get();
@@ -252,7 +238,7 @@ public class MapTests
     public void EnterTheDungeonWithAnAvatarAndAUnit()
     {
         Account a = AtTheDenEntrance(true);
-        Enter(a);
+        game.Enter(a);
 
         Press(Key.W);
         AvatarDungeonController select = CanvasController.AvatarDungeon();
@@ -265,7 +251,7 @@ public class MapTests
         GameFixture.RunFor(0.1f);
         ModalController.Get().GetModal().GetButtonOk().onClick.Invoke();
 
-        WaitMap(21);
+        GameFixture.WaitMap(21);
         Assert.Equal(Cell(6, 1), Me.sprCtrl.cell);
         InstanceProgress progress = Me.instances.Single();
         Assert.Equal(1, progress.core.dungeon_id);
@@ -277,14 +263,14 @@ public class MapTests
     public void EnterTheDungeonInStoryMode()
     {
         Account a = AtTheDenEntrance(false);
-        Enter(a);
+        game.Enter(a);
 
         Press(Key.W);
         GameFixture.Wait(() => CanvasController.AvatarDungeon().gameObject.activeInHierarchy);
         GameFixture.RunFor(0.5f);
         GameFixture.Click("Canvas/AvatarDungeon/btnStoryMode");
 
-        WaitMap(21);
+        GameFixture.WaitMap(21);
         Assert.False(Me.instances.Single().avatar);
 
         // Three cells from the guards, who step toward the player and show where they notice it.
@@ -301,7 +287,7 @@ public class MapTests
         Account a = NewAccount(4, Cell(6, 6), p => {
             ((JArray)p["maps"]).Add(new JObject { ["id"] = GameServer.NextId(), ["map_id"] = 10, ["fast_travel"] = true });
         });
-        Enter(a);
+        game.Enter(a);
         Assert.False(Me.IsFastTravelActive());
 
         Press(Key.E);
@@ -314,7 +300,7 @@ public class MapTests
         Assert.Equal(100, summercity.travelCost);
         summercity.transform.Find("btnEntry").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
 
-        WaitMap(10);
+        GameFixture.WaitMap(10);
         Assert.Equal(Cell(6, 6), Me.sprCtrl.cell);
         Assert.Equal(400, Me.GetGold());
         Assert.Equal(400, (int)ServerCore(a)["currency_gold"]);
@@ -328,7 +314,7 @@ public class MapTests
             p["maps"][0]["fast_travel"] = true;
             ((JArray)p["maps"]).Add(new JObject { ["id"] = GameServer.NextId(), ["map_id"] = 10, ["fast_travel"] = true });
         });
-        Enter(a);
+        game.Enter(a);
 
         Press(Key.E);
         FastTravelController window = CanvasController.FastTravel();
@@ -357,7 +343,7 @@ public class MapTests
     public void GatherAResource()
     {
         Account a = NewAccount(7, Cell(4, 4));
-        Enter(a);
+        game.Enter(a);
         MapResource node = MapController.Get().GetResourceById(1);
         Assert.False(node.gathered);
 
@@ -377,7 +363,7 @@ public class MapTests
         Account unskilled = NewAccount(7, Cell(11, 2), p => {
             p["professions"] = new JArray(new JObject { ["id"] = GameServer.NextId(), ["profession_id"] = 1, ["level"] = 0, ["experience"] = 0 });
         });
-        Enter(unskilled);
+        game.Enter(unskilled);
         Press(Key.E);
         GameFixture.RunFor(0.5f);
         Assert.Null(Me.GetItemByItemId(130));
@@ -387,7 +373,7 @@ public class MapTests
         Account full = NewAccount(7, Cell(11, 2), p => {
             ((JArray)p["items"]).Add(new JObject { ["id"] = GameServer.NextId(), ["item_id"] = 130, ["qty"] = 50 });
         });
-        Enter(full);
+        game.Enter(full);
         Press(Key.E);
         GameFixture.RunFor(2);
         Assert.Equal(50, Me.GetItemByItemId(130).core.qty);
@@ -398,7 +384,7 @@ public class MapTests
     public void OpenTheWorldMap()
     {
         Account a = NewAccount(4, Cell(6, 6));
-        Enter(a);
+        game.Enter(a);
 
         Press(Key.M);
         WorldMapController window = CanvasController.WorldMap();
@@ -410,7 +396,7 @@ public class MapTests
     public void TouchingAMonsterAsksForABattle()
     {
         Account a = NewAccount(7, Cell(3, 6));
-        Enter(a);
+        game.Enter(a);
         MapMonster goblins = MapController.Get().monsters.Single(m => m.core.id == "m7-1");
 
         ClickCell(goblins.sprCtrl.cell);

@@ -69,17 +69,6 @@ public class PanelTests
 
     static MyPlayer Me => MyPlayer.Get();
 
-    void Enter(Account a)
-    {
-        game.StartGame();
-        GameFixture.SubmitLogin(a.email, a.password);
-        WaitMap((int)a.core["current_map"]);
-    }
-
-    static void WaitMap(int map_id)
-    {
-        GameFixture.Wait(() => MapController.Get()?.map_id == map_id && Me.sprCtrl != null && Controls.Get()?.actionsInput.Player.enabled == true, 15);
-    }
 
     static void Press(Key key)
     {
@@ -155,7 +144,7 @@ public class PanelTests
     [Fact]
     public void PanelsOpenByTheirKeysAndTheBar()
     {
-        Enter(NewAccount());
+        game.Enter(NewAccount());
         var panels = new (Key key, string button, Func<Component> panel)[] {
             (Key.C, "Units", CanvasController.Units), (Key.I, "Inventory", CanvasController.Inventory),
             (Key.G, "Cards", CanvasController.MyCards), (Key.P, "Professions", CanvasController.Professions),
@@ -183,7 +172,7 @@ public class PanelTests
             AddItem(x, 124, 1);
             AddItem(x, 131, 2);
         });
-        Enter(a);
+        game.Enter(a);
         Press(Key.I);
         MyInventoryController inventory = CanvasController.Inventory();
         PlayerUnit unit = Me.units[0];
@@ -231,11 +220,11 @@ public class PanelTests
             AddItem(x, 123, 1);
             x.core["current_map"] = 10;
         });
-        Enter(a);
+        game.Enter(a);
         Press(Key.I);
         Click(Icon(CanvasController.Inventory(), 123).clickPointer);
         Ok("$teleport_map");
-        WaitMap(4);
+        GameFixture.WaitMap(4);
         Assert.Equal(4, (int)Server(a, p => p["core"]["current_map"]));
         Assert.Equal(0, ServerQty(a, 123));
         Assert.Null(Me.GetItemByItemId(123));
@@ -248,7 +237,7 @@ public class PanelTests
             AddItem(x, 130, 2);
             AddItem(x, 131, 1);
         });
-        Enter(a);
+        game.Enter(a);
         Press(Key.P);
         ProfessionsController professions = CanvasController.Professions();
         Click(Shown<ProfessionIcon>(professions, i => i.profession.id == 2).pointer);
@@ -287,7 +276,7 @@ public class PanelTests
     public void GearIsEquippedAndUnequipped()
     {
         Account a = NewAccount(x => AddItem(x, 108, 1));
-        Enter(a);
+        game.Enter(a);
         Press(Key.C);
         MyUnitsController units = CanvasController.Units();
         PlayerUnit unit = Me.units[0];
@@ -319,7 +308,7 @@ public class PanelTests
     public void CardsRanksAndTalentsAndARefusalRollsBack()
     {
         Account a = NewAccount(x => AddCard(x, 30, 2));
-        Enter(a);
+        game.Enter(a);
         Press(Key.C);
         MyUnitsController units = CanvasController.Units();
         PlayerUnit unit = Me.units[0];
@@ -381,7 +370,7 @@ public class PanelTests
             AddCard(x, 30, 5);
             AddCard(x, 31, 2);
         });
-        Enter(a);
+        game.Enter(a);
         Press(Key.G);
         MyCardsController cards = CanvasController.MyCards();
         CardIcon Icon(int card_id) => Shown<CardIcon>(cards, c => c.card.core.id == card_id);
@@ -411,7 +400,7 @@ public class PanelTests
     public void PushesReachThePlayerAndItsPanels()
     {
         Account a = NewAccount();
-        Enter(a);
+        game.Enter(a);
         int unit_id = Me.units[0].core.id;
         lock (GameServer.sync) {
             a.session.Push("player.alphaTask", new JObject { ["alpha_task_id"] = 1, ["qty"] = 2 });
