@@ -66,7 +66,7 @@ public class BattleTests
         TMPro.TMP_InputField input = GameFixture.Find<TMPro.TMP_InputField>("Canvas/Chat/inputMessage");
         input.OnPointerClick(new PointerEventData(EventSystem.current));
         input.text = "/battle";
-        Press(Key.Enter);
+        GameFixture.Press(Key.Enter);
         GameFixture.Wait(() => BattleController.Get() != null && Panel("Placement").activeSelf, 20);
         Settle(0.3f);
     }
@@ -82,14 +82,6 @@ public class BattleTests
     }
 
     static GameObject Panel(string name) => GameFixture.Find<Transform>("Canvas/" + name).gameObject;
-
-    static void Press(Key key)
-    {
-        Keyboard.current.Press(key);
-        GameFixture.RunFor(0.05f);
-        Keyboard.current.Release(key);
-        GameFixture.RunFor(0.05f);
-    }
 
     static void ClickCell(int x, int y)
     {
@@ -163,7 +155,7 @@ public class BattleTests
     /// </summary>
     static void Cast(BattleCard bCard, int x, int y, Func<bool> done)
     {
-        Press(Key.Digit0 + bCard.shortcut);
+        GameFixture.Press(Key.Digit0 + bCard.shortcut);
         ClickCell(x, y);
         Confirm("$use_card");
         GameFixture.Wait(() => done() || Ended);
@@ -199,7 +191,7 @@ public class BattleTests
         Assert.True(swordsman.HP < swordsman.GetStat(Stat.MAX_HP));
 
         BattleCard slash = InHand(10);
-        Press(Key.Digit0 + slash.shortcut);
+        GameFixture.Press(Key.Digit0 + slash.shortcut);
         Assert.True(GridController.Get().GetMCell(3, 2).IsRangeType(MCell.RangeType.CARD));
         Assert.False(GridController.Get().GetMCell(4, 2).IsRangeType(MCell.RangeType.CARD));
         ClickChild(slash.fCard, "btnCancel");
@@ -272,14 +264,14 @@ public class BattleTests
         // The first discard of the hand is free; the next costs half the card's CT (35 / 2).
         int ct = swordsman.battleData.ct;
         BattleCard walk = InHand(1);
-        Press(Key.Digit0 + walk.shortcut);
+        GameFixture.Press(Key.Digit0 + walk.shortcut);
         ClickChild(walk.fCard, "btnDiscard");
         Confirm("$discard_card");
         GameFixture.Wait(() => InHand(1) == null);
         Assert.Equal(ct, swordsman.battleData.ct);
 
         ((IPointerEnterHandler)InHand(21).fCard.pointer).OnPointerEnter(new PointerEventData(null));
-        Press(Key.D);
+        GameFixture.Press(Key.D);
         Confirm("$discard_card");
         GameFixture.Wait(() => InHand(21) == null && swordsman.battleData.ct == ct - 17);
 
@@ -297,14 +289,14 @@ public class BattleTests
         int hp = wolf.HP;
         Cast(InHand(20), 3, 2, () => wolf.HP < hp);
         BattleCard bash = InHand(13);
-        Press(Key.Digit0 + bash.shortcut);
+        GameFixture.Press(Key.Digit0 + bash.shortcut);
         Assert.False(bash.selected);
         GameFixture.RunFor(0.1f);
         Assert.Equal(Translator.Translate("$cardwarning_CT"), bash.fCard.transform.Find("txtTitleWarning").GetComponent<TMPro.TextMeshProUGUI>().text);
 
         // Leaving a running battle, from the settings, loses it.
-        Press(Key.Escape);
-        if (!Panel("Settings").activeSelf) Press(Key.Escape);
+        GameFixture.Press(Key.Escape);
+        if (!Panel("Settings").activeSelf) GameFixture.Press(Key.Escape);
         GameFixture.Click("Canvas/Settings/goContents/General/btnLeaveBattle");
         Confirm("$leave_battle");
         WaitMap();

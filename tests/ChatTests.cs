@@ -40,14 +40,6 @@ public class ChatTests
         GameFixture.Wait(() => SplashController.Get() == null && Controls.Get()?.actionsInput.Map.enabled == true, 15);
     }
 
-    static void Tap(Key key)
-    {
-        Keyboard.current.Press(key);
-        EngineRunner.Frame();
-        Keyboard.current.Release(key);
-        EngineRunner.Frame();
-    }
-
     /// <summary>
     /// A click in the chat's field, the line typed, Enter sends it.
     /// </summary>
@@ -57,7 +49,7 @@ public class ChatTests
         input.OnPointerClick(new PointerEventData(EventSystem.current));
         Assert.True(input.isFocused);
         input.text = text;
-        Tap(Key.Enter);
+        GameFixture.Press(Key.Enter);
         Assert.False(input.isFocused);
     }
 

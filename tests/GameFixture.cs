@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using WebSocketSharp;
 using Xunit;
 
@@ -85,6 +86,17 @@ public class GameFixture : IDisposable
     public static void Click(string path)
     {
         Find<UnityEngine.UI.Button>(path).onClick.Invoke();
+    }
+
+    /// <summary>
+    /// A key held for a while, then let go.
+    /// </summary>
+    public static void Press(Key key, float seconds = 0.1f)
+    {
+        Keyboard.current.Press(key);
+        RunFor(seconds);
+        Keyboard.current.Release(key);
+        RunFor(0.1f);
     }
 
     /// <summary>

@@ -56,14 +56,6 @@ public class MapTests
     static MyPlayer Me => MyPlayer.Get();
 
 
-    static void Press(Key key, float seconds = 0.1f)
-    {
-        Keyboard.current.Press(key);
-        GameFixture.RunFor(seconds);
-        Keyboard.current.Release(key);
-        GameFixture.RunFor(0.1f);
-    }
-
     /// <summary>
     /// The pointer over that cell, then a left click.
     /// </summary>
@@ -127,14 +119,14 @@ public class MapTests
         Account a = NewAccount(4, Cell(6, 6));
         game.Enter(a);
 
-        Press(Key.D);
+        GameFixture.Press(Key.D);
         WaitAt(Cell(7, 6));
         GameFixture.Wait(() => ServerCore(a)["current_cell"].ToObject<Vector3Int>() == Cell(7, 6));
 
         // Held W goes up y until the tree at (6,8).
-        Press(Key.A);
+        GameFixture.Press(Key.A);
         WaitAt(Cell(6, 6));
-        Press(Key.W, 1.5f);
+        GameFixture.Press(Key.W, 1.5f);
         WaitAt(Cell(6, 7));
         GameFixture.RunFor(0.6f);
         Assert.Equal(Cell(6, 7), Me.sprCtrl.cell);
@@ -214,7 +206,7 @@ public class MapTests
         Account a = NewAccount(7, Cell(1, 6));
         game.Enter(a);
 
-        Press(Key.A);
+        GameFixture.Press(Key.A);
         GameFixture.WaitMap(4);
         Assert.Equal(Cell(10, 6), Me.sprCtrl.cell);
         Assert.Equal(4, (int)ServerCore(a)["current_map"]);
@@ -240,7 +232,7 @@ public class MapTests
         Account a = AtTheDenEntrance(true);
         game.Enter(a);
 
-        Press(Key.W);
+        GameFixture.Press(Key.W);
         AvatarDungeonController select = CanvasController.AvatarDungeon();
         GameFixture.Wait(() => select.gameObject.activeInHierarchy);
         GameFixture.RunFor(0.5f);
@@ -265,7 +257,7 @@ public class MapTests
         Account a = AtTheDenEntrance(false);
         game.Enter(a);
 
-        Press(Key.W);
+        GameFixture.Press(Key.W);
         GameFixture.Wait(() => CanvasController.AvatarDungeon().gameObject.activeInHierarchy);
         GameFixture.RunFor(0.5f);
         GameFixture.Click("Canvas/AvatarDungeon/btnStoryMode");
@@ -290,9 +282,9 @@ public class MapTests
         game.Enter(a);
         Assert.False(Me.IsFastTravelActive());
 
-        Press(Key.E);
+        GameFixture.Press(Key.E);
         GameFixture.Wait(() => Me.IsFastTravelActive());
-        Press(Key.E);
+        GameFixture.Press(Key.E);
         FastTravelController window = CanvasController.FastTravel();
         GameFixture.Wait(() => window.gameObject.activeInHierarchy && window.GetComponentsInChildren<FastTravelEntry>().Length == 2);
         GameFixture.RunFor(0.2f);
@@ -316,7 +308,7 @@ public class MapTests
         });
         game.Enter(a);
 
-        Press(Key.E);
+        GameFixture.Press(Key.E);
         FastTravelController window = CanvasController.FastTravel();
         GameFixture.Wait(() => window.gameObject.activeInHierarchy && window.GetComponentsInChildren<FastTravelEntry>().Length > 0);
         GameFixture.RunFor(0.2f);
@@ -347,7 +339,7 @@ public class MapTests
         MapResource node = MapController.Get().GetResourceById(1);
         Assert.False(node.gathered);
 
-        Press(Key.E);
+        GameFixture.Press(Key.E);
         // The bar over the node, then the loot.
         GameFixture.Wait(() => CanvasController.Get().GetComponentInChildren<FloatingFixedThing>() != null);
         GameFixture.Wait(() => Me.GetItemByItemId(130) != null);
@@ -364,7 +356,7 @@ public class MapTests
             p["professions"] = new JArray(new JObject { ["id"] = GameServer.NextId(), ["profession_id"] = 1, ["level"] = 0, ["experience"] = 0 });
         });
         game.Enter(unskilled);
-        Press(Key.E);
+        GameFixture.Press(Key.E);
         GameFixture.RunFor(0.5f);
         Assert.Null(Me.GetItemByItemId(130));
         string herbalism = Client.DB.profession.Find(x => x.id == 1).name;
@@ -374,7 +366,7 @@ public class MapTests
             ((JArray)p["items"]).Add(new JObject { ["id"] = GameServer.NextId(), ["item_id"] = 130, ["qty"] = 50 });
         });
         game.Enter(full);
-        Press(Key.E);
+        GameFixture.Press(Key.E);
         GameFixture.RunFor(2);
         Assert.Equal(50, Me.GetItemByItemId(130).core.qty);
         Assert.False(MapController.Get().GetResourceById(2).gathering);
@@ -386,7 +378,7 @@ public class MapTests
         Account a = NewAccount(4, Cell(6, 6));
         game.Enter(a);
 
-        Press(Key.M);
+        GameFixture.Press(Key.M);
         WorldMapController window = CanvasController.WorldMap();
         GameFixture.Wait(() => window.gameObject.activeInHierarchy);
         GameFixture.Wait(() => window.GetComponentsInChildren<WorldMapLocation>().Length == Client.DB.map.Count(m => m.dungeon_id == 0));

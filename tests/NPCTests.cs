@@ -47,14 +47,6 @@ public class NPCTests
         return a;
     }
 
-    static void Tap(Key key)
-    {
-        Keyboard.current.Press(key);
-        GameFixture.RunFor(0.1f);
-        Keyboard.current.Release(key);
-        GameFixture.RunFor(0.2f);
-    }
-
     static void ClickPointer(ClickPointer pointer)
     {
         pointer.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
@@ -166,10 +158,10 @@ public class NPCTests
     /// </summary>
     static void OpenShop()
     {
-        Tap(Key.E);
+        GameFixture.Press(Key.E);
         GameFixture.Wait(Talking);
         Assert.Contains("Fine wares", Content());
-        Tap(Key.Digit1);
+        GameFixture.Press(Key.Digit1);
         GameFixture.Wait(() => CanvasController.Shop().gameObject.activeSelf);
     }
 
@@ -180,25 +172,25 @@ public class NPCTests
     {
         Account a = Enter(10, 7, 4);
 
-        Tap(Key.E);
+        GameFixture.Press(Key.E);
         GameFixture.Wait(Talking);
         Assert.Equal("Halt! I am Captain Rell of the Summercity guard.", Content());
         Assert.Empty(Options());
-        Tap(Key.Enter);
+        GameFixture.Press(Key.Enter);
         Assert.Equal("Are you new in town?", Content());
         Assert.Equal(3, Options().Count);
 
-        Tap(Key.Digit1);
+        GameFixture.Press(Key.Digit1);
         Assert.Equal("Welcome, then. Keep out of trouble.", Content());
         GameFixture.Wait(() => OnServer(() => a.player["vars"].Any(v => (string)v["key"] == "met_captain")));
-        Tap(Key.Enter);
+        GameFixture.Press(Key.Enter);
         Assert.False(Talking());
 
         // the var set above takes the other branch
-        Tap(Key.E);
+        GameFixture.Press(Key.E);
         GameFixture.Wait(Talking);
         Assert.Equal("Good to see you again, traveler.", Content());
-        Tap(Key.Escape);
+        GameFixture.Press(Key.Escape);
         Assert.False(Talking());
     }
 
@@ -207,10 +199,10 @@ public class NPCTests
     {
         Account a = Enter(10, 7, 4);
 
-        Tap(Key.E);
+        GameFixture.Press(Key.E);
         GameFixture.Wait(Talking);
-        Tap(Key.Enter);
-        Tap(Key.Digit2);
+        GameFixture.Press(Key.Enter);
+        GameFixture.Press(Key.Digit2);
         Ok(WaitModal("$npc_battle_title"));
 
         GameFixture.Wait(() => OnServer(() => BattleRoutes.Of(a)) != null);
@@ -225,30 +217,30 @@ public class NPCTests
         Account a = Enter(4, 6, 4);
 
         // the Elder offers the first quest
-        Tap(Key.E);
+        GameFixture.Press(Key.E);
         GameFixture.Wait(Talking);
         Assert.Contains("Leaves for the Elder", Options().Single());
-        Tap(Key.Digit1);
+        GameFixture.Press(Key.Digit1);
         Assert.Equal("Moonleaves grow in the fields to the east. Can you gather three for me?", Content());
-        Tap(Key.Digit1);
+        GameFixture.Press(Key.Digit1);
         GameFixture.Wait(() => Content() == "Thank you. Come back when you have them.");
-        Tap(Key.Enter);
+        GameFixture.Press(Key.Enter);
         Assert.False(Talking());
 
-        Tap(Key.Q);
+        GameFixture.Press(Key.Q);
         QuestLogItem entry = QuestLogItems().Single();
         Assert.Equal("0 / 3", Text(entry, "txtProgress"));
 
         // its progress comes as moonleaves are gathered
         GatherOnServer(a, 130, 3);
         GameFixture.Wait(() => QuestLogItems().Count == 1 && Text(QuestLogItems()[0], "txtProgress") == "3 / 3");
-        Tap(Key.Escape);
+        GameFixture.Press(Key.Escape);
 
-        Tap(Key.E);
+        GameFixture.Press(Key.E);
         GameFixture.Wait(Talking);
-        Tap(Key.Digit1);
+        GameFixture.Press(Key.Digit1);
         Assert.Equal("You found them! Choose your reward.", Content());
-        Tap(Key.Enter);
+        GameFixture.Press(Key.Enter);
         GameFixture.Wait(() => CanvasController.RewardPicker().gameObject.activeSelf);
         PlayerQuest pQuest = MyPlayer.Get().GetQuestByQuestId(1);
         ClickPointer(pQuest.rewards.Find(r => r.id == 2).itemIcon.clickPointer);
@@ -264,16 +256,16 @@ public class NPCTests
 
         // the next quest of the chain opens; taken, then abandoned from the quest log
         GameFixture.Wait(() => !Talking());
-        Tap(Key.E);
+        GameFixture.Press(Key.E);
         GameFixture.Wait(Talking);
         Assert.Contains("Goblins in the Fields", Options().Single());
-        Tap(Key.Digit1);
-        Tap(Key.Digit1);
+        GameFixture.Press(Key.Digit1);
+        GameFixture.Press(Key.Digit1);
         GameFixture.Wait(() => Content() == "Take these draughts. Be careful.");
-        Tap(Key.Enter);
+        GameFixture.Press(Key.Enter);
         GameFixture.Wait(() => !Talking());
 
-        Tap(Key.Q);
+        GameFixture.Press(Key.Q);
         entry = QuestLogItems().Single();
         Assert.Contains("Goblins in the Fields", Text(entry, "txtTitle"));
         ClickPointer(GameFixture.Find<ClickPointer>("Canvas/QuestLog/goListQuests/" + entry.name + "/pointer"));
@@ -314,10 +306,10 @@ public class NPCTests
         });
         Assert.All(MyPlayer.Get().units, u => Assert.Equal(0.5f, u.core.pr_hp));
 
-        Tap(Key.E);
+        GameFixture.Press(Key.E);
         GameFixture.Wait(Talking);
         Assert.Equal("Rest your feet, traveler. A bed costs 20 gold.", Content());
-        Tap(Key.Digit1);
+        GameFixture.Press(Key.Digit1);
 
         GameFixture.Wait(() => MyPlayer.Get().GetGold() == 480, 15);
         Assert.All(MyPlayer.Get().units, u => Assert.Equal(1f, u.core.pr_hp));
@@ -334,11 +326,11 @@ public class NPCTests
             ((JArray)a.player["vars"]).Add(new JObject { ["key"] = "inn_gift", ["value"] = "goto" });
         });
 
-        Tap(Key.E);
+        GameFixture.Press(Key.E);
         GameFixture.Wait(Talking);
-        Tap(Key.Digit1);
+        GameFixture.Press(Key.Digit1);
         Assert.Equal(Translator.Translate("$not_enough_gold_action@20@10@$action_rest"), Content());
-        Tap(Key.Enter);
+        GameFixture.Press(Key.Enter);
         Assert.False(Talking());
         Assert.Equal(10, ServerGold(a));
         Assert.Equal(0.5f, MyPlayer.Get().units[0].core.pr_hp);
@@ -355,16 +347,16 @@ public class NPCTests
     {
         Account a = Enter(4, 9, 6);
 
-        Tap(Key.E);
+        GameFixture.Press(Key.E);
         GameFixture.Wait(Talking);
         Assert.Equal(Translator.Translate("$new_itens_received:"), Content());
         Assert.Single(GameFixture.Find<Transform>("Canvas/NPCTalk/goItemList").GetComponentsInChildren<NPCItemRow>());
         Assert.Equal(1, ClientCount(121));
         GameFixture.Wait(() => ServerCount(a, 121) == 1);
         Assert.Equal("goto", OnServer(() => (string)a.player["vars"].Single(v => (string)v["key"] == "inn_gift")["value"]));
-        Tap(Key.Escape);
+        GameFixture.Press(Key.Escape);
 
-        Tap(Key.E);
+        GameFixture.Press(Key.E);
         GameFixture.Wait(Talking);
         Assert.Equal("Rest your feet, traveler. A bed costs 20 gold.", Content());
         Assert.Equal(1, ClientCount(121));

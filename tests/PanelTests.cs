@@ -70,14 +70,6 @@ public class PanelTests
     static MyPlayer Me => MyPlayer.Get();
 
 
-    static void Press(Key key)
-    {
-        Keyboard.current.Press(key);
-        GameFixture.RunFor(0.1f);
-        Keyboard.current.Release(key);
-        GameFixture.RunFor(0.1f);
-    }
-
     static void Click(Component pointer, bool right = false)
     {
         var button = right ? PointerEventData.InputButton.Right : PointerEventData.InputButton.Left;
@@ -151,14 +143,14 @@ public class PanelTests
             (Key.V, "Avatars", CanvasController.Avatar), (Key.T, null, CanvasController.AlphaTasks),
         };
         foreach (var (key, button, panel) in panels) {
-            Press(key);
+            GameFixture.Press(key);
             Assert.True(panel().gameObject.activeSelf, key + " opens its panel");
-            Press(key);
+            GameFixture.Press(key);
             Assert.False(panel().gameObject.activeSelf, key + " closes its panel");
             if (button != null) {
                 Click(GameFixture.Find<Button>("Canvas/PanelsBar/" + button));
                 Assert.True(panel().gameObject.activeSelf, button + " button opens its panel");
-                Press(key);
+                GameFixture.Press(key);
             }
         }
     }
@@ -173,7 +165,7 @@ public class PanelTests
             AddItem(x, 131, 2);
         });
         game.Enter(a);
-        Press(Key.I);
+        GameFixture.Press(Key.I);
         MyInventoryController inventory = CanvasController.Inventory();
         PlayerUnit unit = Me.units[0];
         UnitIcon UnitIcon() => Shown<UnitIcon>(inventory, u => u.pUnit == unit);
@@ -221,7 +213,7 @@ public class PanelTests
             x.core["current_map"] = 10;
         });
         game.Enter(a);
-        Press(Key.I);
+        GameFixture.Press(Key.I);
         Click(Icon(CanvasController.Inventory(), 123).clickPointer);
         Ok("$teleport_map");
         GameFixture.WaitMap(4);
@@ -238,7 +230,7 @@ public class PanelTests
             AddItem(x, 131, 1);
         });
         game.Enter(a);
-        Press(Key.P);
+        GameFixture.Press(Key.P);
         ProfessionsController professions = CanvasController.Professions();
         Click(Shown<ProfessionIcon>(professions, i => i.profession.id == 2).pointer);
         Click(Shown<ProfessionRecipe>(professions, r => r.recipe?.id == 1).button);
@@ -277,7 +269,7 @@ public class PanelTests
     {
         Account a = NewAccount(x => AddItem(x, 108, 1));
         game.Enter(a);
-        Press(Key.C);
+        GameFixture.Press(Key.C);
         MyUnitsController units = CanvasController.Units();
         PlayerUnit unit = Me.units[0];
         GearSlotMini Slot(ItemSlot slot) => Shown<GearSlotMini>(units, s => s.itemSlot == slot);
@@ -309,7 +301,7 @@ public class PanelTests
     {
         Account a = NewAccount(x => AddCard(x, 30, 2));
         game.Enter(a);
-        Press(Key.C);
+        GameFixture.Press(Key.C);
         MyUnitsController units = CanvasController.Units();
         PlayerUnit unit = Me.units[0];
         int id = unit.core.id;
@@ -371,7 +363,7 @@ public class PanelTests
             AddCard(x, 31, 2);
         });
         game.Enter(a);
-        Press(Key.G);
+        GameFixture.Press(Key.G);
         MyCardsController cards = CanvasController.MyCards();
         CardIcon Icon(int card_id) => Shown<CardIcon>(cards, c => c.card.core.id == card_id);
 
@@ -417,10 +409,10 @@ public class PanelTests
         Assert.Equal(30, Me.GetProfessionByProfessionId(2).core.experience);
         Assert.Equal(3, Me.GetItemById(777).core.qty);
 
-        Press(Key.T);
+        GameFixture.Press(Key.T);
         Shown<TextMeshProUGUI>(CanvasController.AlphaTasks(), t => t.text == "2 / 3");
-        Press(Key.T);
-        Press(Key.V);
+        GameFixture.Press(Key.T);
+        GameFixture.Press(Key.V);
         AvatarEntry fox = Shown<AvatarEntry>(CanvasController.Avatar(), e => e.id == 1);
         Assert.Equal(40, fox.experience);
     }

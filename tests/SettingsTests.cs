@@ -62,14 +62,6 @@ public class SettingsTests
         GameFixture.RunFor(0.1f);
     }
 
-    static void Press(Key key)
-    {
-        Keyboard.current.Press(key);
-        GameFixture.RunFor(0.05f);
-        Keyboard.current.Release(key);
-        GameFixture.RunFor(0.05f);
-    }
-
     static void ClickPointer(Component c)
     {
         c.GetComponentInChildren<ClickPointer>(true).OnPointerClick(new PointerEventData(null) { button = PointerEventData.InputButton.Left });
@@ -134,7 +126,7 @@ public class SettingsTests
     /// </summary>
     static void OpenSettings()
     {
-        Press(Key.Escape);
+        GameFixture.Press(Key.Escape);
         GameFixture.Wait(() => Settings.gameObject.activeSelf);
         GameFixture.RunFor(0.3f);
         if (CanvasController.Tutorial().visible) {
@@ -155,7 +147,7 @@ public class SettingsTests
     {
         GameData.DeleteKey(DataPrefix.TUTORIAL, "settings_intro");
         LogIn();
-        Press(Key.Escape);
+        GameFixture.Press(Key.Escape);
         GameFixture.Wait(() => Settings.gameObject.activeSelf);
         GameFixture.Wait(() => CanvasController.Tutorial().IsVisible("settings_intro"));
         TutorialStep intro = CanvasController.Tutorial().txStep;
@@ -463,7 +455,7 @@ public class SettingsTests
         }
         GameFixture.Wait(() => BattleController.Get() != null && Controls.Get()?.actionsInput.Battle.enabled == true, 20);
         GameFixture.RunFor(0.3f);
-        Press(Key.Escape);
+        GameFixture.Press(Key.Escape);
         GameFixture.Wait(() => Settings.gameObject.activeSelf);
         Assert.False(Page<Transform>("General/btnGoPlayerProfile").gameObject.activeSelf);
         Report("General/btnLogBattleError", "$title_battlenow_error", "A card did nothing");
@@ -527,7 +519,7 @@ public class SettingsTests
         GameFixture.RunFor(0.5f);
         GameFixture.SubmitLogin(a.email, "secret");
         WaitMap();
-        Press(Key.Escape);
+        GameFixture.Press(Key.Escape);
         GameFixture.Wait(() => CanvasController.Tutorial().IsVisible("settings_intro"));
     }
 
@@ -558,7 +550,7 @@ public class SettingsTests
         LogIn(wasdMode: 0);
         GameFixture.Wait(() => CanvasController.Tutorial().IsVisible("wasd_choice") && Step("Map/WasdChoice").gameObject.activeSelf);
         GameFixture.RunFor(0.1f);
-        Press(Key.Escape);
+        GameFixture.Press(Key.Escape);
         Assert.False(Settings.gameObject.activeSelf);
         Keyboard.current.Press(Key.W);
         GameFixture.RunFor(0.1f);

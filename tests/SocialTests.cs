@@ -294,14 +294,6 @@ public class SocialTests
         Assert.Equal(battle_id, BattleOf(peer.id));
     }
 
-    static void Tap(Key key)
-    {
-        Keyboard.current.Press(key);
-        EngineRunner.Frame();
-        Keyboard.current.Release(key);
-        EngineRunner.Frame();
-    }
-
     static bool ArenaShows(string field, string text)
     {
         return GameFixture.Find<TMP_Text>("Canvas/PVPArena/" + field).text == Translator.Translate(text);
@@ -314,7 +306,7 @@ public class SocialTests
         int me = MyPlayer.ID();
 
         // the arena lists the players of the rank, both of them among them
-        Tap(Key.J);
+        GameFixture.Press(Key.J);
         GameFixture.Wait(() => GameFixture.Find<PVPArenaController>("Canvas/PVPArena").GetComponentsInChildren<PVPArenaEntry>().Length >= 2);
 
         // joining, then leaving after the confirm; the other sees the count
