@@ -849,7 +849,7 @@ public class BattleController : MonoBehaviour {
 	}
 
 	public void RestartBattle() {
-		SceneManager.LoadScene("Scenes/Battle");
+		SceneManager.LoadScene("Scenes/ReBattle");
 	}
 
 	#endregion

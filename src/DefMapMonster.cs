@@ -12,6 +12,6 @@ public class DefMapMonster
     public string id;
     public int job_id;
     public Vector3Int cell;
-    public List<DefMapMonsterUnit> unit_list;
+    public List<DefMapMonsterUnit> unit_list = new List<DefMapMonsterUnit>();
     public DungeonSpawn spawn;
 }

@@ -11,7 +11,8 @@ using Xunit;
 
 /// <summary>
 /// The server stand-in, started once on a free port for every test of the "Engine" collection, and
-/// the start of the program as the engine player does it: the scene table, then Scenes/Login.
+/// the start of the program as the engine player does it: the scene table, then its first scene, which
+/// goes on to Scenes/Login.
 /// </summary>
 public class GameFixture : IDisposable
 {
@@ -30,18 +31,27 @@ public class GameFixture : IDisposable
     }
 
     /// <summary>
-    /// Boots the engine on Scenes/Login with the client pointed at the server, and waits until the
-    /// splash has connected and loaded the data (after which it has auto-filled the login form).
+    /// Boots the engine on the first scene, and waits until the splash has connected and loaded the
+    /// data (after which it has auto-filled the login form).
     /// </summary>
     public void StartGame()
+    {
+        Boot("Scenes/Start");
+        Wait(() => Client.DB != null && Client.DB.map.Count > 0);
+        RunFor(0.3f);
+    }
+
+    /// <summary>
+    /// Boots the engine on that scene, as the start does when given its name, with the client
+    /// pointed at the server.
+    /// </summary>
+    public void Boot(string scene)
     {
         GameData.SetInt(DataPrefix.CLIENT, "port", port);
         GameData.SetBool(DataPrefix.CLIENT, "connect_local", true);
         GameData.SetBool(DataPrefix.CONNECTION, "auto", false);
         Client.DB = null;
-        EngineRunner.Boot(Path.Combine(AppContext.BaseDirectory, "scenes"), "Scenes/Login");
-        Wait(() => Client.DB != null && Client.DB.map.Count > 0);
-        RunFor(0.3f);
+        EngineRunner.Boot(Path.Combine(AppContext.BaseDirectory, "scenes"), scene);
     }
 
     /// <summary>

@@ -670,30 +670,41 @@ public class SettingsTests
     }
 
     /// <summary>
-    /// Each test scene builds what its component lays out on the grid. The scenes were made for a
-    /// larger grid than the maps shipped here, so sprites outside map 4 stay unplaced.
+    /// Each test scene, opened from the start by its name, builds what its component lays out on
+    /// its grid, every sprite on a cell; the later three log no error. (TestMonster's generic attack
+    /// animation gets no columns from the one blank sprite the engine stand-in loads for its sheet.)
     /// </summary>
     [Fact]
     public void EachTestSceneRuns()
     {
-        game.StartGame();
-        SceneManager.LoadScene("Scenes/Tests/TestMonster");
+        game.Boot("Scenes/Tests/TestMonster");
         GameFixture.Wait(() => GameObject.Find("TestMonster") != null && Sprites() > 20);
         Assert.NotNull(GridController.Get().transform.Find("FL-running"));
+        Assert.All(GridController.Get().GetComponentsInChildren<SpriteController>(), s => Assert.NotNull(s.mcell));
 
-        SceneManager.LoadScene("Scenes/Tests/TestOutfit");
+        var errors = new List<string>();
+        Application.LogCallback log = (condition, stackTrace, type) => {
+            if (type == LogType.Error || type == LogType.Exception) errors.Add(condition);
+        };
+        game.Boot("Scenes/Tests/TestOutfit");
+        Application.logMessageReceived += log;
         GameFixture.Wait(() => GameObject.Find("TestOutfit")?.transform.Find("goParts").childCount == 9);
         Assert.Equal(36, Sprites());
         Transform hat = GameObject.Find("TestOutfit").transform.Find("goParts").GetChild(0);
         Assert.Equal("Head(Hat)", hat.GetComponentInChildren<TextMeshProUGUI>().text);
 
-        SceneManager.LoadScene("Scenes/Tests/TestSFX");
+        game.Boot("Scenes/Tests/TestSFX");
+        Application.logMessageReceived += log;
         GameFixture.Wait(() => GameObject.Find("TestSFX")?.GetComponentsInChildren<TMP_Dropdown>().All(d => d.options.Count > 0) == true);
         Assert.Equal(Client.DB.job.Count, GameObject.Find("TestSFX").GetComponentsInChildren<TMP_Dropdown>()[0].options.Count);
 
-        SceneManager.LoadScene("Scenes/Tests/TestZIndex");
-        // the dressed players come a second after the start
-        GameFixture.Wait(() => GameObject.Find("TestZIndex") != null && Sprites() >= 13);
+        game.Boot("Scenes/Tests/TestZIndex");
+        Application.logMessageReceived += log;
+        // the dressed players come a second after the start; the gatherers' bars fill in 3 s
+        GameFixture.Wait(() => GameObject.Find("TestZIndex") != null && Sprites() >= 25);
+        GameFixture.RunFor(3.5f);
+        Assert.All(GridController.Get().GetComponentsInChildren<SpriteController>(), s => Assert.NotNull(s.mcell));
+        Assert.Empty(errors);
     }
 
     #endregion

@@ -63,7 +63,7 @@ public static class EngineRunner {
     }
 
     // One frame: input, Start, FixedUpdate, Update, coroutines, awaited continuations, LateUpdate,
-    // then the destroys of the frame and a scene load if one was asked for.
+    // then the destroys of the frame and a scene load if one was asked for (and the destroys of its Awake).
     public static void Frame() {
         mainThread = Thread.CurrentThread.ManagedThreadId;
         SynchronizationContext.SetSynchronizationContext(context);
@@ -87,17 +87,23 @@ public static class EngineRunner {
         coroutines.RemoveAll(co => co.done);
         context.RunPending();
         foreach (MonoBehaviour mb in all) if (mb.started && mb.isActiveAndEnabled) Send(mb, "LateUpdate");
+        DestroyQueued();
+        if (pendingScene != null) {
+            string scene = pendingScene;
+            pendingScene = null;
+            SceneLoader.Load(scene);
+            // What the new scene's Awake destroyed goes before it ever gets Start, as in the engine.
+            DestroyQueued();
+        }
+    }
+
+    static void DestroyQueued() {
         while (destroyQueue.Count > 0) {
             Object[] doomed = destroyQueue.ToArray();
             destroyQueue.Clear();
             foreach (Object o in doomed) Object.DestroyImmediate(o);
         }
         behaviours.RemoveAll(mb => mb.destroyed);
-        if (pendingScene != null) {
-            string scene = pendingScene;
-            pendingScene = null;
-            SceneLoader.Load(scene);
-        }
     }
 
     // Runs frames until the condition holds (true) or the timeout passes (false).

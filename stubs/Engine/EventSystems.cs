@@ -1,4 +1,4 @@
-// Engine stand-in: the event system (selection only; no raycasts, nothing is under the pointer).
+// Engine stand-in: the event system (selection; raycasts hit what the pointer is over, see Pointer.MoveTo).
 using System.Collections.Generic;
 
 namespace UnityEngine.EventSystems {
@@ -15,7 +15,12 @@ public class EventSystem : MonoBehaviour {
 
     public void SetSelectedGameObject(GameObject selected) => this.selected = selected;
 
-    public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults) { }
+    // The object under the pointer, then the objects above it up to its root.
+    public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults) {
+        GameObject over = InputSystem.Mouse.current.over;
+        if (over == null || !over.activeInHierarchy) return;
+        for (Transform t = over.transform; t != null; t = t.parent) raycastResults.Add(new RaycastResult { gameObject = t.gameObject });
+    }
 }
 
 public class PointerEventData {

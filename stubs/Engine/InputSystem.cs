@@ -1,4 +1,5 @@
-// Engine stand-in: the Input System (keyboard, mouse, actions); a test driver presses keys with Keyboard.Press/Release.
+// Engine stand-in: the Input System (keyboard, mouse, actions); a test driver presses keys with Keyboard.Press/Release
+// and moves the pointer with Pointer.MoveTo.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,7 +23,8 @@ public abstract class InputControl<TValue> : InputControl {
 }
 
 public class Vector2Control : InputControl<Vector2> {
-    public override Vector2 ReadValue() => Vector2.zero;
+    internal Vector2 value;
+    public override Vector2 ReadValue() => value;
 }
 
 public abstract class InputDevice {
@@ -69,6 +71,14 @@ public class Keyboard : InputDevice {
 
 public class Pointer : InputDevice {
     public Vector2Control position { get; } = new Vector2Control { name = "position" };
+    // The UI object under the pointer: EventSystem.RaycastAll hits it and the objects above it.
+    internal GameObject over;
+
+    // Stand-in only: the pointer moves to a screen position, over that UI object (null: over none).
+    public void MoveTo(Vector2 position, GameObject over = null) {
+        this.position.value = position;
+        this.over = over;
+    }
 }
 
 public class Mouse : Pointer {
@@ -167,6 +177,7 @@ internal static class InputState {
             if (down) button.pressedThisFrame = true;
             else button.releasedThisFrame = true;
             changed.Add(button);
+            if (down && button == Mouse.current.leftButton) TMPro.TMP_InputField.OnPress(Mouse.current.over);
             foreach (InputAction action in actions.ToArray())
                 if (action.enabled && action.Binds(button)) action.Raise(button, down);
         }
@@ -184,6 +195,8 @@ internal static class InputState {
         changed.Clear();
         Keyboard.current = new Keyboard();
         Mouse.current = new Mouse();
+        // A pointer no one moved rests in the middle of the screen.
+        Mouse.current.MoveTo(new Vector2(Screen.width / 2f, Screen.height / 2f));
         TMPro.TMP_InputField.focused = null;
     }
 }

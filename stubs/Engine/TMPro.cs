@@ -83,6 +83,15 @@ public class TMP_InputField : Selectable {
 
     public void OnPointerClick(PointerEventData eventData) => ActivateInputField();
 
+    // A press on something else (over: what the pointer is over) deselects the focused field.
+    internal static void OnPress(GameObject over) {
+        TMP_InputField input = focused;
+        if (input == null || input.destroyed) return;
+        for (Transform t = over != null ? over.transform : null; t != null; t = t.parent) if (t == input.transform) return;
+        focused = null;
+        input.onDeselect.Invoke(input.text);
+    }
+
     internal static void OnKeys(bool enter, bool escape) {
         TMP_InputField input = focused;
         if (input == null || input.destroyed || activatedThisFrame) return;
