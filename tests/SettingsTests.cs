@@ -9,7 +9,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
-using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
 
@@ -296,6 +295,30 @@ public class SettingsTests
         GameFixture.RunFor(0.5f);
         GameFixture.SubmitLogin(a.email, "better");
         WaitMap();
+    }
+
+    /// <summary>
+    /// The account page focuses its password field, which takes the keys for typing; a click
+    /// elsewhere deselects it, and Esc and WASD work again.
+    /// </summary>
+    [Fact]
+    public void AClickBesideTheFocusedFieldGivesTheKeysBack()
+    {
+        LogIn();
+        OpenSettings();
+        OpenSection("Account");
+        Assert.True(Page<TMP_InputField>("Account/inputPassword").isFocused);
+        Assert.Equal(ControlsMode.CHAT, Controls.Get().GetLastMode());
+
+        Mouse.current.leftButton.Press();
+        GameFixture.RunFor(0.1f);
+        Mouse.current.leftButton.Release();
+        Assert.False(Page<TMP_InputField>("Account/inputPassword").isFocused);
+        GameFixture.Press(Key.Escape);
+        Assert.False(Settings.gameObject.activeSelf);
+        Vector3Int cell = MyPlayer.Get().sprCtrl.cell;
+        GameFixture.Press(Key.D);
+        GameFixture.Wait(() => MyPlayer.Get().sprCtrl.cell != cell);
     }
 
     static bool Online(Account a)

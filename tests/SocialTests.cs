@@ -176,17 +176,20 @@ public class SocialTests
     }
 
     /// <summary>
-    /// Drops the stack of that item onto the trade. The engine stand-in has no pointer raycasts, so
-    /// a drag never ends over a drop area: the list's drop callback is called as the drag would.
+    /// Drags the stack of that item from the inventory onto the user's side of the trade.
     /// </summary>
-    static void DropIntoTrade(int item_id)
+    static void DragIntoTrade(int item_id)
     {
         ItemList list = GameFixture.Find<ItemList>("Canvas/Trade/inventoryList");
-        BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
-        Func<ItemListEntry> entry = () => ((List<ItemListEntry>)typeof(ItemList).GetField("entries", flags).GetValue(list)).Find(e => e.pItemBase.core.item_id == item_id);
+        FieldInfo entries = typeof(ItemList).GetField("entries", BindingFlags.NonPublic | BindingFlags.Instance);
+        Func<ItemListEntry> entry = () => ((List<ItemListEntry>)entries.GetValue(list)).Find(e => e.pItemBase.core.item_id == item_id);
         GameFixture.Wait(() => entry() != null);
-        var drop = (Action<ItemListEntry>)typeof(ItemList).GetField("onDropEntry", flags).GetValue(list);
-        drop(entry());
+        DragPointer drag = entry().itemIcon.dragPointer;
+        var data = new PointerEventData(EventSystem.current) { position = new Vector2(1200, 600) };
+        drag.OnBeginDrag(data);
+        Mouse.current.MoveTo(data.position, GameFixture.Find<Transform>("Canvas/Trade/myBlock/tPlayer").gameObject);
+        drag.OnDrag(data);
+        drag.OnEndDrag(data);
     }
 
     static bool TradeOpen()
@@ -207,7 +210,7 @@ public class SocialTests
         GameFixture.Wait(TradeOpen);
 
         // the user offers the sword and 100 gold; the other 2 draughts and 50 gold
-        DropIntoTrade(101);
+        DragIntoTrade(101);
         Assert.Equal(1, (int)peer.WaitPush("trade.item")["amount"]);
         Type("Canvas/Trade/myBlock/inputGold", "100");
         GameFixture.Click("Canvas/Trade/myBlock/btnGold");
