@@ -252,6 +252,26 @@ public class BattleTests
         Assert.Equal("$placement_limit@3", WaitModal("$placement_place").GetDescription());
     }
 
+    /// <summary>
+    /// Edge panning (on by default) moves the battle camera toward the border the pointer is at.
+    /// </summary>
+    [Fact]
+    public void EdgePanningFollowsThePointer()
+    {
+        LogInNewPlayer();
+        StartBattle();
+        Transform cam = CameraBattle.Get().transform;
+        Vector3 start = cam.position;
+        Mouse.current.MoveTo(new Vector2(Screen.width - 5, Screen.height / 2f));
+        GameFixture.Wait(() => cam.position.x > start.x);
+        Assert.Equal(start.y, cam.position.y);
+
+        Vector3 right = cam.position;
+        Mouse.current.MoveTo(new Vector2(Screen.width / 2f, Screen.height - 5));
+        GameFixture.Wait(() => cam.position.y > right.y);
+        Assert.Equal(right.x, cam.position.x);
+    }
+
     [Fact]
     public void DiscardACardThatCantBeCastAndLeave()
     {

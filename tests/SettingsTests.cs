@@ -448,14 +448,23 @@ public class SettingsTests
     }
 
     /// <summary>
-    /// Reports with the comment in a prompt: cancelled, nothing is sent; with the local log ticked
-    /// the log is uploaded with the comment; in a battle the comment also goes to the battle.
+    /// Reports with the comment in a prompt, after a logout and a new login: cancelled, nothing is
+    /// sent; with the local log ticked the log is uploaded with the comment; in a battle the comment
+    /// also goes to the battle.
     /// </summary>
     [Fact]
     public void ErrorReportsUploadTheLog()
     {
         GameData.SetString(DataPrefix.CLIENT, "api_url", GameLogUploads.Start());
         Account a = LogIn();
+        // a logout and a new login: the messages still go to the WS logs
+        Client.Get().ExecLogout();
+        GameFixture.Wait(() => SplashController.Get() != null);
+        GameFixture.RunFor(0.5f);
+        int wsLogs = WsLogs();
+        GameFixture.SubmitLogin(a.email, "secret");
+        WaitMap();
+        Assert.True(WsLogs() > wsLogs);
         OpenSettings();
         int uploads = Uploads().Count;
         ClickButton(Page<Transform>("General/btnLogGameError"));
@@ -491,6 +500,8 @@ public class SettingsTests
         GameData.DeleteKey(DataPrefix.CLIENT, "api_url");
         GameData.SaveData(DataPrefix.CLIENT);
     }
+
+    static int WsLogs() => Directory.GetFiles(Path.Combine(Directory.GetCurrentDirectory(), "wslogs"), "*", SearchOption.AllDirectories).Length;
 
     static List<GameLogUploads.Upload> Uploads()
     {
