@@ -31,7 +31,8 @@ public static class Resources {
         return asset;
     }
 
-    public static T[] LoadAll<T>(string path) where T : Object => new[] { Load<T>(path) };
+    // A blank sheet of two rows of one cell: the least that the code's two-row sheets slice into.
+    public static T[] LoadAll<T>(string path) where T : Object => new[] { Load<T>(path), Load<T>(path) };
 
     internal static void Clear() => loaded.Clear();
 }
