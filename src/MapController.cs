@@ -70,6 +70,7 @@ public class MapController : MonoBehaviour
         CanvasController.Chat().Show();
         CanvasController.Party().SetupPartyMap();
         CanvasController.ZoneTitle().Show();
+        CanvasController.Get().GetComponentInChildren<BroadcastController>(true).CheckAlert();
 
         CheckBattleStatus();
 

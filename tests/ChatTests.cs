@@ -128,34 +128,51 @@ public class ChatTests
         Assert.NotNull(MapController.Get());
     }
 
+    static bool Shows(string path)
+    {
+        return GameFixture.Find<Transform>("Canvas/Broadcast/" + path).gameObject.activeSelf;
+    }
+
+    static void ClickBroadcast(string button)
+    {
+        GameFixture.Find<ClickPointer>("Canvas/Broadcast/" + button).OnPointerClick(new PointerEventData(EventSystem.current));
+    }
+
     [Fact]
-    public void BroadcastAppears()
+    public void OperatorsBroadcastShowsAndCloses()
     {
         EnterMap("player@demo.example", "player123");
-        ChatRoutes.Broadcast("Server restarts in 5 minutes");
-        GameFixture.Wait(() => GameFixture.Find<TextMeshProUGUI>("Canvas/Broadcast/txtMessage").text == "Server restarts in 5 minutes"
-            && GameObject.Find("Canvas/Broadcast/goFrame").activeInHierarchy);
+        Assert.False(Shows("goFrame") || Shows("goBtnClose") || Shows("goBtnInfo"));
+        Assert.Equal("Broadcast sent", ServerConsole.Run("broadcast Server restarts in 5 minutes"));
+        GameFixture.Wait(() => GameFixture.Find<TextMeshProUGUI>("Canvas/Broadcast/goFrame/txtMessage").text == "Server restarts in 5 minutes" && Shows("goFrame"));
+        ClickBroadcast("goBtnClose");
+        GameFixture.Wait(() => !Shows("goFrame") && !Shows("goBtnClose"));
+        Assert.False(Shows("goBtnInfo"));
+        Assert.Equal(ServerConsole.Usage, ServerConsole.Run("broadcast"));
     }
 
     [Fact]
     public void AlertWaitsBehindTheBroadcast()
     {
         EnterMap("player@demo.example", "player123");
-        TextMeshProUGUI txtMessage = GameFixture.Find<TextMeshProUGUI>("Canvas/Broadcast/txtMessage");
-        ChatRoutes.Broadcast("Maintenance at noon");
+        TextMeshProUGUI txtMessage = GameFixture.Find<TextMeshProUGUI>("Canvas/Broadcast/goFrame/txtMessage");
+        ServerConsole.Run("broadcast Maintenance at noon");
         GameFixture.Wait(() => txtMessage.text == "Maintenance at noon");
-        ChatRoutes.Alert("Dragons sighted");
+        Assert.Equal("Alert set", ServerConsole.Run("alert Dragons sighted"));
         GameFixture.Wait(() => MyPlayer.Get().world.alert == "Dragons sighted");
         Assert.Equal("Maintenance at noon", txtMessage.text);
 
         // closed, the broadcast leaves the alert behind the info button
-        var click = new PointerEventData(EventSystem.current);
-        GameFixture.Find<ClickPointer>("Canvas/Broadcast/pointerClose").OnPointerClick(click);
-        GameFixture.Wait(() => GameFixture.Find<Transform>("Canvas/Broadcast/goBtnInfo").gameObject.activeSelf);
-        GameFixture.Find<ClickPointer>("Canvas/Broadcast/pointerInfo").OnPointerClick(click);
+        ClickBroadcast("goBtnClose");
+        GameFixture.Wait(() => Shows("goBtnInfo"));
+        ClickBroadcast("goBtnInfo");
         Assert.Equal("Dragons sighted", txtMessage.text);
 
-        ChatRoutes.Alert(null);
+        // a player who logs in while it stands sees it
+        EnterMap("player@demo.example", "player123");
+        GameFixture.Wait(() => GameFixture.Find<TextMeshProUGUI>("Canvas/Broadcast/goFrame/txtMessage").text == "Dragons sighted" && Shows("goFrame"));
+
+        Assert.Equal("Alert cleared", ServerConsole.Run("alert"));
         GameFixture.Wait(() => MyPlayer.Get().world.alert == null);
     }
 

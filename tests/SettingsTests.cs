@@ -431,7 +431,6 @@ public class SettingsTests
     [Fact]
     public void ErrorReportsUploadTheLog()
     {
-        GameData.SetString(DataPrefix.CLIENT, "api_url", GameLogUploads.Start());
         Account a = LogIn();
         OpenSettings();
         int uploads = Uploads().Count;
@@ -465,8 +464,6 @@ public class SettingsTests
         lock (GameServer.sync) {
             Assert.Contains((a.id, battle_id, "A card did nothing"), SettingsRoutes.comments);
         }
-        GameData.DeleteKey(DataPrefix.CLIENT, "api_url");
-        GameData.SaveData(DataPrefix.CLIENT);
     }
 
     static List<GameLogUploads.Upload> Uploads()

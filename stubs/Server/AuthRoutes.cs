@@ -63,11 +63,12 @@ public static class AuthRoutes {
         return GameServer.Ok();
     }
 
-    // The player payload (RawPlayer) plus godmode.
+    // The player payload (RawPlayer) plus godmode and the standing world alert.
     static JObject Enter(Session session, Account a) {
         session.Login(a);
         JObject player = (JObject)a.player.DeepClone();
         player["godmode"] = a.gm;
+        player["alert"] = ChatRoutes.alert;
         return GameServer.Ok(new { data = player });
     }
 }

@@ -1,4 +1,4 @@
-// Game-server stand-in: routes chat.* (lines relayed to a channel), the GM routes player.gm* and the broadcasts and alerts that tests send in-process.
+// Game-server stand-in: routes chat.* (lines relayed to a channel), the GM routes player.gm* and the broadcasts and alerts that the server console sends.
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -46,9 +46,13 @@ public static class ChatRoutes {
         }
     }
 
+    // The standing world alert, sent with the login data too.
+    public static string alert;
+
     // The world alert of everyone online; null takes it away.
     public static void Alert(string message) {
         lock (GameServer.sync) {
+            alert = message;
             foreach (Account a in GameServer.Online().ToList()) {
                 if (message == null) a.session.Push("chat.unsetAlert", new JObject());
                 else a.session.Push("chat.alert", new JObject { ["message"] = message });

@@ -1,11 +1,10 @@
-// Game-server stand-in: the HTTP endpoint POST /upload/gamelogs (a game log sent with an error report), which keeps what it receives.
+// Game-server stand-in: the HTTP endpoint POST /upload/gamelogs on the game server's port (a game log sent with an error report), which keeps what it receives.
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading.Tasks;
+using WebSocketSharp;
+using WebSocketSharp.Server;
 
 public static class GameLogUploads {
     // One upload: its form fields (player_id, tplog, comment, battle_id, filename) and the log's text.
@@ -15,45 +14,21 @@ public static class GameLogUploads {
     }
 
     public static List<Upload> received = new List<Upload>();
-    static HttpListener listener;
-    static string url;
 
-    // Listens on 127.0.0.1 on a free port; returns the base URL (the client's api_url setting).
-    public static string Start() {
-        lock (received) {
-            if (listener != null) return url;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            url = "http://127.0.0.1:" + port;
-            listener = new HttpListener();
-            listener.Prefixes.Add(url + "/");
-            listener.Start();
-            Task.Run(Serve);
-            return url;
-        }
-    }
-
-    static async Task Serve() {
-        while (true) {
-            HttpListenerContext context = await listener.GetContextAsync();
-            HttpListenerRequest request = context.Request;
-            int status = 404;
-            if (request.HttpMethod == "POST" && request.Url.AbsolutePath == "/upload/gamelogs") {
-                var body = new MemoryStream();
-                request.InputStream.CopyTo(body);
-                Upload upload = Parse(request.ContentType, body.ToArray());
-                status = upload == null ? 400 : 200;
-                if (upload != null) {
-                    lock (received) received.Add(upload);
-                }
+    // A POST to the game server's own port (the client's default api_url).
+    public static void Receive(HttpRequestEventArgs e) {
+        int status = 404;
+        if (e.Request.Url.AbsolutePath == "/upload/gamelogs") {
+            var body = new MemoryStream();
+            e.Request.InputStream.CopyTo(body);
+            Upload upload = Parse(e.Request.ContentType, body.ToArray());
+            status = upload == null ? 400 : 200;
+            if (upload != null) {
+                lock (received) received.Add(upload);
             }
-            context.Response.StatusCode = status;
-            byte[] reply = Encoding.UTF8.GetBytes(status == 200 ? "{\"status\":true}" : "{\"status\":false}");
-            context.Response.OutputStream.Write(reply, 0, reply.Length);
-            context.Response.Close();
         }
+        e.Response.StatusCode = status;
+        e.Response.WriteContent(Encoding.UTF8.GetBytes(status == 200 ? "{\"status\":true}" : "{\"status\":false}"));
     }
 
     // multipart/form-data: each part is a field, the part named "gamelog" is the log file.

@@ -25,10 +25,11 @@ public static class GameServer {
     public static List<Account> accounts = new List<Account>();
     static Dictionary<string, Func<Session, JObject, JObject>> routes;
     static Dictionary<string, JArray> tables = new Dictionary<string, JArray>();
-    static WebSocketServer server;
+    static HttpServer server;
     static int lastId = 1000;
 
-    // Starts listening on 127.0.0.1; port 0 takes a free one. Returns the port.
+    // Starts listening on 127.0.0.1 (the WebSocket at "/", the error-report uploads over HTTP); port 0
+    // takes a free one. Returns the port.
     public static int Start(int port = 0) {
         if (port == 0) {
             var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -46,8 +47,9 @@ public static class GameServer {
             version = (string)JObject.Parse(File.ReadAllText(DataPath("Resources/DB/map.json")))["version"];
             accounts = ReadData("accounts.json").Select(a => Account.FromData((JObject)a)).ToList();
         }
-        server = new WebSocketServer(IPAddress.Loopback, port);
+        server = new HttpServer(IPAddress.Loopback, port);
         server.AddWebSocketService<Session>("/");
+        server.OnPost += (sender, e) => GameLogUploads.Receive(e);
         server.Start();
         return port;
     }
