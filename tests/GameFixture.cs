@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using WebSocketSharp;
 using Xunit;
@@ -97,6 +98,23 @@ public class GameFixture : IDisposable
         RunFor(seconds);
         Keyboard.current.Release(key);
         RunFor(0.1f);
+    }
+
+    /// <summary>
+    /// The pointer on an item icon: the name in the tooltip it shows (null for none); the pointer
+    /// then leaves, which takes the tooltip away.
+    /// </summary>
+    public static string HoverItem(ItemIcon icon)
+    {
+        var hover = new PointerEventData(EventSystem.current);
+        ((IPointerEnterHandler)icon.hoverPointer).OnPointerEnter(hover);
+        ItemTooltip tooltip = null;
+        EngineRunner.RunUntil(() => (tooltip = CanvasController.Get().GetComponentInChildren<TemporaryFloatingPanel>()?.GetComponent<ItemTooltip>()) != null, 1);
+        string name = tooltip?.transform.Find("txtName").GetComponent<TMPro.TextMeshProUGUI>().text;
+        ((IPointerExitHandler)icon.hoverPointer).OnPointerExit(hover);
+        RunFor(0.05f);
+        Assert.True(tooltip == null, "the tooltip goes with the pointer");
+        return name;
     }
 
     /// <summary>

@@ -372,6 +372,9 @@ public class NPCTests
         Assert.Equal(OnServer(() => ((JArray)GameServer.ReadData("shops.json"))[0]["items"].Count()),
             CanvasController.Shop().GetComponentsInChildren<ShopItemEntry>().Length);
 
+        ItemIcon cap = ShopRow(106).itemIcon;
+        Assert.Equal(Translator.Translate(cap.item.core.name), GameFixture.HoverItem(cap));
+
         // a leather cap (60 gold) comes with a temporary id that the server's reply makes real
         ClickPointer(ShopRow(106).pointer);
         Ok(WaitModal("$buying_item"));

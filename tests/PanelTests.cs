@@ -205,6 +205,28 @@ public class PanelTests
         Assert.DoesNotContain(inventory.GetComponentsInChildren<ItemIcon>(), i => i.pItem?.core.item_id == 131 && i.transform.parent?.parent?.GetComponent<ItemList>() != null);
     }
 
+    /// <summary>
+    /// The inventory's tabs: one for each kind the player holds, the first picked, a click narrows
+    /// the list; an item's icon shows its tooltip while hovered.
+    /// </summary>
+    [Fact]
+    public void InventoryTabsNarrowTheListAndItemsShowTooltips()
+    {
+        game.Enter(NewAccount(x => AddItem(x, 130, 2)));
+        GameFixture.Press(Key.I);
+        MyInventoryController inventory = CanvasController.Inventory();
+        Transform tabs = inventory.transform.Find("itemList/itemFilter");
+        int[] Listed() => inventory.GetComponentsInChildren<ItemIcon>().Where(i => i.transform.parent?.parent?.GetComponent<ItemList>() != null).Select(i => i.pItem.core.item_id).ToArray();
+        GameFixture.Wait(() => Listed().SequenceEqual(new[] { 101 }));
+        Assert.Equal(new[] { "GEAR_HAND1", "GEAR_CONSUMABLE", "CONSUMABLE", "MATERIAL" },
+            tabs.GetComponentsInChildren<ItemFilterEntry>().Select(t => t.name));
+
+        Click(tabs.Find("MATERIAL/button").GetComponent<Button>());
+        GameFixture.Wait(() => Listed().SequenceEqual(new[] { 130 }));
+        ItemIcon moonleaf = Icon(inventory, 130);
+        Assert.Equal(Translator.Translate(moonleaf.item.core.name), GameFixture.HoverItem(moonleaf));
+    }
+
     [Fact]
     public void ReturnScrollTakesThePlayerToNucleo()
     {

@@ -219,6 +219,8 @@ public class SocialTests
         Assert.True((bool)peer.Request("trade.updateGold", new { trade_id, gold = 50 })["status"]);
         GameFixture.Wait(() => GameFixture.Find<TradeBlock>("Canvas/Trade/otherBlock").rows.Count == 1
             && GameFixture.Find<TMP_InputField>("Canvas/Trade/otherBlock/inputGold").text == "50");
+        ItemIcon draughts = GameFixture.Find<TradeBlock>("Canvas/Trade/otherBlock").rows[0].itemIcon;
+        Assert.Equal(Translator.Translate(draughts.item.core.name), GameFixture.HoverItem(draughts));
 
         // ready, then agree, on both sides: the offers change hands
         GameFixture.Click("Canvas/Trade/btnReady");
