@@ -1,6 +1,9 @@
 using System;
 using System.Linq;
 using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
 using Xunit;
 
 /// <summary>
@@ -61,6 +64,43 @@ public class LoginTests
         WaitMap();
         Assert.Equal(4, MyPlayer.Get().units.Count);
         Assert.True(IsOnline(email));
+    }
+
+    /// <summary>
+    /// Tab moves to the form's next field, Enter in the last one submits.
+    /// </summary>
+    [Fact]
+    public void FormsTabToTheNextFieldAndSubmitWithEnter()
+    {
+        game.StartGame();
+        GameFixture.Click("Canvas/Splash/btnRegister");
+        GameFixture.RunFor(0.2f);
+        GameFixture.Find<TMP_InputField>("Canvas/Register/inputEmail").OnPointerClick(new PointerEventData(EventSystem.current));
+        foreach (string next in new[] { "inputEmailConfirmation", "inputPassword", "inputPasswordConfirmation", "inputCharname" }) {
+            GameFixture.Press(Key.Tab);
+            Assert.True(GameFixture.Find<TMP_InputField>("Canvas/Register/" + next).isFocused, next);
+        }
+
+        game.StartGame();
+        GameFixture.Click("Canvas/Splash/btnLogin");
+        GameFixture.RunFor(0.2f);
+        TMP_InputField email = GameFixture.Find<TMP_InputField>("Canvas/Login/inputEmail");
+        TMP_InputField password = GameFixture.Find<TMP_InputField>("Canvas/Login/inputPassword");
+        email.OnPointerClick(new PointerEventData(EventSystem.current));
+        email.text = "player@demo.example";
+        GameFixture.Press(Key.Tab);
+        Assert.True(password.isFocused);
+        password.text = "player123";
+        GameFixture.Press(Key.Enter);
+        WaitMap();
+    }
+
+    [Fact]
+    public void DevButtonsShowOnALocalBuild()
+    {
+        game.StartGame();
+        Assert.True(GameFixture.Find<Transform>("Canvas/Splash/goDevButtons").gameObject.activeSelf);
+        Assert.Equal("Local", GameFixture.Find<TextMeshProUGUI>("Canvas/Splash/goDevButtons/txtServer").text);
     }
 
     [Fact]

@@ -433,6 +433,7 @@ public class PanelTests
 
         GameFixture.Press(Key.T);
         Shown<TextMeshProUGUI>(CanvasController.AlphaTasks(), t => t.text == "2 / 3");
+        Assert.Equal("7", GameFixture.Find<TextMeshProUGUI>("Canvas/AlphaTasks/rTokens/txtValue").text);
         GameFixture.Press(Key.T);
         GameFixture.Press(Key.V);
         AvatarEntry fox = Shown<AvatarEntry>(CanvasController.Avatar(), e => e.id == 1);

@@ -301,6 +301,14 @@ public class SocialTests
         return GameFixture.Find<TMP_Text>("Canvas/PVPArena/" + field).text == Translator.Translate(text);
     }
 
+    /// <summary>
+    /// The time in the queue, on the bar's arena button.
+    /// </summary>
+    static bool QueueTimerShows()
+    {
+        return GameFixture.Find<Transform>("Canvas/PanelsBar/PVPArena/goLabel").gameObject.activeSelf;
+    }
+
     [Fact]
     public void PvpArenaListsQueuesAndMatches()
     {
@@ -308,17 +316,19 @@ public class SocialTests
         int me = MyPlayer.ID();
 
         // the arena lists the players of the rank, both of them among them
-        GameFixture.Press(Key.J);
+        GameFixture.Click("Canvas/PanelsBar/PVPArena");
         GameFixture.Wait(() => GameFixture.Find<PVPArenaController>("Canvas/PVPArena").GetComponentsInChildren<PVPArenaEntry>().Length >= 2);
 
         // joining, then leaving after the confirm; the other sees the count
         GameFixture.Click("Canvas/PVPArena/btnJoinLeaveQueue");
         Assert.Equal(1, (int)peer.WaitPush("pvp.queue")["qnow"]);
         GameFixture.Wait(() => ArenaShows("txtButton", "$pvp_on_queue ($pvp_click_to_leave)") && ArenaShows("txtPlayersNow", "$pvp_players_queued_right_now@1"));
+        GameFixture.Wait(QueueTimerShows);
         GameFixture.Click("Canvas/PVPArena/btnJoinLeaveQueue");
         Answer("$are_you_sure", true);
         Assert.Equal(0, (int)peer.WaitPush("pvp.queue")["qnow"]);
         GameFixture.Wait(() => ArenaShows("txtButton", "$pvp_join_queue"));
+        Assert.False(QueueTimerShows());
 
         // both queued: a match puts them in one battle
         GameFixture.Click("Canvas/PVPArena/btnJoinLeaveQueue");
