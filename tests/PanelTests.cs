@@ -109,6 +109,14 @@ public class PanelTests
         return c.transform.Find("pointer").GetComponent<T>();
     }
 
+    /// <summary>
+    /// The inventory's tab of that filter.
+    /// </summary>
+    static void Tab(ItemFilterFilter filter)
+    {
+        Click(CanvasController.Inventory().transform.Find("itemList/itemFilter/" + filter + "/button").GetComponent<Button>());
+    }
+
     static Modal WaitModal(string title)
     {
         GameFixture.Wait(() => ModalController.Get().GetModal()?.GetTitle() == title);
@@ -167,6 +175,7 @@ public class PanelTests
         game.Enter(a);
         GameFixture.Press(Key.I);
         MyInventoryController inventory = CanvasController.Inventory();
+        Tab(ItemFilterFilter.CONSUMABLE);
         PlayerUnit unit = Me.units[0];
         UnitIcon UnitIcon() => Shown<UnitIcon>(inventory, u => u.pUnit == unit);
 
@@ -198,6 +207,7 @@ public class PanelTests
         Assert.Equal(0, ServerQty(a, 124));
 
         // discard from the item's right-click menu
+        Tab(ItemFilterFilter.MATERIAL);
         Click(Icon(inventory, 131).clickPointer, true);
         Menu("$rc_drop");
         GameFixture.Wait(() => ServerQty(a, 131) == 0);
@@ -221,7 +231,7 @@ public class PanelTests
         Assert.Equal(new[] { "GEAR_HAND1", "GEAR_CONSUMABLE", "CONSUMABLE", "MATERIAL" },
             tabs.GetComponentsInChildren<ItemFilterEntry>().Select(t => t.name));
 
-        Click(tabs.Find("MATERIAL/button").GetComponent<Button>());
+        Tab(ItemFilterFilter.MATERIAL);
         GameFixture.Wait(() => Listed().SequenceEqual(new[] { 130 }));
         ItemIcon moonleaf = Icon(inventory, 130);
         Assert.Equal(Translator.Translate(moonleaf.item.core.name), GameFixture.HoverItem(moonleaf));
@@ -236,6 +246,7 @@ public class PanelTests
         });
         game.Enter(a);
         GameFixture.Press(Key.I);
+        Tab(ItemFilterFilter.CONSUMABLE);
         Click(Icon(CanvasController.Inventory(), 123).clickPointer);
         Ok("$teleport_map");
         GameFixture.WaitMap(4);
