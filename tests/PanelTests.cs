@@ -109,6 +109,14 @@ public class PanelTests
         return c.transform.Find("pointer").GetComponent<T>();
     }
 
+    /// <summary>
+    /// The inventory's tab of that filter.
+    /// </summary>
+    static void Tab(ItemFilterFilter filter)
+    {
+        Click(CanvasController.Inventory().transform.Find("itemList/itemFilter/" + filter + "/button").GetComponent<Button>());
+    }
+
     static Modal WaitModal(string title)
     {
         GameFixture.Wait(() => ModalController.Get().GetModal()?.GetTitle() == title);
@@ -167,6 +175,7 @@ public class PanelTests
         game.Enter(a);
         GameFixture.Press(Key.I);
         MyInventoryController inventory = CanvasController.Inventory();
+        Tab(ItemFilterFilter.CONSUMABLE);
         PlayerUnit unit = Me.units[0];
         UnitIcon UnitIcon() => Shown<UnitIcon>(inventory, u => u.pUnit == unit);
 
@@ -198,11 +207,34 @@ public class PanelTests
         Assert.Equal(0, ServerQty(a, 124));
 
         // discard from the item's right-click menu
+        Tab(ItemFilterFilter.MATERIAL);
         Click(Icon(inventory, 131).clickPointer, true);
         Menu("$rc_drop");
         GameFixture.Wait(() => ServerQty(a, 131) == 0);
         Assert.Null(Me.GetItemByItemId(131));
         Assert.DoesNotContain(inventory.GetComponentsInChildren<ItemIcon>(), i => i.pItem?.core.item_id == 131 && i.transform.parent?.parent?.GetComponent<ItemList>() != null);
+    }
+
+    /// <summary>
+    /// The inventory's tabs: one for each kind the player holds, the first picked, a click narrows
+    /// the list; an item's icon shows its tooltip while hovered.
+    /// </summary>
+    [Fact]
+    public void InventoryTabsNarrowTheListAndItemsShowTooltips()
+    {
+        game.Enter(NewAccount(x => AddItem(x, 130, 2)));
+        GameFixture.Press(Key.I);
+        MyInventoryController inventory = CanvasController.Inventory();
+        Transform tabs = inventory.transform.Find("itemList/itemFilter");
+        int[] Listed() => inventory.GetComponentsInChildren<ItemIcon>().Where(i => i.transform.parent?.parent?.GetComponent<ItemList>() != null).Select(i => i.pItem.core.item_id).ToArray();
+        GameFixture.Wait(() => Listed().SequenceEqual(new[] { 101 }));
+        Assert.Equal(new[] { "GEAR_HAND1", "GEAR_CONSUMABLE", "CONSUMABLE", "MATERIAL" },
+            tabs.GetComponentsInChildren<ItemFilterEntry>().Select(t => t.name));
+
+        Tab(ItemFilterFilter.MATERIAL);
+        GameFixture.Wait(() => Listed().SequenceEqual(new[] { 130 }));
+        ItemIcon moonleaf = Icon(inventory, 130);
+        Assert.Equal(Translator.Translate(moonleaf.item.core.name), GameFixture.HoverItem(moonleaf));
     }
 
     [Fact]
@@ -214,6 +246,7 @@ public class PanelTests
         });
         game.Enter(a);
         GameFixture.Press(Key.I);
+        Tab(ItemFilterFilter.CONSUMABLE);
         Click(Icon(CanvasController.Inventory(), 123).clickPointer);
         Ok("$teleport_map");
         GameFixture.WaitMap(4);
@@ -411,6 +444,7 @@ public class PanelTests
 
         GameFixture.Press(Key.T);
         Shown<TextMeshProUGUI>(CanvasController.AlphaTasks(), t => t.text == "2 / 3");
+        Assert.Equal("7", GameFixture.Find<TextMeshProUGUI>("Canvas/AlphaTasks/rTokens/txtValue").text);
         GameFixture.Press(Key.T);
         GameFixture.Press(Key.V);
         AvatarEntry fox = Shown<AvatarEntry>(CanvasController.Avatar(), e => e.id == 1);

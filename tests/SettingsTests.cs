@@ -455,7 +455,6 @@ public class SettingsTests
     [Fact]
     public void ErrorReportsUploadTheLog()
     {
-        GameData.SetString(DataPrefix.CLIENT, "api_url", GameLogUploads.Start());
         Account a = LogIn();
         // a logout and a new login: the messages still go to the WS logs
         Client.Get().ExecLogout();
@@ -497,8 +496,6 @@ public class SettingsTests
         lock (GameServer.sync) {
             Assert.Contains((a.id, battle_id, "A card did nothing"), SettingsRoutes.comments);
         }
-        GameData.DeleteKey(DataPrefix.CLIENT, "api_url");
-        GameData.SaveData(DataPrefix.CLIENT);
     }
 
     static int WsLogs() => Directory.GetFiles(Path.Combine(Directory.GetCurrentDirectory(), "wslogs"), "*", SearchOption.AllDirectories).Length;
