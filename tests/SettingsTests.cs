@@ -708,15 +708,17 @@ public class SettingsTests
     [Fact]
     public void EachTestSceneRuns()
     {
-        game.Boot("Scenes/Tests/TestMonster");
-        GameFixture.Wait(() => GameObject.Find("TestMonster") != null && Sprites() > 20);
-        Assert.NotNull(GridController.Get().transform.Find("FL-running"));
-        Assert.All(GridController.Get().GetComponentsInChildren<SpriteController>(), s => Assert.NotNull(s.mcell));
-
         var errors = new List<string>();
         Application.LogCallback log = (condition, stackTrace, type) => {
             if (type == LogType.Error || type == LogType.Exception) errors.Add(condition);
         };
+        game.Boot("Scenes/Tests/TestMonster");
+        Application.logMessageReceived += log;
+        GameFixture.Wait(() => GameObject.Find("TestMonster") != null && Sprites() > 20);
+        GameFixture.RunFor(1);
+        Assert.NotNull(GridController.Get().transform.Find("FL-running"));
+        Assert.All(GridController.Get().GetComponentsInChildren<SpriteController>(), s => Assert.NotNull(s.mcell));
+
         game.Boot("Scenes/Tests/TestOutfit");
         Application.logMessageReceived += log;
         GameFixture.Wait(() => GameObject.Find("TestOutfit")?.transform.Find("goParts").childCount == 9);
