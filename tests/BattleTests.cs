@@ -26,16 +26,16 @@ public class BattleTests
     #region helpers
 
     /// <summary>
-    /// A fresh player (a GM) with the new player's kit, logged in through the login form, on the
-    /// map; hurtUnit is a unit that starts with the HP fraction hp.
+    /// A fresh player (a GM) with the new player's kit and what change adds, logged in through the
+    /// login form, on the map.
     /// </summary>
-    void LogInNewPlayer(int hurtUnit = -1, float hp = 1)
+    void LogInNewPlayer(Action<JObject> change = null)
     {
         string tag = new string(Guid.NewGuid().ToString("N").Take(8).Select(c => (char)('a' + c % 16)).ToArray());
         lock (GameServer.sync) {
             account = new Account { id = GameServer.NextId(), email = tag + "@battle.example", password = "secret", gm = true };
             account.player = Account.NewPlayer(account.id, "Fighter " + tag, new JObject { ["body"] = 1, ["hair_style"] = 1, ["hair_color"] = 60, ["hair_shade"] = 1 });
-            if (hurtUnit >= 0) account.player["units"][hurtUnit]["core"]["pr_hp"] = hp;
+            change?.Invoke(account.player);
             GameServer.accounts.Add(account);
         }
         game.StartGame();
@@ -225,7 +225,7 @@ public class BattleTests
     [Fact]
     public void LoseBattle()
     {
-        LogInNewPlayer(3, 0.05f);
+        LogInNewPlayer(p => p["units"][3]["core"]["pr_hp"] = 0.05f);
         StartBattle();
         Place(3, 2, 2);
         EndPlacement();
@@ -304,6 +304,120 @@ public class BattleTests
         lock (GameServer.sync) {
             Assert.Null(BattleRoutes.Of(account));
         }
+    }
+
+    [Fact]
+    public void UseAConsumableFromItsSlot()
+    {
+        LogInNewPlayer(p => {
+            JObject draughts = (JObject)p["items"].First(i => (int)i["item_id"] == 112);
+            JObject core = (JObject)p["units"][0]["core"];
+            core["pr_hp"] = 0.5f;
+            core["gears"]["CONSUMABLE1"] = draughts["id"];
+            draughts["equipped_unit_id"] = core["id"];
+        });
+        StartBattle();
+        PlayerUnit swordsman = Place(0, 2, 2);
+        EndPlacement();
+        Assert.True(WaitMyTurn());
+        Assert.Equal("x5", Text("Canvas/TurnActions/cIconConsumable1/txtAmount"));
+        Assert.Null(InHand(40));
+
+        // Q picks it; it heals the swordsman by 25, takes one draught and cools down for 2 turns.
+        int hp = swordsman.HP;
+        GameFixture.Press(Key.Q);
+        ClickCell(2, 2);
+        Confirm("$use_card");
+        GameFixture.Wait(() => swordsman.HP == hp + 25 && Text("Canvas/TurnActions/cIconConsumable1/txtCooldown") == "2t");
+        Assert.Equal(4, MyPlayer.Get().GetItemByItemId(112).core.qty);
+        lock (GameServer.sync) {
+            Assert.Equal(4, (int)account.player["items"].First(i => (int)i["item_id"] == 112)["qty"]);
+        }
+
+        // Cooling down, it can't be picked.
+        GameFixture.Press(Key.Q);
+        BattleCard draught = GameFixture.Find<CardIconBattle>("Canvas/TurnActions/cIconConsumable1").bCard;
+        Assert.False(draught.selected);
+        Assert.Equal("CD", draught.castError);
+    }
+
+    [Fact]
+    public void MetaCardPicksCardsToRedraw()
+    {
+        LogInNewPlayer();
+        StartBattle();
+        PlayerUnit mage = Place(2, 2, 2);
+        EndPlacement();
+        Assert.True(WaitMyTurn());
+
+        // Focus lists the rest of the hand; Arcane Bolt picked goes away and one card is drawn
+        // for it (the deck is empty, so the discards come back: Focus first).
+        int mp = mage.MP;
+        GameFixture.Press(Key.Digit0 + InHand(25).shortcut);
+        Assert.True(Panel("CardListing").activeSelf);
+        FloatingCard[] listed = GameFixture.Find<Transform>("Canvas/CardListing/goContent").GetComponentsInChildren<FloatingCard>();
+        Assert.Equal(4, listed.Length);
+        ((IPointerClickHandler)listed.First(f => f.bCard.card.core.id == 12).pointer).OnPointerClick(new PointerEventData(null));
+        GameFixture.Click("Canvas/CardListing/btnAction");
+        GameFixture.Wait(() => InHand(12) == null && TurnActionsController.Get().handCards.Count == 4);
+        Assert.NotNull(InHand(25));
+        Assert.Contains(mage.battleData.cards, c => c.core.card_id == 12);
+        Assert.Equal(mp - 3, mage.MP);
+    }
+
+    /// <summary>
+    /// The game's user is in the party of another user (a plain WebSocket client), the leader, on
+    /// map 7: the leader touches the wolves, the user joins from the invite; both place a unit and
+    /// pass their turns until the wolves win.
+    /// </summary>
+    [Fact]
+    public void PartyJoinsTheLeadersBattle()
+    {
+        LogInNewPlayer(p => {
+            p["core"]["current_map"] = 7;
+            p["core"]["current_cell"] = new JObject { ["x"] = 6, ["y"] = 6, ["z"] = 0 };
+            p["units"][0]["core"]["pr_hp"] = 0.3f;
+        });
+        using var leader = new RemotePlayer(game.port);
+        JToken player = leader.Request("auth.register", new { email = account.email.Replace("@", ".leader@"), password = "secret", charname = "Leader of " + account.core["charname"], body = 1, hair_style = 1, hair_color = 60, hair_shade = 1 })["data"];
+        leader.Request("world.movementEnded", new { cell = new { x = 11, y = 6, z = 0 }, facing = "BR" });
+        leader.Request("world.checkPosition", new { type = "portal", id = "p4-7" });
+        leader.Request("world.loadPlayers");
+        leader.Request("world.movementEnded", new { cell = new { x = 8, y = 4, z = 0 }, facing = "FR" });
+        leader.Request("party.invite", new { player_id = account.id });
+        Confirm("$party_invited");
+        GameFixture.Wait(() => PartyService.inParty);
+
+        string battle_id = (string)leader.Request("world.checkPosition", new { type = "monster", id = "m7-2" })["id"];
+        Confirm("$party_battle_invite");
+        GameFixture.Wait(() => BattleController.Get() != null && Panel("Placement").activeSelf, 20);
+        Settle(0.3f);
+        int leaderUnit = (int)player["units"][2]["core"]["id"];
+        leader.Request("battle.load");
+        Assert.True((bool)leader.Request("battle.placeUnit", new { unit_id = leaderUnit, cell = new { x = 1, y = 1 } })["status"]);
+        leader.Request("battle.endPlacement");
+        int myUnit = Place(0, 2, 2).core.id;
+        Assert.Equal(2, GameFixture.Find<Transform>("Canvas/Party").GetComponentsInChildren<PartyEntry>().Length);
+        lock (GameServer.sync) {
+            Assert.Equal(battle_id, BattleRoutes.Of(account).id);
+        }
+        EndPlacement();
+
+        int myTurns = 0;
+        for (JToken push; (push = leader.WaitPush(m => (string)m["route"] == "battle.end" || (string)m["route"] == "battle.turn", 20))["win"] == null; ) {
+            if ((int)push["unit_id"] == leaderUnit) leader.Request("battle.passTurn", new { facing = "BR" });
+            if ((int)push["unit_id"] == myUnit && WaitMyTurn()) {
+                PassTurn();
+                myTurns++;
+            }
+        }
+        GameFixture.Wait(() => Ended, 30);
+        Assert.True(myTurns > 0);
+        Assert.Equal(Translator.Translate("$result_defeat"), Text("Canvas/Result/Title"));
+
+        // The wolves come back to the map (30 s after the touch).
+        leader.Request("battle.leave");
+        leader.WaitPush("world.monsterSpawn", 30);
     }
 
     #endregion

@@ -147,18 +147,23 @@ public class RemotePlayer : IDisposable
         return tcs.Task.Result;
     }
 
+    public JToken WaitPush(string route, float timeout = 10)
+    {
+        return WaitPush(p => (string)p["route"] == route, timeout);
+    }
+
     /// <summary>
-    /// Runs the game's frames until this player got a push of that route; its data, and the
+    /// Runs the game's frames until this player got a push that matches; its data, and the
     /// pushes before it are dropped.
     /// </summary>
-    public JToken WaitPush(string route)
+    public JToken WaitPush(Func<JObject, bool> match, float timeout = 10)
     {
         JObject push = null;
         GameFixture.Wait(() =>
         {
-            while (push == null && pushes.TryDequeue(out JObject p)) if ((string)p["route"] == route) push = p;
+            while (push == null && pushes.TryDequeue(out JObject p)) if (match(p)) push = p;
             return push != null;
-        });
+        }, timeout);
         return push["data"];
     }
 

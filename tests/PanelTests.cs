@@ -282,6 +282,15 @@ public class PanelTests
         Assert.Equal(sword, unit.GetEquipped(ItemSlot.HAND1).pItem.core.id);
         Assert.True(unit.GetStat(Stat.WEAPON) > 0);
 
+        // the sword's card (beside the kit's Slash) into the deck and out
+        int Thrusts() => Server(a, p => p["units"][0]["cards"].Count(c => (int)c["card_id"] == 15));
+        CardIcon thrust = Shown<CardIcon>(units, c => c.card?.core.id == 15);
+        Assert.NotSame(thrust, Shown<CardIcon>(units, c => c.card?.core.id == 10));
+        Click(thrust.pointer);
+        GameFixture.Wait(() => Thrusts() == 1 && unit.GetCardCount("15.1") == 1);
+        Click(thrust.pointer, true);
+        GameFixture.Wait(() => Thrusts() == 0 && unit.GetCardCount("15.1") == 0);
+
         Click(Slot(ItemSlot.HAND1).GetComponentInChildren<ItemIcon>().clickPointer);
         Click(Shown<Button>(changer, b => b.name == "goActionButton"));
         GameFixture.Wait(() => ServerUnit(a, unit.core.id)["gears"]["HAND1"] == null);

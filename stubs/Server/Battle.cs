@@ -20,6 +20,8 @@ public class Battle {
         public int team;
         public (int x, int y) cell;
         public bool freeDiscard;
+        // The card of each consumable the unit has equipped, with its slot and stack (player_item_id).
+        public JArray consumables = new JArray();
         public JObject core => (JObject)pack["core"];
         public JObject battleData => (JObject)pack["battleData"];
         public int id => (int)core["id"];
@@ -142,17 +144,49 @@ public class Battle {
         var unit = new Unit { pack = pack, owner = owner, team = team, cell = cell };
         JArray deck = unit.Pile("cards");
         foreach (int card_id in cards.Select(c => (int)c).Concat(new[] { 1, 1 })) {
-            deck.Add(new JObject {
-                ["core"] = new JObject { ["id"] = GameServer.NextId(), ["card_id"] = card_id, ["amount"] = 1, ["cooldown"] = 0 },
-                ["changes"] = new JObject { ["freeAction"] = false, ["halfCost"] = false, ["confusionCost"] = 0 },
-                ["card"] = new JObject {
-                    ["core"] = CardRow(card_id).DeepClone(), ["rank"] = 1,
-                    ["effects"] = new JArray(GameServer.Table("card_effect").Where(e => (int)e["card_id"] == card_id).OrderBy(e => (int)e["id"]).Select(e => e.DeepClone())),
-                },
-            });
+            deck.Add(BattleCard(card_id));
         }
         units.Add(unit);
         return unit;
+    }
+
+    static JObject BattleCard(int card_id) {
+        return new JObject {
+            ["core"] = new JObject { ["id"] = GameServer.NextId(), ["card_id"] = card_id, ["amount"] = 1, ["cooldown"] = 0 },
+            ["changes"] = new JObject { ["freeAction"] = false, ["halfCost"] = false, ["confusionCost"] = 0 },
+            ["card"] = new JObject {
+                ["core"] = CardRow(card_id).DeepClone(), ["rank"] = 1,
+                ["effects"] = new JArray(GameServer.Table("card_effect").Where(e => (int)e["card_id"] == card_id).OrderBy(e => (int)e["id"]).Select(e => e.DeepClone())),
+            },
+        };
+    }
+
+    static bool IsConsumable(int item_id) => (string)GameServer.Table("item").First(i => (int)i["id"] == item_id)["type"] == "GCONSUMABLE";
+
+    static JObject ItemOf(Account a, int player_item_id) => ((JArray)a.player["items"]).Cast<JObject>().FirstOrDefault(i => (int)i["id"] == player_item_id);
+
+    // The cards the consumables in the unit's slots CONSUMABLE1 and CONSUMABLE2 give.
+    static JArray Consumables(Account a, JObject unit) {
+        var list = new JArray();
+        foreach (string slot in new[] { "CONSUMABLE1", "CONSUMABLE2" }) {
+            JObject row = ItemOf(a, (int?)unit["core"]["gears"][slot] ?? 0);
+            if (row == null) continue;
+            foreach (JToken ic in GameServer.Table("item_card").Where(ic => (int)ic["item_id"] == (int)row["item_id"])) {
+                JObject bCard = BattleCard((int)ic["card_id"]);
+                bCard["core"]["slot_name"] = slot;
+                bCard["core"]["player_item_id"] = row["id"];
+                list.Add(bCard);
+            }
+        }
+        return list;
+    }
+
+    // The consumables with their amount: what is left of the stack the player's units share.
+    static JArray Stock(Unit unit) {
+        foreach (JToken c in unit.consumables) {
+            c["core"]["amount"] = (int?)ItemOf(unit.owner, (int)c["core"]["player_item_id"])?["qty"] ?? 0;
+        }
+        return unit.consumables;
     }
 
     public void AddMonster(int job_id, int level, (int x, int y) cell) {
@@ -174,8 +208,11 @@ public class Battle {
         Unit there = units.FirstOrDefault(u => u.id == unit_id);
         if (there == null && units.Count(u => u.owner == p.account) >= picks) return "$placement_limit@" + picks;
         if (there != null) units.Remove(there);
-        JArray cards = new JArray(unit["cards"].Select(c => c["card_id"]));
+        // A consumable's card is used from its slot, not drawn from the deck.
+        var consumableCards = GameServer.Table("item_card").Where(ic => IsConsumable((int)ic["item_id"])).Select(ic => (int)ic["card_id"]).ToList();
+        JArray cards = new JArray(unit["cards"].Select(c => c["card_id"]).Where(c => !consumableCards.Contains((int)c)));
         Unit added = AddUnit(NewPack(unit, p.team), cards, p.account, p.team, cell);
+        added.consumables = Consumables(p.account, unit);
         Push("placed", new JObject { ["unit"] = added.pack, ["cell"] = CellJson(cell) });
         return null;
     }
@@ -209,7 +246,7 @@ public class Battle {
         };
         if (current.owner == p.account) {
             data["hand"] = current.Pile("hand");
-            data["consumables"] = new JArray();
+            data["consumables"] = Stock(current);
         }
         return data;
     }
@@ -244,7 +281,7 @@ public class Battle {
             }
             if (next.owner != null) return;
             ActPlainly(next);
-            if (!ended) EndTurn(next, next.battleData["facing"].ToString());
+            if (!ended) Rest(next, next.battleData["facing"].ToString());
         }
     }
 
@@ -264,10 +301,19 @@ public class Battle {
         }
     }
 
-    // Passing keeps half the CT left; status effects count a turn down and end at 0.
     public void EndTurn(Unit unit, string facing) {
+        Rest(unit, facing);
+        NextTurn();
+    }
+
+    // Passing keeps half the CT left; status effects and consumables' cooldowns count a turn down
+    // and end at 0.
+    void Rest(Unit unit, string facing) {
         unit.battleData["facing"] = facing;
         unit.ct = unit.ct / 2;
+        foreach (JToken c in unit.consumables.Where(c => (int)c["core"]["cooldown"] > 0)) {
+            c["core"]["cooldown"] = (int)c["core"]["cooldown"] - 1;
+        }
         var actions = new JArray { new JObject { ["unit_id"] = unit.id, ["facing"] = facing } };
         JArray effects = unit.Pile("statusEffects");
         foreach (JObject se in effects.Cast<JObject>().ToList()) {
@@ -277,7 +323,6 @@ public class Battle {
             actions.Add(se);
         }
         Push("action", new JObject { ["caster_id"] = unit.id, ["card_id"] = 0, ["cell"] = CellJson(unit.cell), ["actions"] = actions, ["results"] = Results(new[] { unit }) });
-        NextTurn();
     }
 
     public string Discard(Unit unit, int card_id) {
@@ -358,25 +403,43 @@ public class Battle {
         return reach;
     }
 
-    // A card cast by a unit on a cell. Each effect of the card applies its listed value to the
+    // A card cast by a unit on a cell. A consumable is cast from its slot: it takes one of the
+    // stack and starts its cooldown. A meta card is cast on the caster with the cards of the hand
+    // it picks, as many as its range. Each effect of the card applies its listed value to the
     // units of the area its team filter lets it hit (or to the caster); the outcome goes to every
     // player as one action push.
-    public string Cast(Unit caster, int card_id, (int x, int y) cell) {
+    public string Cast(Unit caster, int card_id, (int x, int y) cell, List<int> picks = null) {
         JToken battleCard = caster.Pile("hand").FirstOrDefault(c => (int)c["core"]["id"] == card_id);
+        JToken consumable = battleCard == null ? Stock(caster).FirstOrDefault(c => (int)c["core"]["id"] == card_id) : null;
+        battleCard ??= consumable;
         if (battleCard == null) return "$card_not_found";
         JObject card = CardRow(battleCard);
         string costType = ((string)card["cost_type"] ?? "").ToLower();
         int costCT = (int)card["cost_ct"];
         int costXX = CostXX(caster, card);
+        if ((int?)consumable?["core"]["amount"] <= 0) return "$item_notenough";
+        if ((int)battleCard["core"]["cooldown"] > 0) return "$cardwarning_CD";
         if (costCT > caster.ct) return "$cardwarning_CT";
         if (costType != "" && costXX > Resource(caster, costType)) return "$cardwarning_" + costType.ToUpper();
         bool move = (string)card["main_type"] == "move";
-        if (move ? !Reach(caster).ContainsKey(cell) : !InRange(card, caster.cell, cell) || !Cells.Contains(cell)) return "$out_of_range";
+        var picked = new List<JToken>();
+        if ((string)card["main_type"] == "meta") {
+            picked = caster.Pile("hand").Where(c => c != battleCard && picks != null && picks.Contains((int)c["core"]["id"])).ToList();
+            if (picked.Count != (picks?.Distinct().Count() ?? 0)) return "$card_not_found";
+            if (picked.Count < (int)card["range_min"] || picked.Count > (int)card["range_max"] || cell != caster.cell) return "$out_of_range";
+        } else if (move ? !Reach(caster).ContainsKey(cell) : !InRange(card, caster.cell, cell) || !Cells.Contains(cell)) return "$out_of_range";
 
         caster.ct -= costCT;
         if (costType != "") SetResource(caster, costType, Resource(caster, costType) - costXX);
-        caster.Pile("hand").Remove(battleCard);
-        caster.Pile("graveyard").Add(battleCard);
+        if (consumable != null) {
+            consumable["core"]["cooldown"] = card["cooldown"];
+            JObject row = ItemOf(caster.owner, (int)consumable["core"]["player_item_id"]);
+            row["qty"] = (int)row["qty"] - 1;
+            caster.owner.session?.Push("player.item", row);
+        } else {
+            caster.Pile("hand").Remove(battleCard);
+            caster.Pile("graveyard").Add(battleCard);
+        }
         var actions = new JArray();
         var touched = new List<Unit> { caster };
         List<Unit> inArea = Area(card, caster.cell, cell).Select(UnitAt).Where(u => u != null).ToList();
@@ -403,6 +466,13 @@ public class Battle {
             } else if (effect == "card:draw") {
                 Draw(caster, value);
                 drew = true;
+            } else if (effect == "card:redraw") {
+                foreach (JToken c in picked) {
+                    caster.Pile("hand").Remove(c);
+                    caster.Pile("graveyard").Add(c);
+                }
+                Draw(caster, picked.Count * value);
+                drew = true;
             } else {
                 foreach (Unit u in hits) {
                     touched.Add(u);
@@ -423,8 +493,8 @@ public class Battle {
             }
         }
         Push("action", new JObject { ["caster_id"] = caster.id, ["card_id"] = card["id"], ["cell"] = CellJson(cell), ["actions"] = actions, ["results"] = Results(touched) });
-        if (drew && caster.owner?.session != null) {
-            caster.owner.session.Push("battle.cards", new JObject { ["hand"] = caster.Pile("hand"), ["consumables"] = new JArray() });
+        if ((drew || consumable != null) && caster.owner?.session != null) {
+            caster.owner.session.Push("battle.cards", new JObject { ["hand"] = caster.Pile("hand"), ["consumables"] = Stock(caster) });
         }
         CheckEnd();
         return null;

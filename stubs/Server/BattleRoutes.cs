@@ -10,18 +10,14 @@ public static class BattleRoutes {
     /// Starts a battle and returns its id: kind is "monster", "npc", "duel", "pvp" or "gm"; the
     /// players of teamOne (and teamTwo, for a duel or a PVP match) place their units; monsters
     /// ({job_id, level}) stand on team two's side. A player already in a battle leaves it first.
-    /// The players go to it with the id (GoBattle, or the battle.start push).
+    /// The players go to it with the id (GoBattle, or the battle.start push); the party members of
+    /// one who fights monsters are asked to join (party.battle).
     /// </summary>
     public static string StartBattle(string kind, List<Account> teamOne, List<Account> teamTwo, JArray monsters) {
         var battle = new Battle { id = "b" + GameServer.NextId(), kind = kind };
         foreach (var (team, list) in new[] { (1, teamOne), (2, teamTwo) }) {
             foreach (Account a in list ?? new List<Account>()) {
-                Battle old = Of(a);
-                if (old != null) {
-                    old.Leave(old.PlayerOf(a));
-                    if (old.players.Count == 0) battles.Remove(old);
-                }
-                battle.players.Add(new Battle.Player { account = a, team = team });
+                Join(battle, a, team);
             }
         }
         JArray spawns = (JArray)Battle.Data["spawns"];
@@ -31,7 +27,19 @@ public static class BattleRoutes {
             battle.AddMonster((int)m["job_id"], (int?)m["level"] ?? 1, ((int)cell["x"], (int)cell["y"]));
         }
         battles.Add(battle);
+        if (kind == "monster") {
+            SocialRoutes.AskToJoin(teamOne[0], battle.id);
+        }
         return battle.id;
+    }
+
+    public static void Join(Battle battle, Account a, int team) {
+        Battle old = Of(a);
+        if (old != null) {
+            old.Leave(old.PlayerOf(a));
+            if (old.players.Count == 0) battles.Remove(old);
+        }
+        battle.players.Add(new Battle.Player { account = a, team = team });
     }
 
     /// <summary>
@@ -89,7 +97,7 @@ public static class BattleRoutes {
     static JObject UseCard(Session session, JObject data) {
         return Step(session, (b, p) => {
             Battle.Unit unit = MyUnit(b, p);
-            return unit == null ? "$not_your_turn" : b.Cast(unit, (int)data["card_id"], Cell(data["cell"]));
+            return unit == null ? "$not_your_turn" : b.Cast(unit, (int)data["card_id"], Cell(data["cell"]), data["picks"]?.ToObject<List<int>>());
         });
     }
 

@@ -1,4 +1,4 @@
-// Game-server stand-in: routes party.*, trade.*, duel.* and pvp.* (invites between two players, the party, the trade, the PVP queue).
+// Game-server stand-in: routes party.*, trade.*, duel.* and pvp.* (invites between two players, the party and its battles, the trade, the PVP queue).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -130,6 +130,25 @@ public static class SocialRoutes {
         if (party != null) {
             RemoveMember(party, session.account);
         }
+        return GameServer.Ok();
+    }
+
+    // The other members on the player's map who are not in a battle are asked to join the player's.
+    public static void AskToJoin(Account a, string battle_id) {
+        foreach (Account m in (PartyOf(a) ?? new List<Account>()).Where(m => m != a && m.session != null && m.MapId == a.MapId && BattleRoutes.Of(m) == null)) {
+            m.session.Push("party.battle", new JObject { ["battle_id"] = battle_id, ["name"] = a.core["charname"] });
+        }
+    }
+
+    // {battle_id}: a member joins a battle of the party on its team, while its units are still placed.
+    [Route("party.joinBattle")]
+    static JObject PartyJoinBattle(Session session, JObject data) {
+        Battle battle = BattleRoutes.battles.FirstOrDefault(b => b.id == (string)data["battle_id"]);
+        List<Account> party = PartyOf(session.account);
+        Battle.Player member = battle?.players.FirstOrDefault(p => party != null && party.Contains(p.account));
+        if (member == null) return GameServer.Fail("$battle_not_found");
+        if (battle.running || battle.ended) return GameServer.Fail("$battle_already_started");
+        BattleRoutes.Join(battle, session.account, member.team);
         return GameServer.Ok();
     }
 
