@@ -301,6 +301,7 @@ public class Battle {
         }
     }
 
+    // The turn is passed: the unit rests and the next one has the turn.
     public void EndTurn(Unit unit, string facing) {
         Rest(unit, facing);
         NextTurn();

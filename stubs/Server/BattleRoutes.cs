@@ -11,7 +11,7 @@ public static class BattleRoutes {
     /// players of teamOne (and teamTwo, for a duel or a PVP match) place their units; monsters
     /// ({job_id, level}) stand on team two's side. A player already in a battle leaves it first.
     /// The players go to it with the id (GoBattle, or the battle.start push); the party members of
-    /// one who fights monsters are asked to join (party.battle).
+    /// one who touched monsters on the map are asked to join (party.battle).
     /// </summary>
     public static string StartBattle(string kind, List<Account> teamOne, List<Account> teamTwo, JArray monsters) {
         var battle = new Battle { id = "b" + GameServer.NextId(), kind = kind };
@@ -33,6 +33,9 @@ public static class BattleRoutes {
         return battle.id;
     }
 
+    /// <summary>
+    /// Puts the player in the battle on that team, out of the one it was in.
+    /// </summary>
     public static void Join(Battle battle, Account a, int team) {
         Battle old = Of(a);
         if (old != null) {

@@ -140,7 +140,7 @@ public static class SocialRoutes {
         }
     }
 
-    // {battle_id}: a member joins a battle of the party on its team, while its units are still placed.
+    // {battle_id}: a member joins a battle of the party, on its team, while the battle is still in placement.
     [Route("party.joinBattle")]
     static JObject PartyJoinBattle(Session session, JObject data) {
         Battle battle = BattleRoutes.battles.FirstOrDefault(b => b.id == (string)data["battle_id"]);
