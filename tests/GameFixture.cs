@@ -100,6 +100,18 @@ public class GameFixture : IDisposable
     }
 
     /// <summary>
+    /// A quest of a player's saved state, with its one goal at qty.
+    /// </summary>
+    public static JObject Quest(int quest_id, int goal_id, int qty, bool completed = false)
+    {
+        int id = GameServer.NextId();
+        return new JObject {
+            ["core"] = new JObject { ["id"] = id, ["quest_id"] = quest_id, ["completed"] = completed },
+            ["progress"] = new JArray(new JObject { ["id"] = GameServer.NextId(), ["player_quest_id"] = id, ["quest_goal_id"] = goal_id, ["qty"] = qty }),
+        };
+    }
+
+    /// <summary>
     /// The login form as a user fills it: the splash's login button, e-mail, password, submit.
     /// </summary>
     public static void SubmitLogin(string usermail, string password)

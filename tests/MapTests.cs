@@ -331,38 +331,51 @@ public class MapTests
         return task.Result;
     }
 
+    /// <summary>
+    /// The node at (3,4) clicked from (1,6): the player walks next to it and gathers for the time of
+    /// its profession level (5 s at the required level); the loot counts into the running quest at
+    /// once, and the profession gets its experience.
+    /// </summary>
     [Fact]
-    public void GatherAResource()
+    public void GatherAResourceByClickForAQuest()
     {
-        Account a = NewAccount(7, Cell(4, 4));
+        Account a = NewAccount(7, Cell(1, 6), p => {
+            ((JArray)p["items"]).Add(new JObject { ["id"] = GameServer.NextId(), ["item_id"] = 130, ["qty"] = 2 });
+            ((JArray)p["quests"]).Add(GameFixture.Quest(1, 1, 2));
+        });
         game.Enter(a);
         MapResource node = MapController.Get().GetResourceById(1);
         Assert.False(node.gathered);
 
-        GameFixture.Press(Key.E);
+        ClickCell(Cell(3, 4));
         // The bar over the node, then the loot.
         GameFixture.Wait(() => CanvasController.Get().GetComponentInChildren<FloatingFixedThing>() != null);
-        GameFixture.Wait(() => Me.GetItemByItemId(130) != null);
-        Assert.InRange(Me.GetItemByItemId(130).core.qty, 1, 2);
+        GameFixture.RunFor(4.5f);
+        Assert.Equal(2, Me.GetItemByItemId(130).core.qty);
+        GameFixture.Wait(() => Me.GetItemByItemId(130).core.qty > 2);
+        Assert.InRange(Me.GetItemByItemId(130).core.qty, 3, 4);
         GameFixture.Wait(() => node.gathered);
         Assert.Contains(ChatHistory.history, e => e.newItem?.item.core.id == 130);
+        Assert.Equal(10, Me.GetProfessionByProfessionId(1).core.experience);
+        GameFixture.Wait(() => Me.GetQuestByQuestId(1).progress[0].qty == Me.GetItemByItemId(130).core.qty);
+        GameFixture.Press(Key.Q);
+        Assert.Equal("3 / 3", GameFixture.Find<Transform>("Canvas/QuestLog").GetComponentInChildren<QuestLogItem>().transform.Find("txtProgress").GetComponent<TextMeshProUGUI>().text);
     }
 
     [Fact]
     public void GatheringIsRefusedWithoutTheLevelOrTheRoom()
     {
-        // Node 2 is at (10,2): the player faces it from (11,2).
-        Account unskilled = NewAccount(7, Cell(11, 2), p => {
-            p["professions"] = new JArray(new JObject { ["id"] = GameServer.NextId(), ["profession_id"] = 1, ["level"] = 0, ["experience"] = 0 });
-        });
+        // Node 2 (a thicket, herbalism 2) is at (10,2): the player faces it from (11,2).
+        Account unskilled = NewAccount(7, Cell(11, 2));
         game.Enter(unskilled);
         GameFixture.Press(Key.E);
         GameFixture.RunFor(0.5f);
         Assert.Null(Me.GetItemByItemId(130));
         string herbalism = Client.DB.profession.Find(x => x.id == 1).name;
-        Assert.Equal(Translator.Translate($"$profession_level_required@{herbalism}@1"), CanvasController.HelpMessage().GetComponentInChildren<TextMeshProUGUI>(true).text);
+        Assert.Equal(Translator.Translate($"$profession_level_required@{herbalism}@2"), CanvasController.HelpMessage().GetComponentInChildren<TextMeshProUGUI>(true).text);
 
         Account full = NewAccount(7, Cell(11, 2), p => {
+            p["professions"][0]["level"] = 2;
             ((JArray)p["items"]).Add(new JObject { ["id"] = GameServer.NextId(), ["item_id"] = 130, ["qty"] = 50 });
         });
         game.Enter(full);
@@ -384,17 +397,96 @@ public class MapTests
         GameFixture.Wait(() => window.GetComponentsInChildren<WorldMapLocation>().Length == Client.DB.map.Count(m => m.dungeon_id == 0));
     }
 
+    /// <summary>
+    /// The goblins at (3,8) clicked from (4,4): the player walks onto them and fights them; a strong
+    /// swordsman beats both, and they count into "Goblins in the Fields" (one goblin beaten before).
+    /// </summary>
     [Fact]
-    public void TouchingAMonsterAsksForABattle()
+    public void GoblinsReachedByClickAreFoughtAndCountIntoTheQuest()
     {
-        Account a = NewAccount(7, Cell(3, 6));
+        Account a = NewAccount(7, Cell(4, 4), p => {
+            p["units"][0]["core"]["level"] = 30;
+            ((JArray)p["quests"]).Add(GameFixture.Quest(1, 1, 3, true));
+            ((JArray)p["quests"]).Add(GameFixture.Quest(2, 2, 1));
+        });
         game.Enter(a);
-        MapMonster goblins = MapController.Get().monsters.Single(m => m.core.id == "m7-1");
 
-        ClickCell(goblins.sprCtrl.cell);
+        ClickCell(Cell(3, 8));
         GameFixture.Wait(() => BattleController.Get() != null, 15);
+        Assert.NotNull(ServerBattle(a));
+        var placement = GameFixture.Find<UnitPlacementController>("Canvas/Placement/UnitPlacement");
+        GameFixture.Wait(() => placement.gameObject.activeInHierarchy, 20);
+        GameFixture.RunFor(0.5f);
+        placement.GetBoxById(Me.units[0].core.id).transform.Find("btnFrame").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        GameFixture.RunFor(0.1f);
+        ClickCell(Cell(2, 2));
+        GameFixture.Wait(() => placement.GetBoxById(Me.units[0].core.id).battlePlaced);
+        GameFixture.Click("Canvas/Placement/EndPlacement");
+        Confirm("$end_placement");
+
+        // Each turn, every damage card the swordsman can cast goes on a goblin next to it.
+        GameObject result = GameFixture.Find<Transform>("Canvas/Result").gameObject;
+        while (true) {
+            GameFixture.Wait(() => result.activeSelf || GameFixture.Find<Transform>("Canvas/Turn").gameObject.activeSelf && TurnActionsController.Get().handCards.Count > 0, 30);
+            GameFixture.RunFor(0.3f);
+            if (result.activeSelf) break;
+            foreach (BattleCard bCard in TurnActionsController.Get().handCards.Where(c => new[] { 10, 13, 20 }.Contains(c.card.core.id)).ToList()) {
+                Battle.Unit goblin = ServerBattle(a).units.FirstOrDefault(u => u.owner == null && u.alive && Math.Abs(u.cell.x - 2) + Math.Abs(u.cell.y - 2) == 1);
+                if (goblin == null || !bCard.canCast || result.activeSelf) continue;
+                GameFixture.Press(Key.Digit0 + bCard.shortcut);
+                if (!bCard.selected) continue;
+                ClickCell(Cell(goblin.cell.x, goblin.cell.y));
+                Confirm("$use_card");
+                GameFixture.Wait(() => !TurnActionsController.Get().handCards.Contains(bCard) || result.activeSelf);
+                GameFixture.RunFor(0.3f);
+            }
+            if (result.activeSelf) break;
+            // Asked while a turn still plays, the pass is not taken: then the next turn is waited for.
+            GameFixture.Click("Canvas/Turn/PassTurn");
+            if (!EngineRunner.RunUntil(() => ModalController.Get().GetModal()?.GetTitle() == "$pass_turn", 2)) continue;
+            Confirm("$pass_turn");
+            GameFixture.Find<ClickPointer>("Canvas/Arrows/BR/pointer").OnPointerClick(new PointerEventData(null));
+            GameFixture.RunFor(0.5f);
+        }
+        Assert.Equal(Translator.Translate("$result_victory"), GameFixture.Find<TextMeshProUGUI>("Canvas/Result/Title").text);
+        GameFixture.Wait(() => Me.GetQuestByQuestId(2).progress[0].qty == 3);
+        Assert.True(Me.GetQuestByQuestId(2).IsReady());
+    }
+
+    static Battle ServerBattle(Account a)
+    {
         lock (GameServer.sync) {
-            Assert.NotNull(BattleRoutes.Of(a));
+            return BattleRoutes.Of(a);
+        }
+    }
+
+    static void Confirm(string title)
+    {
+        GameFixture.Wait(() => ModalController.Get().GetModal()?.GetTitle() == title);
+        GameFixture.RunFor(0.1f);
+        ModalController.Get().GetModal().GetButtonOk().onClick.Invoke();
+        GameFixture.RunFor(0.1f);
+    }
+
+    /// <summary>
+    /// Summercity's fast-travel point clicked from (6,9): reached, it activates once, with no alert.
+    /// </summary>
+    [Fact]
+    public void AFastTravelPointReachedByClickActivatesOnce()
+    {
+        Account a = NewAccount(10, Cell(6, 9));
+        game.Enter(a);
+
+        Func<int> activated = () => ChatHistory.history.Count(e => e.message?.Contains("$fasttravel_modals_activated_title") == true);
+        int before = activated();
+        ClickCell(Cell(6, 6));
+        WaitAt(Cell(6, 6));
+        GameFixture.Wait(() => Me.IsFastTravelActive());
+        GameFixture.RunFor(1);
+        Assert.Null(ModalController.Get().GetModal());
+        Assert.Equal(before + 1, activated());
+        lock (GameServer.sync) {
+            Assert.True((bool)a.player["maps"].Single(m => (int)m["map_id"] == 10)["fast_travel"]);
         }
     }
 }

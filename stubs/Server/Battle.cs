@@ -504,6 +504,7 @@ public class Battle {
             }
             if (kind == "pvp") rewards["pvp"] = Fame(p.account, win ? 20 : -10);
             p.account.session?.Push("battle.end", new JObject { ["win"] = win, ["rewards"] = rewards });
+            if (win) NpcRoutes.BattleWon(p.account, beaten.Select(m => (int)m.core["job_id"]));
         }
     }
 
@@ -575,6 +576,7 @@ public class Battle {
         }
         row["qty"] = (int)row["qty"] + amount;
         a.session?.Push("player.item", row);
+        NpcRoutes.UpdateItemGoals(a);
     }
 
     // A player leaving a running battle takes their units off it and passes on their open rolls.

@@ -85,7 +85,9 @@ public static class ChatRoutes {
         if (!session.account.gm) return Refuse();
         JObject item = Row("item", (int)data["item_id"]);
         if (item == null) return GameServer.Fail("$item_not_found");
-        return GameServer.Ok(new { addedItems = AddItem(session.account, item, (int)data["amount"]) });
+        JArray addedItems = AddItem(session.account, item, (int)data["amount"]);
+        NpcRoutes.UpdateItemGoals(session.account);
+        return GameServer.Ok(new { addedItems });
     }
 
     static JArray AddItem(Account a, JObject item, int amount) {

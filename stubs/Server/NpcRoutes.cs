@@ -136,17 +136,29 @@ public static class NpcRoutes {
         return (int?)pQuest["progress"].FirstOrDefault(p => (int)p["quest_goal_id"] == goal_id)?["qty"] ?? 0;
     }
 
-    // Item goals count what the inventory holds; a changed count is pushed (MyPlayer.UpdateQuest).
-    // Called after every change of the inventory.
+    // Item goals count what the inventory holds. Called after every change of the inventory.
     public static void UpdateItemGoals(Account a) {
+        UpdateGoals(a, "ITEM", (goal, qty) => CountItem(a, (int)goal["reference_id"]));
+    }
+
+    // The monsters (by job) beaten in a battle the player won count into the kill goals of their job
+    // (reference 0: of any monster), and the battle into the alpha tasks.
+    public static void BattleWon(Account a, IEnumerable<int> job_ids) {
+        UpdateGoals(a, "KILL", (goal, qty) => Math.Min((int)goal["qty"], qty + job_ids.Count(id => (int)goal["reference_id"] == 0 || (int)goal["reference_id"] == id)));
+        PanelRoutes.CountTask(a, "battle_win", 1);
+    }
+
+    // The goals of that type of the running quests take count(goal, qty); a quest whose progress
+    // changed is pushed (MyPlayer.UpdateQuest).
+    static void UpdateGoals(Account a, string goal_type, Func<JObject, int, int> count) {
         foreach (JObject pQuest in Quests(a).Cast<JObject>().Where(Running)) {
             bool changed = false;
             foreach (JObject p in pQuest["progress"]) {
                 JObject goal = Row("quest_goal", (int)p["quest_goal_id"]);
-                if ((string)goal["goal_type"] != "ITEM") continue;
-                int count = CountItem(a, (int)goal["reference_id"]);
-                if ((int)p["qty"] != count) {
-                    p["qty"] = count;
+                if ((string)goal["goal_type"] != goal_type) continue;
+                int qty = count(goal, (int)p["qty"]);
+                if ((int)p["qty"] != qty) {
+                    p["qty"] = qty;
                     changed = true;
                 }
             }
@@ -258,6 +270,7 @@ public static class NpcRoutes {
         }
         pQuest["core"]["completed"] = true;
         UpdateItemGoals(a);
+        PanelRoutes.CountTask(a, "quest_done:" + quest_id, 1);
         return GameServer.Ok(new {
             addedItems,
             removedItems = touched.Distinct().Select(row => new { rtype = "ITEM", player_item_id = row["id"], item_id = row["item_id"], amount = row["qty"] }),

@@ -23,8 +23,8 @@ public static class PanelRoutes {
     #region items
 
     // {unit_id, player_item_id}: a recovery or buff item used on a unit. A temporary buff replaces
-    // the one of the same subtype; a fixed buff adds to the unit's permanent buffs; a heal fills the
-    // resource (the stand-in does not compute the unit's maximum).
+    // the one of the same subtype; a fixed buff adds to the unit's permanent buffs; a heal adds its
+    // value to the resource, as PlayerUnit.TakeHeal (the maximum as the battle computes it).
     [Route("player.useItemUnit")]
     static JObject UseItemUnit(Session session, JObject data) {
         Account me = session.account;
@@ -39,6 +39,7 @@ public static class PanelRoutes {
         }
         JObject item = Row("item", (int)row["item_id"]);
         JObject core = (JObject)unit["core"];
+        JObject stats = (JObject)Battle.NewPack(unit, 0)["liveStats"];
         var effects = GameServer.Table("item_effect").Where(e => (int)e["item_id"] == (int)item["id"]).ToList();
         switch ((string)item["type"]) {
             case "BUFF_TEMP":
@@ -56,7 +57,9 @@ public static class PanelRoutes {
                 foreach (JToken e in effects) {
                     string atr = (string)e["atr"];
                     if (resources.Contains(atr)) {
-                        core["pr_" + atr.ToLower()] = 1;
+                        float max = (int)stats["MAX_" + atr];
+                        float pr = (float)core["pr_" + atr.ToLower()];
+                        core["pr_" + atr.ToLower()] = Math.Clamp(((int)Math.Round(pr * max, MidpointRounding.AwayFromZero) + (int)e["value"]) / max, 0, 1);
                     } else {
                         perm[atr] = ((int?)perm[atr] ?? 0) + (int)e["value"];
                     }
@@ -66,6 +69,7 @@ public static class PanelRoutes {
                 return GameServer.Fail("$item_bad_effect", back);
         }
         Take(row, 1);
+        NpcRoutes.UpdateItemGoals(me);
         return GameServer.Ok();
     }
 
@@ -93,6 +97,7 @@ public static class PanelRoutes {
         me.core["current_map"] = map["id"];
         me.core["current_cell"] = map["warp_cell"];
         session.Push("world.warp", new JObject { ["map_id"] = map["id"], ["cell"] = map["warp_cell"], ["mode"] = "teleport" });
+        NpcRoutes.UpdateItemGoals(me);
         return GameServer.Ok();
     }
 
@@ -118,6 +123,7 @@ public static class PanelRoutes {
         }
         ((JArray)me.player["recipes"]).Add(new JObject { ["id"] = GameServer.NextId(), ["player_id"] = me.id, ["recipe_id"] = recipe_id });
         Take(row, 1);
+        NpcRoutes.UpdateItemGoals(me);
         return GameServer.Ok();
     }
 
@@ -143,6 +149,7 @@ public static class PanelRoutes {
             Take(row, take);
             qty -= take;
         }
+        NpcRoutes.UpdateItemGoals(me);
         return GameServer.Ok();
     }
 
@@ -186,12 +193,13 @@ public static class PanelRoutes {
             addedItems.Add(new JObject { ["rtype"] = "ITEM", ["player_item_id"] = made["id"], ["item_id"] = item_id, ["amount"] = success });
             AddExperience(profession, (int)Math.Round(10 * (float)recipe["exp_multiplier"]) * success);
         }
+        NpcRoutes.UpdateItemGoals(me);
         return GameServer.Ok(new { removedItems, addedItems, profession, success, failure = qty - success });
     }
 
     // Experience per level as DefProfession.GetExpLevel: 100, 300, 600...; the level stops at the
     // profession's maximum.
-    static void AddExperience(JObject profession, int amount) {
+    public static void AddExperience(JObject profession, int amount) {
         int level = (int)profession["level"];
         int experience = (int)profession["experience"] + amount;
         int max_level = (int)Row("profession", (int)profession["profession_id"])["max_level"];
@@ -201,6 +209,28 @@ public static class PanelRoutes {
         }
         profession["level"] = level;
         profession["experience"] = experience;
+    }
+
+    #endregion
+
+    #region alpha tasks
+
+    // Counts qty into the alpha tasks of that event (their dstask: "visit_map:10", "gather_item:130",
+    // "quest_done:1", "battle_win"): an ADD task adds it, a SET task takes it, up to the task's qttask.
+    // A task that gets done pays its reward in tokens.
+    public static void CountTask(Account me, string dstask, int qty) {
+        foreach (JToken task in GameServer.Table("alpha_task").Where(t => (string)t["dstask"] == dstask)) {
+            JToken row = me.player["tasks"].FirstOrDefault(t => (int)t["alpha_task_id"] == (int)task["id"]);
+            int before = (int)row["qty"], qttask = (int)task["qttask"];
+            int after = Math.Min(qttask, (string)task["tp_event"] == "SET" ? qty : before + qty);
+            if (after == before) continue;
+            row["qty"] = after;
+            me.session?.Push("player.alphaTask", row);
+            if (after == qttask) {
+                me.core["alpha_tokens"] = ((int?)me.core["alpha_tokens"] ?? 0) + (int)task["reward"];
+                me.session?.Push("player.alphaTokens", new JObject { ["alpha_tokens"] = me.core["alpha_tokens"] });
+            }
+        }
     }
 
     #endregion

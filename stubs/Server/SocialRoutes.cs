@@ -336,6 +336,7 @@ public static class SocialRoutes {
             }
         }
         trade.sides.ForEach(s => Push(s, "trade.finish", new JObject { ["removedItems"] = removed[s], ["addedItems"] = added[s] }));
+        trade.sides.ForEach(s => NpcRoutes.UpdateItemGoals(s.account));
     }
 
     [Route("trade.cancel")]

@@ -6,17 +6,21 @@ using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 
 // The world's data is ServerData/world.json (portals, monster groups, resource nodes) and, for the
-// NPCs, ServerData/npcs.json. What changes is kept here: who is shown on which map, which monster
-// groups are away (in a battle, until they respawn), which nodes are gathered or being gathered.
+// NPCs, ServerData/npcs.json. What changes is kept here: who is shown on which map, who is on a
+// walk, which monster groups are away (in a battle, until they respawn), which nodes are gathered or
+// being gathered.
 public static class WorldRoutes {
     static JObject world;
     static readonly Dictionary<Account, int> present = new Dictionary<Account, int>();
+    static readonly Dictionary<Account, (int map_id, JToken source, JToken target, DateTime start)> walks = new Dictionary<Account, (int, JToken, JToken, DateTime)>();
     static readonly HashSet<string> awayMonsters = new HashSet<string>();
     static readonly HashSet<int> gathered = new HashSet<int>();
     static readonly Dictionary<int, Account> gathering = new Dictionary<int, Account>();
     static bool watching;
 
     const int aggroRange = 3;
+    // A gather gives the profession what a craft at multiplier 1 does (PanelRoutes.CraftRecipe).
+    const int gatherExperience = 10;
 
     static JObject World => world ??= (JObject)GameServer.ReadData("world.json");
 
@@ -94,12 +98,14 @@ public static class WorldRoutes {
 
     #region movement
 
-    // {source, target}: the others on the map see the player walk from source toward target.
+    // {source, target}: the player walks from source toward target, one cell per its speed (ms), until
+    // it reports another direction or where it stopped; the others on the map see it walk.
     [Route("world.movementStarted")]
     static JObject MovementStarted(Session session, JObject data) {
         Account me = session.account;
         StopGathering(me);
         me.core["current_cell"] = data["source"];
+        walks[me] = (me.MapId, data["source"], data["target"], DateTime.UtcNow);
         PushToMap(me.MapId, "world.playerMove", new JObject { ["id"] = me.id, ["source"] = data["source"], ["target"] = data["target"] }, me);
         return GameServer.Ok();
     }
@@ -108,6 +114,7 @@ public static class WorldRoutes {
     [Route("world.movementEnded")]
     static JObject MovementEnded(Session session, JObject data) {
         Account me = session.account;
+        walks.Remove(me);
         me.core["current_cell"] = data["cell"];
         me.core["map_facing"] = data["facing"];
         PushToMap(me.MapId, "world.playerStop", new JObject { ["id"] = me.id, ["cell"] = data["cell"], ["facing"] = data["facing"] }, me);
@@ -133,7 +140,7 @@ public static class WorldRoutes {
         if (!(bool)portal["working"]) {
             return GameServer.Fail("$portal_not_working");
         }
-        if (Distance(me.core["current_cell"], portal["source_cell"]) > 0) {
+        if (Distance(Here(me), portal["source_cell"]) > 0) {
             return GameServer.Fail("$portal_too_far");
         }
         JObject target = Map((int)portal["target_map"]);
@@ -193,7 +200,7 @@ public static class WorldRoutes {
         if (monster == null) {
             return GameServer.Fail("$monster_not_found");
         }
-        if (Distance(me.core["current_cell"], monster["cell"]) > 1) {
+        if (Distance(Here(me), monster["cell"]) > 1) {
             return GameServer.Fail("$monster_too_far");
         }
         awayMonsters.Add(id);
@@ -205,6 +212,20 @@ public static class WorldRoutes {
         });
         string battle_id = BattleRoutes.StartBattle("monster", new List<Account> { me }, null, (JArray)monster["unit_list"]);
         return GameServer.Ok(new { action = "battle", id = battle_id });
+    }
+
+    // Where the player is now, kept as its cell: on a walk, its start and a cell more in its direction
+    // for each step its speed has allowed since. The client reports a walk only when its direction
+    // changes, and a click-walk's interaction before where it stopped.
+    static JToken Here(Account me) {
+        if (walks.TryGetValue(me, out var walk) && walk.map_id == me.MapId) {
+            int steps = (int)Math.Round((DateTime.UtcNow - walk.start).TotalMilliseconds / (int)me.player["stats"]["speed"]);
+            JToken s = walk.source, t = walk.target;
+            me.core["current_cell"] = steps == 0 ? s : new JObject {
+                ["x"] = (int)s["x"] + ((int)t["x"] - (int)s["x"]) * steps, ["y"] = (int)s["y"] + ((int)t["y"] - (int)s["y"]) * steps, ["z"] = t["z"],
+            };
+        }
+        return me.core["current_cell"];
     }
 
     static void Aggro(Account me) {
@@ -243,7 +264,7 @@ public static class WorldRoutes {
         Account me = session.account;
         int map_id = (int)data["map_id"];
         JObject map = Map(map_id);
-        if (me.MapId != map_id || !(bool)map["fast_travel"] || Distance(me.core["current_cell"], map["warp_cell"]) > 0) {
+        if (me.MapId != map_id || !(bool)map["fast_travel"] || Distance(Here(me), map["warp_cell"]) > 0) {
             return GameServer.Fail("$fasttravel_not_here");
         }
         PlayerMap(me, map_id)["fast_travel"] = true;
@@ -256,7 +277,7 @@ public static class WorldRoutes {
         Account me = session.account;
         JObject from = Map(me.MapId);
         JObject to = Map((int)data["map_id"]);
-        if (!IsActive(me, from) || Distance(me.core["current_cell"], from["warp_cell"]) > 0) {
+        if (!IsActive(me, from) || Distance(Here(me), from["warp_cell"]) > 0) {
             return GameServer.Fail("$fasttravel_not_here");
         }
         if (!IsActive(me, to)) {
@@ -279,8 +300,9 @@ public static class WorldRoutes {
 
     #region gathering
 
-    // {map_resource_id}: the player next to a full node starts gathering it; after the node's time
-    // the loot arrives, the node empties and, after its resource's respawn time, fills again.
+    // {map_resource_id}: the player next to a full node starts gathering it; after the gather time
+    // the loot and the profession's experience arrive, the node empties and, after its resource's
+    // respawn time, fills again.
     [Route("world.gatherResource")]
     static JObject GatherResource(Session session, JObject data) {
         Account me = session.account;
@@ -298,7 +320,7 @@ public static class WorldRoutes {
             error = "$resource_already_gathered";
         } else if (gathering.ContainsKey(id)) {
             error = "$resource_already_gathering";
-        } else if (Distance(me.core["current_cell"], node["map_pos"]) != 1) {
+        } else if (Distance(Here(me), node["map_pos"]) != 1) {
             error = "$resource_too_far";
         } else if (profession != null && (int)profession["level"] < (int)required["level"]) {
             error = "$profession_level_required";
@@ -311,13 +333,22 @@ public static class WorldRoutes {
         gathering[id] = me;
         int map_id = me.MapId;
         PushToMap(map_id, "world.gatherStart", new JObject { ["player_id"] = me.id, ["map_resource_id"] = id }, me);
-        int time = profession != null && required["gather"] != null ? (int)((float)required["gather"] * 1000) : (int)node["gatherTime"];
+        // As the client's DefProfessionResource.gather: 5 s at the required level, 0.5 s less per level
+        // above it, 1 s at least.
+        int time = profession == null ? (int)node["gatherTime"] : (int)(Math.Clamp(5 - ((int)profession["level"] - (int)required["level"]) * 0.5, 1, 5) * 1000);
         Later(time, () => {
             if (!gathering.TryGetValue(id, out Account who) || who != me) return;
             gathering.Remove(id);
             gathered.Add(id);
             var addedItems = new JArray(loot.Select(l => AddItem(me, (int)l["item_id"], new Random().Next((int)l["qt_min"], (int)l["qt_max"] + 1))));
-            me.session?.Push("world.gatherDone", new JObject { ["map_resource_id"] = id, ["addedItems"] = addedItems });
+            if (profession != null) {
+                PanelRoutes.AddExperience((JObject)profession, gatherExperience);
+            }
+            me.session?.Push("world.gatherDone", new JObject { ["map_resource_id"] = id, ["addedItems"] = addedItems, ["profession"] = profession });
+            NpcRoutes.UpdateItemGoals(me);
+            foreach (JToken added in addedItems) {
+                PanelRoutes.CountTask(me, "gather_item:" + added["item_id"], (int)added["amount"]);
+            }
             PushToMap(map_id, "world.resourceEmpty", new JObject { ["id"] = id });
             int respawn = (int)GameServer.Table("resource").First(r => (int)r["id"] == resource_id)["respawn"];
             Later(respawn * 1000, () => {
@@ -379,9 +410,11 @@ public static class WorldRoutes {
     // The player goes to another map: the old one's players see it leave.
     static void MoveTo(Account me, int map_id, JToken cell) {
         Leave(me);
+        walks.Remove(me);
         me.core["current_map"] = map_id;
         me.core["current_cell"] = cell;
         PlayerMap(me, map_id);
+        PanelRoutes.CountTask(me, "visit_map:" + map_id, 1);
     }
 
     static void Leave(Account me) {
