@@ -334,7 +334,7 @@ public class MapTests
     /// <summary>
     /// The node at (3,4) clicked from (1,6): the player walks next to it and gathers for the time of
     /// its profession level (5 s at the required level); the loot counts into the running quest at
-    /// once, and the profession gets its experience.
+    /// once, and the profession gets its experience and a level.
     /// </summary>
     [Fact]
     public void GatherAResourceByClickForAQuest()
@@ -342,6 +342,7 @@ public class MapTests
         Account a = NewAccount(7, Cell(1, 6), p => {
             ((JArray)p["items"]).Add(new JObject { ["id"] = GameServer.NextId(), ["item_id"] = 130, ["qty"] = 2 });
             ((JArray)p["quests"]).Add(GameFixture.Quest(1, 1, 2));
+            p["professions"][0]["experience"] = 95;
         });
         game.Enter(a);
         MapResource node = MapController.Get().GetResourceById(1);
@@ -356,7 +357,8 @@ public class MapTests
         Assert.InRange(Me.GetItemByItemId(130).core.qty, 3, 4);
         GameFixture.Wait(() => node.gathered);
         Assert.Contains(ChatHistory.history, e => e.newItem?.item.core.id == 130);
-        Assert.Equal(10, Me.GetProfessionByProfessionId(1).core.experience);
+        // 10 experience of the 100 that level 1 needs: level 2, with 5 over.
+        Assert.Equal((2, 5), (Me.GetProfessionByProfessionId(1).core.level, Me.GetProfessionByProfessionId(1).core.experience));
         GameFixture.Wait(() => Me.GetQuestByQuestId(1).progress[0].qty == Me.GetItemByItemId(130).core.qty);
         GameFixture.Press(Key.Q);
         Assert.Equal("3 / 3", GameFixture.Find<Transform>("Canvas/QuestLog").GetComponentInChildren<QuestLogItem>().transform.Find("txtProgress").GetComponent<TextMeshProUGUI>().text);

@@ -111,17 +111,15 @@ public class NPCTests
     }
 
     /// <summary>
-    /// What gathering does on the server: the items are added, pushed, and the quests counting
-    /// them move on.
+    /// The GM's "/item" typed in the chat (the player is a GM): the items come, and the quests
+    /// counting them move on.
     /// </summary>
-    static void GatherOnServer(Account a, int item_id, int qty)
+    static void GmItem(int item_id, int qty)
     {
-        lock (GameServer.sync) {
-            var row = new JObject { ["id"] = GameServer.NextId(), ["player_id"] = a.id, ["item_id"] = item_id, ["qty"] = qty };
-            ((JArray)a.player["items"]).Add(row);
-            a.session.Push("player.item", row);
-            NpcRoutes.UpdateItemGoals(a);
-        }
+        TMP_InputField input = GameFixture.Find<TMP_InputField>("Canvas/Chat/inputMessage");
+        input.OnPointerClick(new PointerEventData(EventSystem.current));
+        input.text = $"/item {item_id} {qty}";
+        GameFixture.Press(Key.Enter);
     }
 
     static List<QuestLogItem> QuestLogItems()
@@ -214,7 +212,7 @@ public class NPCTests
     [Fact]
     public void AcceptAQuestTurnItInWithAPickedRewardAndAbandonTheNext()
     {
-        Account a = Enter(4, 6, 4);
+        Account a = Enter(4, 6, 4, x => x.gm = true);
 
         // the Elder offers the first quest
         GameFixture.Press(Key.E);
@@ -232,7 +230,7 @@ public class NPCTests
         Assert.Equal("0 / 3", Text(entry, "txtProgress"));
 
         // its progress comes as moonleaves are gathered
-        GatherOnServer(a, 130, 3);
+        GmItem(130, 3);
         GameFixture.Wait(() => QuestLogItems().Count == 1 && Text(QuestLogItems()[0], "txtProgress") == "3 / 3");
         GameFixture.Press(Key.Escape);
 
@@ -277,16 +275,38 @@ public class NPCTests
         Assert.Equal(new[] { 1 }, OnServer(() => a.player["quests"].Select(q => (int)q["core"]["quest_id"]).ToArray()));
     }
 
+    /// <summary>
+    /// "Goblins in the Fields" with its three goblins beaten pays, among its rewards, the fox avatar.
+    /// </summary>
+    [Fact]
+    public void TheGoblinQuestPaysAnAvatar()
+    {
+        Enter(4, 6, 4, x => {
+            ((JArray)x.player["quests"]).Add(GameFixture.Quest(1, 1, 3, true));
+            ((JArray)x.player["quests"]).Add(GameFixture.Quest(2, 2, 3));
+        });
+
+        GameFixture.Press(Key.E);
+        GameFixture.Wait(Talking);
+        GameFixture.Press(Key.Digit1);
+        Assert.Equal("The fields are safe again. Take this.", Content());
+        GameFixture.Press(Key.Enter);
+        GameFixture.Wait(() => CanvasController.RewardPicker().gameObject.activeSelf);
+        GameFixture.Click("Canvas/RewardPicker/btnComplete");
+        GameFixture.Wait(() => MyPlayer.Get().GetQuestByQuestId(2).IsDone());
+        Assert.Contains(MyPlayer.Get().avatars, v => v.core.avatar_id == 1);
+    }
+
     [Fact]
     public void QuestsAreRefusedOutOfOrder()
     {
-        Account a = Enter(4, 6, 4);
+        Account a = Enter(4, 6, 4, x => x.gm = true);
 
         Assert.Equal("$quest_not_found", Await(PlayerService.AddQuest(2, 1)).error);
         Assert.Equal("$quest_not_found", Await(PlayerService.TurnQuest(1, 1, new Dictionary<int, int>())).error);
         Assert.True(Await(PlayerService.AddQuest(1, 1)).status);
         Assert.Equal("$item_notenough", Await(PlayerService.TurnQuest(1, 1, new Dictionary<int, int> { { 1, 1 } })).error);
-        GatherOnServer(a, 130, 3);
+        GmItem(130, 3);
         Assert.Equal("$quest_rewards_failed", Await(PlayerService.TurnQuest(1, 1, new Dictionary<int, int>())).error);
         Assert.Equal("$item_notinquest", Await(NPCService.PlayerItem(1, 9)).error);
 

@@ -163,6 +163,7 @@ public class PanelTests
             AddItem(x, 121, 1);
             AddItem(x, 124, 1);
             AddItem(x, 131, 2);
+            x.player["units"][0]["core"]["pr_hp"] = 0.2;
         });
         game.Enter(a);
         GameFixture.Press(Key.I);
@@ -186,6 +187,14 @@ public class PanelTests
         Assert.Contains(unit.tempBuffs, b => b.item.id == 121);
         Assert.Equal(vit + 2, unit.GetStat(Stat.VIT));
         Assert.Equal(3, (int)ServerUnit(a, unit.core.id)["temp_buffs"]["121"]);
+
+        // a red tonic heals 40 HP (of the 65 the buff made): the server keeps what the client shows
+        int hp = unit.HP;
+        Click(Icon(inventory, 120).clickPointer);
+        Click(UnitIcon().pointer);
+        GameFixture.Wait(() => ServerQty(a, 120) == 2);
+        Assert.Equal(hp + 40, unit.HP);
+        Assert.Equal(unit.core.pr_hp, (float)ServerUnit(a, unit.core.id)["pr_hp"], 4);
         inventory.GetComponentInChildren<ItemUseController>().CloseWindow();
 
         // a recipe item teaches its recipe
@@ -395,8 +404,6 @@ public class PanelTests
         game.Enter(a);
         int unit_id = Me.units[0].core.id;
         lock (GameServer.sync) {
-            a.session.Push("player.alphaTask", new JObject { ["alpha_task_id"] = 1, ["qty"] = 2 });
-            a.session.Push("player.alphaTokens", new JObject { ["alpha_tokens"] = 7 });
             a.session.Push("player.avatarXp", new JObject { ["avatar_id"] = 1, ["amount"] = 40 });
             a.session.Push("player.profession", new JObject { ["profession_id"] = 2, ["level"] = 1, ["experience"] = 30 });
             a.session.Push("player.item", new JObject { ["id"] = 777, ["item_id"] = 130, ["qty"] = 3 });
@@ -405,13 +412,9 @@ public class PanelTests
             a.session.Push("player.unit", unit);
         }
         GameFixture.Wait(() => Me.units[0].core.level == 2);
-        Assert.Equal(7, Me.GetTokens());
         Assert.Equal(30, Me.GetProfessionByProfessionId(2).core.experience);
         Assert.Equal(3, Me.GetItemById(777).core.qty);
 
-        GameFixture.Press(Key.T);
-        Shown<TextMeshProUGUI>(CanvasController.AlphaTasks(), t => t.text == "2 / 3");
-        GameFixture.Press(Key.T);
         GameFixture.Press(Key.V);
         AvatarEntry fox = Shown<AvatarEntry>(CanvasController.Avatar(), e => e.id == 1);
         Assert.Equal(40, fox.experience);

@@ -592,31 +592,40 @@ public class SettingsTests
     }
 
     /// <summary>
-    /// Earned tokens unlock the shop; an outfit is bought with tokens and gold (one costing more
-    /// tokens than the player has is not offered), worn, taken off and shown on top; the purchases
-    /// page refunds the tokens for gold.
+    /// A task done by playing (reaching Summercity: "Traveler") moves the alpha tasks panel and pays
+    /// a token, which unlocks the shop; an outfit is bought with it (one costing more tokens than the
+    /// player has is not offered), worn, taken off and shown on top; the purchases page refunds the
+    /// token for gold.
     /// </summary>
     [Fact]
     public void CashShopBuyWearAndRefund()
     {
         GameData.DeleteKey(DataPrefix.PANELS_UNLOCKED, "cashshop");
-        Account a = LogIn(acc => acc.core["currency_gold"] = 2000);
+        Account a = LogIn(acc => {
+            acc.core["currency_gold"] = 2000;
+            acc.core["current_map"] = 7;
+            acc.core["current_cell"] = new JObject { ["x"] = 10, ["y"] = 6, ["z"] = 0 };
+        });
+        Assert.False(GameFixture.Find<Transform>("Canvas/PanelsBar/CashShop").gameObject.activeSelf);
+        GameFixture.Press(Key.D);
+        GameFixture.WaitMap(10);
         GameObject button = GameFixture.Find<Transform>("Canvas/PanelsBar/CashShop").gameObject;
-        Assert.False(button.activeSelf);
-        lock (GameServer.sync) {
-            a.core["alpha_tokens"] = 2;
-            a.session.Push("player.alphaTokens", new JObject { ["alpha_tokens"] = 2 });
-        }
         GameFixture.Wait(() => button.activeSelf);
+        Assert.Equal(1, (int)ServerCore(a)["alpha_tokens"]);
+        GameFixture.Press(Key.T);
+        AlphaTasksController tasks = CanvasController.AlphaTasks();
+        GameFixture.Wait(() => tasks.GetComponentsInChildren<TextMeshProUGUI>().Any(t => t.text == "1 / 5"));
+        GameFixture.Wait(() => tasks.GetComponentInChildren<ResourceBox>().GetComponentsInChildren<TextMeshProUGUI>().Any(t => t.text == "1"));
+        GameFixture.Press(Key.T);
 
         ClickButton(button.transform);
-        OutfitEntry hat = Outfit("Head", "Straw Hat");
-        ClickOutfit(hat);
+        ClickPointer(GameFixture.Find<OutfitSection>("Canvas/CashShop/Sections/Face"));
+        OutfitEntry glasses = Outfit("Face", "Round Glasses");
+        ClickOutfit(glasses);
         Confirm("$buy_cosmetic");
-        GameFixture.Wait(() => MyPlayer.Get().GetOutfit(21) != null);
-        Assert.Equal((1, 1900), (MyPlayer.Get().core.alpha_tokens, MyPlayer.Get().GetGold()));
-        Assert.Equal((1, 1900), ((int)ServerCore(a)["alpha_tokens"], (int)ServerCore(a)["currency_gold"]));
-        Assert.True(hat.transform.Find("goBought").gameObject.activeSelf);
+        GameFixture.Wait(() => MyPlayer.Get().GetOutfit(22) != null);
+        Assert.Equal((0, 2000), (MyPlayer.Get().core.alpha_tokens, MyPlayer.Get().GetGold()));
+        Assert.Equal((0, 2000), ((int)ServerCore(a)["alpha_tokens"], (int)ServerCore(a)["currency_gold"]));
 
         ClickPointer(GameFixture.Find<OutfitSection>("Canvas/CashShop/Sections/Back"));
         ClickOutfit(Outfit("Back", "Traveler Cloak"));
@@ -624,19 +633,13 @@ public class SettingsTests
         Assert.Null(ModalController.Get().GetModal());
         Assert.Null(MyPlayer.Get().GetOutfit(24));
 
-        ClickPointer(GameFixture.Find<OutfitSection>("Canvas/CashShop/Sections/Head"));
-        ClickOutfit(Outfit("Head", "Straw Hat"));
-        GameFixture.Wait(() => MyPlayer.Get().core.hat_id == 21);
-        Assert.Equal(21, (int?)ServerCore(a)["hat_id"]);
-        ClickOutfit(Outfit("Head", "Straw Hat"));
-        GameFixture.Wait(() => MyPlayer.Get().core.hat_id == null);
-        Assert.Null((int?)ServerCore(a)["hat_id"]);
-
         ClickPointer(GameFixture.Find<OutfitSection>("Canvas/CashShop/Sections/Face"));
-        OutfitEntry glasses = Outfit("Face", "Round Glasses");
         ClickOutfit(glasses);
-        Confirm("$buy_cosmetic");
-        GameFixture.Wait(() => glasses.transform.Find("goOnTop").gameObject.activeSelf);
+        GameFixture.Wait(() => MyPlayer.Get().core.face_id == 22);
+        Assert.Equal(22, (int?)ServerCore(a)["face_id"]);
+        ClickOutfit(glasses);
+        GameFixture.Wait(() => MyPlayer.Get().core.face_id == null);
+        Assert.Null((int?)ServerCore(a)["face_id"]);
         ClickPointer(glasses.transform.Find("toggleTop"));
         GameFixture.Wait(() => {
             lock (GameServer.sync) {
@@ -648,12 +651,12 @@ public class SettingsTests
 
         OpenSettings();
         OpenSection("Purchases");
-        Assert.Equal(2, Page<Transform>("Purchases/goTable").GetComponentsInChildren<PurchaseEntry>().Length);
+        Assert.Single(Page<Transform>("Purchases/goTable").GetComponentsInChildren<PurchaseEntry>());
         ClickButton(Page<Transform>("Purchases/btnRefund"));
         Confirm("$refund_tokens");
-        GameFixture.Wait(() => MyPlayer.Get().outfits.Count == 0 && MyPlayer.Get().core.alpha_tokens == 2);
+        GameFixture.Wait(() => MyPlayer.Get().outfits.Count == 0 && MyPlayer.Get().core.alpha_tokens == 1);
         Assert.Empty(Page<Transform>("Purchases/goTable").GetComponentsInChildren<PurchaseEntry>());
-        Assert.Equal((2, 900), ((int)ServerCore(a)["alpha_tokens"], (int)ServerCore(a)["currency_gold"]));
+        Assert.Equal((1, 1500), ((int)ServerCore(a)["alpha_tokens"], (int)ServerCore(a)["currency_gold"]));
         lock (GameServer.sync) {
             Assert.Empty(a.player["outfits"]);
         }

@@ -24,7 +24,8 @@ public static class PanelRoutes {
 
     // {unit_id, player_item_id}: a recovery or buff item used on a unit. A temporary buff replaces
     // the one of the same subtype; a fixed buff adds to the unit's permanent buffs; a heal adds its
-    // value to the resource, as PlayerUnit.TakeHeal (the maximum as the battle computes it).
+    // value to the resource, as PlayerUnit.TakeHeal (the maximum as the battle computes it, with the
+    // unit's permanent buffs).
     [Route("player.useItemUnit")]
     static JObject UseItemUnit(Session session, JObject data) {
         Account me = session.account;
@@ -57,7 +58,7 @@ public static class PanelRoutes {
                 foreach (JToken e in effects) {
                     string atr = (string)e["atr"];
                     if (resources.Contains(atr)) {
-                        float max = (int)stats["MAX_" + atr];
+                        float max = (int)stats["MAX_" + atr] + ((int?)perm["max_" + atr.ToLower()] ?? 0);
                         float pr = (float)core["pr_" + atr.ToLower()];
                         core["pr_" + atr.ToLower()] = Math.Clamp(((int)Math.Round(pr * max, MidpointRounding.AwayFromZero) + (int)e["value"]) / max, 0, 1);
                     } else {
