@@ -49,6 +49,9 @@ public static class GameServer {
         }
         server = new HttpServer(IPAddress.Loopback, port);
         server.AddWebSocketService<Session>("/");
+        // The socket library would ping every session each minute and drop one whose pong takes over
+        // a second (a busy machine): a player stays connected until its client closes.
+        server.KeepClean = false;
         server.OnPost += (sender, e) => GameLogUploads.Receive(e);
         server.Start();
         return port;
