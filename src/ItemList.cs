@@ -334,13 +334,13 @@ public class ItemList : StereoBehaviour
         {
             // Callbacks capture this entry, so a reused icon must be set up again, which happens
             // each time it leaves the pool.
-            ddControl.RegisterPointer(itemIcon.dragPointer, () => onDropEntry?.Invoke(entry));
+            ddControl.RegisterPointer(itemIcon.dragPointer, () => onDropEntry?.Invoke(entry), true);
         }
 
         itemIcon.clickPointer.SetOnClick(() =>
         {
             onClickEntry?.Invoke(entry);
-        });
+        }, true);
 
         itemIcon.clickPointer.SetOnRightClick(() =>
         {
@@ -350,13 +350,13 @@ public class ItemList : StereoBehaviour
         itemIcon.hoverPointer.SetOnMouseEnter(() =>
         {
             onMouseEnterEntry?.Invoke(entry);
-        });
+        }, true);
 
 
         itemIcon.hoverPointer.SetOnMouseExit(() =>
         {
             onMouseExitEntry?.Invoke(entry);
-        });
+        }, true);
 
         itemIcon.SetPlayerItem(entry.pItemBase, showTooltip);
         itemIcon.SetPoolable(false);

@@ -491,4 +491,36 @@ public class MapTests
             Assert.True((bool)a.player["maps"].Single(m => (int)m["map_id"] == 10)["fast_travel"]);
         }
     }
+
+    /// <summary>
+    /// A click-walk that ends in a battle or a gather leaves the player there on the server too: from
+    /// where it stopped, with no step between, the goblins at (3,8) that came back and the node at (3,4),
+    /// full again, are reached.
+    /// </summary>
+    [Fact]
+    public void AClickWalksInteractionLeavesThePlayerWhereItStopped()
+    {
+        Account a = NewAccount(7, Cell(1, 5));
+        game.Enter(a);
+
+        Func<bool> goblinsBack = () => MapController.Get()?.monsters.Any(m => m.core.id == "m7-1") == true;
+        for (int i = 0; i < 2; i++) {
+            GameFixture.Wait(goblinsBack, 40);
+            ClickCell(Cell(3, 8));
+            GameFixture.Wait(() => BattleController.Get() != null, 15);
+            GameFixture.Press(Key.Escape);
+            if (!GameFixture.Find<Transform>("Canvas/Settings").gameObject.activeSelf) GameFixture.Press(Key.Escape);
+            GameFixture.Click("Canvas/Settings/goContents/General/btnLeaveBattle");
+            Confirm("$leave_battle");
+            GameFixture.WaitMap(7);
+        }
+
+        MapResource node = MapController.Get().GetResourceById(1);
+        GameFixture.Wait(() => !node.gathered, 70);
+        ClickCell(Cell(3, 4));
+        GameFixture.Wait(() => node.gathered, 15);
+        GameFixture.Wait(() => !node.gathered, 70);
+        ClickCell(Cell(3, 4));
+        GameFixture.Wait(() => node.gathered, 15);
+    }
 }

@@ -246,6 +246,63 @@ public class PanelTests
         Assert.Equal(Translator.Translate(moonleaf.item.core.name), GameFixture.HoverItem(moonleaf));
     }
 
+    /// <summary>
+    /// A listed icon is set up again each time the list refreshes: after a few tab switches, one click
+    /// on the sealed letter adds its quest once, with no failure.
+    /// </summary>
+    [Fact]
+    public void AClickOnARefreshedListUsesTheItemOnce()
+    {
+        Account a = NewAccount(x => {
+            AddItem(x, 140, 1);
+            AddItem(x, 130, 2);
+        });
+        game.Enter(a);
+        GameFixture.Press(Key.I);
+        foreach (ItemFilterFilter tab in new[] { ItemFilterFilter.QUEST, ItemFilterFilter.MATERIAL, ItemFilterFilter.QUEST }) {
+            Tab(tab);
+        }
+        Click(Icon(CanvasController.Inventory(), 140).clickPointer);
+        GameFixture.Wait(() => Me.GetQuestByQuestId(3) != null);
+        GameFixture.RunFor(1);
+        Assert.DoesNotContain(ModalController.Get().GetComponentsInChildren<Modal>(), m => m.GetTitle().StartsWith("$add_quest_failed"));
+        Assert.Equal(1, Server(a, p => p["quests"].Count(q => (int)q["core"]["quest_id"] == 3)));
+    }
+
+    /// <summary>
+    /// Icons built from other prefabs show their item's tooltip too: a recipe's materials, in its row
+    /// and on the craft table, a quest's rewards and an equipped sword.
+    /// </summary>
+    [Fact]
+    public void MaterialRewardAndGearIconsShowTooltips()
+    {
+        game.Enter(NewAccount(x => {
+            ((JArray)x.player["quests"]).Add(GameFixture.Quest(2, 2, 0));
+            x.player["units"][0]["core"]["gears"]["HAND1"] = x.player["items"].First(i => (int)i["item_id"] == 101)["id"];
+        }));
+        string Name(int item_id) => Translator.Translate(Client.DB.item.Find(i => i.id == item_id).name);
+
+        GameFixture.Press(Key.P);
+        ProfessionsController professions = CanvasController.Professions();
+        Click(Shown<ProfessionIcon>(professions, i => i.profession.id == 2).pointer);
+        ProfessionRecipe recipe = Shown<ProfessionRecipe>(professions, r => r.recipe?.id == 1);
+        Assert.Equal(Name(130), GameFixture.HoverItem(Shown<ItemIcon>(recipe, i => i.item?.core.id == 130)));
+        Click(recipe.button);
+        CraftTableController table = professions.GetComponentInChildren<CraftTableController>();
+        Assert.Equal(Name(131), GameFixture.HoverItem(Shown<ItemIcon>(table, i => i.item?.core.id == 131)));
+        GameFixture.Press(Key.P);
+
+        GameFixture.Press(Key.Q);
+        QuestLogItem entry = Shown<QuestLogItem>(CanvasController.Get(), e => true);
+        Click(entry.transform.Find("pointer").GetComponent<ClickPointer>());
+        Assert.Equal(Name(111), GameFixture.HoverItem(Me.GetQuestByQuestId(2).rewards.Find(r => r.id == 5).itemIcon));
+        GameFixture.Press(Key.Q);
+
+        GameFixture.Press(Key.C);
+        GearSlotMini sword = Shown<GearSlotMini>(CanvasController.Units(), s => s.itemSlot == ItemSlot.HAND1);
+        Assert.Equal(Name(101), GameFixture.HoverItem(sword.GetComponentInChildren<ItemIcon>()));
+    }
+
     [Fact]
     public void ReturnScrollTakesThePlayerToNucleo()
     {

@@ -265,6 +265,14 @@ public class SocialTests
         peer.WaitPush("trade.invite");
         peer.Request("trade.inviteResponse", new { player_id = me, accept = true });
         GameFixture.Wait(TradeOpen);
+        // the list is set up again for each trade: one drop asks for the amount once
+        DragIntoTrade(112);
+        GameFixture.Wait(() => ModalController.Get().GetModal() != null);
+        GameFixture.RunFor(0.1f);
+        ModalController.Get().GetModal().GetButtonOk().onClick.Invoke();
+        Assert.Equal(7, (int)peer.WaitPush("trade.item")["amount"]);
+        GameFixture.RunFor(0.5f);
+        Assert.Null(ModalController.Get().GetModal());
         GameFixture.Click("Canvas/Trade/btnCancel");
         Answer("$trade_cancel", true);
         peer.WaitPush("trade.cancel");

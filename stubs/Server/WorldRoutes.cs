@@ -203,6 +203,7 @@ public static class WorldRoutes {
         if (Distance(Here(me), monster["cell"]) > 1) {
             return GameServer.Fail("$monster_too_far");
         }
+        walks.Remove(me);
         awayMonsters.Add(id);
         int map_id = me.MapId;
         PushToMap(map_id, "world.monsterDespawn", new JObject { ["mid"] = id });
@@ -216,7 +217,7 @@ public static class WorldRoutes {
 
     // Where the player is now, kept as its cell: on a walk, its start and a cell more in its direction
     // for each step its speed has allowed since. The client reports a walk only when its direction
-    // changes, and a click-walk's interaction before where it stopped.
+    // changes, and a click-walk's interaction before where it stopped: an accepted one ends the walk there.
     static JToken Here(Account me) {
         if (walks.TryGetValue(me, out var walk) && walk.map_id == me.MapId) {
             int steps = (int)Math.Round((DateTime.UtcNow - walk.start).TotalMilliseconds / (int)me.player["stats"]["speed"]);
@@ -267,6 +268,7 @@ public static class WorldRoutes {
         if (me.MapId != map_id || !(bool)map["fast_travel"] || Distance(Here(me), map["warp_cell"]) > 0) {
             return GameServer.Fail("$fasttravel_not_here");
         }
+        walks.Remove(me);
         PlayerMap(me, map_id)["fast_travel"] = true;
         return GameServer.Ok();
     }
@@ -330,6 +332,7 @@ public static class WorldRoutes {
         if (error != null) {
             return GameServer.Fail(error, new { resource = ResourceData(node) });
         }
+        walks.Remove(me);
         gathering[id] = me;
         int map_id = me.MapId;
         PushToMap(map_id, "world.gatherStart", new JObject { ["player_id"] = me.id, ["map_resource_id"] = id }, me);
