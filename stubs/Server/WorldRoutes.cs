@@ -217,7 +217,7 @@ public static class WorldRoutes {
 
     // Where the player is now, kept as its cell: on a walk, its start and a cell more in its direction
     // for each step its speed has allowed since. The client reports a walk only when its direction
-    // changes, and a click-walk's interaction before where it stopped: an accepted one ends the walk there.
+    // changes, and a click-walk's interaction before where it stopped: an accepted one ends the walk.
     static JToken Here(Account me) {
         if (walks.TryGetValue(me, out var walk) && walk.map_id == me.MapId) {
             int steps = (int)Math.Round((DateTime.UtcNow - walk.start).TotalMilliseconds / (int)me.player["stats"]["speed"]);
