@@ -43,7 +43,7 @@ public class AlphaTasksController : ImprovedMonoBehavior, IClosableWindow
         ShowPatches();
         // The selection is static, so it is kept across reopenings and instances; the first listed
         // patch is only used when nothing was selected yet.
-        SelectPatch(selectedPatch != "" ? selectedPatch : patches[0].patch);
+        SelectPatch(selectedPatch != "" ? selectedPatch : (patches.Count > 0 ? patches[0].patch : ""));
 
         TutorialController.Trigger(TutxTrigger.ALPHATASKS_OPEN);
     }
@@ -67,9 +67,9 @@ public class AlphaTasksController : ImprovedMonoBehavior, IClosableWindow
         System.Version v = new System.Version(Application.version);
         // Shared by all entries; assigned before any entry is created because each entry totals
         // its progress from this list.
-        PatchEntry.pAlphaTasks = mp.tasks.FindAll(t => (Client.godmode || new System.Version(t.alphaTask.patch) <= v));
+        PatchEntry.pAlphaTasks = mp.tasks.FindAll(t => (Client.godmode || string.IsNullOrEmpty(t.alphaTask.patch) || new System.Version(t.alphaTask.patch) <= v));
         patches.Clear();
-        mp.tasks.FindAll(t => (Client.godmode || new System.Version(t.alphaTask.patch) <= v)).
+        mp.tasks.FindAll(t => (Client.godmode || string.IsNullOrEmpty(t.alphaTask.patch) || new System.Version(t.alphaTask.patch) <= v)).
             ForEach(t =>
             {
                 string patch = t.alphaTask.patch;
