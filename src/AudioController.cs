@@ -294,9 +294,8 @@ public class AudioController : Singleton<AudioController> {
 			return;
 		}
 		GameSound clip = GetUIGameSound(code);
-		// This compares AudioSource.clip with a GameSound, which are different types, so no source
-		// ever matches here.
-		List<AudioSource> players = effectPlayers.FindAll((x) => x.isPlaying && x.clip == clip);
+		// Matches sources that are playing the audio clip held by this GameSound.
+		List<AudioSource> players = effectPlayers.FindAll((x) => x.isPlaying && clip != null && x.clip == clip.clip);
 		players.ForEach(x => x.Stop());
 	}
 
@@ -584,6 +583,7 @@ public class AudioController : Singleton<AudioController> {
 		if (!fadingOut) return;
 		if (fadeOutCallback == null) return;
 		if (newMissingTime == 0) {
+			fadingOut = false;
 			fadeOutCallback();
 			return;
 		}
