@@ -24,21 +24,21 @@ public class BattleCard : Logx {
 		return Mathf.FloorToInt(ctCost / 2);
 	} }
 	public int ctCost { get {
-		// A free action overrides all other cost changes. The changes object is read without a
-		// null check.
-		if (changes.freeAction) return 0;
+		// A free action overrides all other cost changes. A missing changes object counts as no
+		// changes.
+		if (changes != null && changes.freeAction) return 0;
 		int value = card.core.cost_ct;
-		value += changes.confusionCost;
+		if (changes != null) value += changes.confusionCost;
 		// Confusion can lower the cost, but never below 0.
 		value = System.Math.Max(0, value);
 		// Half cost rounds via JSround, so 5 becomes about 3; the discard cost then halves again
 		// to 1.
-		if (changes.halfCost) return (value / 2f).JSround();
+		if (changes != null && changes.halfCost) return (value / 2f).JSround();
 		return value;
 	} }
 	public int xxCost { get {
 		if (card == null) { Debug.Log("bCard missing card"); return 0; }
-		if (changes.halfCost) return (card.vCost / 2f).JSround();
+		if (changes != null && changes.halfCost) return (card.vCost / 2f).JSround();
 		return card.vCost;
 	} }
 	public int shortcut;
@@ -50,8 +50,7 @@ public class BattleCard : Logx {
 	private UnitResource missingResource;
 	
 	/// <summary>
-	/// Builds a card without a pack; rawpack and changes stay null, so ctCost, xxCost and Clone
-	/// would throw on it.
+	/// Builds a card without a pack; rawpack and changes stay null, so Clone would throw on it.
 	/// </summary>
 	public static BattleCard CreateForExecution(DefBattleCard raw, BattleCardLocation bclocation, PlayerUnit playerUnit = null) {
 		BattleCard bCard = new BattleCard() {
