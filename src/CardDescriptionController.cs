@@ -82,7 +82,7 @@ public class CardDescriptionController : MonoBehaviour {
 			tagIcon = "_remove_red";
 		}
 
-		if (text == "")
+		if (text == "" || cEffects.Count == 0)
 			return;
 
 		modsAdded.Add(mod);
