@@ -192,7 +192,7 @@ public class CardEffect
     private bool _affectedByConflict()
     {
         // ignorar se for autoevento
-        if(card.core.range_max == 0 && hasTarget && target == caster) return false;
+        if(card?.core.range_max == 0 && hasTarget && target == caster) return false;
 
         // mais 1 exceção: se for efeito amigo, ignorar pode_ser_benéfico
         if(isFriendly) return false;
