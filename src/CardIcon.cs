@@ -345,14 +345,15 @@ public class CardIcon : StereoBehaviour {
 		}
 
 		//cannot cast
+		bool darken = isDarkened, fullDark = isFullDark;
 		if (bCard != null) {
 			bCard.SetCardChanges(goChanges);
 
 			// A card that cannot be cast is forced fully dark, overriding ToogleDark for this
 			// refresh.
 			if (!bCard.canCast) {
-				isDarkened = true;
-				isFullDark = true;
+				darken = true;
+				fullDark = true;
 			}
 
 			if(bCard.shortcut != 0) {
@@ -370,8 +371,8 @@ public class CardIcon : StereoBehaviour {
 		// Colours are reset to white first so an earlier darkening does not stick.
 		SetColor(Color.white, true);
 
-		if (isDarkened) {
-			SetColor(UIX.colorDark, isFullDark);
+		if (darken) {
+			SetColor(UIX.colorDark, fullDark);
 		}
 	}
 
