@@ -480,7 +480,7 @@ public class FloatingPanel : StereoBehaviour
 			{
 				if (attachY == FloatingAttachY.BOTTOM)
 				{
-					attachY = FloatingAttachY.TOP;
+					attachY = FloatingAttachY.DEFAULT;
 				}
 				else if (attachY == FloatingAttachY.DEFAULT)
 				{
@@ -488,7 +488,7 @@ public class FloatingPanel : StereoBehaviour
 				}
 				if (growY == FloatingGrowY.BOTTOM)
 				{
-					growY = FloatingGrowY.TOP;
+					growY = FloatingGrowY.DEFAULT;
 				}
 				else if (growY == FloatingGrowY.DEFAULT)
 				{
