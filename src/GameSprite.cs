@@ -75,6 +75,10 @@ public class GameSprite : StereoBehaviour
 		{
 			AddPart(outfit.code2, outfit.color2);
 		}
+		for (int i = partsSet; i < parts.Count; i++)
+		{
+			parts[i].gameObject.SetActive(false);
+		}
 	}
 
 	private void AddPart(string spritePath, string hex)
@@ -85,6 +89,7 @@ public class GameSprite : StereoBehaviour
 			Debug.LogError("FAILED TO FIND SpritePartScript " + spritePath);
 		}
 		// Throws if the list has fewer serialized slots than the parts being added.
+		parts[partsSet].gameObject.SetActive(true);
 		parts[partsSet].SetScript(spritePartScript, UIX.GetColor(hex));
 		partsSet++;
 		RequestRefresh(0);
