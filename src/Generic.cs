@@ -118,7 +118,7 @@ public class DefGeneric
         if (method == GenericDataChangeMethod.SET)
         {
             bool hadChange = false;
-            if (field is string)
+            if (field is string || GetType().GetField(field_name).FieldType == typeof(string))
             {
                 result = svalue;
                 hadChange = true;
