@@ -31,9 +31,10 @@ public class GridLayoutFitter : MonoBehaviour {
         // Single-row width. Four cells of 100 with spacing 10 and padding 5+5 give 440.
         float width = cellsize.x * count + spacing.x * (count - 1) + padding.left + padding.right;
         float twidth = rectParent.rect.width;
-        // cols counts how many parent widths that row spans: 440 in a parent of 300 gives 2, and
-        // height is sized for 2 lines of cells.
-        var cols = Mathf.CeilToInt(width / twidth);
+        // cols counts the lines of whole cells: a parent of 300 fits 2 such cells per line, so four
+        // cells need 2 lines and height is sized for 2 lines of cells.
+        int perRow = Mathf.Max(1, Mathf.FloorToInt((twidth - padding.left - padding.right + spacing.x) / (cellsize.x + spacing.x)));
+        var cols = Mathf.CeilToInt((float)count / perRow);
         float height = cellsize.y * cols + spacing.y * (cols - 1) + padding.top + padding.bottom;
         // Width never exceeds the parent's width.
         if (width > twidth) {
