@@ -64,7 +64,7 @@ public class HandCard : FloatingCard {
     public void SetBattleCard(BattleCard bCard, bool interact = true)
     {
         this.bCard = bCard;
-        SetBattleCard(bCard, true);
+        base.SetBattleCard(bCard, true);
         interactable = interact;
     }
     public void SetCardIcon(CardIcon icon)
