@@ -268,6 +268,13 @@ public class ItemList : StereoBehaviour
             .ForEach(entry => entry.itemIcon.SetPoolable(true));
 
         entries.RemoveAll(entry => !entry.active);
+
+        // Entries kept from before hold on to their icons.
+        entries.ForEach(entry =>
+        {
+            if (entry.itemIcon != null)
+                entry.itemIcon.SetPoolable(false);
+        });
     
         // A null sort function treats all entries equal.
         entries.Sort((a, b) => (sortFunction?.Invoke(a, b) ?? 0));
