@@ -84,8 +84,10 @@ public class ItemTooltip : FloatingPanel
     /// </summary>
     public void SetPlayerItem(PlayerItem pItem)
     {
-        this.pItem = pItem;
         SetItem(pItem.item);
+        this.pItem = pItem;
+        SetBoundAndValue();
+        Translator.Translate(gameObject);
 
         int qty = pItem.core.qty;
         txtQty.color = (qty == 0) ? UIX.colorNegativeBright : Color.white;
@@ -133,6 +135,7 @@ public class ItemTooltip : FloatingPanel
         EmptyGearSlot(null);
 
         this.item = data;
+        this.pItem = null;
         this.currentDuration = duration;
 
         SetFrame();
@@ -246,6 +249,8 @@ public class ItemTooltip : FloatingPanel
         txtBoundType.color = UIX.colorBound;
 
         txtValue.text = item.core.sell_value.ToCurrency();
+        goItemValue.SetActive(true);
+        goDetails2.SetActive(true);
     }
 
     private void SetDurationAndRequirements()
