@@ -160,7 +160,7 @@ public class ItemUseController : MonoBehaviour, IClosableWindow
                 if (stat != Stat.NONE)
                 {
                     Debug.Log("stat=" + stat.ToString());
-                    unitIcon.AddSlider(stat, maxStat[stat]);
+                    unitIcon.AddSlider(stat, maxStat.TryGetValue(stat, out int max) ? max : MyPlayer.Get().units.Max(u => u.GetStat(stat)));
                 }
             });
             return;
