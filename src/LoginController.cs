@@ -99,6 +99,7 @@ public class LoginController : ImprovedMonoBehavior {
         }
         catch (Exception e) {
             Debug.LogError(e);
+            overlay.HideOverlay();
             callback?.Invoke(false);
             return false;
         }
@@ -119,6 +120,7 @@ public class LoginController : ImprovedMonoBehavior {
         }
 
         await Client.ApplyPlayerAuth(result);
+        callback?.Invoke(true);
         return true;
     }
 }
