@@ -100,7 +100,7 @@ public class Logz : MonoBehaviour {
     /// </summary>
     private string GetDateToFile(bool withms = false) {
         var now = System.DateTime.Now;
-        return now.ToString("yyyyMMdd-Hmmss" + (withms ? ".fff" : ""));
+        return now.ToString("yyyyMMdd-HHmmss" + (withms ? ".fff" : ""));
     }
 
     /// <summary>
@@ -133,6 +133,7 @@ public class Logz : MonoBehaviour {
     }
 
     //LOGS
+    private bool reportingLogFailure;
     public void Log(string logString, string stackTrace, LogType type) {
         // Folder and session name are set up on the first message after start and after each
         // UnsetBattle.
@@ -154,7 +155,14 @@ public class Logz : MonoBehaviour {
                 AddText(logString);
             }
         } catch {
-            Debug.Log("FAILED TO LOG STUFF");
+            if (!reportingLogFailure) {
+                reportingLogFailure = true;
+                try {
+                    Debug.Log("FAILED TO LOG STUFF");
+                } finally {
+                    reportingLogFailure = false;
+                }
+            }
         }
     }
 
@@ -215,7 +223,14 @@ public class Logz : MonoBehaviour {
         Debug.Log("UPLOAD COROUTINE");
         waiter.Set(false, true);
         if (filename == "") filename = CurrentName();
-        byte[] bytes = System.IO.File.ReadAllBytes(GetFile(filename));
+        byte[] bytes;
+        try {
+            bytes = System.IO.File.ReadAllBytes(GetFile(filename));
+        } catch (System.Exception e) {
+            Debug.LogError(e);
+            waiter.Set(true, true);
+            yield break;
+        }
 
         string baseUrl = Client.Get().GetApiURL();
 
