@@ -331,7 +331,7 @@ public class MCell {
 		if (flag) {
 			ShowCursor ("range-cursor-001", opacity);
 
-			if ( checkTypes && IsRangeType( RangeType.CARD ) ) {
+			if ( checkTypes && IsRangeType( RangeType.CARD ) && !IsRangeType( RangeType.CARD_AROUND ) ) {
 				SetRange( RangeType.CARD_AROUND, GetTopRange().color );
 			}
 		} else {
