@@ -203,16 +203,18 @@ public class MyCardsController : ImprovedMonoBehavior, IClosableWindow {
 			return b.power.CompareTo(a.power);
 		});
 
-		CardUnitVersion bestVersion = versions[0];
-		bestVersion.card.UpdateFxTexts();
-		Debug.Log("enabling card");
-		modal.EnableCard(bestVersion.card);
+		if (versions.Count > 0) {
+			CardUnitVersion bestVersion = versions[0];
+			bestVersion.card.UpdateFxTexts();
+			Debug.Log("enabling card");
+			modal.EnableCard(bestVersion.card);
 
-		Card upgradePreview = new Card().LoadFrom(cardId, pCard.core.rank + 1);
-		upgradePreview.SetUnit(bestVersion.pUnit);
-		upgradePreview.UpdateFxTexts();
-		Debug.Log("enabling upgrade");
-		modal.EnableCardUpgrade(upgradePreview, bestVersion.pUnit);
+			Card upgradePreview = new Card().LoadFrom(cardId, pCard.core.rank + 1);
+			upgradePreview.SetUnit(bestVersion.pUnit);
+			upgradePreview.UpdateFxTexts();
+			Debug.Log("enabling upgrade");
+			modal.EnableCardUpgrade(upgradePreview, bestVersion.pUnit);
+		}
 
 		int maxPossibleCards = pCard.GetAmountAvailableToRankUp();
 		// When GetAmountAvailableToRankUp gives 0, requiredCards is passed in its place.
