@@ -187,7 +187,7 @@ public class MyUnitsController : StereoBehaviour, IClosableWindow
                     valueB = b.prlevel;
                 }
             }
-            return valueA > valueB ? comp : comp * -1;
+            return valueA > valueB ? comp : (valueA < valueB ? comp * -1 : 0);
         });
         if (roosterUnits.Count == 0)
         {
