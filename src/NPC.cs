@@ -194,7 +194,7 @@ public class NPC {
         List<PlayerQuest> canEndQuests = pQuests.FindAll(pQuest => pQuest.quest.end_npc_id == this.core.id );
         var availableForPlayer = canStartQuests.FindAll( quest => {
             PlayerQuest pQuest = pQuests.Find( x => x.core.quest_id == quest.id );
-            bool level = player.CanStartQuest( quest );
+            bool level = player.CanStartQuest( quest, true );
             return (pQuest == null && level);
         });
         var endQuestReady = canEndQuests.FindAll( pQuest => !pQuest.IsDone() && pQuest.IsReady() );
@@ -205,7 +205,7 @@ public class NPC {
             return;
         }
 
-        // Re-filters with CanStartQuest, which availableForPlayer has already required.
+        // Filters with the level, which availableForPlayer ignores.
         var startReady = availableForPlayer.FindAll( x => player.CanStartQuest(x));
         if ( startReady.Count > 0 ) {
             // Among quests that can start, a non-repeatable one sets the color, else the first.
