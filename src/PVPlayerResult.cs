@@ -34,7 +34,7 @@ public class PVPlayerResult : MonoBehaviour {
 		// Negative values already carry their own minus sign, so only positive ones get "+"; zero
 		// shows as "0".
 		string sign = added > 0 ? "+" : "";
-		txtFameAdded.text = sign + added.ToString() + " $pvp_fame";
+		txtFameAdded.text = sign + added.ToString() + " " + Translator.Translate("$pvp_fame");
 
 		sliderExp.easing = EasingFunctions.Cubic.Out;
 
