@@ -88,7 +88,7 @@ public class PartyEntry : MonoBehaviour, IPointerClickHandler
 
 		if (BattleController.Get())
 		{
-			OnPointerClickMap(eventData);
+			OnPointerClickBattle(eventData);
 		}
 	}
 
