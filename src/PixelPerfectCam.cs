@@ -84,6 +84,10 @@ public class PixelPerfectCam : MonoBehaviour {
 
             float ux = Mathf.Round(_pixelLockedPPU * vPos.x);
             float uy = Mathf.Round(_pixelLockedPPU * vPos.y);
+            if (lockToPixels)
+                transform.position = new Vector3(ux / _pixelLockedPPU, uy / _pixelLockedPPU, transform.position.z);
+            else
+                transform.position = new Vector3(vPos.x, vPos.y, transform.position.z);
         }
 	}
 
