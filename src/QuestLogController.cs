@@ -77,6 +77,10 @@ public class QuestLogController : ImprovedMonoBehavior, IClosableWindow {
         return lva >= lvb ? 1 : -1;
       }
 
+      if (a.core.id == b.core.id) {
+        return 0;
+      }
+
       return a.core.id >= b.core.id ? 1 : -1;
     });
 
