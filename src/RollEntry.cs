@@ -83,7 +83,8 @@ public class RollEntry : StereoBehaviour {
 	/// button's count.
 	/// </summary>
 	public void CountPlayer(RollActionType action, int player_id) {
-		// Assumes data.counts is not null; only the key is created on demand.
+		// The counts table and the key are created on demand.
+		if (data.counts == null) data.counts = new Dictionary<RollActionType, List<int>>();
 		if (!data.counts.ContainsKey(action)) data.counts[action] = new List<int>();
 		if (!data.counts[action].Contains(player_id)) data.counts[action].Add(player_id);
 
