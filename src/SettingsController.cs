@@ -342,15 +342,15 @@ public class SettingsController : StereoBehaviour, IClosableWindow
 
     static void OnSettingChanged(BooleanSetting setting)
     {
-        // A key with every handler removed holds null, and calling it then throws.
+        // A key with every handler removed holds null, so it is invoked only when not null.
         if (bHooks.ContainsKey(setting))
-            bHooks[setting]();
+            bHooks[setting]?.Invoke();
     }
 
     static void OnSettingChanged(IntSetting setting)
     {
         if (iHooks.ContainsKey(setting))
-            iHooks[setting]();
+            iHooks[setting]?.Invoke();
     }
 
     void AddHooks()
