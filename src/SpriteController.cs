@@ -284,7 +284,7 @@ public class SpriteController : MonoBehaviour {
 
 	public Task FadeTo(float alpha, float duration)
 	{
-		foreach (var part in currentAni?.parts)
+		foreach (var part in currentAni?.parts ?? new List<SpritePart>())
 		{
 			UIX.FadeFromTo(part.goPart, -1, alpha, duration);
 		}
@@ -294,7 +294,7 @@ public class SpriteController : MonoBehaviour {
 
 	public Task FadeFromTo(float from, float to, float duration)
 	{
-		foreach (var part in currentAni?.parts)
+		foreach (var part in currentAni?.parts ?? new List<SpritePart>())
 		{
 			UIX.FadeFromTo(part.goPart, from, to, duration);
 		}
