@@ -66,7 +66,7 @@ internal class SpriteCreator : MonoBehaviour
 
 	private void Start()
 	{
-		partsPosition = goParts.transform.localPosition;
+		FixPositioning();
 	}
 
 	private void Awake()
