@@ -66,7 +66,7 @@ public class Spritesheet {
 				if (r>1) {
 					cols = 1;
 				}
-				// Offset arrays must have at least cols entries or px[c] throws; any subtype other
+				// Columns past the end of the offset arrays use zero offsets; any subtype other
 				// than female or male keeps the one-entry zero arrays.
 				if (subtype == "female") {
 					if (r == 0) {
@@ -117,8 +117,8 @@ public class Spritesheet {
 				// a row shares one sprite, shifted only by its offsets.
 				Sprite sprite = r%2==0 ? front : back;
 				for (int c=0; c<cols; c++) {
-					int x = px[c];
-					int y = py[c];
+					int x = c < px.Length ? px[c] : 0;
+					int y = c < py.Length ? py[c] : 0;
 					AddFrame(new SpriteFrame(r,c,sprite,x,y));
 				}
 			}
