@@ -31,6 +31,7 @@ public class StatusEffect {
 	public bool IsStat(Stat stat) {
 		// Expects fx.effect shaped like "stat:atr_str"; the prefix is stripped and uppercased to
 		// match a Stat name such as STR.
+		if (fx == null) return false;
 		string[] ef = fx.effect.Split(':');
 		if (ef[0] == "stat") {
 			ef[1] = ef[1].Replace("atr_", "").ToUpper();
