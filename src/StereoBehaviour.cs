@@ -79,7 +79,7 @@ public class StereoBehaviour : MonoBehaviour {
     }
 
     public void ForceShow(float duration) {
-        SetAlpha(0);
+        EnforceCanvasGroup().alpha = 0;
         FadeTo(1, duration);
     }
 
@@ -98,7 +98,7 @@ public class StereoBehaviour : MonoBehaviour {
     public Task FadeTo(float to, float duration = -1) {
         if (to == 1) {
             SetActive(true);
-            SetAlpha(0);
+            EnforceCanvasGroup().alpha = 0;
         }
         if (duration < 0)
             duration = GetAlpha() < to ? UIX.fadeInDuration : UIX.fadeOutDuration;
