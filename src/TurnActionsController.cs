@@ -49,11 +49,15 @@ public class TurnActionsController : StereoBehaviour {
 		Debug.Log("TurnActionsController.SetUnit() " + (unit != null ? unit.core.name : "null"));
 		// Unsubscribe from the previous unit before switching so its changes stop refreshing this
 		// panel.
-		this.unit?.OnChangeNot(() => RequestRefresh());
+		this.unit?.OnChangeNot(OnUnitChanged);
 		this.unit = unit;
-		unit?.OnChange(() => RequestRefresh());
+		unit?.OnChange(OnUnitChanged);
 		RequestRefresh();
 		Show();
+	}
+
+	private void OnUnitChanged() {
+		RequestRefresh();
 	}
 
 	public void SetUnit(PlayerUnit unit, bool myturn) {
