@@ -34,9 +34,13 @@ public class TurnOrderEntry : StereoBehaviour {
 	public void SetUnit(PlayerUnit unit) {
 		// The old unit's listener is removed before the new one is attached, so a reused entry
 		// never refreshes for two units.
-		this.unit?.OnChangeNot(() => { RequestRefresh(); });
+		this.unit?.OnChangeNot(OnUnitChanged);
 		this.unit = unit;
-		unit?.OnChange(() => { RequestRefresh(); });
+		unit?.OnChange(OnUnitChanged);
+		RequestRefresh();
+	}
+	
+	private void OnUnitChanged() {
 		RequestRefresh();
 	}
 	
