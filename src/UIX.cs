@@ -1036,8 +1036,11 @@ internal class UIX : MonoBehaviour
     else
       RegisterMoving(oMove);
 
+    float delay = duration / 10;
+    if (duration == 0)
+      delay = 0.1f;
     while (!oMove.done)
-      await Task.Delay(TimeSpan.FromSeconds(duration / 10));
+      await Task.Delay(TimeSpan.FromSeconds(delay));
   }
 
   public static void RegisterMoving(MoveObject oMove)
