@@ -78,6 +78,7 @@ public class UnitBox : FloatingPanel
         imgBackground.sprite = UIX.LoadSprite("UI/Windows/stage_frame_dim");
         imgElementIcon.gameObject.SetActive(false);
         imgArt.gameObject.SetActive(false);
+        this.unit = null;
     }
 
     /// <summary>
@@ -92,6 +93,10 @@ public class UnitBox : FloatingPanel
             onClickBox = onClick;
         }
         SetPlaced(false);
+
+        imgArt.gameObject.SetActive(true);
+        imgElementIcon.gameObject.SetActive(true);
+        goBottomInfo.SetActive(true);
 
         SetStats();
         UpdateAll();
