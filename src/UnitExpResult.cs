@@ -66,8 +66,8 @@ public class UnitExpResult : MonoBehaviour {
 				justding = true;
 			}
 			// Each segment's animation time is its share of the total gain over 2 s; using 150 of
-			// 300 XP gives 1 s. If added is 0, the division yields NaN.
-			float ratio = (float)use / (float)data.added;
+			// 300 XP gives 1 s. If added is 0, the segment takes no time.
+			float ratio = data.added > 0 ? (float)use / (float)data.added : 0f;
 			sliderExp.duration = 2f * ratio;
 			try {
 				await sliderExp.SetValue(exp_new, need, true, true);
