@@ -160,7 +160,7 @@ public class UnitIcon : MonoBehaviour
         }
 
         if (stats.Count != 0) {
-            Stat stat = stats[indexSlider];
+            Stat stat = stats[indexSlider % stats.Count];
             sliderColor = UIX.colorMenuFaded;
             valueNow = pUnit.GetStat(stat);
             showThis = forcedStat.TryGetValue(stat, out int forcedValue);
