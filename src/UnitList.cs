@@ -100,7 +100,7 @@ public class UnitList : MonoBehaviour
                     b = pb.prlevel;
                 }
             }
-            return a > b ? comp : comp * -1;
+            return a.CompareTo(b) * comp;
         });
 
         // Sorting the list does not move anything on screen. Setting sibling index i makes the
