@@ -83,6 +83,7 @@ public class UnitPlacementController : MonoBehaviour {
 			ub_select.SetEmpty();
 			selects.Add(ub_select);
 		}
+		SetPage(1);
 	}
 	
 	public UnitBox GetBoxById(int id) {
@@ -112,8 +113,7 @@ public class UnitPlacementController : MonoBehaviour {
 	}
 	
 	/// <summary>
-	/// Pages are numbered from 1; iPage starts at 0, so neither button pages anything until SetPage
-	/// is called from elsewhere.
+	/// Pages are numbered from 1.
 	/// </summary>
 	private void SetPage(int iNewPage) {
 		if (!ready.Get()) return;
