@@ -259,11 +259,9 @@ public class Card {
 		this.effects.Clear();
 
 		List<DefCardEffect> list = Client.DB.card_effect.FindAll(x => x.card_id == core.id).ConvertAll<DefCardEffect>(x => x.GetRankedVersion(unitTag, rank));
-		// The comparator never returns 0, so equal ids are treated as ordered; ids are expected to
-		// be unique per card.
 		list.Sort((a, b) => {
 			if (a.id < b.id) return -1;
-			return 1;
+			return a.id > b.id ? 1 : 0;
 		});
 
 		list.ForEach(data => {

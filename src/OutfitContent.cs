@@ -42,7 +42,7 @@ public class OutfitContent : ImprovedMonoBehavior
         usable.Sort((a, b)=>{
             if(a.bought && !b.bought) return -1;
             if(!a.bought && b.bought) return  1;
-            return a.core.id > b.core.id? -1 : 1;
+            return b.core.id.CompareTo(a.core.id);
         });
 		usable.ForEach(UpdateOufitEntry);
     }

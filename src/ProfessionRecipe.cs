@@ -50,7 +50,7 @@ public class ProfessionRecipe : ImprovedMonoBehavior
         goMaterials.transform.Empty();
         // Sorts the recipe's own materials list in place by position, so other views of the same
         // recipe see this order too.
-        pRecipe.mats.Sort((DefProfessionRecipeMaterial a, DefProfessionRecipeMaterial b) => { return a.position < b.position ? -1 : 1; });
+        pRecipe.mats.Sort((DefProfessionRecipeMaterial a, DefProfessionRecipeMaterial b) => { return a.position.CompareTo(b.position); });
         // A locked recipe hides its materials behind placeholders with qty 0, gets a tooltip, and
         // ignores clicks.
         locked = player.IsRecipeLocked(pRecipe);

@@ -68,7 +68,7 @@ public class ProfessionsController : ImprovedMonoBehavior, IClosableWindow
 
         List<DefProfession> apList = Client.DB.profession;
         // Sorts the shared definition list in place by position.
-        apList.Sort((DefProfession a, DefProfession b) => { return a.position < b.position ? -1 : 1; });
+        apList.Sort((DefProfession a, DefProfession b) => { return a.position.CompareTo(b.position); });
         apList.ForEach(UpsertProfessionIcon);
 
         // With no earlier selection, at least one profession must exist or apList[0] throws.
@@ -116,7 +116,7 @@ public class ProfessionsController : ImprovedMonoBehavior, IClosableWindow
         List<DefProfessionRecipe> recipesList = Client.DB.profession_recipe.FindAll(x => x.profession_id == selectedProfession.id);
         // Recipes are ordered by position and drawn first, then resources by ascending level, all
         // in one container.
-        recipesList.Sort((DefProfessionRecipe a, DefProfessionRecipe b) => { return a.position < b.position ? -1 : 1; });
+        recipesList.Sort((DefProfessionRecipe a, DefProfessionRecipe b) => { return a.position.CompareTo(b.position); });
         recipesList.ForEach(r => {
             UIX.Add("Prefabs/UI/Professions/ProfessionRecipe", true, goRecipes).GetComponent<ProfessionRecipe>().SetRecipe(r, () => {
                 ClickOpenRecipe(r);
@@ -124,7 +124,7 @@ public class ProfessionsController : ImprovedMonoBehavior, IClosableWindow
         });
 
         List<DefProfessionResource> resourcesList = Client.DB.profession_resource.FindAll(x => x.profession_id == selectedProfession.id);
-        resourcesList.Sort((DefProfessionResource a, DefProfessionResource b) => { return a.level < b.level ? -1 : 1; });
+        resourcesList.Sort((DefProfessionResource a, DefProfessionResource b) => { return a.level.CompareTo(b.level); });
         resourcesList.ForEach(r => {
             UIX.Add("Prefabs/UI/Professions/ProfessionResource", true, goRecipes).GetComponent<ProfessionRecipe>().SetResource(r);
         });
