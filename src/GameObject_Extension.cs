@@ -17,7 +17,7 @@ public static class GameObject_Extension {
 	{
 		if(to==1 && go.GetComponent<CanvasGroup>()==null) {
 			go.SetActive(true);
-			go.SetAlpha(0);
+			go.EnforceCanvasGroup().alpha = 0;
 		}
 		// A negative duration picks the fade-in or fade-out length from the direction of the fade.
 		if(duration<0) {
@@ -58,7 +58,7 @@ public static class GameObject_Extension {
 
 	private static void ForceShow(this GameObject go, float duration)
 	{
-		go.SetAlpha(0);
+		go.EnforceCanvasGroup().alpha = 0;
 		go.FadeTo(1, duration);
 	}
 
