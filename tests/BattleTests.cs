@@ -241,8 +241,22 @@ public class BattleTests
     [Fact]
     public void PlacingOverTheLimitIsRefused()
     {
-        LogInNewPlayer();
+        // seven units take two pages of six boxes
+        LogInNewPlayer(p => {
+            JArray units = (JArray)p["units"];
+            for (int i = 0; i < 3; i++) {
+                JObject unit = (JObject)units[i].DeepClone();
+                unit["core"]["id"] = GameServer.NextId();
+                units.Add(unit);
+            }
+        });
         StartBattle();
+        GameObject seventh = Placement.GetBoxById(MyPlayer.Get().units[6].core.id).gameObject;
+        Assert.False(seventh.activeSelf);
+        GameFixture.Click("Canvas/Placement/UnitPlacement/Next");
+        Assert.True(seventh.activeSelf);
+        GameFixture.Click("Canvas/Placement/UnitPlacement/Prev");
+
         Place(0, 1, 1);
         Place(1, 1, 2);
         Place(2, 1, 3);

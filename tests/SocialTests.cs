@@ -305,6 +305,13 @@ public class SocialTests
         GameFixture.Wait(() => BattleController.Get() != null);
         Assert.Equal(battle_id, BattleOf(me));
         Assert.Equal(battle_id, BattleOf(peer.id));
+
+        // in the battle, the own party entry opens no map menu
+        GameFixture.Wait(() => PartyFrame().Count == 2);
+        PartyEntry mine = PartyFrame().First(e => e.transform.Find("txUsername").GetComponent<TextMeshProUGUI>().text != peer.name);
+        mine.OnPointerClick(new PointerEventData(null) { button = PointerEventData.InputButton.Right });
+        GameFixture.RunFor(0.1f);
+        Assert.Empty(RightClickMenuController.Get().GetComponentsInChildren<RightClickItem>());
     }
 
     static bool ArenaShows(string field, string text)
@@ -349,5 +356,23 @@ public class SocialTests
         GameFixture.Wait(() => BattleController.Get() != null);
         Assert.Equal(battle_id, BattleOf(me));
         Assert.Equal(battle_id, BattleOf(peer.id));
+
+        // the game's user places a unit and ends placement; the other leaves, and the win adds fame
+        UnitPlacementController placement = GameFixture.Find<UnitPlacementController>("Canvas/Placement/UnitPlacement");
+        GameFixture.Wait(() => placement.GetSelects().Count > 0);
+        GameFixture.RunFor(0.3f);
+        placement.GetSelects()[0].transform.Find("btnFrame").GetComponent<Button>().onClick.Invoke();
+        GridController grid = GridController.Get();
+        grid.hoveredMcell.Set(grid.mcells.First(c => c.IsRangeType(MCell.RangeType.PLACEMENT)));
+        Mouse.current.leftButton.Press();
+        GameFixture.RunFor(0.05f);
+        Mouse.current.leftButton.Release();
+        GameFixture.Wait(placement.AnyPlaced);
+        GameFixture.Click("Canvas/Placement/EndPlacement");
+        Answer("$end_placement", true);
+        peer.Request("battle.leave");
+        TMP_Text fame = GameFixture.Find<TMP_Text>("Canvas/Result/PVP/txtFameAdded");
+        GameFixture.Wait(() => fame.text != "");
+        Assert.Equal("+20 " + Translator.Translate("$pvp_fame"), fame.text);
     }
 }
