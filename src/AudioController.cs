@@ -286,16 +286,16 @@ public class AudioController : Singleton<AudioController> {
 			return;
 		}
 		GameSound gs = GetUIGameSound(code);
-		AudioSource player = PlayEffect(gs, loop, UIMixerGroup);
+		PlayEffect(gs, loop, UIMixerGroup);
 	}
 
 	public void StopUISound(UISoundCode code) {
 		if (code == UISoundCode.NONE) {
 			return;
 		}
-		GameSound clip = GetUIGameSound(code);
+		GameSound sound = GetUIGameSound(code);
 		// Matches sources that are playing the audio clip held by this GameSound.
-		List<AudioSource> players = effectPlayers.FindAll((x) => x.isPlaying && clip != null && x.clip == clip.clip);
+		List<AudioSource> players = effectPlayers.FindAll((x) => x.isPlaying && sound != null && x.clip == sound.clip);
 		players.ForEach(x => x.Stop());
 	}
 
@@ -329,7 +329,6 @@ public class AudioController : Singleton<AudioController> {
 	}
 
 	private void PlayRunningStep() {
-		int n = clipsRunning.Count;
 	}
 
 	private void UpdateRunning(float delta) {
@@ -434,27 +433,27 @@ public class AudioController : Singleton<AudioController> {
 		// Codes have the form "group:kind", for example "weapon:bow". Any code whose first part is
 		// neither "weapon" nor "hit" is used whole as a clip name. A known group with an unknown
 		// kind plays nothing.
-		string[] spl = code.Split(':');
-		string sp1 = spl.Length > 0 ? spl[0] : "";
-		string sp2 = spl.Length > 1 ? spl[1] : "";
-		if (sp1 == "weapon") {
-			if (sp2 == "bow") {
+		string[] parts = code.Split(':');
+		string group = parts.Length > 0 ? parts[0] : "";
+		string kind = parts.Length > 1 ? parts[1] : "";
+		if (group == "weapon") {
+			if (kind == "bow") {
 				this.PlayerBattleSFX("Bow_Charge_1", 500, "Bow_Release");
 			}
-			if (sp2 == "staff") {
+			if (kind == "staff") {
 				this.PlayerBattleSFX("Staff_Charge");
 			}
-			if (sp2 == "sword") {
+			if (kind == "sword") {
 				this.PlayerBattleSFX("Club_3", 400, "Sword_Stab_Flesh_1");
 			}
-			if (sp2 == "spear") {
+			if (kind == "spear") {
 				this.PlayerBattleSFX("Spear_Stab_2");
 			}
-		} else if (sp1 == "hit") {
-			if (sp2 == "bow") {
+		} else if (group == "hit") {
+			if (kind == "bow") {
 				this.PlayerBattleSFX("Hit_Bow");
 			}
-			if (sp2 == "staff") {
+			if (kind == "staff") {
 				this.PlayerBattleSFX("Hit_Magic");
 			}
 		} else {
@@ -474,7 +473,7 @@ public class AudioController : Singleton<AudioController> {
 
 	public void PlayerBattleSFX(string code) {
 		GameSound gsound = GetGameSFX($"Audio/SFX/{code}");
-		AudioSource player = PlayEffect(gsound, false, SFXMixerGroup);
+		PlayEffect(gsound, false, SFXMixerGroup);
 	}
 
 	MusicCode musicPlaying = MusicCode.NONE;
@@ -625,9 +624,9 @@ public class AudioController : Singleton<AudioController> {
 	}
 
 	public bool ToggleEnabled(AudioChannel channel) {
-		bool flag = !IsEnabled(channel);
-		SetEnabled(channel, flag);
-		return flag;
+		bool nowEnabled = !IsEnabled(channel);
+		SetEnabled(channel, nowEnabled);
+		return nowEnabled;
 	}
 
 	public void SetVolume(AudioChannel channel, int value) {

@@ -163,9 +163,9 @@ public class AvatarDungeonController : ImprovedMonoBehavior, IClosableWindow
         );
     }
 
-    private void OnResultConfirm(bool flag, Modal modal)
+    private void OnResultConfirm(bool confirmed, Modal modal)
     {
-        if (!flag) { return; }
+        if (!confirmed) { return; }
 
         // Confirm is interactable only when both avatar and unit are set. The portal is whatever
         // SetPortal last stored.

@@ -197,7 +197,7 @@ public class BattleCard : Logx {
 		if (card == null) return;
 		if (card.effects == null) return;
 		if (card.effects.Count == 0) return;
-		bool anybad = false;
+		bool limitReached = false;
 		BattleController bCtrl = BattleController.Get();
 		card.effects.ForEach(fx => {
 			if (fx.isSummon) {
@@ -208,13 +208,13 @@ public class BattleCard : Logx {
 				fx.summonIds.ForEach(summon_id => {
 					// Counts existing summons of every listed id made by this unit against the one
 					// shared limit.
-					List<PlayerUnit> until_now = bCtrl.GetSummonsById(summon_id, unit.core.id);
-					summoned += until_now.Count;
+					List<PlayerUnit> existingSummons = bCtrl.GetSummonsById(summon_id, unit.core.id);
+					summoned += existingSummons.Count;
 				});
-				if (summoned >= limit) anybad = true;
+				if (summoned >= limit) limitReached = true;
 			}
 		});
-		if (anybad) DisableCast("cant_summon_more");
+		if (limitReached) DisableCast("cant_summon_more");
 	}
 	
 	private void CheckCastableByResource(PlayerUnit unit) {

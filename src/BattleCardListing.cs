@@ -61,12 +61,12 @@ public class BattleCardListing : MonoBehaviour, IClosableWindow {
 	/// The callback is taken and cleared before CloseWindow, so CloseWindow does not also fire it
 	/// with an empty list. A cancel passes an empty list.
 	/// </summary>
-	private void CallSubmit(bool list) {
+	private void CallSubmit(bool confirmed) {
 		Action<List<BattleCard>> cb = onSubmitSelection;
 		onSubmitSelection = null;
 
 		CloseWindow();
-		if (!list) {
+		if (!confirmed) {
 			selectedCards.Clear();
 		}
 		if (cb == null) {
@@ -98,8 +98,8 @@ public class BattleCardListing : MonoBehaviour, IClosableWindow {
 
 		selectMin = card.core.range_min;
 		selectMax = card.core.range_max;
-		string sn = selectMax == 1 ? "" : "s";
-		txtTitle.text = Translator.Translate($"$fx_meta_select@$fx_the_card{sn}@$fx_card_target{sn}");
+		string pluralSuffix = selectMax == 1 ? "" : "s";
+		txtTitle.text = Translator.Translate($"$fx_meta_select@$fx_the_card{pluralSuffix}@$fx_card_target{pluralSuffix}");
 		txtDescription.text = $"{dCard.name}: {cEffect.description}";
 		txtAction.text = Translator.Translate("$confirm");
 

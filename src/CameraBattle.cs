@@ -50,14 +50,14 @@ public class CameraBattle : MonoBehaviour {
 	}
 
 	public float GetRelativeZoom() {
-		return (float)zoom / (float)zoombase;
+		return (float)zoom / zoombase;
 	}
 	
 	public void UpdateOrthographicSize() {
 		if (camera == null) return;
 		// The size scales with screen width against a 1920 px reference, so narrower screens show
 		// more world units.
-		float arRatio = Screen.width /1920f;
+		float arRatio = Screen.width /ScreenScaling.ReferenceWidth;
 		camera.orthographicSize = (refOrthographicSize/arRatio) / GetRelativeZoom();
 	}
 

@@ -23,7 +23,6 @@ public class CanvasSpriteTooltip : CanvasObject
 		foreach (var u in list){
             var go = UIX.Add("Prefabs/UI/Canvas/SpriteTooltipEntry", true, gameObject);
             SpriteTooltipEntry sEntry = go.GetComponent<SpriteTooltipEntry>();
-            DefJob df = Client.DB.job.Find(x => x.id == u.job_id);
             sEntry.SetMonsterUnit(u);
 		}
 	}

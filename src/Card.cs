@@ -362,24 +362,24 @@ public class Card {
 	public Color GetRangeColor() => core.GetRangeColor();
 
 	public string GetRangeString() {
-		int r1 = core.range_min;
-		int r2 = core.range_max;
+		int rangeMin = core.range_min;
+		int rangeMax = core.range_max;
 		string type = core.main_type;
 		string aoe = core.cells_affected;
 		RangeStyle style = core.range_style;
 
 		if (type == "meta") {
-			if (r2 == 0) return "0";
-			if (r1 != r2) return r1.ToString() + "-" + r2.ToString();
-			return r2.ToString();
+			if (rangeMax == 0) return "0";
+			if (rangeMin != rangeMax) return rangeMin.ToString() + "-" + rangeMax.ToString();
+			return rangeMax.ToString();
 		} else {
-			string range = r2.ToString();
-			if (r1 > 1) range = r1.ToString() + "-" + range;
-			if (r1 == r2) range = r2.ToString();
+			string range = rangeMax.ToString();
+			if (rangeMin > 1) range = rangeMin.ToString() + "-" + range;
+			if (rangeMin == rangeMax) range = rangeMax.ToString();
 			string[] aoe_s = aoe.Split(':');
 			string aoe_type = aoe_s[0];
 			// A free self-centred star shows its area size from "star:N" instead of a range of 0.
-			if (style == RangeStyle.CELL && r2 <= 0 && aoe_type == "star") {
+			if (style == RangeStyle.CELL && rangeMax <= 0 && aoe_type == "star") {
 				range = aoe_s[1];
 			}
 			return range;
@@ -387,7 +387,7 @@ public class Card {
 	}
 
 	public string GetRangeCode() {
-		int r2 = core.range_max;
+		int rangeMax = core.range_max;
 		string type = core.main_type;
 		string aoe = core.cells_affected;
 		RangeStyle style = core.range_style;
@@ -398,13 +398,13 @@ public class Card {
 			string[] aoe_s = aoe.Split(':');
 			string aoe_type = aoe_s[0];
 			if (style == RangeStyle.CELL && aoe_type == "star") {
-				if (r2 <= 0) return "range-self-splash";
+				if (rangeMax <= 0) return "range-self-splash";
 				return "range-splash";
 			}
 			if (style == RangeStyle.LINE) return "range-line";
 			if (style == RangeStyle.SQUARE) return "range-square";
 			if (aoe == "cleave") return "range-cleave";
-			if (r2 == 0) return "range-self";
+			if (rangeMax == 0) return "range-self";
 			return "range";
 		}
 	}
@@ -412,9 +412,8 @@ public class Card {
 	public Sprite GetRangeIcon() => UIX.LoadSprite($"UI/Icons/Ranges/{this.GetRangeCode()}");
 
 	public string GetRangeTooltipString() {
-		int r1 = core.range_min;
-		int r2 = core.range_max;
-		string type = core.main_type;
+		int rangeMin = core.range_min;
+		int rangeMax = core.range_max;
 		string aoe = core.cells_affected;
 		RangeStyle style = core.range_style;
 		string[] aoe_s = aoe.Split(':');
@@ -430,8 +429,8 @@ public class Card {
 
 		return string.Format(
 			"$tt_battle_range_description@{0}@{1}@{2}@{3}",
-			r1,
-			r2,
+			rangeMin,
+			rangeMax,
 			rangeType,
 			effectiveArea
 		);

@@ -71,8 +71,8 @@ public class CardDescriptionController : MonoBehaviour {
 		string tagIcon = "";
 
 		if (mod == CardMechanic.AGGRO) {
-			float fmt = value*100;
-			text = $"$fx_mod_aggro@({fmt}%)";
+			float aggroPercent = value*100;
+			text = $"$fx_mod_aggro@({aggroPercent}%)";
 			icon = "aggro";
 			tagIcon = "_up";
 		}
@@ -107,9 +107,9 @@ public class CardDescriptionController : MonoBehaviour {
 				return;
 		}
 
-		CardEffectFull comp = gameObject.AddPrefab("Prefabs/UI/Battle/CardEffectFull").GetComponent<CardEffectFull>();
-		comp.SetEffect(fx, showFormula);
-		cEffects.Add(comp);
-		lastEffect = comp;
+		CardEffectFull effectRow = gameObject.AddPrefab("Prefabs/UI/Battle/CardEffectFull").GetComponent<CardEffectFull>();
+		effectRow.SetEffect(fx, showFormula);
+		cEffects.Add(effectRow);
+		lastEffect = effectRow;
 	}
 }

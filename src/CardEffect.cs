@@ -313,18 +313,18 @@ public class CardEffect
     private float GetAbsBonus()
     {
         // começa com absbonus 0
-        float out_absBonus = 0f;
+        float absBonus = 0f;
 
         // dano -bonus do alvo -protecao do caster.. qualquer coisa assim fixa
         if(isDamage && affectsHP)
         {
             // overflow auto-abaixa pra se os dois forem percent
-            out_absBonus += GetStat(caster, Stat.DMGDONE, 0);
-            out_absBonus += GetStat(target, Stat.DMGTAKEN, 0);
-            out_absBonus -= GetStat(target, Stat.PROT, 0);
+            absBonus += GetStat(caster, Stat.DMGDONE, 0);
+            absBonus += GetStat(target, Stat.DMGTAKEN, 0);
+            absBonus -= GetStat(target, Stat.PROT, 0);
 
             // ajuste para dot? metade po
-            if(data.duration != 0) out_absBonus *= 0.5f;
+            if(data.duration != 0) absBonus *= 0.5f;
         }
 
         // acerto critico, perfeito e related.. qualquer coisa assim fixa
@@ -335,7 +335,7 @@ public class CardEffect
             overflow = Mathf.FloorToInt((hitChance - 1) / 100);
         }
 
-        return out_absBonus;
+        return absBonus;
     }
 
     private float GetPrBonus()
@@ -465,17 +465,15 @@ public class CardEffect
         if(card == null)
             return;
 
-        var effect_cond = data.effect_cond;
-
-        var compo = data.effect.Split(':');
+        var effectParts = data.effect.Split(':');
         // Plural suffix for the localized keys. Only a value of exactly 1 is singular, so -1 is
         // plural.
         var sufix = (this.value == 1 ? "" : "s");
         var vlrText = valueText;
 
-        string key = compo[0];
+        string key = effectParts[0];
         // Effects with no ':' part get an empty sub.
-        string sub = (compo.Length > 1 ? compo[1] : "");
+        string sub = (effectParts.Length > 1 ? effectParts[1] : "");
 
         description = "";
         var descWords = new List<string>();
@@ -639,8 +637,8 @@ public class CardEffect
 
             // Every listed id is parsed, and a non-numeric id throws. Ids missing from the job DB
             // are dropped from the text.
-            List<int> ptsSummon = sub.Split(',').ToList().ConvertAll(x => Int32.Parse(x));
-            List<DefJob> jobs = Client.DB.job.FindAll(x => ptsSummon.Contains(x.id));
+            List<int> summonJobIds = sub.Split(',').ToList().ConvertAll(x => Int32.Parse(x));
+            List<DefJob> jobs = Client.DB.job.FindAll(x => summonJobIds.Contains(x.id));
             summons = String.Join(" $fx_or ", jobs.ConvertAll(job => Translator.Translate(job.name)));
 
             descWords.Add($"$fx_summon@<{strRarity}>{summons}</color>@{limit}");

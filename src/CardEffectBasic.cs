@@ -42,8 +42,8 @@ public class CardEffectBasic : MonoBehaviour
         // do card
         if(fx.isSummon)
         {
-            List<int> jobs = fx.summonIds;
-            int jobsCount = jobs.Count;
+            List<int> jobIds = fx.summonIds;
+            int jobsCount = jobIds.Count;
             // The old icons are cleared first, so repeated calls don't stack them. Two or three
             // summons overlap by using negative spacing.
             goSummons.Empty();
@@ -53,12 +53,12 @@ public class CardEffectBasic : MonoBehaviour
             if(jobsCount == 3) padding = -20f;
             gLayoutSummons.spacing = new Vector2(padding, 0f);
 
-            jobs.ForEach(id => {
+            jobIds.ForEach(id => {
                 var go = UIX.Add("Prefabs/UI/Cards/SummonIcon", goSummons);
                 var summonIcon = go.GetComponentInChildren<Image>();
                 // Find returns null for an unknown id, and the icon line then throws.
-                var joobee = Client.DB.job.Find(x => x.id == id);
-                summonIcon.sprite = UIX.LoadSprite("Sprites/" + joobee.GetIcon(joobee.skin));
+                var job = Client.DB.job.Find(x => x.id == id);
+                summonIcon.sprite = UIX.LoadSprite("Sprites/" + job.GetIcon(job.skin));
             });
         }
         else
@@ -143,13 +143,13 @@ public class CardEffectBasic : MonoBehaviour
         if(fx.isCard)   txtValue.color = colorPositive;
 
         // reposicao empyrica eh metodo chefe
-        float out_ajustX = 0f;
-        float out_ajustY = 0f;
+        float offsetX = 0f;
+        float offsetY = 0f;
 
         // caso especial: ajuste vertical para caso tenha contador de qts
         if(qtyVisible > 1)
         {
-            out_ajustY = -7f;
+            offsetY = -7f;
         }
 
         // caso especial: quando tem sum, controla goSummons.localPosition
@@ -157,18 +157,18 @@ public class CardEffectBasic : MonoBehaviour
         {
             // Shorter value text moves the block right so that it stays visually centered, for
             // example 25 for an empty value and -15 for more than four characters.
-            if(txtValue.text.Length == 0) out_ajustX = 25f;
-            if(txtValue.text.Length == 1) out_ajustX = 15f;
-            if(txtValue.text.Length == 2) out_ajustX =  5f;
-            if(txtValue.text.Length == 3) out_ajustX = -5f;
-            if(txtValue.text.Length == 4) out_ajustX = -12f;
-            if(txtValue.text.Length  > 4) out_ajustX = -15f;
+            if(txtValue.text.Length == 0) offsetX = 25f;
+            if(txtValue.text.Length == 1) offsetX = 15f;
+            if(txtValue.text.Length == 2) offsetX =  5f;
+            if(txtValue.text.Length == 3) offsetX = -5f;
+            if(txtValue.text.Length == 4) offsetX = -12f;
+            if(txtValue.text.Length  > 4) offsetX = -15f;
         }
 
         // reposiciona no objeto criado por codigo
-        goData.gameObject.transform.localPosition    = new Vector3(out_ajustX, out_ajustY, 0f);
+        goData.gameObject.transform.localPosition    = new Vector3(offsetX, offsetY, 0f);
         // Both containers get the same offset. For a summon the X offset stays 0 and only the
         // quantity adjustment applies.
-        goSummons.gameObject.transform.localPosition = new Vector3(out_ajustX, out_ajustY, 0f);
+        goSummons.gameObject.transform.localPosition = new Vector3(offsetX, offsetY, 0f);
     }
 }

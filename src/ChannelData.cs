@@ -54,11 +54,11 @@ public class ChannelData {
     }
 
     public string GetList() {
-        var num = charnames.Count;
-        var text = string.Join(", ", charnames);
+        var playerCount = charnames.Count;
+        var playerNames = string.Join(", ", charnames);
         // Arguments travel inside the key, separated by '@', so channel codes or names containing
         // '@' would split wrongly.
-        return Translator.Translate(string.Format("$chat_players_on_channel@{0}@{1}@{2}", code, num, text));
+        return Translator.Translate(string.Format("$chat_players_on_channel@{0}@{1}@{2}", code, playerCount, playerNames));
     }
 
     public void SetEnabled(bool flag) {

@@ -67,9 +67,9 @@ public class ChatNewItem : MonoBehaviour {
 
         // The owned total is appended only above one, e.g. gaining 2 when holding 5 shows "[Name]
         // x2 (5)".
-        var pstat = playerItem != null ? playerItem.core.qty : 0;
-        if (pstat > 1) {
-            text += string.Format(" ({0})", pstat);
+        var ownedQty = playerItem != null ? playerItem.core.qty : 0;
+        if (ownedQty > 1) {
+            text += string.Format(" ({0})", ownedQty);
         }
         txtName.text = text;
 

@@ -42,7 +42,7 @@ public class ClickPointer : GenericPointer, IPointerClickHandler {
             // count, so onClick is not fired for that pair.
             tapCount++;
             if (tapCount == 1) {
-                tapDate = 0;
+                tapElapsed = 0;
             }
             if (tapCount >= 2) {
                 AudioController.Get().PlayUISound(onDoubleClickSound);
@@ -62,18 +62,18 @@ public class ClickPointer : GenericPointer, IPointerClickHandler {
     }
     
     int tapCount = 0;
-    float tapDate = 0f;
+    float tapElapsed = 0f;
 
     void Update() {
         if (tapCount == 1) {
-            tapDate += Time.deltaTime;
+            tapElapsed += Time.deltaTime;
             // With 0.25s and 60 fps, the single click fires on about the sixteenth frame after the
             // tap.
-            if (tapDate > tapWait) {
+            if (tapElapsed > tapWait) {
                 if (onClick != null) {
                     Trigger(onClick);
                 }
-                tapDate = 0;
+                tapElapsed = 0;
                 tapCount = 0;
             }
         }

@@ -74,7 +74,7 @@ public class CompletePointer : GenericPointer,
             } 
             tapCount++;
             if (tapCount == 1) {
-                tapDate = 0;
+                tapElapsed = 0;
             }
             if (tapCount >= 2) {
                     AudioController.Get().PlayUISound(onDoubleClickSound);
@@ -131,7 +131,7 @@ public class CompletePointer : GenericPointer,
     private float tapWait = 0.25f;
     
     int tapCount = 0;
-    float tapDate = 0f;
+    float tapElapsed = 0f;
 
     private bool draggable = false;
     private bool dragCopy = false;
@@ -207,10 +207,10 @@ public class CompletePointer : GenericPointer,
     
     void Update() {
         if (tapCount == 1) {
-            tapDate += Time.deltaTime;
-            if (tapDate > tapWait) {
+            tapElapsed += Time.deltaTime;
+            if (tapElapsed > tapWait) {
                 Trigger(onClick);
-                tapDate = 0;
+                tapElapsed = 0;
                 tapCount = 0;
             }
         }

@@ -30,23 +30,22 @@ public class DefAlphaTask : DefGeneric
     {
         if (args.Keys.Count == 0)
         {
-            int ikey;
+            int argId;
             // dstask is split on ':' and the part after the first colon is the argument; with no
             // colon the argument defaults to "0".
             string[] split = dstask.Split(':');
             string argName = split.Count() > 1 ? split[1] : "0";
-            // A non-numeric argument leaves ikey at 0, so the id lookups below simply find nothing
+            // A non-numeric argument leaves argId at 0, so the id lookups below simply find nothing
             // and keep the raw text.
-            int.TryParse(argName, out ikey);
-            string dsqttask = qttask.ToString();
+            int.TryParse(argName, out argId);
 
             // For id-based types the name comes from the matching row; when no row matches,
             // argName stays the raw id text.
             if (parse_type == AlphaTaskParseType.CARD)
             {
-                var item = Client.DB.card.Find(x => x.id == ikey);
-                if (item != null)
-                    argName = item.name;
+                var card = Client.DB.card.Find(x => x.id == argId);
+                if (card != null)
+                    argName = card.name;
             }
 
             // These prefix types index split[1] directly, so a dstask without a colon throws here.
@@ -58,7 +57,7 @@ public class DefAlphaTask : DefGeneric
 
             if (parse_type == AlphaTaskParseType.ITEM)
             {
-                var item = Client.DB.item.Find(x => x.id == ikey);
+                var item = Client.DB.item.Find(x => x.id == argId);
                 if (item != null)
                     argName = item.name;
             }
@@ -76,34 +75,34 @@ public class DefAlphaTask : DefGeneric
                       
             if (parse_type == AlphaTaskParseType.JOB)
             {
-                var item = Client.DB.job.Find(x => x.id == ikey);
-                if (item != null)
-                    argName = item.name;
+                var job = Client.DB.job.Find(x => x.id == argId);
+                if (job != null)
+                    argName = job.name;
             }
 
             if (parse_type == AlphaTaskParseType.MAP)
             {
-                var item = Client.DB.map.Find(x => x.id == ikey);
-                if (item != null)
-                    argName = item.name;
+                var map = Client.DB.map.Find(x => x.id == argId);
+                if (map != null)
+                    argName = map.name;
             }
 
             if (parse_type == AlphaTaskParseType.PROFESSION)
             {
-                var item = Client.DB.profession.Find(x => x.id == ikey);
-                if (item != null)
-                    argName = item.name;
+                var profession = Client.DB.profession.Find(x => x.id == argId);
+                if (profession != null)
+                    argName = profession.name;
             }
 
             if (parse_type == AlphaTaskParseType.QUEST)
             {
-                var item = Client.DB.quest.Find(x => x.id == ikey);
-                if (item != null)
-                    argName = item.name;
+                var quest = Client.DB.quest.Find(x => x.id == argId);
+                if (quest != null)
+                    argName = quest.name;
             }
 
             // x is the required count as text, e.g. qttask 5 gives "5".
-            args["x"] = dsqttask.ToString();
+            args["x"] = qttask.ToString();
             args["name"] = argName;
         }
     }

@@ -89,14 +89,14 @@ public class DefCard : DefGeneric
     /// </summary>
     public DefCard GetRankedVersion(UnitTag? unitTag, int rank)
     {
-        DefCard res;
+        DefCard ranked;
         // The key includes the localised name, so switching language builds a new cached copy.
         string key = string.Format("{0}-{1}-{2}-{3}", id, name, unitTag, rank);
-        if (!rankedVersions.TryGetValue(key, out res))
+        if (!rankedVersions.TryGetValue(key, out ranked))
         {
-            res = this.Clone<DefCard>();
+            ranked = this.Clone<DefCard>();
             // Rows for the given unit tag and untagged rows both apply.
-            var crs = Client.DB.card_rank.FindAll(x =>
+            var rankRows = Client.DB.card_rank.FindAll(x =>
                 (x.card_id == id) && (x.rank <= rank)
                 && (x.unit == unitTag || x.unit == null)
             );
@@ -107,16 +107,16 @@ public class DefCard : DefGeneric
             {
                 // Rows with a card_effect_id belong to an effect and are applied by DefCardEffect
                 // instead.
-                crs.FindAll(x => x.rank == i && x.card_effect_id == 0).ForEach(cr =>
+                rankRows.FindAll(x => x.rank == i && x.card_effect_id == 0).ForEach(cr =>
                 {
-                    res.ChangeValue(cr.field_name, cr.method, cr.value);
+                    ranked.ChangeValue(cr.field_name, cr.method, cr.value);
                 });
             }
 
-            rankedVersions.Add(key, res);
+            rankedVersions.Add(key, ranked);
         }
 
-        return res;
+        return ranked;
     }
 
     public int maxRank

@@ -71,12 +71,12 @@ public class DefCardEffect : DefGeneric
     /// </summary>
     public DefCardEffect GetRankedVersion(UnitTag? unitTag, int rank)
     {
-        DefCardEffect res;
+        DefCardEffect ranked;
         string key = string.Format("{0}-{1}-{2}-{3}", id, effect, unitTag, rank);
-        if (!rankedVersions.TryGetValue(key, out res))
+        if (!rankedVersions.TryGetValue(key, out ranked))
         {
-            res = this.Clone<DefCardEffect>();
-            var crs = Client.DB.card_rank.FindAll(x =>
+            ranked = this.Clone<DefCardEffect>();
+            var rankRows = Client.DB.card_rank.FindAll(x =>
                 (x.card_id == card_id) && (x.rank <= rank)
                 && (x.unit == unitTag || x.unit == null)
                 && (x.card_effect_id == id)
@@ -84,16 +84,16 @@ public class DefCardEffect : DefGeneric
 
             for(int i = 1; i <= rank; i++)
             {
-                crs.FindAll(x => x.rank == i && x.card_effect_id == id).ForEach(cr =>
+                rankRows.FindAll(x => x.rank == i && x.card_effect_id == id).ForEach(cr =>
                 {
-                    res.ChangeValue(cr.field_name, cr.method, cr.value);
+                    ranked.ChangeValue(cr.field_name, cr.method, cr.value);
                 });
             }
 
-            rankedVersions.Add(key, res);
+            rankedVersions.Add(key, ranked);
         }
 
-        return res;
+        return ranked;
     }
 
     /// <summary>

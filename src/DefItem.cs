@@ -101,9 +101,9 @@ public class DefItem : DefGeneric
                 _teleportError = "$map_not_found";
                 return false;
             }
-            var dun = teleportMap.dungeon_id;
+            var dungeonId = teleportMap.dungeon_id;
             // Teleports into a dungeon map are only allowed while already in that dungeon.
-            if (dun != 0 && MapController.Get().core.dungeon_id != dun)
+            if (dungeonId != 0 && MapController.Get().core.dungeon_id != dungeonId)
             {
                 _teleportError = "$teleport_needs_dungeon";
                 return false;

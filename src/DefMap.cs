@@ -26,10 +26,10 @@ public class DefMap : DefGeneric
     {
         get
         {
-            var type = "$map_type_" + map_type.ToString().ToLower();
+            var text = "$map_type_" + map_type.ToString().ToLower();
             if (map_type != MapType.CITY)
-                type = type + " ($lvl " + level_range + ")";
-            return type;
+                text = text + " ($lvl " + level_range + ")";
+            return text;
         }
     }
 }
