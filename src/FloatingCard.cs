@@ -260,8 +260,8 @@ public class FloatingCard : FloatingPanel {
 		imgRank.gameObject.SetActive(card.showElement);
 		imgBorder.color = color;
 
-		var ie = card.isElemental ? card.core.element.ToString() : "rank";
-		imgRank.sprite = UIX.LoadSprite($"UI/Icons/Elements/{ie}");
+		var iconName = card.isElemental ? card.core.element.ToString() : "rank";
+		imgRank.sprite = UIX.LoadSprite($"UI/Icons/Elements/{iconName}");
 
 		txtRank.text = rank > 0 ? ""+rank : "";
 		txtRank.color = color;

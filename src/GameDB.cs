@@ -90,7 +90,6 @@ public class GameDB
     private async Task<List<K>> CreateTable<J, K>(string name, bool reload = false) where J : DBGeneric<K> where K : DefGeneric
     {
         var clientVersion = Application.version;
-        string file = "Assets/Resources/DB/" + name + ".asset";
         J table = Resources.Load<J>("DB/" + name);
         // Bundled data is used only when its version matches the app version and it has rows.
         // Otherwise an empty list is returned, so hotfixes have to supply the data.

@@ -54,8 +54,7 @@ public class GameData : Singleton<GameData> {
     static string GetGameDataFolder() {
         // Relative to the process working directory, not a Unity persistent path, so the folder
         // moves with the launch directory.
-        string datapath = Directory.GetCurrentDirectory() + "/gamedata";
-        return datapath;
+        return Directory.GetCurrentDirectory() + "/gamedata";
     }
 
     static string GetDataFileName(DataPrefix prefix) {

@@ -179,18 +179,18 @@ public class GameSprite : StereoBehaviour
 	{
 		// When applyXY is set, the facing-dependent XY offset from the script shifts the cell. If
 		// no cell exists there, the call retries once with the plain position.
-		Vector3Int vector3Int = pos;
+		Vector3Int targetCell = pos;
 		if (script != null && applyXY)
 		{
-			Vector3Int item = script.GetXYAdd(facing).To3();
-			vector3Int += item;
+			Vector3Int xyOffset = script.GetXYAdd(facing).To3();
+			targetCell += xyOffset;
 		}
 		GridController gridController = GridController.Get();
 		if (gridController == null)
 		{
 			return;
 		}
-		mcell = gridController.GetToppestMCell(vector3Int);
+		mcell = gridController.GetToppestMCell(targetCell);
 		mcell = gridController.GetWaterMcellIfNeeded(mcell);
 		if (mcell == null & applyXY)
 		{
@@ -201,8 +201,7 @@ public class GameSprite : StereoBehaviour
 		{
 			return;
 		}
-		Vector3Int cell = mcell.cell;
-		Vector3Int cpos = cell;
+		Vector3Int cpos = mcell.cell;
 		if (mcell.IsWater())
 		{
 			// Water cells are drawn one level lower, and a negative z selects the water depth fix
@@ -216,23 +215,23 @@ public class GameSprite : StereoBehaviour
 
 	public Vector3 GetWorldPosition(Tilemap tmap, Vector3Int cpos)
 	{
-		Vector3 vector = tmap.CellToWorld(cpos);
+		Vector3 worldPos = tmap.CellToWorld(cpos);
 		// Depth comes from the cell layer, not from the tilemap. For example, layer 2 on land
 		// gives z = 2.85.
-		vector.z = cpos.z;
+		worldPos.z = cpos.z;
 		if (cpos.z < 0)
 		{
-			vector.z += zFixInWater;
+			worldPos.z += zFixInWater;
 		}
 		else
 		{
-			vector.z += zFixInLand;
+			worldPos.z += zFixInLand;
 		}
 		if (script != null)
 		{
-			vector += script.GetOffset(facing);
+			worldPos += script.GetOffset(facing);
 		}
-		return vector;
+		return worldPos;
 	}
 
 	private void SetSpritePosition(Vector3 position, bool fix = false)
@@ -257,26 +256,26 @@ public class GameSprite : StereoBehaviour
 		{
 			return "";
 		}
-		float num = mcell.cell.AngleTo(other, true);
-		if (num < 0f)
+		float angle = mcell.cell.AngleTo(other, true);
+		if (angle < 0f)
 		{
 			return "";
 		}
 		// Quadrants of 90 degrees each: (225,315] is FR, (135,225] is FL, (45,135] is BL, and the
 		// rest is BR.
-		if (num > 225f && num <= 315f)
+		if (angle > 225f && angle <= 315f)
 		{
 			return "FR";
 		}
-		if (num > 135f && num <= 225f)
+		if (angle > 135f && angle <= 225f)
 		{
 			return "FL";
 		}
-		if (num > 45f && num <= 135f)
+		if (angle > 45f && angle <= 135f)
 		{
 			return "BL";
 		}
-		if (num <= 45f || num > 315f)
+		if (angle <= 45f || angle > 315f)
 		{
 			return "BR";
 		}
@@ -331,11 +330,11 @@ public class GameSprite : StereoBehaviour
 		}
 		// Progress is clamped to 1, so a late frame lands exactly on the destination, which is
 		// then snapped to the cell.
-		float num = Mathf.Min((Time.time - dtMoveBegin) / dtMoveDuration, 1f);
-		bool flag = num >= 1f;
-		Vector3 position = moveStart + moveDiff * num;
+		float progress = Mathf.Min((Time.time - dtMoveBegin) / dtMoveDuration, 1f);
+		bool arrived = progress >= 1f;
+		Vector3 position = moveStart + moveDiff * progress;
 		SetSpritePosition(position, fix: true);
-		if (flag)
+		if (arrived)
 		{
 			isMoving = false;
 			SetByCell(mtarget.cell);

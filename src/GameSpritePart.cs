@@ -36,10 +36,10 @@ public class GameSpritePart : StereoBehaviour
 	public void SetFrame(string state, string facing, int frame)
 	{
 		// With no script, the previous sprite stays shown.
-		if (!(partScript == null))
+		if (partScript != null)
 		{
-			Sprite frame2 = partScript.GetFrame(state, facing, frame);
-			_sprite.Set(frame2);
+			Sprite sprite = partScript.GetFrame(state, facing, frame);
+			_sprite.Set(sprite);
 		}
 	}
 
@@ -50,7 +50,7 @@ public class GameSpritePart : StereoBehaviour
 
 	protected override void OnRefreshRequested(List<int> types)
 	{
-		if (!(sprRender == null))
+		if (sprRender != null)
 		{
 			if (types.Contains(0) || types.Contains(1))
 			{

@@ -40,10 +40,10 @@ class GoPool {
     public static GameObject Get(string path, GameObject parent = null) {
         List<GameObject> pt = GetPool(path);
         if (pt.Count > 0) {
-            GameObject go1 = pt[0];
-            pt.Remove(go1);
-            if (parent != null) go1.transform.SetParent(parent.transform);
-            return go1;
+            GameObject pooled = pt[0];
+            pt.Remove(pooled);
+            if (parent != null) pooled.transform.SetParent(parent.transform);
+            return pooled;
         }
         return UIX.Add(path, parent: parent);
     }

@@ -30,15 +30,15 @@ public class GridLayoutFitter : MonoBehaviour {
         int count = gameObject.transform.childCount;
         // Single-row width. Four cells of 100 with spacing 10 and padding 5+5 give 440.
         float width = cellsize.x * count + spacing.x * (count - 1) + padding.left + padding.right;
-        float twidth = rectParent.rect.width;
-        // cols counts the lines of whole cells: a parent of 300 fits 2 such cells per line, so four
+        float parentWidth = rectParent.rect.width;
+        // rows counts the lines of whole cells: a parent of 300 fits 2 such cells per line, so four
         // cells need 2 lines and height is sized for 2 lines of cells.
-        int perRow = Mathf.Max(1, Mathf.FloorToInt((twidth - padding.left - padding.right + spacing.x) / (cellsize.x + spacing.x)));
-        var cols = Mathf.CeilToInt((float)count / perRow);
-        float height = cellsize.y * cols + spacing.y * (cols - 1) + padding.top + padding.bottom;
+        int perRow = Mathf.Max(1, Mathf.FloorToInt((parentWidth - padding.left - padding.right + spacing.x) / (cellsize.x + spacing.x)));
+        var rows = Mathf.CeilToInt((float)count / perRow);
+        float height = cellsize.y * rows + spacing.y * (rows - 1) + padding.top + padding.bottom;
         // Width never exceeds the parent's width.
-        if (width > twidth) {
-            width = twidth;
+        if (width > parentWidth) {
+            width = parentWidth;
         }
         if (fitHorizontal) rectThis.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, width);
         if (fitVertical) rectThis.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, height);

@@ -62,17 +62,17 @@ public class GridMapper {
 		if (z < 0) return list;
 
 		List<FloorData> currFloor = this.gCtrl.GetFloorsData(false).FindAll(delegate (FloorData f) { return f.number == z; });
-		FloorData fdata1 = currFloor.Find(delegate (FloorData f) { return f.type == "floor"; });
-		FloorData fdata2 = currFloor.Find(delegate (FloorData f) { return f.type == "overlay"; });
-		FloorData fdata3 = currFloor.Find(delegate (FloorData f) { return f.type == "props"; });
+		FloorData floorLayer = currFloor.Find(delegate (FloorData f) { return f.type == "floor"; });
+		FloorData overlayLayer = currFloor.Find(delegate (FloorData f) { return f.type == "overlay"; });
+		FloorData propsLayer = currFloor.Find(delegate (FloorData f) { return f.type == "props"; });
 
-		FloorFullData data1 = new FloorFullData(fdata1, this.mapDictFloor);
-		FloorFullData data2 = new FloorFullData(fdata2, this.mapDictOvers);
-		FloorFullData data3 = new FloorFullData(fdata3, this.mapDictProps);
+		FloorFullData floorData = new FloorFullData(floorLayer, this.mapDictFloor);
+		FloorFullData overlayData = new FloorFullData(overlayLayer, this.mapDictOvers);
+		FloorFullData propsData = new FloorFullData(propsLayer, this.mapDictProps);
 
 		// The floor layer alone drives the scan; overlay and props are only sampled at cells where
 		// the floor has a tile.
-		Tilemap tilemap = fdata1.tilemap;
+		Tilemap tilemap = floorLayer.tilemap;
 
 		List<string> currList = new List<string>();
 		foreach (Vector3Int p in tilemap.cellBounds.allPositionsWithin) {
@@ -80,31 +80,31 @@ public class GridMapper {
 
 				// Tilemap lookups use z 0, while the recorded coordinate carries the floor number.
 				Vector3Int local = new Vector3Int(p.x, p.y, 0);
-				Vector3Int Coord = new Vector3Int(p.x, p.y, z);
+				Vector3Int coord = new Vector3Int(p.x, p.y, z);
 
-				TileBase tile1 = data1.get(local);
-				TileBase tile2 = data2.get(local);
-				TileBase tile3 = data3.get(local);
+				TileBase floorTile = floorData.get(local);
+				TileBase overlayTile = overlayData.get(local);
+				TileBase propsTile = propsData.get(local);
 
-				int idx1 = data1.getTileIndex(tile1);
-				int idx2 = data2.getTileIndex(tile2);
-				int idx3 = data3.getTileIndex(tile3);
+				int floorIdx = floorData.getTileIndex(floorTile);
+				int overlayIdx = overlayData.getTileIndex(overlayTile);
+				int propsIdx = propsData.getTileIndex(propsTile);
 
 				// Each cell is encoded as "(x,y,z,floor,overlay,props)", e.g. "(3,-2,1,4,0,2)" for
 				// a cell with no overlay.
-				string jsonItem = "("+ p.x +","+ p.y +","+ z +","+ idx1 +","+ idx2 +","+ idx3 +")";
+				string jsonItem = "("+ p.x +","+ p.y +","+ z +","+ floorIdx +","+ overlayIdx +","+ propsIdx +")";
 				currList.Add(jsonItem);
 
 				this.mapCells.Add(jsonItem);
-				this.mapCoords.Add(Coord);
-				list.Add(Coord);
+				this.mapCoords.Add(coord);
+				list.Add(coord);
 
 			}
 		}
 
-		this.mapDictFloor = data1.dict;
-		this.mapDictOvers = data2.dict;
-		this.mapDictProps = data3.dict;
+		this.mapDictFloor = floorData.dict;
+		this.mapDictOvers = overlayData.dict;
+		this.mapDictProps = propsData.dict;
 
 		return list;
 	}

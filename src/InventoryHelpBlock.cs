@@ -137,41 +137,41 @@ public class InventoryHelpBlock : StereoBehaviour
     }
 
     /// <summary>
-    /// Runs the setter for the configured type; unknown types leave flag false and hide the block.
+    /// Runs the setter for the configured type; unknown types leave shown false and hide the block.
     /// </summary>
     protected override void OnRefreshRequested(List<int> types)
     {
 
-        bool flag = false;
+        bool shown = false;
 
         if (type == InventoryHelpBlockType.REGULAR)
         {
-            flag = SetRegular();
+            shown = SetRegular();
         }
         if (type == InventoryHelpBlockType.EQUIPPED)
         {
-            flag = SetEquipped();
+            shown = SetEquipped();
         }
         if (type == InventoryHelpBlockType.WILLBIND)
         {
-            flag = SetWillBind();
+            shown = SetWillBind();
         }
         if (type == InventoryHelpBlockType.BOUND)
         {
-            flag = SetBound();
+            shown = SetBound();
         }
         if (type == InventoryHelpBlockType.QUESTSTARTER)
         {
-            flag = SetQuestStarter();
+            shown = SetQuestStarter();
         }
         if (type == InventoryHelpBlockType.QUEST)
         {
-            flag = SetQuest();
+            shown = SetQuest();
         }
 
 
-        this.gameObject.SetActive(flag);
-        if (flag)
+        this.gameObject.SetActive(shown);
+        if (shown)
         {
             // Label key is built from the type name, for example "$icon_help_willbind".
             txtLabel.text = Translator.Translate("$icon_help_" + type.ToString().ToLower());

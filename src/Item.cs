@@ -72,35 +72,35 @@ public class Item
         {
             if (core.type == ItemType.HAND1 || core.type == ItemType.HAND2)
             {
-                int w = core.base_value;
-                float damage = w;
+                int baseValue = core.base_value;
+                float damage = baseValue;
                 float bonus = 0.05f;
                 Stats iStats = pUnit.GetIsolatedStats(this, isolatedStats);
                 float str = iStats.Get(Stat.STR);
                 float dex = iStats.Get(Stat.DEX);
-                float Int = iStats.Get(Stat.INT);
+                float intStat = iStats.Get(Stat.INT);
                 float spr = iStats.Get(Stat.SPR);
-                float max = Mathf.Max(Int, spr);
+                float magicStat = Mathf.Max(intStat, spr);
                 if (core.subtype == ItemSubType.SWORD)
                 {
-                    damage += w * bonus * str;
+                    damage += baseValue * bonus * str;
                 }
                 if (core.subtype == ItemSubType.BOW)
                 {
-                    damage += w * bonus * dex;
+                    damage += baseValue * bonus * dex;
                 }
                 if (core.subtype == ItemSubType.SPEAR)
                 {
-                    damage += w * bonus * str;
-                    damage += w * bonus * dex;
+                    damage += baseValue * bonus * str;
+                    damage += baseValue * bonus * dex;
                 }
                 if (core.subtype == ItemSubType.STAFF)
                 {
-                    damage += w * bonus * max;
+                    damage += baseValue * bonus * magicStat;
                 }
                 if (core.subtype == ItemSubType.BOOK)
                 {
-                    damage += w * bonus * max;
+                    damage += baseValue * bonus * magicStat;
                 }
                 unit_damage = Mathf.CeilToInt(damage);
                 return unit_damage;
@@ -112,30 +112,30 @@ public class Item
 
     public Dictionary<Stat, float> GetGearStats(PlayerUnit pUnit, bool isolatedStats = false)
     {
-        Dictionary<Stat, float> list = new Dictionary<Stat, float>();
+        Dictionary<Stat, float> gearStats = new Dictionary<Stat, float>();
         if (core.base_value > 0)
         {
-            list.Add(Stat.POWER, core.base_value);
+            gearStats.Add(Stat.POWER, core.base_value);
         }
 
         // Reads unit_damage, which this call has just refreshed.
         if (CalculateDamage(pUnit, isolatedStats) > 0)
         {
-            list.Add(Stat.WEAPON, unit_damage);
+            gearStats.Add(Stat.WEAPON, unit_damage);
         }
 
         // Add throws if the item's own stats already contain POWER or WEAPON.
         foreach (KeyValuePair<Stat, float> pair in stats)
         {
-            list.Add(pair.Key, pair.Value);
+            gearStats.Add(pair.Key, pair.Value);
         }
-        return list;
+        return gearStats;
     }
 
     public int GetStat(Stat stat)
     {
-        stats.TryGetValue(stat, out float tmp);
-        return tmp.JSround();
+        stats.TryGetValue(stat, out float value);
+        return value.JSround();
     }
 
     /// <summary>

@@ -376,15 +376,15 @@ public class ItemIcon : StereoBehaviour
 
         if (imgIcon != null)
         {
-            bool flag = imageSprite != null;
+            bool hasSprite = imageSprite != null;
 
-            if (flag)
+            if (hasSprite)
             {
                 imgIcon.sprite = imageSprite;
             }
 
             // Without a sprite the previous sprite is kept but the image hidden.
-            imgIcon.SetActive(flag);
+            imgIcon.SetActive(hasSprite);
             imgIcon.color = colorWithAlpha;
         }
         if (imgBound != null)
@@ -434,17 +434,17 @@ public class ItemIcon : StereoBehaviour
             }
         }
 
-        bool flagEquipped = (equipped != "" && equipped != null);
+        bool hasEquipped = (equipped != "" && equipped != null);
 
         if (imgEquipped != null)
         {
-            if (showEquipped && flagEquipped)
+            if (showEquipped && hasEquipped)
                 imgEquipped.sprite = UIX.LoadSprite("Sprites/" + equipped);
-            imgEquipped.SetActive(showEquipped && flagEquipped);
+            imgEquipped.SetActive(showEquipped && hasEquipped);
         }
         if (overlayEquipped != null)
         {
-            overlayEquipped.SetActive(showEquipped && flagEquipped);
+            overlayEquipped.SetActive(showEquipped && hasEquipped);
         }
 
         // Fading applies to the whole object on top of image alpha.

@@ -266,8 +266,8 @@ public class ItemTooltip : FloatingPanel
         {
             // Builds a singular or plural key: 1 gives "$item_effect_battle", 3 gives
             // "$item_effect_battles".
-            string abreviation = (fixedDuration == 1) ? "" : "s";
-            infoExtra.SetText("$item_effect_duration:", fixedDuration + " $item_effect_battle" + abreviation);
+            string pluralSuffix = (fixedDuration == 1) ? "" : "s";
+            infoExtra.SetText("$item_effect_duration:", fixedDuration + " $item_effect_battle" + pluralSuffix);
         }
 
 
@@ -341,7 +341,7 @@ public class ItemTooltip : FloatingPanel
             float difference = valMain - valOther;
             // For aggro, a higher value is not simply better or worse, so no coloured arrow is
             // drawn.
-            enableColorArrow = stat == Stat.AGGRO ? false : true;
+            enableColorArrow = stat != Stat.AGGRO;
             comparationList.AddStat(stat, difference, true, enableColorArrow);
         }
 
@@ -389,9 +389,9 @@ public class ItemTooltip : FloatingPanel
         var rect = goRecipes.GetComponent<RectTransform>();
         // Height is 45 per row plus 45 for the header. For example, 5 rows plus overflow give
         // 45+225+45=315.
-        float siz = 45 + 45 * amount;
-        if (overflow > 0) siz += 45;
-        rect.sizeDelta = new Vector2(0, siz);
+        float height = 45 + 45 * amount;
+        if (overflow > 0) height += 45;
+        rect.sizeDelta = new Vector2(0, height);
 
         recipes.GetRange(0, amount).ForEach(r => {
             UIX.Add(prefabRecipeRow, goRecipes, true).GetComponent<ItemTooltipRecipeRow>().SetMaterial(r);

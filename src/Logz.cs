@@ -85,11 +85,11 @@ public class Logz : MonoBehaviour {
     /// </summary>
     public string GetLastBattleFileName() {
         var directory = new DirectoryInfo(fileFolder);
-        var myFile = (from f in directory.GetFiles()
+        var battleFiles = (from f in directory.GetFiles()
                       where f.Name.Contains("-battle-")
                       orderby f.Name descending
                       select f).ToList();
-        return myFile.Count == 0 ? "" : myFile[0].Name;
+        return battleFiles.Count == 0 ? "" : battleFiles[0].Name;
     }
     //---
     private static string sessionDate = "";
@@ -188,11 +188,11 @@ public class Logz : MonoBehaviour {
     void LogWs(string channel, string evtype, JToken result) {
         // One JSON file per message, in a folder per day. Messages with the same channel and event
         // in the same millisecond overwrite each other.
-        var fold_fil_a = GetDateToFile(true).Split('-');
-        var fold = fold_fil_a[0];
-        var file = fold_fil_a[1];
-        var folder = GetFolder($"wslogs/{fold}", true);
-        System.IO.File.WriteAllText(folder + "/" + file + "-" + channel + "-" + evtype + ".json", result.ToString());
+        var dateAndTime = GetDateToFile(true).Split('-');
+        var day = dateAndTime[0];
+        var time = dateAndTime[1];
+        var folder = GetFolder($"wslogs/{day}", true);
+        System.IO.File.WriteAllText(folder + "/" + time + "-" + channel + "-" + evtype + ".json", result.ToString());
     }
 
     //POST

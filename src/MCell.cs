@@ -174,9 +174,9 @@ public class MCell {
 		}
 
 		// Already Exists, Update it
-		RangePair newPair = appliedRanges.Find( p => p.type == type );
-		if (newPair != null) {
-			newPair.color = color;
+		RangePair existingPair = appliedRanges.Find( p => p.type == type );
+		if (existingPair != null) {
+			existingPair.color = color;
 		} else {
 			appliedRanges.Add (new RangePair (type, color));
 		}
@@ -210,12 +210,12 @@ public class MCell {
 	RangePair GetTopRange()
 	{
 		// Cycle foreach backwards
-		var list = Enum.GetValues( typeof( RangeType ) );
-		Array.Reverse( list );
-		foreach (RangeType type in list) {
-			RangePair ret = appliedRanges.Find( p => p.type == type );
-			if (ret != null) {
-				return ret;
+		var rangeTypes = Enum.GetValues( typeof( RangeType ) );
+		Array.Reverse( rangeTypes );
+		foreach (RangeType type in rangeTypes) {
+			RangePair pair = appliedRanges.Find( p => p.type == type );
+			if (pair != null) {
+				return pair;
 			}
 		}
 		return emptyPair;

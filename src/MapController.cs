@@ -400,8 +400,7 @@ public class MapController : MonoBehaviour
     {
         var myPlayer = MyPlayer.Get();
         WsHelper.BeforeSend("$fasttravel_modals_activating");
-        var prem = WorldService.ActivateFastTravel(map_id);
-        WsFallbackData remote = await prem;
+        WsFallbackData remote = await WorldService.ActivateFastTravel(map_id);
 
         await WsHelper.AfterSend(remote, () =>
         {
@@ -597,11 +596,11 @@ public class MapController : MonoBehaviour
 
     void SpawnNPC(DBNPC raw, bool fade)
     {
-        var sprCtrl = new NPC(raw);
-        sprCtrl.CheckSpawn(fade);
-        npcs.Add(sprCtrl);
+        var npc = new NPC(raw);
+        npc.CheckSpawn(fade);
+        npcs.Add(npc);
 
-        sprCtrl.CheckPlayerQuests();
+        npc.CheckPlayerQuests();
     }
 
     public NPC GetNPC (Vector3Int cell)
@@ -638,16 +637,16 @@ public class MapController : MonoBehaviour
     {
         GridController.Get().SetColorCells(lastAggro, Color.white);
         lastAggro.Clear();
-        var td = new List<Vector3Int>();
+        var aggroCells = new List<Vector3Int>();
         foreach (var monster in monsters)
         {
             foreach (var area in monster.aggroArea)
             {
-                td.Add(area);
+                aggroCells.Add(area);
             }
         }
-        GridController.Get().SetColorCells(td, Color.red);
-        lastAggro = td;
+        GridController.Get().SetColorCells(aggroCells, Color.red);
+        lastAggro = aggroCells;
     }
 
     public bool isDungeon

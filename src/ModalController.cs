@@ -192,7 +192,7 @@ public class ModalController : MonoBehaviour
         int moneyPer = item.core.buy_value;
         // Integer division already floors the result. For example, 95 gold at 20 each gives 4. A
         // buy_value of 0 throws here.
-        int maxBuyable = (int)Mathf.FloorToInt(money/moneyPer);
+        int maxBuyable = Mathf.FloorToInt(money/moneyPer);
         int maxStock = sItem.core.stock;
         // Stock limits the amount only when max_stock is positive. Otherwise only gold limits it.
         if (sItem.core.max_stock > 0 && maxBuyable > maxStock)  maxBuyable = maxStock;

@@ -173,8 +173,8 @@ public class MyCardsController : ImprovedMonoBehavior, IClosableWindow {
 			return;
 		}
 		// modal.value in the callback is the amount chosen on the numeric slider enabled below.
-		Modal modal = ModalController.Get().Confirm("$evolve_card_title", "$evolve_card_description@" + rankUpCost, "$confirm", "$cancel", (flag, modal) => {
-			if (flag) {
+		Modal modal = ModalController.Get().Confirm("$evolve_card_title", "$evolve_card_description@" + rankUpCost, "$confirm", "$cancel", (confirmed, modal) => {
+			if (confirmed) {
 				EvolveCard(pCard, modal.value);
 			}
 		});
@@ -294,8 +294,8 @@ public class MyCardsController : ImprovedMonoBehavior, IClosableWindow {
 		// gives 250.
 		int minReceive = (int) System.Math.Pow(5, pCard.core.rank - 1) * 10;
 
-		Modal modal = ModalController.Get().Confirm("$disenchant_card_title", "$disenchant_card_description", "$confirm", "$cancel", (flag, modal) => {
-			if (flag) {
+		Modal modal = ModalController.Get().Confirm("$disenchant_card_title", "$disenchant_card_description", "$confirm", "$cancel", (confirmed, modal) => {
+			if (confirmed) {
 				DisenchantCard(pCard, modal.value);
 			}
 		});
@@ -352,7 +352,7 @@ public class MyCardsController : ImprovedMonoBehavior, IClosableWindow {
 
 			List<ModalNewItem> newItems = new List<ModalNewItem>() {
 				new ModalNewItem() {
-					icon = UIX.GetCurrencyIonPath(result.element.ToCurrency()),
+					icon = UIX.GetCurrencyIconPath(result.element.ToCurrency()),
 					qty = result.ivalue
 				}
 			};

@@ -245,14 +245,14 @@ public class MyInventoryController : StereoBehaviour, IClosableWindow {
 
 		MyPlayer player = MyPlayer.Get();
 		ModalController modalCtrl = ModalController.Get();
-		int qid = item.start_quest_id;
+		int questId = item.start_quest_id;
 
 		// A quest is added only when CheckQuest reports "noquest". Otherwise the click does
 		// nothing, but still returns here.
-		if (qid != 0) {
+		if (questId != 0) {
 			Debug.Log("got quest id");
-			if (player.CheckQuest(qid, "noquest")) {
-				WsFallbackData fdAddQuest = await player.AddQuest(qid, 0, true);
+			if (player.CheckQuest(questId, "noquest")) {
+				WsFallbackData fdAddQuest = await player.AddQuest(questId, 0, true);
 				if (fdAddQuest.status) {
 					itemIcon.SetCanStartQuest(false);
 				}
@@ -297,7 +297,7 @@ public class MyInventoryController : StereoBehaviour, IClosableWindow {
 	/// </summary>
 	private async void UseTeleport(ItemIcon itemIcon) {
 		PlayerItem pItem = itemIcon.pItem;
-		int itemId = pItem.core.id;
+		int playerItemId = pItem.core.id;
 		WsHelper.BeforeSend("$teleporting");
 
 		// update state locally beforehand
@@ -313,7 +313,7 @@ public class MyInventoryController : StereoBehaviour, IClosableWindow {
 		}
 
 		// send action to server
-		WsFallbackData fdRemote = await PlayerService.UseItem(itemId);
+		WsFallbackData fdRemote = await PlayerService.UseItem(playerItemId);
 		WsHelper.AfterSend(
 				fdRemote,
 				null,
@@ -341,7 +341,7 @@ public class MyInventoryController : StereoBehaviour, IClosableWindow {
 	/// </summary>
 	private async void LearnRecipe(ItemIcon itemIcon) {
 		PlayerItem pItem = itemIcon.pItem;
-		int itemId = pItem.core.id;
+		int playerItemId = pItem.core.id;
 
 		// check everything client-side first
 		WsFallbackData fdLocal = MyPlayer.Get().CanLearnRecipe(pItem);
@@ -351,7 +351,7 @@ public class MyInventoryController : StereoBehaviour, IClosableWindow {
 		}
 
 		// send action to server
-		WsFallbackData fdRemote = await PlayerService.LearnRecipe(itemId);
+		WsFallbackData fdRemote = await PlayerService.LearnRecipe(playerItemId);
 		await WsHelper.AfterSend(
 				fdRemote,
 				() => ProcessResultLearnRecipe(itemIcon, fdRemote),
@@ -378,14 +378,14 @@ public class MyInventoryController : StereoBehaviour, IClosableWindow {
 		Debug.Log("OnClickDiscardItem()");
 		Debug.Log(itemIcon.pItem.item.core.name);
 
-		int itemId = itemIcon.pItem.core.id;
+		int playerItemId = itemIcon.pItem.core.id;
 		int qty = itemIcon.pItem.core.qty;
 		if (qty == 0) {
 			return;
 		}
 
 		// update state locally beforehand
-		WsFallbackData fdLocal = MyPlayer.Get().DiscardItem(itemId, qty);
+		WsFallbackData fdLocal = MyPlayer.Get().DiscardItem(playerItemId, qty);
 		WsHelper.AfterSend(
 				fdLocal,
 				() => ProcessResultDiscardItem(itemIcon, fdLocal),
@@ -398,7 +398,7 @@ public class MyInventoryController : StereoBehaviour, IClosableWindow {
 		}
 
 		// send action to server
-		WsFallbackData fdRemote = await PlayerService.DiscardItem(itemId, qty);
+		WsFallbackData fdRemote = await PlayerService.DiscardItem(playerItemId, qty);
 		WsHelper.AfterSend(
 				fdRemote,
 				null,
