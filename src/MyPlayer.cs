@@ -1154,9 +1154,9 @@ public class MyPlayer : Player
             }
         }
         // merge to existing one
-        var pItem2 = GetItemByItemId(item_id);
-        if (pItem2 != null && pItem2.item?.core.stackable == true) {
-            pItem2.core.qty += qty;
+        var sameItemStack = GetItemByItemId(item_id);
+        if (sameItemStack != null && sameItemStack.item?.core.stackable == true) {
+            sameItemStack.core.qty += qty;
             return result;
         }
         // adding a new one
@@ -1463,12 +1463,12 @@ public class MyPlayer : Player
                     Debug.LogError($"ProcessRemovedItemsList() failed to find player_item_id={i.player_item_id}");
                     return;
                 }
-                int qlose = pItem.core.qty;
+                int oldQty = pItem.core.qty;
                 // The server sends the new absolute amount, not a delta. Going from 5 to 2 shows
                 // -3 in chat; increases are not shown.
                 UpdatePlayerItemAmount(i.player_item_id, i.amount);
-                if (showOnChat == true && i.amount < qlose) {
-                    ShowChatItem(i.item_id, i.amount - qlose);
+                if (showOnChat == true && i.amount < oldQty) {
+                    ShowChatItem(i.item_id, i.amount - oldQty);
                 }
                 return;
             }
@@ -1693,14 +1693,14 @@ public class MyPlayer : Player
             card_id = pCard.core.card_id,
             rank = pCard.card.rank + 1
         };
-        AddCardResult result2 = AddCard(raw, qty);
-        result.pCard = result2.newCard.pCard;
+        AddCardResult addResult = AddCard(raw, qty);
+        result.pCard = addResult.newCard.pCard;
         // The new card is registered as a temporary entry before the status check.
         Client.DB.tempPlayerCards.RegisterEntry(result.pCard);
 
-        if (!result2.status) {
+        if (!addResult.status) {
             result.status = false;
-            result.error = result2.error;
+            result.error = addResult.error;
             return result;
         }
         // The source copies are removed only after the higher-rank card was added.
@@ -2414,7 +2414,7 @@ public class MyPlayer : Player
 
         // A max_inventory of 0 means no cap. Gathering is refused only when every loot item is
         // already at its cap; one uncapped or unfilled item is enough.
-        var indexes = mapResource.resource.loot.FindIndex(x => {
+        var openLootIndex = mapResource.resource.loot.FindIndex(x => {
             int max = x.item.core.max_inventory;
             if (max != 0) {
                 var pItem = GetItemByItemId(x.item_id);
@@ -2424,7 +2424,7 @@ public class MyPlayer : Player
             }
             return true;
         });
-        if (indexes == -1) {
+        if (openLootIndex == -1) {
             return result.SetError("$resource_max_inventory");
         }
         return result;
@@ -2496,8 +2496,8 @@ public class MyPlayer : Player
             avatarSelect.SetSpawns(serverPortal.dungeon_spawns);
 
         } else if (serverPortal.redirect == "leave_dungeon") {
-            var waitConfirm = await ModalController.Get().WaitConfirm("$leave_dungeon", "$leave_dungeon_description");
-            if (!waitConfirm) {
+            var confirmed = await ModalController.Get().WaitConfirm("$leave_dungeon", "$leave_dungeon_description");
+            if (!confirmed) {
                 CancelWarp();
                 return;
             }

@@ -194,8 +194,8 @@ public class NPC {
         List<PlayerQuest> canEndQuests = pQuests.FindAll(pQuest => pQuest.quest.end_npc_id == this.core.id );
         var availableForPlayer = canStartQuests.FindAll( quest => {
             PlayerQuest pQuest = pQuests.Find( x => x.core.quest_id == quest.id );
-            bool level = player.CanStartQuest( quest, true );
-            return (pQuest == null && level);
+            bool canStart = player.CanStartQuest( quest, true );
+            return (pQuest == null && canStart);
         });
         var endQuestReady = canEndQuests.FindAll( pQuest => !pQuest.IsDone() && pQuest.IsReady() );
         if (endQuestReady.Count > 0) {

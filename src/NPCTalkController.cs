@@ -354,7 +354,7 @@ public class NPCTalkController : MonoBehaviour, IClosableWindow
 		parts.RemoveAt (0);
 		canSkip = false;
 		// First argument or empty; goto reads its label from here.
-		string cmd = parts.Count >= 1 ? parts [0] : "";
+		string firstArg = parts.Count >= 1 ? parts [0] : "";
 
 		// Only say lists the following option lines and sets the Next button; the check commands
 		// either run their postscript or advance one step.
@@ -387,7 +387,7 @@ public class NPCTalkController : MonoBehaviour, IClosableWindow
 			GoNextStep ();
 		}
 		else if (command == "goto") {
-			GoToLabel (cmd);
+			GoToLabel (firstArg);
 		}
 		else if (command == "despawn") {
 			npc.Despawn ();
@@ -427,9 +427,9 @@ public class NPCTalkController : MonoBehaviour, IClosableWindow
 		}
 
 		else if (command == "ifcant") {
-			int qid2 = GetQuestId(parts [0]);
+			int questId = GetQuestId(parts [0]);
 
-			if (!player.CanStartQuest(qid2, false)) {
+			if (!player.CanStartQuest(questId, false)) {
 				RunPostScript (step);
 			} else {
 				GoNextStep ();
@@ -437,9 +437,9 @@ public class NPCTalkController : MonoBehaviour, IClosableWindow
 
 		} 
 		else if ((command == "noquest") || (command == "ifready") || (command == "ifquest") || (command == "ifdone")) {
-			int qid2 = GetQuestId(parts [0]);
+			int questId = GetQuestId(parts [0]);
 
-			if (player.CheckQuest(qid2, command)) {
+			if (player.CheckQuest(questId, command)) {
 				RunPostScript (step);
 			} else {
 				GoNextStep ();
@@ -450,16 +450,16 @@ public class NPCTalkController : MonoBehaviour, IClosableWindow
 			RestUnits ();
 		} 
 		else if (command == "addquest") {
-			int qid2 = GetQuestId(parts [0]);
+			int questId = GetQuestId(parts [0]);
 			// Waits for the quest to be added before advancing, so the next step sees it.
-			await player.AddQuest (qid2, npc.core.id);
+			await player.AddQuest (questId, npc.core.id);
 			GoNextStep ();
 		} 
 		else if (command == "turnquest") {
-			int qid2 = GetQuestId(parts [0]);
+			int questId = GetQuestId(parts [0]);
 			// Does not advance; the flow is expected to resume elsewhere, for example via
 			// ResumeFlow.
-			player.BeginTurnQuest (qid2, npc.core.id);
+			player.BeginTurnQuest (questId, npc.core.id);
 		} 
 		else if (command == "setvar") {
 			player.SetVar (parts [0], parts [1]);
@@ -490,10 +490,10 @@ public class NPCTalkController : MonoBehaviour, IClosableWindow
 			string step = currentScript [stepIndex];
 
 			// Look for the next command, check if its canSkip type i.e. endtalk
-			string[] nextStep = (stepIndex < stepMax ? currentScript [stepIndex + 1] : "").Split (new Char [] { '|' });
+			string[] nextStepParts = (stepIndex < stepMax ? currentScript [stepIndex + 1] : "").Split (new Char [] { '|' });
 
 			Debug.Log ("step is now " + step);
-			RunStep (step, nextStep[0]);
+			RunStep (step, nextStepParts[0]);
 
 			// Resizes after RunStep so options added by this step are included.
 			UpdateOptionsSize();
@@ -575,9 +575,9 @@ public class NPCTalkController : MonoBehaviour, IClosableWindow
 		if (nextParts[0] == "options")
         {
 			// go to a label
-			int label = GetLabelIndex(nextParts[1]);
+			int labelIndex = GetLabelIndex(nextParts[1]);
 			// With a missing label this resumes at index 0, which scans from step 1.
-			FetchNextOptions(label);
+			FetchNextOptions(labelIndex);
         }
 	}
 

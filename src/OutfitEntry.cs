@@ -59,8 +59,8 @@ public class OutfitEntry : MonoBehaviour
 		// A body of 1 selects the "Male" resource, and any other value selects "Female". "Gender"
 		// in the outfit code is replaced with that word, so "Gender_Hat" becomes "Male_Hat" for
 		// body 1.
-		string a   = body ==   1? "Male" : "Female";
-		string rsc = oItem.core.code.Replace("Gender", a);
+		string genderWord = body ==   1? "Male" : "Female";
+		string rsc = oItem.core.code.Replace("Gender", genderWord);
 		soOutfit 	 = Resources.Load<SO_Outfit>(rsc);
 		if(soOutfit != null)
 		{
@@ -130,14 +130,14 @@ public class OutfitEntry : MonoBehaviour
     {
         PlayerOutfit pOutfit = MyPlayer.Get().outfits.Find(x => x.core.outfit_id == oItem.core.id);
         // Free outfits count as bought even when the player does not own them.
-        bool flag = pOutfit != null || oItem.core.price_token == 0;
-        goPrice.SetActive(!flag);
-        goBought.SetActive(flag);
+        bool owned = pOutfit != null || oItem.core.price_token == 0;
+        goPrice.SetActive(!owned);
+        goBought.SetActive(owned);
         // The on-top toggle shows only for owned FACE outfits. A free FACE outfit the player does
         // not own gets no toggle.
-        bool flag2 = pOutfit != null && flag && oItem.core.section == OutfitSectionCode.FACE;
-        goOnTop.SetActive(flag2);
-        if(flag2)
+        bool showOnTop = pOutfit != null && owned && oItem.core.section == OutfitSectionCode.FACE;
+        goOnTop.SetActive(showOnTop);
+        if(showOnTop)
         {
             toggleTop.SetChecked(pOutfit.core.show_ontop);
         }
@@ -205,10 +205,10 @@ public class OutfitEntry : MonoBehaviour
 		// the method returns here and locked stays true.
 		locked = true;
 		if(!CanBuy()) return;
-        bool flag = await ModalController.Get().WaitConfirm("$buy_cosmetic", "$buy_cosmetic_message@"+oItem.core.name, null, null, ConfirmMode.NORMAL, UISoundCode.COSMETIC_BUY);
+        bool confirmed = await ModalController.Get().WaitConfirm("$buy_cosmetic", "$buy_cosmetic_message@"+oItem.core.name, null, null, ConfirmMode.NORMAL, UISoundCode.COSMETIC_BUY);
 		locked = false;
 		DisableRunning();
-		if(flag)
+		if(confirmed)
 		{
 			cashshop.BuyOutfit(oItem);
 		}

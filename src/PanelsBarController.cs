@@ -59,12 +59,12 @@ public class PanelsBarController : MonoBehaviour
     public PanelBarLabel GetLabel(string name) {
         // First button whose GameObject name matches. Returns null when none matches or when that
         // object has no PanelBarLabel.
-        PanelBarButton panel = panelButtons.Find(x => x.gameObject != null && x.gameObject.name == name);
-        if (panel == null) {
+        PanelBarButton button = panelButtons.Find(x => x.gameObject != null && x.gameObject.name == name);
+        if (button == null) {
             return null;
         }
 
-        return panel.gameObject.GetComponent<PanelBarLabel>();
+        return button.gameObject.GetComponent<PanelBarLabel>();
     }
 
     public void Show() {

@@ -58,40 +58,40 @@ public class PartyController : MonoBehaviour
                     // unstable, so the other members may not keep their received order.
                     data.players.Sort(delegate (PackPartyPlayer a, PackPartyPlayer b)
                     {
-                        bool flag5 = a.core.id == leader_id;
-                        bool flag6 = b.core.id == leader_id;
-                        int result;
-                        if (flag5 != flag6)
+                        bool aIsLeader = a.core.id == leader_id;
+                        bool bIsLeader = b.core.id == leader_id;
+                        int order;
+                        if (aIsLeader != bIsLeader)
                         {
                             // Since exactly one of the two is the leader here, this is true only
                             // when b is the leader, so a goes after it.
-                            if (!flag5 || flag6)
+                            if (!aIsLeader || bIsLeader)
                             {
-                                result = 100;
+                                order = 100;
                             }
                             else
                             {
-                                result = -100;
+                                order = -100;
                             }
                         }
                         else
                         {
-                            bool flag7 = a.core.id == myid;
-                            bool flag8 = b.core.id == myid;
-                            result = ((flag7 != flag8) ? (flag7 ? (-10) : 10) : 0);
+                            bool aIsMe = a.core.id == myid;
+                            bool bIsMe = b.core.id == myid;
+                            order = ((aIsMe != bIsMe) ? (aIsMe ? (-10) : 10) : 0);
                         }
-                        return result;
+                        return order;
                     });
                     foreach (PackPartyPlayer player in data.players)
                     {
-                        PartyEntry component = UIX.Add("Prefabs/UI/Party/PartyEntry", true, gameObject).GetComponent<PartyEntry>();
-                        component.SetCore(player.core);
-                        component.SetTag("leader", player.core.id == leader_id);
-                        component.SetTag("combat", player.flags.combat);
-                        component.SetTag("offline", player.flags.offline);
+                        PartyEntry entry = UIX.Add("Prefabs/UI/Party/PartyEntry", true, gameObject).GetComponent<PartyEntry>();
+                        entry.SetCore(player.core);
+                        entry.SetTag("leader", player.core.id == leader_id);
+                        entry.SetTag("combat", player.flags.combat);
+                        entry.SetTag("offline", player.flags.offline);
                         DefMap defMap = Client.DB.map.Find((DefMap x) => x.id == player.core.current_map);
                         // Shows "???" when the member's current map id is not in the map table.
-                        component.SetAux((defMap != null) ? defMap.name : "???");
+                        entry.SetAux((defMap != null) ? defMap.name : "???");
                     }
                     gameObject.TryForceShow();
                     // Only the map view turns the "p" chat channel on or off.
@@ -115,15 +115,15 @@ public class PartyController : MonoBehaviour
                     int myid = MyPlayer.ID();
                     data.players.Sort(delegate (WsBattlePartyData.BattlePlayer a, WsBattlePartyData.BattlePlayer b)
                     {
-                        bool flag = a.core.id == myid;
-                        bool flag2 = b.core.id == myid;
-                        return (flag != flag2) ? (flag ? (-100) : 100) : 0;
+                        bool aIsMe = a.core.id == myid;
+                        bool bIsMe = b.core.id == myid;
+                        return (aIsMe != bIsMe) ? (aIsMe ? (-100) : 100) : 0;
                     });
                     foreach (WsBattlePartyData.BattlePlayer player in data.players)
                     {
-                        PartyEntry component = UIX.Add("Prefabs/UI/Party/PartyEntry", true, gameObject).GetComponent<PartyEntry>();
-                        component.SetCore(player.core);
-                        component.SetAux(player.status);
+                        PartyEntry entry = UIX.Add("Prefabs/UI/Party/PartyEntry", true, gameObject).GetComponent<PartyEntry>();
+                        entry.SetCore(player.core);
+                        entry.SetAux(player.status);
                     }
                     gameObject.TryForceShow();
                 }

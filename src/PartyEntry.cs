@@ -142,9 +142,9 @@ public class PartyEntry : MonoBehaviour, IPointerClickHandler
 		var partyPlayerIds = PartyService.partyData.players.ConvertAll(p => p.core.id).FindAll(id => id != player.core.id);
 		bool progress = player.instances.Exists(pd => pd.playersIds.Exists(pid => partyPlayerIds.Contains(pid)));
 
-		mdCtrl.Confirm("$party_leave", "$party_leave_description " + (progress ? "$party_leave_progress" : ""), null, null, async (bool flag, Modal modal) =>
+		mdCtrl.Confirm("$party_leave", "$party_leave_description " + (progress ? "$party_leave_progress" : ""), null, null, async (bool confirmed, Modal modal) =>
 		{
-			if (flag)
+			if (confirmed)
 			{
 				MapController mapCtrl = MapController.Get();
 				bool isDungeon = mapCtrl.isDungeon;
@@ -177,9 +177,9 @@ public class PartyEntry : MonoBehaviour, IPointerClickHandler
 		// kicked.
 		bool progress = MyPlayer.Get().instances.Exists(pd => pd.playersIds.Exists(pid => pid == core.id));
 
-		mdCtrl.Confirm("$party_kick", "$party_kick_description " + (progress ? "$party_kick_progress" : ""), null, null, async (bool flag, Modal modal) =>
+		mdCtrl.Confirm("$party_kick", "$party_kick_description " + (progress ? "$party_kick_progress" : ""), null, null, async (bool confirmed, Modal modal) =>
 		{
-			if (flag)
+			if (confirmed)
 			{
 				var result = await PartyService.SendKickPlayer(core.id);
 				if (result.status is false)

@@ -50,14 +50,14 @@ public static class PasswordCheck {
     /// until both fields have text.
     /// </summary>
     private static bool ComparePasswords() {
-        string s1 = inputPassword.text;
-        string s2 = inputConfirmation.text;
-        string st = "";
-        if (s1 != "" && s2 != "") {
-            st = s1 == s2 ? "Match" : "Wrong";
+        string passwordText = inputPassword.text;
+        string confirmationText = inputConfirmation.text;
+        string matchText = "";
+        if (passwordText != "" && confirmationText != "") {
+            matchText = passwordText == confirmationText ? "Match" : "Wrong";
         }
-        txtMatch.text = st;
-        return st == "Match";
+        txtMatch.text = matchText;
+        return matchText == "Match";
     }
     
     /// <summary>

@@ -12,17 +12,17 @@ public class PathFindStep {
 	public List<PathFindStep> around;
 	public int distance;
 
-	public PathFindStep( Vector3Int p1, Vector3Int p2, PathFindStep step )
+	public PathFindStep( Vector3Int cell, Vector3Int target, PathFindStep previous )
 	{
-		this.cell = p1;
-		this.target = p2;
-		this.link = step;
+		this.cell = cell;
+		this.target = target;
+		this.link = previous;
 		this.around = new List<PathFindStep> ();
 
-		var X1 = p1.x;
-		var Y1 = p1.y;
-		var X2 = p2.x;
-		var Y2 = p2.y;
+		var X1 = cell.x;
+		var Y1 = cell.y;
+		var X2 = target.x;
+		var Y2 = target.y;
 
 		// Grid (Manhattan) distance to the target, ignoring z: (1,2) to (4,0) gives 3 + 2 = 5.
 		this.distance = Math.Abs (X2 - X1) + Math.Abs (Y2 - Y1);

@@ -34,32 +34,32 @@ public class PixelPerfectCam : MonoBehaviour {
         // Recomputes only when the screen size differs from the last computed one, so repeated
         // calls at the same size leave the camera untouched.
         if (_currentScreenWidth != Screen.width || _currentScreenHeight != Screen.height){
-            float t = Screen.width / targetViewportSizeInPixels.x;
-            float t2 = Screen.height / targetViewportSizeInPixels.y;
-            float tt;
-            if (t > t2)
+            float widthRatio = Screen.width / targetViewportSizeInPixels.x;
+            float heightRatio = Screen.height / targetViewportSizeInPixels.y;
+            float minRatio;
+            if (widthRatio > heightRatio)
             {
-                tt = t2;
+                minRatio = heightRatio;
             }
             else{
-                tt = t;
+                minRatio = widthRatio;
             }
             
             // The smaller of the width and height ratios is floored, so the target viewport always
             // fits; e.g. 1920x1080 against 480x320 gives ratios 4 and 3.375, so a factor of 3.
-            int iterations = Mathf.FloorToInt(tt);
+            int pixelScale = Mathf.FloorToInt(minRatio);
             // Windows smaller than the target still render at factor 1 rather than zero, which
             // would divide by zero below.
-            if (iterations < 1)
-                iterations = 1;
+            if (pixelScale < 1)
+                pixelScale = 1;
 
             // Screen.height / 2 is integer division, so odd heights lose half a pixel; at 1080
             // high and factor 3 this is 540 / 3 / 32 = 5.625 units.
-            float orthoSize = ((Screen.height / 2) / iterations) / pixelsPerUnit;
+            float orthoSize = ((Screen.height / 2) / pixelScale) / pixelsPerUnit;
             _camera.orthographicSize = orthoSize;
             // Shared by every instance through a static field, so the last camera to resize
             // decides how FixPos snaps.
-            _pixelLockedPPU = iterations * pixelsPerUnit;
+            _pixelLockedPPU = pixelScale * pixelsPerUnit;
         }
         _winSize = new Vector2(Screen.width, Screen.height);
     }

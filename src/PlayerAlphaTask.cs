@@ -36,11 +36,11 @@ public class PlayerAlphaTask
     {
         // The old completion state is read before the update, so the completed notice shows only
         // on the change.
-        bool completed0 = this.completed;
+        bool wasCompleted = this.completed;
         core.qty = value;
         if (!checkData) return;
         ChatController.ShowAlphaTaskProgress(this);
-        if (!completed0 && this.completed)
+        if (!wasCompleted && this.completed)
         {
             ChatController.ShowAlphaTaskCompleted(this);
         }
@@ -49,6 +49,6 @@ public class PlayerAlphaTask
     /// <summary>
     /// Capped at 1; for example qty 7 of qttask 5 gives 1. A qttask of 0 gives infinity or NaN.
     /// </summary>
-    public float prDone => Mathf.Min((float)core.qty / (float)alphaTask.qttask, 1f);
+    public float prDone => Mathf.Min((float)core.qty / alphaTask.qttask, 1f);
     public bool completed => prDone >= 1f;
 }

@@ -34,17 +34,17 @@ public class PlayerQuest
     /// </summary>
     public void SetProgress(List<DefPlayerQuestProgress> raw)
     {
-        raw.ForEach(p2 =>
+        raw.ForEach(newProgress =>
         {
             // A null old list counts every goal as new.
-            var inDb = this.progress?.Find(p => p2.quest_goal_id == p.quest_goal_id);
-            if (inDb == null || inDb.qty != p2.qty)
+            var oldProgress = this.progress?.Find(p => newProgress.quest_goal_id == p.quest_goal_id);
+            if (oldProgress == null || oldProgress.qty != newProgress.qty)
             {
-                if (p2.qty != 0)
+                if (newProgress.qty != 0)
                 {
                     // A goal id not in goals sends a null goal to chat.
-                    var raw_goal = this.goals.Find(g => g.id == p2.quest_goal_id);
-                    ChatController.ShowQuestProgress(this.quest, raw_goal, p2);
+                    var goal = this.goals.Find(g => g.id == newProgress.quest_goal_id);
+                    ChatController.ShowQuestProgress(this.quest, goal, newProgress);
                 }
             }
         });
@@ -64,9 +64,9 @@ public class PlayerQuest
     {
         txtTitle.text = $"[{quest.level}] {quest.name}";
     }
-    public void SetDescriptionTo(TextMeshProUGUI txtTitle)
+    public void SetDescriptionTo(TextMeshProUGUI txtDescription)
     {
-        txtTitle.text = quest.description;
+        txtDescription.text = quest.description;
     }
     public void SetRewardsTo(GameObject go, Action<DefQuestReward> onClick = null)
     {
@@ -133,9 +133,9 @@ public class PlayerQuest
         return !goals.Exists(g =>
         {
             if (g.fake) return false;
-            var goal = GetProgress(g.id);
+            var goalProgress = GetProgress(g.id);
             // A goal with no progress row counts as unmet.
-            return goal == null || goal.qty < g.qty;
+            return goalProgress == null || goalProgress.qty < g.qty;
         });
     }
 

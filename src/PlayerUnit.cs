@@ -819,10 +819,10 @@ public class PlayerUnit
 		{
 			// Class skill cards load at the unit's own rank for that card. A rank of 0 means the
 			// card is not ranked yet.
-			Card ausCard = new Card().LoadFrom(x.card_id, GetCardRank(x.card_id));
-			ApplyJobSkillCodeVariant(ausCard, x);
-			ausCard.SetUnit(this);
-			skills.Add(new UnitSkill(SkillType.CLASS, ausCard));
+			Card classCard = new Card().LoadFrom(x.card_id, GetCardRank(x.card_id));
+			ApplyJobSkillCodeVariant(classCard, x);
+			classCard.SetUnit(this);
+			skills.Add(new UnitSkill(SkillType.CLASS, classCard));
 		});
 
 	}
@@ -1260,9 +1260,9 @@ public class PlayerUnit
 
 		if (skill_type == SkillType.GRIMORY)
 		{
-			PlayerCard pcCard = MyPlayer.Get().GetPCardByCardIdRank(card_id, crank);
-			if (pcCard != null)
-				return pcCard.GetAmountAvailableTo(this);
+			PlayerCard pCard = MyPlayer.Get().GetPCardByCardIdRank(card_id, crank);
+			if (pCard != null)
+				return pCard.GetAmountAvailableTo(this);
 
 			return 0;
 		}
@@ -1407,9 +1407,9 @@ public class PlayerUnit
 				int value = kp.Value;
 
 
-				PermBuff tempBuff = new PermBuff(stat, value);
+				PermBuff permBuff = new PermBuff(stat, value);
 
-				permBuffs.Add(tempBuff);
+				permBuffs.Add(permBuff);
 			}
 		}
 
@@ -1432,9 +1432,9 @@ public class PlayerUnit
 	{
 		permStats.Clear();
 		permStats.AppendUnit(this);
-		permBuffs.ForEach(tb =>
+		permBuffs.ForEach(permBuff =>
 		{
-			permStats.Increase(tb.stat, tb.value);
+			permStats.Increase(permBuff.stat, permBuff.value);
 		});
 	}
 
@@ -1450,12 +1450,12 @@ public class PlayerUnit
 		foreach (KeyValuePair<int, int> kp in core.temp_buffs)
 		{
 			int item_id = kp.Key;
-			int tt = kp.Value;
+			int duration = kp.Value;
 
 			DefItem iBuff = Client.DB.item.Find(x => x.id == item_id);
 			List<DefItemEffect> effects = Client.DB.item_effect.FindAll(x => x.item_id == item_id);
 
-			TempBuff tempBuff = new TempBuff(iBuff, tt);
+			TempBuff tempBuff = new TempBuff(iBuff, duration);
 
 			tempBuffs.Add(tempBuff);
 		}
@@ -1650,11 +1650,11 @@ public class PlayerUnit
 				}
 			});
 
-			int levelUpValue;
-			if (item.effects.TryGetValue("EXP", out levelUpValue))
+			int expGain;
+			if (item.effects.TryGetValue("EXP", out expGain))
 			{
 				applied = true;
-				GrantExp(levelUpValue);
+				GrantExp(expGain);
 			}
 
 
@@ -1730,7 +1730,7 @@ public class PlayerUnit
 		int value = GetStat(atr);
 		int max = GetStat("max_" + atr);
 		// If max is 0 this divides by zero and returns NaN or infinity.
-		return ((float)value / (float)max);
+		return ((float)value / max);
 	}
 
 	void SetXX(string atr, float pr)

@@ -66,13 +66,13 @@ public class ProfessionsController : ImprovedMonoBehavior, IClosableWindow
             goProfessions.transform.EmptyByName("ProfessionIcon");
         }
 
-        List<DefProfession> apList = Client.DB.profession;
+        List<DefProfession> professions = Client.DB.profession;
         // Sorts the shared definition list in place by position.
-        apList.Sort((DefProfession a, DefProfession b) => { return a.position.CompareTo(b.position); });
-        apList.ForEach(UpsertProfessionIcon);
+        professions.Sort((DefProfession a, DefProfession b) => { return a.position.CompareTo(b.position); });
+        professions.ForEach(UpsertProfessionIcon);
 
-        // With no earlier selection, at least one profession must exist or apList[0] throws.
-        SelectProfession(selectedProfession ?? apList[0]);
+        // With no earlier selection, at least one profession must exist or professions[0] throws.
+        SelectProfession(selectedProfession ?? professions[0]);
     }
 
     private void UpsertProfessionIcon(DefProfession profession) {
@@ -104,12 +104,12 @@ public class ProfessionsController : ImprovedMonoBehavior, IClosableWindow
 
         // ------------------------------
         // Show XP
-        PlayerProfession core = MyPlayer.Get().GetProfessionByProfessionId(selectedProfession.id);
+        PlayerProfession pProf = MyPlayer.Get().GetProfessionByProfessionId(selectedProfession.id);
         // The slider's maximum is the experience for the current level. The player must have this
         // profession.
-        sliderXP.SetValue(core.core.experience, selectedProfession.GetExpLevel(core.core.level));
+        sliderXP.SetValue(pProf.core.experience, selectedProfession.GetExpLevel(pProf.core.level));
         sliderXP.ShowPartial();
-        txtLevel.text = Translator.Translate("$level " + core.core.level);
+        txtLevel.text = Translator.Translate("$level " + pProf.core.level);
 
         // ------------------------------
         // Sort Recipes

@@ -54,14 +54,14 @@ public class RollEntry : StereoBehaviour {
 		if (data.winner != null) SetWinner(data.winner.action, data.winner.charname, data.winner.roll);
 	}
 
-	private void SetCard(RollDataCard data) {
-		card = new Card().LoadFrom(data.id, data.rank);
+	private void SetCard(RollDataCard cardData) {
+		card = new Card().LoadFrom(cardData.id, cardData.rank);
 		entryName = card?.name;
 		RequestRefresh(RefreshTodo.SETUP);
 	}
 
-	private void SetItem(RollDataItem data, int amount) {
-		DefItem def = Client.DB.item.Find(x => x.id == data.id);
+	private void SetItem(RollDataItem itemData, int amount) {
+		DefItem def = Client.DB.item.Find(x => x.id == itemData.id);
 		item = new Item(def);
 		entryName = item.core.name;
 		qty = amount;
@@ -153,7 +153,7 @@ public class RollEntry : StereoBehaviour {
 			goActions.SetActive(false);
 			imgWinnerAction.sprite = winnerIcon;
 			txtWinnerName.text = winnerName;
-			txtWinnerRoll.text = winnerRoll.ToString();
+			txtWinnerRoll.text = winnerRoll;
 			txtWinnerName.color = winnerColor;
 
 			goResult.SetActive(true);

@@ -136,9 +136,9 @@ public class SettingsController : StereoBehaviour, IClosableWindow
     async void LogoutFlow()
     {
         Log("LogoutFlow()");
-        var result = await ModalController.Get().WaitConfirm("$settings_logout", "$settings_logout_modal_message", null, null, ConfirmMode.NORMAL, UISoundCode.CLICK_ACTION);
+        var confirmed = await ModalController.Get().WaitConfirm("$settings_logout", "$settings_logout_modal_message", null, null, ConfirmMode.NORMAL, UISoundCode.CLICK_ACTION);
         
-        if (!result)
+        if (!confirmed)
             return;
 
         // Auto-login is turned off and saved before logging out, so the client does not sign
@@ -162,9 +162,9 @@ public class SettingsController : StereoBehaviour, IClosableWindow
 
     async void QuitFlow()
     {
-        var result = await ModalController.Get().WaitConfirm("$settings_quit", "$settings_quit_modal_message", null, null, ConfirmMode.NORMAL, UISoundCode.CLICK_ACTION);
+        var confirmed = await ModalController.Get().WaitConfirm("$settings_quit", "$settings_quit_modal_message", null, null, ConfirmMode.NORMAL, UISoundCode.CLICK_ACTION);
 
-        if (!result)
+        if (!confirmed)
             return;
         
         // Data is saved before quitting so that unsaved prefs are kept.

@@ -203,8 +203,8 @@ public class SliderControlller : MonoBehaviour {
                 var dif = current - currentBefore;
                 // The label count moves linearly with time and ignores the easing applied to the
                 // bar width.
-                var string_cur = currentBefore + Mathf.RoundToInt(dif * timer);
-                SetLabel($"{string_cur} / {total}");
+                var shownCurrent = currentBefore + Mathf.RoundToInt(dif * timer);
+                SetLabel($"{shownCurrent} / {total}");
             }
             if (timer >= 1) {
                 smoothing = false;
