@@ -37,7 +37,7 @@ public class ResourceBox : StereoBehaviour {
 			return;
 		}
 		type = value;
-		image = UIX.GetCurrencyIonPath(type);
+		image = UIX.GetCurrencyIconPath(type);
 		if (type == GameCurrency.GOLD) {
 			SetLabel("$gold_coins");
 		}

@@ -168,14 +168,14 @@ public class SplashController : ImprovedMonoBehavior {
         go.Hide();
     }
 
-    private void HideShow(GameObject go1, GameObject go2) {
-        go1.Hide();
+    private void HideShow(GameObject goHide, GameObject goShow) {
+        goHide.Hide();
 
-        go2.SetAlpha(0);
+        goShow.SetAlpha(0);
         // Starts below its base position and rises back, with fade and move running together.
-        go2.transform.SetAnchored(posOut);
-        go2.FadeTo(1, 0.2f);
-        go2.transform.TranslateTo(posBase, 0.5f, EasingFunctions.Cubic.Out);
+        goShow.transform.SetAnchored(posOut);
+        goShow.FadeTo(1, 0.2f);
+        goShow.transform.TranslateTo(posBase, 0.5f, EasingFunctions.Cubic.Out);
     }
 
     private async void OnClickPurge() {

@@ -149,15 +149,15 @@ public class SpriteAnimation
 	{
 		if (shake != TypeShake.NONE)
 		{
-			int num = indexShake + 1;
-			if (num >= listShake.Count)
+			int nextShake = indexShake + 1;
+			if (nextShake >= listShake.Count)
 			{
-				num = 0;
+				nextShake = 0;
 			}
-			indexShake = num;
-			int num2 = listShake[indexShake];
+			indexShake = nextShake;
+			int shakeSign = listShake[indexShake];
 			// For DAMAGE this alternates vertically between +0.01 and -0.01.
-			shakeAdd = shakeMod * num2;
+			shakeAdd = shakeMod * shakeSign;
 		}
 	}
 

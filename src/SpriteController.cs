@@ -643,10 +643,10 @@ public class SpriteController : MonoBehaviour {
 	{
 		await WorldSpaceController.RemoveEntry(this.gameObject, CanvasObjectType.NAME);
 		if (name == null || name == "") return; 
-		CanvasSpriteHandler handlerOld = WorldSpaceController.AddHandler(goSprite);
-		if (handlerOld == null) return;
-		handlerOld.offset = new Vector3(0f, 0.4f, 0f);
-		CompletePointer ptr = handlerOld.pointer;
+		CanvasSpriteHandler handler = WorldSpaceController.AddHandler(goSprite);
+		if (handler == null) return;
+		handler.offset = new Vector3(0f, 0.4f, 0f);
+		CompletePointer ptr = handler.pointer;
 		ptr.SetOnRightClick(() => { MapController.Get().ShowPlayerRightClickMenu(playerCore); }); 
 		ptr.SetOnClick(() => { MyPlayer.Get().TryInteractMCell(cell); });
 		
@@ -694,8 +694,8 @@ public class SpriteController : MonoBehaviour {
 			return; 
 		}
 
-		string[] name = spritePath.Split('/');
-		gameObject.name = name[name.Length - 1];
+		string[] pathParts = spritePath.Split('/');
+		gameObject.name = pathParts[pathParts.Length - 1];
 		UpdateName();
 
 		var sprParts = new List<SpritePart>
@@ -745,7 +745,7 @@ public class SpriteController : MonoBehaviour {
 		{
 			Sprite[] spritesWeapon = Resources.LoadAll<Sprite>(path);
 			if (spritesWeapon == null) return; 
-			ncols = Mathf.FloorToInt(spritesWeapon.Length / 2);
+			ncols = spritesWeapon.Length / 2;
 		}
 		var partWeapon = new SpritePartFull(this, "Body", path, null, null, ncols, 2);
 		if (partWeapon.sheet.frames.Count > 0)
@@ -1069,8 +1069,8 @@ public class SpriteController : MonoBehaviour {
 			if(isPlayer & canRetry)
 			{
 				 
-				MCell cell2 = gc.GetRandomWalkableCell(); 
-				SetByCell(cell2.cell, setIdle, false);
+				MCell randomCell = gc.GetRandomWalkableCell(); 
+				SetByCell(randomCell.cell, setIdle, false);
 			}
 		}
 		
@@ -1123,10 +1123,10 @@ public class SpriteController : MonoBehaviour {
 		// by the grid's overshow progress; the stored position stays the unshifted one.
 		if (zOvershow & fix)
 		{
-			Vector3Int cell2 = new Vector3Int(this.cell.x, this.cell.y, 1);
-			Vector3 value2 = GetPosition(currentTilemap, cell2);
-			Vector3 fix2 = (value2 - value) * GridController.Get().overshowProgress;
-			transform.position = value + fix2;
+			Vector3Int overshowCell = new Vector3Int(this.cell.x, this.cell.y, 1);
+			Vector3 overshowPosition = GetPosition(currentTilemap, overshowCell);
+			Vector3 overshowOffset = (overshowPosition - value) * GridController.Get().overshowProgress;
+			transform.position = value + overshowOffset;
 		}
 	}
 
@@ -1314,13 +1314,13 @@ public class SpriteController : MonoBehaviour {
 		isPathMoving = true;
 		// The first cell is consumed before checking, so a blocked cell is skipped and the rest of
 		// the path is tried recursively; a fully blocked path ends with the callback.
-		var mpos = pathMoving[0];
-		pathMoving.Remove(mpos);
+		var nextCell = pathMoving[0];
+		pathMoving.Remove(nextCell);
         
 		// new we need to re-check walkable and layer
-		if(pathMovingIgnoreChecks || CanMoveFromTo(cell, mpos, pathMovingTarget))
+		if(pathMovingIgnoreChecks || CanMoveFromTo(cell, nextCell, pathMovingTarget))
 		{
-			ExecMovement(mpos);
+			ExecMovement(nextCell);
 		}
 		else
 		{
@@ -1459,10 +1459,9 @@ public class SpriteController : MonoBehaviour {
 	{
 		// speed modifiers...
 		float speedMulti = isMe ? MyPlayer.Get().gmSpeed : 1;
-		float out1 = baseMoveDelay;
 		// baseMoveDelay is in milliseconds; for example 500 ms with gmSpeed 2 gives 500 / 2 / 1000
 		// = 0.25 s per cell. A gmSpeed of zero would divide by zero.
-		return out1 / speedMulti / 1000;
+		return baseMoveDelay / speedMulti / 1000;
 	}
 
 	public void SetCell(Vector3Int cell)
@@ -1482,8 +1481,8 @@ public class SpriteController : MonoBehaviour {
 		// Progress through the current step as a fraction clamped to 1; dtDurationMove is in
 		// seconds, so a 0.35 s step reaches 1 after 0.35 s of Time.time and then snaps to the
 		// destination.
-		float mpos = Mathf.Min((Time.time - dtBeginMove) / dtDurationMove, 1);
-		if (mpos >= 1)
+		float progress = Mathf.Min((Time.time - dtBeginMove) / dtDurationMove, 1);
+		if (progress >= 1)
 		{
 			// Landing adds any pending destination offset once, then clears it so the next step
 			// starts without it.
@@ -1495,7 +1494,7 @@ public class SpriteController : MonoBehaviour {
 			isMoving = false;
 			return; 
 		}
-		var npos = (posBegin) + (posDelta) * mpos;
+		var npos = (posBegin) + (posDelta) * progress;
 		SetPosition(npos); 
 	}
 

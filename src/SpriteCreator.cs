@@ -156,17 +156,17 @@ internal class SpriteCreator : MonoBehaviour
 	private void GoPrevTurn()
 	{
 		// Moves the front facing to the back, so FL, BL, BR, FR becomes BL, BR, FR, FL.
-		string item = facings[0];
-		facings.Remove(item);
-		facings.Add(item);
+		string facing = facings[0];
+		facings.Remove(facing);
+		facings.Add(facing);
 		UpdateSprite();
 	}
 
 	private void GoNextTurn()
 	{
-		string item = facings[facings.Count - 1];
-		facings.Remove(item);
-		facings.Insert(0, item);
+		string facing = facings[facings.Count - 1];
+		facings.Remove(facing);
+		facings.Insert(0, facing);
 		UpdateSprite();
 	}
 

@@ -125,8 +125,8 @@ public class SpritePart {
         }
         // Frame parts pick a body-specific sheet keyed by hair colour and shade, e.g. "3-1".
         if (this is SpritePartFrame) {
-            string s_body = ctrl.body == 1 ? "Male" : "Female";
-            sheet = Spritesheet.FrontBack(fullPath, "single", s_body.ToLower(), ctrl.hairColor.ToString() + "-" + ctrl.hairShade.ToString());
+            string gender = ctrl.body == 1 ? "Male" : "Female";
+            sheet = Spritesheet.FrontBack(fullPath, "single", gender.ToLower(), ctrl.hairColor.ToString() + "-" + ctrl.hairShade.ToString());
         } else {
             sheet = Spritesheet.Get(fullPath);
         }
@@ -341,7 +341,7 @@ public class SpritePartFull : SpritePart {
                 namePart = namePart + "(" + nameLayer + ")";
                 nameOutfit = nameOutfit + "(" + nameLayer + ")";
             }
-            string s_body = ctrl.body == 1 ? "Male" : "Female";
+            string gender = ctrl.body == 1 ? "Male" : "Female";
             SetImgAndSprite(namePart);
             // Outfit sheets default to an 8 by 8 grid when no size is passed.
             if (ncols < 0) { cols = 8; }
@@ -351,7 +351,7 @@ public class SpritePartFull : SpritePart {
                 LoadEmpty();
                 return;
             }
-            SetPath("Outfits/" + s_body + "/" + part + "/" + nameOutfit);
+            SetPath("Outfits/" + gender + "/" + part + "/" + nameOutfit);
         }
         if (ctrl.type == "basic") {
             namePart = part;

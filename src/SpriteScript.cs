@@ -40,17 +40,17 @@ public class SpritePartScript : ScriptableObject {
     /// count leaves the arrays untouched.
     /// </summary>
     public void ReloadFrames() {
-        int nrows = spriteScript.runningSize;
+        int nrunning = spriteScript.runningSize;
         int nidle = spriteScript.idleSize;
         int ngather = spriteScript.gatherSize;
-        int target = (nrows + nidle + ngather) * 2;
+        int target = (nrunning + nidle + ngather) * 2;
         var sprites = Resources.LoadAll<Sprite>(spritePath);
         if (target != sprites.Length) { return; }
         // Subset order must match the sprite order on disk: front running, back running, front
         // idle, front gathering, back idle, back gathering.
         var subsets = new List<SpritePartScriptSubset> {
-            new SpritePartScriptSubset(nrows),
-            new SpritePartScriptSubset(nrows),
+            new SpritePartScriptSubset(nrunning),
+            new SpritePartScriptSubset(nrunning),
             new SpritePartScriptSubset(nidle),
             new SpritePartScriptSubset(ngather),
             new SpritePartScriptSubset(nidle),

@@ -55,9 +55,9 @@ public class SpriteVFX {
     /// Every part uses row 0, and index picks the column.
     /// </summary>
     public void Update() {
-        int i = 0;
+        int row = 0;
         foreach (var part in parts) {
-            part?.SetFrame(i, index);
+            part?.SetFrame(row, index);
         }
     }
 

@@ -38,11 +38,11 @@ public class Spritesheet {
 	public static Spritesheet FrontBack (string name, string type, string subtype, string auxname="") {
 		// The cache key is name plus auxname, but auxname does not reach the constructor, so two
 		// keys can hold identical sheets.
-		string code = name+auxname;
-		if (!useCache || !cachedSheets.ContainsKey (code)) {
-			cachedSheets [code] = new Spritesheet (name, type, subtype);
+		string cacheKey = name+auxname;
+		if (!useCache || !cachedSheets.ContainsKey (cacheKey)) {
+			cachedSheets [cacheKey] = new Spritesheet (name, type, subtype);
 		}
-		return cachedSheets [code];
+		return cachedSheets [cacheKey];
 	}
 
     public List<SpriteFrame> frames = new List<SpriteFrame> ();
@@ -145,10 +145,10 @@ public class Spritesheet {
 
 	// RESOURCES SPRITESHEET (1 row, many cols)
 	public Spritesheet (string name, int cellsize) {
-        Sprite[] arr = Resources.LoadAll<Sprite>(name);
+        Sprite[] sprites = Resources.LoadAll<Sprite>(name);
 		// An empty load leaves the sheet with no frames; only names other than "?" or "…back" are
 		// logged as errors.
-		if (arr.Length == 0) {
+		if (sprites.Length == 0) {
 			if (name == "?") {
 				return;
 			}
@@ -161,7 +161,7 @@ public class Spritesheet {
 
         int col = 0;
         // Columns follow the order LoadAll returns, all on row 0.
-        foreach (Sprite sprite in arr) {
+        foreach (Sprite sprite in sprites) {
             AddFrame (new SpriteFrame (0, col, sprite));
             col += 1;
         }

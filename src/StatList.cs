@@ -53,9 +53,9 @@ public class StatList : MonoBehaviour {
 		// Only nonzero values are colored. Zero stays white even when colored is true.
 		Color color = colored && value != 0 ? (value > 0 ? UIX.colorPositiveBright : UIX.colorNegativeBright) : Color.white;
 
-		GenericSlot obj = UIX.Add("Prefabs/UI/Battle/StatBox", true, gameObject).GetComponent<GenericSlot>();
-		obj.SetStatIcon(atr);
-		obj.SetValue(valueStr);
-		obj.SetColor(color);
+		GenericSlot slot = UIX.Add("Prefabs/UI/Battle/StatBox", true, gameObject).GetComponent<GenericSlot>();
+		slot.SetStatIcon(atr);
+		slot.SetValue(valueStr);
+		slot.SetColor(color);
 	}
 }

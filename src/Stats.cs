@@ -94,8 +94,7 @@ public class Stats : Dictionary<Stat,float>
     public void Increase(Stat stat, float value)
     {
         // A missing stat starts from 0, so Increase on an absent key stores just the increment.
-        float val = Get(stat);
-        this[stat] = val + value;
+        this[stat] = Get(stat) + value;
         Changed();
     }
 

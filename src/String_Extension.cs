@@ -26,7 +26,7 @@ public static class String_Extension
 		float val;
 		// Invariant culture means the decimal point is always ".", so "1,5" fails and returns the
 		// default.
-		bool parsed = float.TryParse((string)(entry), NumberStyles.Float, CultureInfo.InvariantCulture, out val);
+		bool parsed = float.TryParse(entry, NumberStyles.Float, CultureInfo.InvariantCulture, out val);
 		return parsed ? val : defaultValue;
 	}
 

@@ -47,7 +47,7 @@ public class TestOutfit : TestController {
 		// again.
 		goParts.transform.Empty();
 
-		SpriteController s1 = sprs[0];
+		SpriteController firstSprite = sprs[0];
 
 		List<string> lst = new List<string>(){
 			"Head(Hat)",
@@ -69,9 +69,9 @@ public class TestOutfit : TestController {
 			goPart.GetComponentInChildren<TextMeshProUGUI>().text = part;
 			// Every unit shares a prefab, so the first unit's local z for the part seeds each
 			// input; this throws if the part's child is missing.
-			Vector3 al = s1.transform.Find("Sprite/"+part).transform.localPosition;
+			Vector3 partPosition = firstSprite.transform.Find("Sprite/"+part).transform.localPosition;
 			TMP_InputField input = goPart.GetComponentInChildren<TMP_InputField>();
-			input.text = al.z.ToString();
+			input.text = partPosition.z.ToString();
 			input.onSubmit.AddListener(value => {
 				SetPartZ(part, value);
 				// Re-focuses the field after submit so a tester can keep typing values.
@@ -118,8 +118,8 @@ public class TestOutfit : TestController {
 		SpriteController spr = UIX.Add("Prefabs/Characters/OutfitUnit", false, ctrl.gameObject).GetComponent<SpriteController>();
 		spr.SetupOutfitUnit(sChar, null);
 		spr.SetByCell(coord, true);
-		DefOutfit all = new DefOutfit(){code="Outfits/Gender/Body/Beach"};
-        spr.SetOutfitChest(new OutfitItem(all));
+		DefOutfit chestOutfit = new DefOutfit(){code="Outfits/Gender/Body/Beach"};
+        spr.SetOutfitChest(new OutfitItem(chestOutfit));
         return spr;
     }
 

@@ -146,8 +146,7 @@ public class TestZIndex : TestController {
     }
     private SpriteController AddUnitIdle(Vector3Int pos, int job_id = 0)
     {
-        SpriteController sc = CreateRandomUnit(pos, job_id);
-        return sc;
+        return CreateRandomUnit(pos, job_id);
     }
     /// <summary>
     /// The list is owned by the walker from here on, because ExecRoute rotates it in place on every
@@ -259,8 +258,7 @@ public class TestZIndex : TestController {
     }
     private SpriteController AddPlayerIdle(Vector3Int pos)
     {
-        SpriteController sc = CreateRandomPlayer(pos);
-        return sc;
+        return CreateRandomPlayer(pos);
     }
     private async void AddPlayerRoute(List<Vector3Int> route, float speedMultiplier = 1)
     {

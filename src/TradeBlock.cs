@@ -137,12 +137,12 @@ public class TradeBlock : MonoBehaviour {
 
         Empty();
 
-        data.items.ForEach(i => {
+        data.items.ForEach(entry => {
 
-            if (i.item_id != 0)
-                UpsertItem(i.player_item_id, i.item_id, i.amount, true);
+            if (entry.item_id != 0)
+                UpsertItem(entry.player_item_id, entry.item_id, entry.amount, true);
             else
-                UpdateGold(i.amount);
+                UpdateGold(entry.amount);
 
         });
 

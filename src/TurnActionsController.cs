@@ -245,9 +245,8 @@ public class TurnActionsController : StereoBehaviour {
 			if (cardsCount >= 8 && distAbs >= 2) incrementY -= 3;
 			
 			float xTo = (baseX + (distX * distAbs)) * side;
-			// Despite the name this is the downward Y offset; outer cards sit lower to form an
-			// arc.
-			float rotTo = (offsetY + (incrementY * distAbs)) * -1;
+			// This is the downward Y offset; outer cards sit lower to form an arc.
+			float yTo = (offsetY + (incrementY * distAbs)) * -1;
 
 			float baseRot = offsetRot + distRot;
 			// Left cards tilt one way and right cards the other, so the fan curves around the
@@ -255,7 +254,7 @@ public class TurnActionsController : StereoBehaviour {
 			float rot = baseRot * side * -1;
 
 			fCard.transform.localRotation = Quaternion.Euler(0f, 0f, rot);
-			fCard.transform.localPosition = new Vector3(xTo, rotTo, 0);
+			fCard.transform.localPosition = new Vector3(xTo, yTo, 0);
 			// Cached rest poses are what hover and unhover animate back to; the index follows
 			// handCards order.
 			handPositions[i] = new HandPositioning(fCard.transform.GetAnchored(), fCard.transform.localRotation);
@@ -339,25 +338,25 @@ public class TurnActionsController : StereoBehaviour {
 	public void OnMouseEnterCard(FloatingCard fCard) {
 		if (hoverLocked) return;
 
-		BattleCard rHover = handCards.Find(bc => bc.fCard == fCard);
-		if (rHover == null) return;
+		BattleCard hoveredCard = handCards.Find(bc => bc.fCard == fCard);
+		if (hoveredCard == null) return;
 
-		int indexHovered = handCards.IndexOf(rHover);
+		int indexHovered = handCards.IndexOf(hoveredCard);
 		if (indexHovered < 0) return;
 
-		bCardHovered = rHover;
+		bCardHovered = hoveredCard;
 
-		List<BattleCardOrderOffset> astOffset = new List<BattleCardOrderOffset>();
+		List<BattleCardOrderOffset> orderOffsets = new List<BattleCardOrderOffset>();
 		for (int i=0; i<handCards.Count; i++) {
 			int offset = Math.Abs(i - indexHovered);
-			astOffset.Add(new BattleCardOrderOffset(handCards[i], offset));
+			orderOffsets.Add(new BattleCardOrderOffset(handCards[i], offset));
 		}
 		// Sorted by distance descending so the hovered card gets the highest sibling index and
 		// draws on top, its neighbours just below.
-		astOffset = astOffset.OrderBy(x => x.offset).Reverse().ToList();
+		orderOffsets = orderOffsets.OrderBy(x => x.offset).Reverse().ToList();
 
-		for (int i=0; i<astOffset.Count; i++) {
-			astOffset[i].bCard.fCard.transform.SetSiblingIndex(i);
+		for (int i=0; i<orderOffsets.Count; i++) {
+			orderOffsets[i].bCard.fCard.transform.SetSiblingIndex(i);
 		}
 
 		ApplyPositioning(fCard, indexHovered, true);
@@ -366,10 +365,10 @@ public class TurnActionsController : StereoBehaviour {
 	public void OnMouseExitCard(FloatingCard fCard) {
 		if (hoverLocked) return;
 
-		BattleCard bcartaHovering = handCards.Find(bc => bc.fCard == fCard);
-		if (bcartaHovering == null) return;
+		BattleCard hoveredCard = handCards.Find(bc => bc.fCard == fCard);
+		if (hoveredCard == null) return;
 
-		int index = handCards.IndexOf(bcartaHovering);
+		int index = handCards.IndexOf(hoveredCard);
 		if (index < 0) return;
 
 		bCardHovered = null;
@@ -423,8 +422,8 @@ public class TurnActionsController : StereoBehaviour {
 public class BattleCardOrderOffset {
 	public BattleCard bCard;
 	public int offset;
-	public BattleCardOrderOffset(BattleCard fCard, int offset) {
-		bCard = fCard;
+	public BattleCardOrderOffset(BattleCard bCard, int offset) {
+		this.bCard = bCard;
 		this.offset = offset;
 	}
 }

@@ -22,7 +22,7 @@ public class TurnOrderEntry : StereoBehaviour {
 	private int orderBefore = -1;
 	private bool moving;
 	private float movingDuration = 0.3f;
-	private float movingStart;
+	private float movingElapsed;
 	private Vector3 movingFrom;
 	private Vector3 movingTo;
 	
@@ -80,15 +80,15 @@ public class TurnOrderEntry : StereoBehaviour {
 			orderBefore = order;
 			movingFrom = transform.localPosition;
 			movingTo = new Vector3(left, top);
-			movingStart = 0;
+			movingElapsed = 0;
 			moving = true;
 		}
 	}
 	
 	private void UpdatePosition() {
 		if (!moving) return;
-		movingStart += Time.deltaTime;
-		float p = movingStart / movingDuration;
+		movingElapsed += Time.deltaTime;
+		float p = movingElapsed / movingDuration;
 		float v = EasingFunctions.Cubic.InOut(p);
 		Vector3 dif = (movingTo - movingFrom) * v;
 		transform.localPosition = movingFrom + dif;

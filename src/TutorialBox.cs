@@ -36,18 +36,11 @@ public class TutorialBox : StereoBehaviour
     }
 
     /// <summary>
-    /// Runs every frame; the local reads are unused, so the box is always realigned and rebuilt.
+    /// Runs every frame, so the box is always realigned and rebuilt.
     /// </summary>
     void CheckRefSize()
     {
         if (refOther == null) return;
-
-        RectTransform rtr = refOther.transform.GetComponent<RectTransform>();
-
-        var x = rtr.anchoredPosition.x;
-        var y = rtr.anchoredPosition.y;
-        var width = rtr.rect.width;
-        var height = rtr.rect.height;
 
         OnRefResized();
     }
@@ -111,19 +104,19 @@ public class TutorialBox : StereoBehaviour
         ResetWraps();
 
         Transform parent = transform.parent;
-        var aHeight = parent.GetComponent<RectTransform>().rect.height;
-        var aWidth  = parent.GetComponent<RectTransform>().rect.width;
+        var parentHeight = parent.GetComponent<RectTransform>().rect.height;
+        var parentWidth  = parent.GetComponent<RectTransform>().rect.width;
 
         // Covers the full width from the parent's top down to the hole's top edge, a height of -y.
-        CreateOverlay(0, 0, aWidth, -y, parent.gameObject);                    // TOP
+        CreateOverlay(0, 0, parentWidth, -y, parent.gameObject);                    // TOP
 
-        CreateOverlay(0, y, x, aHeight + y, parent.gameObject);                // LEFT
+        CreateOverlay(0, y, x, parentHeight + y, parent.gameObject);                // LEFT
 
         // Height covers only the hole's rows; above and below are left to the top and bottom
         // panels.
-        CreateOverlay(x + width, y, aWidth - width - x, height, parent.gameObject);        // RIGHT
+        CreateOverlay(x + width, y, parentWidth - width - x, height, parent.gameObject);        // RIGHT
 
-        CreateOverlay(x, y - height, aWidth - x, aHeight - height + y, parent.gameObject);        // BOTTOM
+        CreateOverlay(x, y - height, parentWidth - x, parentHeight - height + y, parent.gameObject);        // BOTTOM
 
         PositionTexts();
     }

@@ -24,9 +24,9 @@ public class TutorialController : MonoBehaviour
         goBackground.SetActive(false);
         goOverlay.SetActive(false);
         for (int n = 0; n < transform.childCount; n++) {
-            Transform aux = transform.GetChild(n);
-            for (int x = 0; x < aux.transform.childCount; x++) {
-                aux.transform.GetChild(x).gameObject.SetActive(false);
+            Transform child = transform.GetChild(n);
+            for (int x = 0; x < child.transform.childCount; x++) {
+                child.transform.GetChild(x).gameObject.SetActive(false);
             }
         }
         steps.ForEach(tx => tx.CloseTutorialWindow());

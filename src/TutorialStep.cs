@@ -90,7 +90,7 @@ public class TutorialStep : ImprovedMonoBehavior, IClosableWindow
 			return false;
 		}
 
-		Transform canvasTransform = null;
+		Transform refTransform = null;
 		if (pathIsAbsolute)
 		{
 			// Absolute paths are resolved segment by segment; the deepest prefix that
@@ -106,7 +106,7 @@ public class TutorialStep : ImprovedMonoBehavior, IClosableWindow
 					var go = GameObject.Find(accumulatedPath);
 					if (go != null)
 					{
-						canvasTransform = go.transform;
+						refTransform = go.transform;
 					}
 					accumulatedPath += "/";
 				}
@@ -114,20 +114,20 @@ public class TutorialStep : ImprovedMonoBehavior, IClosableWindow
 		}
 		else
 		{
-			var canvasTransf = Application.isPlaying ? CanvasController.Get()?.transform : transform.parent;
-			if (canvasTransf == null)
+			var searchRoot = Application.isPlaying ? CanvasController.Get()?.transform : transform.parent;
+			if (searchRoot == null)
 			{
 				return false;
 			}
 
-			canvasTransform = canvasTransf.transform.Find(pathReference);
+			refTransform = searchRoot.transform.Find(pathReference);
 		}
-		if (canvasTransform == null)
+		if (refTransform == null)
 		{
 			return false;
 		}
 
-		goRef = canvasTransform.gameObject;
+		goRef = refTransform.gameObject;
 		return true;
 	}
 

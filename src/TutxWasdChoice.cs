@@ -36,7 +36,7 @@ public class TutxWasdChoice : TutorialStep
 	/// <summary>
 	/// Half-period of the blinking W hint before any key is pressed: toggles every 0.3 s.
 	/// </summary>
-	private float dtUupdateWTick = .3f;
+	private float dtUpdateWTick = .3f;
 
 	private void Awake()
 	{
@@ -218,9 +218,9 @@ public class TutxWasdChoice : TutorialStep
 	{
 		dtUpdateW += Time.deltaTime;
 		// A loop rather than if, so a long frame catches up on every missed toggle.
-		while (dtUpdateW > dtUupdateWTick)
+		while (dtUpdateW > dtUpdateWTick)
 		{
-			dtUpdateW -= dtUupdateWTick;
+			dtUpdateW -= dtUpdateWTick;
 			fakePressed = !fakePressed;
 			var sprite = UIX.LoadSprite("UI/Icons/Keyboard/key_w" + (fakePressed ? "_pressed" : ""));
 			side1.imgW.sprite = sprite;

@@ -373,12 +373,12 @@ internal class UIX : MonoBehaviour
     dtHoverCooldown = 0;
 
     windowGO.transform.EmptyClones();
-    bool result = stackWindows.Contains(window);
-    if (result)
+    bool wasStacked = stackWindows.Contains(window);
+    if (wasStacked)
       stackWindows.Remove(window);
     if (restoreTutorialFlow)
       CanvasController.Tutorial().RestoreFlow();
-    return result;
+    return wasStacked;
   }
 
   public static void CloseAllWindows()
@@ -625,7 +625,7 @@ internal class UIX : MonoBehaviour
     return LoadSprite("UI/Icons/Stats/Modifiers/_" + code);
   }
 
-  public static string GetCurrencyIonPath(GameCurrency type)
+  public static string GetCurrencyIconPath(GameCurrency type)
   {
     // A currency without an entry in currencyPaths throws KeyNotFoundException.
     return currencyPaths[type];
@@ -633,7 +633,7 @@ internal class UIX : MonoBehaviour
 
   public static Sprite GetCurrencyIcon(GameCurrency type)
   {
-    return LoadSprite(GetCurrencyIonPath(type));
+    return LoadSprite(GetCurrencyIconPath(type));
   }
 
 
@@ -1145,22 +1145,22 @@ internal class UIX : MonoBehaviour
       // if it was hovering, it is following the camera
       if (oMove.obj != null)
       {
-        GameObject f = oMove.obj.gameObject;
+        GameObject goMoving = oMove.obj.gameObject;
         // Only objects started by FloatGo have an entry here. The delta is measured against the
         // camera position recorded when the float started, not against the previous frame.
-        if (goCamRef.ContainsKey(f))
+        if (goCamRef.ContainsKey(goMoving))
         {
-          FloatReference oRef = goCamRef[f];
+          FloatReference oRef = goCamRef[goMoving];
           Vector3 newPos = GetCellCamPos(oRef.cell);
           Vector3 oldPos = oRef.pos;
           Vector3 delta = newPos - oldPos;
-          f.transform.SetAnchored(f.transform.GetAnchored() + delta);
+          goMoving.transform.SetAnchored(goMoving.transform.GetAnchored() + delta);
         }
       }
     });
-    movingDone.ForEach(oFade =>
+    movingDone.ForEach(oMove =>
     {
-      objectsMoving.Remove(oFade);
+      objectsMoving.Remove(oMove);
     });
   }
 

@@ -47,14 +47,14 @@ public class UnitExpResult : MonoBehaviour {
 		sliderExp.ShowPartial();
 		sliderExp.easing = EasingFunctions.Cubic.Out;
 		await Task.Delay(1500);
-		bool justding = false;
+		bool leveledUp = false;
 		// Each entry in needed is one level's threshold; the XP carried over is spent level by
 		// level, and after a level-up the bar restarts at 0.
 		foreach (int need in data.needed) {
-			if (justding) {
+			if (leveledUp) {
 				exp = 0;
 				txtLevel.text = "Lvl " + level.ToString();
-				justding = false;
+				leveledUp = false;
 			}
 			sliderExp.SetValue(exp, need, false, false);
 			sliderExp.ShowPartial();
@@ -63,11 +63,11 @@ public class UnitExpResult : MonoBehaviour {
 			available -= use;
 			if (exp_new >= need) {
 				level++;
-				justding = true;
+				leveledUp = true;
 			}
 			// Each segment's animation time is its share of the total gain over 2 s; using 150 of
 			// 300 XP gives 1 s. If added is 0, the segment takes no time.
-			float ratio = data.added > 0 ? (float)use / (float)data.added : 0f;
+			float ratio = data.added > 0 ? (float)use / data.added : 0f;
 			sliderExp.duration = 2f * ratio;
 			try {
 				await sliderExp.SetValue(exp_new, need, true, true);

@@ -143,7 +143,7 @@ public class UnitIcon : MonoBehaviour
     {
         int valueNow = 0;
         int valueMax = 0;
-        bool showThis = false;
+        bool hasForcedMax = false;
         Color sliderColor = Color.white;
 
         // When both resources and stats are queued, the stat branch runs last and its values win,
@@ -152,22 +152,22 @@ public class UnitIcon : MonoBehaviour
             UnitResource resource = resources[indexSlider];
             sliderColor = UIX.colorResources[resource];        
             valueNow = pUnit.GetResource(resource);
-            showThis = forcedResource.TryGetValue(resource, out int forcedValue);
+            hasForcedMax = forcedResource.TryGetValue(resource, out int forcedValue);
             if (forcedValue <= 0) {
-                showThis = false;
+                hasForcedMax = false;
             }
-            valueMax = (showThis ? forcedValue : pUnit.GetResource(resource, true));
+            valueMax = (hasForcedMax ? forcedValue : pUnit.GetResource(resource, true));
         }
 
         if (stats.Count != 0) {
             Stat stat = stats[indexSlider % stats.Count];
             sliderColor = UIX.colorMenuFaded;
             valueNow = pUnit.GetStat(stat);
-            showThis = forcedStat.TryGetValue(stat, out int forcedValue);
+            hasForcedMax = forcedStat.TryGetValue(stat, out int forcedValue);
             if (forcedValue <= 0) {
-                showThis = false;
+                hasForcedMax = false;
             }
-            valueMax = (showThis ? forcedValue : valueNow);
+            valueMax = (hasForcedMax ? forcedValue : valueNow);
         }
 
         // Nothing to show: the slider keeps its previous visibility instead of being hidden.
@@ -181,7 +181,7 @@ public class UnitIcon : MonoBehaviour
         slider.SetValue(valueNow, valueMax, false, false);
         slider.SetColor(sliderColor);
         // A forced max shows the current value; otherwise the bar shows a partial fill.
-        if (showThis)
+        if (hasForcedMax)
         {
             slider.ShowCurrent();
             return;

@@ -21,9 +21,9 @@ public class UnitPlacementController : MonoBehaviour {
 	public MutableVar<bool> ready = new MutableVar<bool>(false);
 
 	private void Awake() {
-		GridLayoutGroup ud_selects = goSelects.GetComponent<GridLayoutGroup>();
-		ud_selects.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
-		ud_selects.constraintCount = qtCols;
+		GridLayoutGroup grid = goSelects.GetComponent<GridLayoutGroup>();
+		grid.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
+		grid.constraintCount = qtCols;
 		// Uses the serialized column count with a fixed row count of 2, so the default is 6 boxes
 		// per page.
 		qtPerPage = qtCols*qtRows;
@@ -74,7 +74,7 @@ public class UnitPlacementController : MonoBehaviour {
 		int qt = selects.Count;
 		// The grid is padded with empty boxes to whole pages; 7 units with 6 per page gives 2
 		// pages and 5 blanks.
-		iPageMax = Mathf.CeilToInt((float)qt / (float)qtPerPage);
+		iPageMax = Mathf.CeilToInt((float)qt / qtPerPage);
 		int toCreate = iPageMax*qtPerPage;
 		// With no units, iPageMax is 0 and no boxes are created.
 		for (; qt<toCreate; qt++) {

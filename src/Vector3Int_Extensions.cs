@@ -11,7 +11,7 @@ public static class Vector3Int_Extensions {
     public static float AngleTo(this Vector3Int entry, Vector3Int other, bool forcePositive) {
         Vector2Int me = entry.To2();
         Vector2Int to = other.To2();
-        var angle = (float)(Mathf.Atan2((to - me).y, (to - me).x) * 57.29578f);
+        var angle = Mathf.Atan2((to - me).y, (to - me).x) * 57.29578f;
         if (to == me) return -1;
         if (angle <= 0 && forcePositive) angle += 360;
         return angle;

@@ -110,11 +110,8 @@ public class WorldMapController : ImprovedMonoBehavior, IClosableWindow
         int nx = loc.map.world_pos.x - 100;
         _ = SettingsController.interfaceSize / 100f;
 
-        float px = dx;
-        float py = dy;
-
-        pos.x += -px * ny + px * nx;
-        pos.y += py * ny + py * nx;
+        pos.x += -dx * ny + dx * nx;
+        pos.y += dy * ny + dy * nx;
 
         loc.gameObject.transform.SetAnchored(pos);
     }
