@@ -320,9 +320,9 @@ public class NPCTests
     [Fact]
     public void RestAtTheInn()
     {
-        Account a = Enter(4, 9, 6, a => {
-            Hurt(a);
-            ((JArray)a.player["vars"]).Add(new JObject { ["key"] = "inn_gift", ["value"] = "goto" });
+        Account a = Enter(4, 9, 6, x => {
+            Hurt(x);
+            ((JArray)x.player["vars"]).Add(new JObject { ["key"] = "inn_gift", ["value"] = "goto" });
         });
         Assert.All(MyPlayer.Get().units, u => Assert.Equal(0.5f, u.core.pr_hp));
 
@@ -340,10 +340,10 @@ public class NPCTests
     [Fact]
     public void TheInnRefusesWithoutTheGold()
     {
-        Account a = Enter(4, 9, 6, a => {
-            Hurt(a);
-            a.core["currency_gold"] = 10;
-            ((JArray)a.player["vars"]).Add(new JObject { ["key"] = "inn_gift", ["value"] = "goto" });
+        Account a = Enter(4, 9, 6, x => {
+            Hurt(x);
+            x.core["currency_gold"] = 10;
+            ((JArray)x.player["vars"]).Add(new JObject { ["key"] = "inn_gift", ["value"] = "goto" });
         });
 
         GameFixture.Press(Key.E);
@@ -417,7 +417,7 @@ public class NPCTests
     [Fact]
     public void BuyingWithoutTheGoldIsRefused()
     {
-        Account a = Enter(4, 5, 8, a => a.core["currency_gold"] = 50);
+        Account a = Enter(4, 5, 8, x => x.core["currency_gold"] = 50);
         OpenShop();
 
         // the cap's price is shown as unaffordable and a click does nothing

@@ -373,12 +373,12 @@ public class PanelTests
         PlayerUnit unit = Me.units[0];
         GearSlotMini Slot(ItemSlot slot) => Shown<GearSlotMini>(units, s => s.itemSlot == slot);
         GearChangerController changer = units.GetComponentInChildren<GearChangerController>(true);
-        int sword = Me.GetItemByItemId(101).core.id;
+        int swordId = Me.GetItemByItemId(101).core.id;
 
         Click(Slot(ItemSlot.HAND1).GetComponentInChildren<ItemIcon>().clickPointer);
         Click(Icon(changer, 101).clickPointer);
-        GameFixture.Wait(() => (int?)ServerUnit(a, unit.core.id)["gears"]["HAND1"] == sword);
-        Assert.Equal(sword, unit.GetEquipped(ItemSlot.HAND1).pItem.core.id);
+        GameFixture.Wait(() => (int?)ServerUnit(a, unit.core.id)["gears"]["HAND1"] == swordId);
+        Assert.Equal(swordId, unit.GetEquipped(ItemSlot.HAND1).pItem.core.id);
         Assert.True(unit.GetStat(Stat.WEAPON) > 0);
 
         // the sword's card (beside the kit's Slash) into the deck and out
@@ -418,13 +418,13 @@ public class PanelTests
         Click(units.GetComponentsInChildren<ClickPointer>().First(p => p.name == "grimoirePointer"));
         GrimoirePopup grimoire = GrimoirePopup.Get();
         CardIcon Fireball() => Shown<CardIcon>(grimoire, c => c.card.core.id == 30);
-        int deck = unit.currentDeckSize;
+        int deckSize = unit.currentDeckSize;
         Click(Fireball().pointer);
         GameFixture.Wait(() => Server(a, p => p["units"].First(u => (int)u["core"]["id"] == id)["cards"].Count(c => (int)c["card_id"] == 30)) == 1);
-        Assert.Equal(deck + 1, unit.currentDeckSize);
+        Assert.Equal(deckSize + 1, unit.currentDeckSize);
         Click(Fireball().pointer, true);
         GameFixture.Wait(() => Server(a, p => p["units"].First(u => (int)u["core"]["id"] == id)["cards"].Count(c => (int)c["card_id"] == 30)) == 0);
-        Assert.Equal(deck, unit.currentDeckSize);
+        Assert.Equal(deckSize, unit.currentDeckSize);
         grimoire.CloseWindow();
 
         // a class card's first rank, filling the deck with it, then the rank back

@@ -346,7 +346,7 @@ public class Battle {
     static JObject CardRow(JToken battleCard) => CardRow((int)battleCard["core"]["card_id"]);
     static JObject CardRow(int card_id) => (JObject)GameServer.Table("card").First(c => (int)c["id"] == card_id);
 
-    static int CostXX(Unit unit, JObject card) {
+    static int ResourceCost(Unit unit, JObject card) {
         double cost = (double)card["cost_value"];
         for (int i = 1; i < unit.level; i++) cost *= 1.095;
         return Round(cost);
@@ -388,10 +388,10 @@ public class Battle {
     // The cells a unit walks to in at most MOVE steps, over free cells of the arena.
     Dictionary<(int x, int y), int> Reach(Unit unit) {
         var reach = new Dictionary<(int x, int y), int>();
-        var level = new List<(int x, int y)> { unit.cell };
+        var frontier = new List<(int x, int y)> { unit.cell };
         for (int step = 1; step <= unit.Stat("MOVE"); step++) {
             var next = new List<(int x, int y)>();
-            foreach (var c in level) {
+            foreach (var c in frontier) {
                 foreach (var d in directions) {
                     var to = (c.x + d.x, c.y + d.y);
                     if (to == unit.cell || reach.ContainsKey(to) || !Cells.Contains(to) || UnitAt(to) != null) continue;
@@ -399,7 +399,7 @@ public class Battle {
                     next.Add(to);
                 }
             }
-            level = next;
+            frontier = next;
         }
         return reach;
     }
@@ -417,11 +417,11 @@ public class Battle {
         JObject card = CardRow(battleCard);
         string costType = ((string)card["cost_type"] ?? "").ToLower();
         int costCT = (int)card["cost_ct"];
-        int costXX = CostXX(caster, card);
+        int resourceCost = ResourceCost(caster, card);
         if ((int?)consumable?["core"]["amount"] <= 0) return "$item_notenough";
         if ((int)battleCard["core"]["cooldown"] > 0) return "$cardwarning_CD";
         if (costCT > caster.ct) return "$cardwarning_CT";
-        if (costType != "" && costXX > Resource(caster, costType)) return "$cardwarning_" + costType.ToUpper();
+        if (costType != "" && resourceCost > Resource(caster, costType)) return "$cardwarning_" + costType.ToUpper();
         bool move = (string)card["main_type"] == "move";
         var picked = new List<JToken>();
         if ((string)card["main_type"] == "meta") {
@@ -431,7 +431,7 @@ public class Battle {
         } else if (move ? !Reach(caster).ContainsKey(cell) : !InRange(card, caster.cell, cell) || !Cells.Contains(cell)) return "$out_of_range";
 
         caster.ct -= costCT;
-        if (costType != "") SetResource(caster, costType, Resource(caster, costType) - costXX);
+        if (costType != "") SetResource(caster, costType, Resource(caster, costType) - resourceCost);
         if (consumable != null) {
             consumable["core"]["cooldown"] = card["cooldown"];
             JObject row = ItemOf(caster.owner, (int)consumable["core"]["player_item_id"]);
@@ -477,19 +477,19 @@ public class Battle {
             } else {
                 foreach (Unit u in hits) {
                     touched.Add(u);
-                    JObject a = new JObject(act) { ["unit_id"] = u.id, ["team_id"] = u.team, ["value"] = value };
+                    JObject hit = new JObject(act) { ["unit_id"] = u.id, ["team_id"] = u.team, ["value"] = value };
                     if (effect == "damage:hp") {
                         SetResource(u, "hp", Resource(u, "hp") - value);
-                        a["type"] = "damage"; a["atr"] = "hp"; a["damage"] = value; a["prAfter"] = u.core["pr_hp"];
+                        hit["type"] = "damage"; hit["atr"] = "hp"; hit["damage"] = value; hit["prAfter"] = u.core["pr_hp"];
                     } else if (effect == "heal:hp") {
                         SetResource(u, "hp", Resource(u, "hp") + value);
-                        a["type"] = "heal"; a["atr"] = "hp"; a["heal"] = value; a["prAfter"] = u.core["pr_hp"];
+                        hit["type"] = "heal"; hit["atr"] = "hp"; hit["heal"] = value; hit["prAfter"] = u.core["pr_hp"];
                     } else if ((int)fx["duration"] > 0) {
-                        a["type"] = "status"; a["id"] = "se" + (++lastStatus); a["duration"] = fx["duration"];
-                        a["stat"] = effect.StartsWith("stat:") ? effect.Substring(5) : "";
-                        u.Pile("statusEffects").Add(a);
+                        hit["type"] = "status"; hit["id"] = "se" + (++lastStatus); hit["duration"] = fx["duration"];
+                        hit["stat"] = effect.StartsWith("stat:") ? effect.Substring(5) : "";
+                        u.Pile("statusEffects").Add(hit);
                     } else continue;
-                    actions.Add(a);
+                    actions.Add(hit);
                 }
             }
         }

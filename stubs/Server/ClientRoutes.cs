@@ -4,9 +4,9 @@ using Newtonsoft.Json.Linq;
 public static class ClientRoutes {
     [Route("client.connect")]
     static JObject Connect(Session session, JObject data) {
-        string client = (string)data["version"];
-        if (client != GameServer.version) {
-            return GameServer.Fail($"$bad_version_no_launcher@{client}@{GameServer.version}");
+        string clientVersion = (string)data["version"];
+        if (clientVersion != GameServer.version) {
+            return GameServer.Fail($"$bad_version_no_launcher@{clientVersion}@{GameServer.version}");
         }
         return GameServer.Ok();
     }
