@@ -86,9 +86,9 @@ public class Logz : MonoBehaviour {
     public string GetLastBattleFileName() {
         var directory = new DirectoryInfo(fileFolder);
         var battleFiles = (from f in directory.GetFiles()
-                      where f.Name.Contains("-battle-")
-                      orderby f.Name descending
-                      select f).ToList();
+                           where f.Name.Contains("-battle-")
+                           orderby f.Name descending
+                           select f).ToList();
         return battleFiles.Count == 0 ? "" : battleFiles[0].Name;
     }
     //---

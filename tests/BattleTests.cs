@@ -83,7 +83,7 @@ public class BattleTests
 
     static GameObject Panel(string name) => GameFixture.Find<Transform>("Canvas/" + name).gameObject;
 
-    static void ClickCell(int x, int y)
+    internal static void ClickCell(int x, int y)
     {
         GridController grid = GridController.Get();
         grid.hoveredMcell.Set(grid.GetMCell(x, y));
@@ -106,7 +106,7 @@ public class BattleTests
         GameFixture.RunFor(0.1f);
     }
 
-    static void ClickChild(Component c, string child)
+    internal static void ClickChild(Component c, string child)
     {
         c.transform.Find(child).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
         GameFixture.RunFor(0.1f);

@@ -361,12 +361,9 @@ public class SocialTests
         UnitPlacementController placement = GameFixture.Find<UnitPlacementController>("Canvas/Placement/UnitPlacement");
         GameFixture.Wait(() => placement.GetSelects().Count > 0);
         GameFixture.RunFor(0.3f);
-        placement.GetSelects()[0].transform.Find("btnFrame").GetComponent<Button>().onClick.Invoke();
-        GridController grid = GridController.Get();
-        grid.hoveredMcell.Set(grid.mcells.First(c => c.IsRangeType(MCell.RangeType.PLACEMENT)));
-        Mouse.current.leftButton.Press();
-        GameFixture.RunFor(0.05f);
-        Mouse.current.leftButton.Release();
+        BattleTests.ClickChild(placement.GetSelects()[0], "btnFrame");
+        MCell cell = GridController.Get().mcells.First(c => c.IsRangeType(MCell.RangeType.PLACEMENT));
+        BattleTests.ClickCell(cell.cell.x, cell.cell.y);
         GameFixture.Wait(placement.AnyPlaced);
         GameFixture.Click("Canvas/Placement/EndPlacement");
         Answer("$end_placement", true);
