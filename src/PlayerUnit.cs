@@ -1140,7 +1140,7 @@ public class PlayerUnit
 
 		puCards.ForEach(puCard => {
 			SkillType skill_type = puCard.core.skill_type;
-			Card card = puCard.card;
+			Card card = equipped.Keys.FirstOrDefault(c => c.core.id == puCard.core.card_id) ?? puCard.card;
 
 			if (skill_type != SkillType.GEAR)
 				return;
@@ -1572,12 +1572,11 @@ public class PlayerUnit
 
 		pItem.core.equipped_unit_id = core.id;
 
-		if (!pItem.gConsumable)
+		if (!pItem.gConsumable && pItem.item.skills.Count > 0)
 		{
 			foreach (PlayerUnitCard removedCard in removedCards)
 			{
-				// Each dropped card is replaced with the new item's first skill at rank 1. This
-				// assumes the item has at least one skill.
+				// Each dropped card is replaced with the new item's first skill at rank 1.
 				ItemCard itemcard = pItem.item.skills[0];
 				PlayerUnitCard puCard = new PlayerUnitCard(this, itemcard.core.card_id, SkillType.GEAR, 1);
 				Debug.Log("replacing with " + puCard.key + " " + puCard.card.name);
@@ -1658,13 +1657,13 @@ public class PlayerUnit
 			}
 
 
-			// Any effect key that maps to a known Stat becomes a permanent buff.
+			// Any other effect key that maps to a known Stat becomes a permanent buff.
 			item.effects.ForEach(keypair =>
 			{
 				string atr = keypair.Key;
 				int value = keypair.Value;
 				Stat stat = Stats.FromAtr(atr);
-				if (stat != Stat.NONE)
+				if (stat != Stat.NONE && stat != Stat.EXP && !keysHeal.Contains(atr))
 				{
 					IncreasePermBuff(stat, value);
 					applied = true;

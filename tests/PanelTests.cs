@@ -204,6 +204,11 @@ public class PanelTests
         GameFixture.Wait(() => ServerQty(a, 120) == 2);
         Assert.Equal(hp + 40, unit.HP);
         Assert.Equal(unit.core.pr_hp, (float)ServerUnit(a, unit.core.id)["pr_hp"], 4);
+        // at full health it heals nothing and stays
+        Click(Shown<UnitIcon>(inventory, u => u.pUnit == Me.units[1]).pointer);
+        GameFixture.RunFor(1);
+        Assert.Equal(2, Me.GetItemByItemId(120).core.qty);
+        Assert.Equal(2, ServerQty(a, 120));
         inventory.GetComponentInChildren<ItemUseController>().CloseWindow();
 
         // a recipe item teaches its recipe
